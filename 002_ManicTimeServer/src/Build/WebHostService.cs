@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.Versioning;
+using System.ServiceProcess;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Host.WindowsService;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Server.Shell
+{
+    [SupportedOSPlatform("windows")]
+    public class WebHostService : ServiceBase
+    {
+        private readonly WebHostController _webHostController;
+        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+
+        public WebHostService(WebHostController webHostController)
+        {
+            _webHostController = webHostController;
+            ServiceName = WindowsServiceHelper.ServiceName;
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    _webHostController.Start(new ServerStartupArguments(args), _cancellationTokenSource.Token);
+                }
+                catch (Exception ex)
+                {
+                    LogError(ex);
+                }
+            });
+        }
+
+        protected override void OnStop()
+        {
+            try
+            {
+                _cancellationTokenSource.Cancel();
+                _webHostController.Stop();
+            }
+            catch (Exception ex)
+            {
+                LogError(ex);
+            }
+        }
+
+        private void LogError(Exception ex)
+        {
+            try
+            {
+                ApplicationLog.WriteError(ex);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}

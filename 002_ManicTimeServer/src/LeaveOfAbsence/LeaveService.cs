@@ -1,0 +1,117 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+
+namespace Oblatix.ManicTime.Server.LeaveOfAbsence
+{
+    public class LeaveService
+    {
+        private readonly LeaveDatabase _leaveDatabase;
+        private readonly RequestStore _requestStore;
+        private readonly IAuthorizer _authorizer;
+        private readonly AsyncLockWithKey _updateLockWithKey = new(true);
+
+        public LeaveService(LeaveDatabase leaveDatabase, RequestStore requestStore, IAuthorizer authorizer)
+        {
+            _leaveDatabase = leaveDatabase;
+            _requestStore = requestStore;
+            _authorizer = authorizer;
+        }
+
+        public async Task<Leave?> GetAsync(int id, CancellationToken cancellationToken)
+        {
+            var leave = await _leaveDatabase.GetAsync(id, cancellationToken).ConfigureAwait(false);
+
+            return leave;
+        }
+        public async Task<Leave[]> GetAllAsync(CancellationToken cancellationToken)
+        {
+            var leave = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+
+            return leave;
+        }
+
+        public async Task<Leave[]> GetAsync(LeaveQuery query, CancellationToken cancellationToken)
+        {
+            var leave = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            
+            return leave.Where(a => (query.UserIds == null || query.UserIds.Contains(a.UserId)) && query.From <= a.To && query.To >= a.From)
+                        .ToArray();
+        }
+
+        public async Task<bool> TrySaveAsync(Leave leave, CancellationToken cancellationToken)
+        {
+            using (await _updateLockWithKey.LockAsync(leave.UserId.ToString(), cancellationToken))
+            {
+                if (_requestStore.User == null)
+                {
+                    throw new InvalidOperationException("Cannot delete leave");
+                }
+
+                if (leave.UserId != _requestStore.User.UserId)
+                {
+                    await _authorizer.AssertAuthorizationAsync(Operation.EditLeave, cancellationToken);
+                }
+
+                if (leave.Timestamp != null)
+                {
+                    var existingLeave = await _leaveDatabase.GetAsync(leave.Id, cancellationToken).ConfigureAwait(false);
+                    if (existingLeave.UserId != leave.UserId)
+                    {
+                        throw new InvalidOperationException("Cannot change user for leave");
+                    }
+                }
+                
+                var leaves = await GetAsync(new LeaveQuery(new[] { leave.UserId }, leave.From, leave.To), cancellationToken).ConfigureAwait(false);
+
+                if (leaves.Any(a => a.Id != leave.Id))
+                {
+                    return false;
+                }
+
+                await _leaveDatabase.SaveAsync(leave, cancellationToken);
+                return true;
+            }
+        }
+
+        public async Task DeleteAsync(int leaveId, CancellationToken cancellationToken)
+        {
+            var leave = await GetAsync(leaveId, cancellationToken).ConfigureAwait(false);
+
+            if (leave == null)
+            {
+                return;
+            }
+
+            if (_requestStore.User == null)
+            {
+                throw new InvalidOperationException("Cannot delete leave");
+            }
+
+            if (leave.UserId != _requestStore.User.UserId)
+            {
+                await _authorizer.AssertAuthorizationAsync(Operation.EditLeave, cancellationToken);
+            }
+            
+            await _leaveDatabase.DeleteAsync(leaveId, cancellationToken);
+        }
+
+        public async Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken)
+        {
+            await _authorizer.AssertAuthorizationAsync(Operation.EditTeams, CancellationToken.None);
+
+            var leaves = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+            var ids = leaves.Where(a => userId == a.UserId).Select(a => a.Id).ToArray();
+
+            foreach (var id in ids)
+            {
+                await _leaveDatabase.DeleteAsync(id, cancellationToken).ConfigureAwait(false);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Oblatix.ManicTime.Server.Links
+{
+    using Autofac;
+
+    public class LinksModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<Uris>().As<IUris>();
+        }
+    }
+}

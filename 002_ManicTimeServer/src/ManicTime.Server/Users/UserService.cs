@@ -1,0 +1,72 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Authorization;
+using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.Data.Shared;
+using Oblatix.ManicTime.Shared.Application;
+using Oblatix.ManicTime.Shared.Authentication;
+using Oblatix.ManicTime.Shared.Config;
+using Oblatix.ManicTime.Shared.Notifications;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Settings;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Shared.Utils;
+using System.Security.Cryptography;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Server.Threading;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+        public async Task RemoveAllUserReferencesAsync(int userId, CancellationToken cancellationToken)
+        {
+            using (Profiler.Task("UserService.RemoveAllUserReferences"))
+            {
+
+                await DeleteUserTimelinesAsync(userId, cancellationToken).ConfigureAwait(false);
+
+                await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(userId, cancellationToken);
+
+                using (_tenantScopeFactory.Create(userId))
+                {
+                    await _leaveService.DeleteAllForUserAsync(userId, cancellationToken);
+                    await _notificationService.DeleteAllForUser(userId, cancellationToken);
+
+                    if (_multitenancySettings.Enabled)
+                        await _leaveTypeDatabase.DeleteAllForTenantAsync(cancellationToken);
+                }
+
+                // Delete references to the user.
+                foreach (var team in await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    if (team.Members.Any(m => m.UserId == userId))
+                    {
+                        await _teamDatabase.SaveAsync(team.RemoveMember(userId), cancellationToken).ConfigureAwait(false);
+                    }
+                }
+
+                await DeleteCustomWorkTimeSettingsAsync(userId, cancellationToken).ConfigureAwait(false);
+
+                await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(userId.ToString(), cancellationToken).ConfigureAwait(false);
+
+                await _userDatabase.DeleteAsync(userId, cancellationToken).ConfigureAwait(false);
+
+                using (var globalSettings = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", userId.ToString()) }, null, cancellationToken).ConfigureAwait(false))
+                {
+                    foreach (var key in globalSettings.GetAllRootKeys())
+                    {
+                        globalSettings.Delete(key, DeleteOptions.None);
+                    }
+                    await globalSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Oblatix.ManicTime.Server.ClientSettings
+{
+    using Autofac;
+    
+    
+    public class ClientSettingsModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<ClientSettingsCache>().SingleInstance();
+        }
+    }
+}

@@ -1,0 +1,50 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
+{
+	public class UsageGridDataItem
+	{
+		private readonly double? _avgNoOfInterruptions;
+		private readonly double? _percentAway;
+		private readonly int? _averageActiveTime;
+		private readonly int? _averageAwayTime;
+
+		public UsageGridDataItem() { }
+		public UsageGridDataItem(string groupId, string groupName, int? totalActiveTime, int? totalAwayTime, int? totalInterruptions, int activeDayCount)
+		{
+			GroupId = groupId;
+			GroupName = groupName;
+			TotalActiveTime = totalActiveTime;
+			TotalAwayTime = totalAwayTime;
+			TotalInterruptions = totalInterruptions;
+			_percentAway = CalculatePercentAway();
+			_averageActiveTime = CalculateAverageTime(TotalActiveTime, activeDayCount);
+			_averageAwayTime = CalculateAverageTime(TotalAwayTime, activeDayCount);
+			_avgNoOfInterruptions = CalculateAvgNoOfInterruptions(TotalInterruptions, activeDayCount);
+
+		}
+
+		public string GroupId { get; set; }
+		public string GroupName { get; set; }
+		public int? TotalActiveTime { get; set; }
+		public int? TotalAwayTime { get; set; }
+		public int? TotalInterruptions { get; set; }
+
+		public double? AvgInterruptions => _avgNoOfInterruptions;
+		public double? PercentAway => _percentAway;
+		public int? AverageActiveTime => _averageActiveTime;
+		public int? AverageAwayTime => _averageAwayTime;
+
+		private double? CalculateAvgNoOfInterruptions(int? a, int c)
+		{
+			if (a == null) return null;
+			return c != 0 ? a / (double?)c : null;
+		}
+
+		private int? CalculateAverageTime(int? a, int c)
+		{
+			if (a == null) return null;
+			return c != 0 ? a / c : null;
+		}
+
+		private double? CalculatePercentAway() => TotalAwayTime == null || TotalActiveTime == null ? (double?)null : ((double?)TotalAwayTime / (TotalActiveTime + TotalAwayTime)) * 100;
+	}
+}

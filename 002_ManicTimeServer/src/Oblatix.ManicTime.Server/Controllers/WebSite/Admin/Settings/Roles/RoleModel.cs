@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Roles;
+
+public class RoleModel
+{
+    public string RoleId {get;set;}
+    public string Name {get;set;}
+    public string[] Users {get;set;}
+    public bool? IsDefault {get;set;}
+}

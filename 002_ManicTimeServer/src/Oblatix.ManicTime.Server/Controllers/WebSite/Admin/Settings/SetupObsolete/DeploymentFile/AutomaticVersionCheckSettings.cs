@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+
+public class AutomaticVersionCheckSettings
+{
+    public bool? Enabled { get; set; }
+}

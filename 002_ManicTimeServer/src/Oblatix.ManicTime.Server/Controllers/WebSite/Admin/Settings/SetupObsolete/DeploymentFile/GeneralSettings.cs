@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+
+public class GeneralSettingses
+{
+    public bool? AllowEdit { get; set; }
+    public bool? AllowExit { get; set; }
+}

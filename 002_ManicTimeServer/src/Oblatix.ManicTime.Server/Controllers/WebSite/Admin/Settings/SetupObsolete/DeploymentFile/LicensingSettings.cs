@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+
+public class LicensingSettings
+{
+    public string License { get; set; }
+}

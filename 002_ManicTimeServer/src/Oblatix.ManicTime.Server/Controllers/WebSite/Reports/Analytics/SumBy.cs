@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics
+{
+    public enum SumBy
+    {
+        Day = 0,
+        Month = 1
+    }
+}

@@ -1,0 +1,4 @@
+internal interface IStringPairResolver
+{
+    rj Resolve(string first, string second);
+}

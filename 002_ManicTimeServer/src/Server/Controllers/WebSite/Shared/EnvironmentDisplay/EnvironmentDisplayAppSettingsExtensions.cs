@@ -1,0 +1,13 @@
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.EnvironmentDisplay;
+
+public static class EnvironmentDisplayAppSettingsExtensions
+{
+    public static EnvironmentDisplaySettings GetEnvironmentDisplay(this IGlobalAppSettingsSnapshot snapshot) =>
+        snapshot.Get<EnvironmentDisplaySettings>($"environmentDisplay");
+
+    public static void SetEnvironmentDisplay(this IGlobalAppSettingsUpdater updater, EnvironmentDisplaySettings value) =>
+        updater.Update($"environmentDisplay", value);
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Database.Locking
+{
+    public class KubernetesDatabaseLockDto
+    {
+        public string PodName { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Server.Controllers
+{
+    internal class LicensingTextProvider
+    {
+        public string GetText()
+        {
+            return "";
+        }
+    }
+}

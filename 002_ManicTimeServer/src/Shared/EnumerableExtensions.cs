@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Oblatix.ManicTime.Server
+{
+    public static class EnumerableExtensions
+    {
+        public static bool IsNullOrEmpty<T>(this IList<T> collection)
+        {
+            return collection == null || collection.Count == 0;
+        }
+    }
+}

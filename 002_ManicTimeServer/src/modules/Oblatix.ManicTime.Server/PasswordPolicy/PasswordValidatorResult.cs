@@ -1,0 +1,15 @@
+namespace Oblatix.ManicTime.Server.PasswordPolicy;
+
+public class PasswordValidatorResult
+{
+    public bool Success { get; private set; }
+    public string Message { get; private set; }
+    public PasswordValidatorResultType Type { get; private set; }
+
+    public PasswordValidatorResult(bool success, string message, PasswordValidatorResultType type)
+    {
+        Success = success;
+        Message = message;
+        Type = type;
+    }
+}
