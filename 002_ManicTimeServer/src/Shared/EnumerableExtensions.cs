@@ -8,5 +8,13 @@ namespace Oblatix.ManicTime.Server
         {
             return collection == null || collection.Count == 0;
         }
+
+        public static void Each<T>(this IEnumerable<T> items, System.Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
     }
 }

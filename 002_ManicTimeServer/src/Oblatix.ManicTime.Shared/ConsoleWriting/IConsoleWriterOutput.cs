@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.ConsoleWriting;
+
+public interface IConsoleWriterOutput
+{
+	void Write(ConsoleWriterEntryType entryType, string entry, ConsoleLineEnding lineEnding);
+}

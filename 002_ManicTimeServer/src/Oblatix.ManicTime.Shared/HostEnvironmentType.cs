@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared;
+
+public enum HostEnvironmentType
+{
+	Server,
+	LocalDevelopment
+}
