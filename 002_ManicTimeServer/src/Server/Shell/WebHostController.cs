@@ -86,6 +86,8 @@ public partial class WebHostController
 		var settings = _appSettings.GetSnapshot();
 		Directory.CreateDirectory(settings.LogsDir());
 		ApplicationLog.Initialize(settings.LogsDir());
+		Directory.CreateDirectory(settings.DataDir());
+		Platform.Initialize(settings);
 
 		Initialize<Startup>(DateTimeOffset.Now, startupArguments, Array.Empty<System.Reflection.Assembly>(), Array.Empty<string>());
 		try

@@ -1,0 +1,11 @@
+namespace Oblatix.ManicTime.Server;
+
+public class ServerDatabaseContext
+{
+	public ServerDatabaseContext(DataConnectionAdapter dataConnectionAdapter)
+	{
+		DataConnectionAdapter = dataConnectionAdapter;
+	}
+
+	public DataConnectionAdapter DataConnectionAdapter { get; }
+}
