@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web.ScopedTasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
-using Oblatix.ManicTime.Shared.Linq;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Task = System.Threading.Tasks.Task;

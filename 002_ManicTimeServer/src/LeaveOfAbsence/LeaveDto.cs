@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.DocumentDb;
-using Oblatix.ManicTime.Shared.Dtos;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence;
 

@@ -24,7 +24,7 @@ public class SharedModule : Module
 
 		builder.RegisterAssemblyTypes(ThisAssembly)
 			.AssignableTo<IStartupService>()
-			.Where(a => !a.IsAbstract)
+			.Where(a => !a.IsAbstract && !a.IsAssignableTo<Server.Security.ISecurityService>())
 			.As<IStartupService>()
 			.SingleInstance();
 

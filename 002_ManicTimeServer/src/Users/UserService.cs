@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Controllers.Api.Security;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -54,7 +53,7 @@ public partial class UserService : IUserService
                 {
                     if (user.Username != (userSource.Username ?? ""))
                     {
-                        user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.Name, user.UserKey), cancellationToken).ConfigureAwait(false);
+                        user = await _userDatabase.SaveAsync(user.Update(userSource.Username ?? "", user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
                     }
                 }
 
@@ -78,12 +77,5 @@ public partial class UserService : IUserService
 
             return result.ToArray();
         }
-    }
-    
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
-    {
-        var license = _licenseReader.GetLicense();
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All with{IncludeArchived = false}, cancellationToken).ConfigureAwait(false);
-        return users.Length < (license?.MaximumNumberOfUsers ?? 1);
     }
 }

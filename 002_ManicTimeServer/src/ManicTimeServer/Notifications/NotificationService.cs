@@ -167,7 +167,7 @@ public class NotificationService
 
         if (userId.HasValue)
         {
-            query = query.WithUserId(userId.Value);
+            query = query.WithUserIds(userId.Value);
         }
 
         var users = await _userDatabase.GetAsync(query, cancellationToken).ConfigureAwait(false);

@@ -67,12 +67,12 @@ public partial class UserService : IUserService
             var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
             var user = users.SingleOrDefault();
 
-            if (user?.PasswordResetSecret == null || user.PasswordResetSecret.HashSecret() != manicTimeUser.PasswordResetSecret)
+            if (user?.PasswordResetSecret == null || user.PasswordResetSecret != manicTimeUser.PasswordResetSecret.ToSha256())
                 return null;
 
             var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var token = manicTimeUser.Token.Hash();
-            var cookieSecret = manicTimeUser.CookieSecret.Hash();
+            var token = manicTimeUser.Token.ToSha256();
+            var cookieSecret = manicTimeUser.CookieSecret.ToSha256();
             var newUser = user.ResetPassword(newPasswordHash, token, cookieSecret);
 
             return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
@@ -98,8 +98,8 @@ public partial class UserService : IUserService
                 return null;
 
             var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var token = manicTimeUser.Token.Hash();
-            var cookieSecret = manicTimeUser.CookieSecret.Hash();
+            var token = manicTimeUser.Token.ToSha256();
+            var cookieSecret = manicTimeUser.CookieSecret.ToSha256();
             var newUser = user.ResetPasswordHard(newPasswordHash, token, cookieSecret);
 
             return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);

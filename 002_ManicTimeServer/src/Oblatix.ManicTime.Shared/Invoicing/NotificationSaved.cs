@@ -1,4 +1,5 @@
 using System;
+using Oblatix.ManicTime.Server.Notifications;
 
 namespace Oblatix.ManicTime.Shared.Invoicing
 {

@@ -15,7 +15,6 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
 
    private readonly ServerRoleDatabase _serverRoleDatabase;
    private readonly GlobalAppSettings _globalAppSettings;
-   private readonly IObservable<ServerSettingsChanged> _serverSettingsChangedObservable;
    private readonly IObservable<ServerRoleMembersUpdated> _serverRoleMembersUpdatedObservable;
    private readonly AsyncLock _refreshLock = new();
 
@@ -32,12 +31,11 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
 
    public AuthorizerCache(ServerRoleDatabase serverRoleDatabase,
                           GlobalAppSettings globalAppSettings,
-                          IObservable<ServerSettingsChanged> serverSettingsChangedObservable,
                           IObservable<ServerRoleMembersUpdated> serverRoleMembersUpdatedObservable)
    {
       _serverRoleDatabase = serverRoleDatabase;
       _globalAppSettings = globalAppSettings;
-      _serverSettingsChangedObservable = serverSettingsChangedObservable;
+      _globalAppSettings.SafeSubscribe(OnServerSettingsChanged);
       _serverRoleMembersUpdatedObservable = serverRoleMembersUpdatedObservable;
    }
 
@@ -59,7 +57,6 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
             return;
       }
 
-      _serverSettingsChangedSubscription ??= _serverSettingsChangedObservable.Subscribe(OnServerSettingsChanged);
       _serverRoleMembersUpdatedSubscription ??= _serverRoleMembersUpdatedObservable.Subscribe(OnServerRoleMembersUpdated);
 
       var defaultRole = ServerRole.Get(_globalAppSettings.GetSnapshot().GetPermissionsDefaultServerRoleId());
@@ -162,11 +159,11 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
             .Select(a => (a.Key, a.Select(a => a.RoleMember.ResourceRoleKey.ResourceKey.Id).Distinct().ToArray()));
    }
 
-   private void OnServerSettingsChanged(ServerSettingsChanged a)
+   private void OnServerSettingsChanged(IGlobalAppSettingsSnapshot a)
    {
-      if (a.ServerSettings.DefaultRoleId != _defaultRoleId)
+      if (a.GetPermissionsDefaultServerRoleId() != _defaultRoleId)
       {
-         _defaultRoleId = a.ServerSettings.DefaultRoleId;
+         _defaultRoleId = a.GetPermissionsDefaultServerRoleId();
          InvalidateCacheAsync().Forget();
       }
    }

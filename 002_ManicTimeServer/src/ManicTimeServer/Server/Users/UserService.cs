@@ -1,7 +1,6 @@
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Groups;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using System;
@@ -48,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (existing?.LockSecret is null)
                 return null;
 
-            if (existing.LockSecret.FromBase64() != u.LockSecret)
+            if (existing.LockSecret != u.LockSecret.ToSha256())
                 return null;
 
             var hash = _passwordHasher.HashPassword(u.Password);

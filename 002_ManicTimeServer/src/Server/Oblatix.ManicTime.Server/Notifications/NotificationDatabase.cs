@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Invoicing;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.Utils.Linq;
 
 namespace Oblatix.ManicTime.Server.Notifications;
 

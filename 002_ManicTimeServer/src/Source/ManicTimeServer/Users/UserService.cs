@@ -1,10 +1,8 @@
 using Oblatix.ManicTime.Server.Authentication;
-using Oblatix.ManicTime.Server.Authentication.Windows;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Reports;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -52,7 +50,7 @@ namespace Oblatix.ManicTime.Server.Users
 	            throw new ArgumentException("CreateUser arguments are invalid or missing.");
 	        }
 
-	        var lockSecret = manicTimeUser.LockSecret.Hashed();
+	        var lockSecret = manicTimeUser.LockSecret.ToSha256();
 	        var hasLicense = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
 	        var newUser = ServerUser.CreateNew( "ManicTime", manicTimeUser.UserKey, manicTimeUser.Username, manicTimeUser.DisplayName, lockSecret: lockSecret );
@@ -84,7 +82,7 @@ namespace Oblatix.ManicTime.Server.Users
 			    throw new UserNotFoundException();
 		    }
 		    
-		    await _userDatabase.SaveAsync(serverUser.Update(email, serverUser.Name, email).ResetPasswordHard(serverUser.Password, _tokenGenerator.Generate().Hashed(),_tokenGenerator.Generate().Hashed())).ConfigureAwait(false);
+		    await _userDatabase.SaveAsync(serverUser.Update(email, serverUser.DisplayName, email).ResetPasswordHard(serverUser.Password, _tokenGenerator.Generate().ToSha256(),_tokenGenerator.Generate().ToSha256())).ConfigureAwait(false);
 
 		   _logger.LogInformation($"User updated: {serverUser.UserId},{serverUser.UserKey},{serverUser.Username}");
 	    }

@@ -1,0 +1,41 @@
+using Oblatix.ManicTime.Server.Host;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+
+namespace Oblatix.ManicTime.Server.Timelines;
+
+/// <summary>Timelines as the signed-in user may see them.</summary>
+public class TimelineServiceHelper
+{
+	private readonly RequestStore _requestStore;
+	private readonly IAuthorizer _authorizer;
+	private readonly TeamDatabase _teamDatabase;
+
+	public TimelineServiceHelper(RequestStore requestStore, IAuthorizer authorizer, TeamDatabase teamDatabase)
+	{
+		_requestStore = requestStore;
+		_authorizer = authorizer;
+		_teamDatabase = teamDatabase;
+	}
+
+	/// <summary>
+	/// The timelines on which the signed-in user may do <paramref name="operation"/>: its own, all of them when a server
+	/// role allows it, and those of the members of the teams on which a team role allows it.
+	/// </summary>
+	public async Task<Timeline[]> GetAuthorizedTimelinesAsync(IEnumerable<Timeline> timelines, Operation operation, CancellationToken cancellationToken)
+	{
+		if (await _authorizer.IsAuthorizedAsync(operation, cancellationToken).ConfigureAwait(false))
+		{
+			return timelines.ToArray();
+		}
+
+		var teamIds = (await _authorizer.GetAuthorizedResourceIdsAsync(ResourceType.Team, operation, cancellationToken).ConfigureAwait(false)).ToHashSet();
+		var teamMembers = (await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+			.Where(a => teamIds.Contains(a.TeamId.ToString()))
+			.SelectMany(a => a.Members)
+			.ToArray();
+		var userId = _requestStore.User?.UserId;
+		return timelines.Where(a => a.OwnerId == userId || teamMembers.Any(b => b.Includes(a.OwnerId, a.EnvironmentId))).ToArray();
+	}
+}

@@ -1,0 +1,15 @@
+using Autofac;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Timelines;
+
+namespace Oblatix.ManicTime.Server.Timelines;
+
+public class TimelinesModule : Module
+{
+	protected override void Load(ContainerBuilder builder)
+	{
+		builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+		builder.RegisterType<TimelineServiceHelper>().InstancePerLifetimeScope();
+		builder.RegisterType<TimelineFilterFactory>().InstancePerLifetimeScope();
+	}
+}

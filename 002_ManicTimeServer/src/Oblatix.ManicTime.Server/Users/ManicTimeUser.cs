@@ -1,0 +1,46 @@
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+/// <summary>A ManicTime account (user name and password on this server), with the secrets of the change being made to it.</summary>
+public class ManicTimeUser : IUserSource
+{
+	public const string Type = "ManicTime";
+
+	public ManicTimeUser(string username, string? displayName, string? password, string? token, string? cookieSecret, string? lockSecret, string? passwordResetSecret)
+	{
+		Username = username;
+		DisplayName = displayName ?? username;
+		Password = password;
+		Token = token;
+		CookieSecret = cookieSecret;
+		LockSecret = lockSecret;
+		PasswordResetSecret = passwordResetSecret;
+	}
+
+	public string UserType => Type;
+
+	/// <summary>The lower-case user name.</summary>
+	public string UserKey => Username.ToLowerInvariant();
+
+	public string Username { get; }
+
+	public string DisplayName { get; }
+
+	public string? Password { get; }
+
+	public string? Token { get; }
+
+	public string? CookieSecret { get; }
+
+	public string? LockSecret { get; }
+
+	public string? PasswordResetSecret { get; }
+
+	public DateTime? PasswordResetDate { get; init; }
+
+	public Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
+	{
+		return Task.FromResult(new UserDetails(DisplayName));
+	}
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Server.Users;
+
+public class UserNotFoundException : Exception
+{
+	public UserNotFoundException()
+		: base("User not found.")
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared.DocumentDb;
+
+public static class DocumentConfiguration
+{
+	public static DocumentConfiguration<T> Create<T>()
+	{
+		return new DocumentConfiguration<T>();
+	}
+}

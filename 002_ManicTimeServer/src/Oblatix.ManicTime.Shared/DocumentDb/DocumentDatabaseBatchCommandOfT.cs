@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.DocumentDb;
+
+public record DocumentDatabaseBatchCommand<T>(DocumentDatabaseBatchCommandType Type, T Document);

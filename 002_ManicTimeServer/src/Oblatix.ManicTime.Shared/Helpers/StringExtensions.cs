@@ -1,0 +1,22 @@
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class StringExtensions
+{
+	/// <summary>"EditTeams" becomes "editTeams".</summary>
+	public static string ToCamelCase(this string value)
+	{
+		return string.IsNullOrEmpty(value) || char.IsLower(value[0]) ? value : char.ToLowerInvariant(value[0]) + value[1..];
+	}
+
+	/// <summary>Splits at the last <paramref name="separator"/>: "a;b;c" gives ("a;b", "c").</summary>
+	public static (string, string) SplitLast(this string value, string separator)
+	{
+		var index = value.LastIndexOf(separator, StringComparison.Ordinal);
+		if (index < 0)
+		{
+			throw new FormatException($"'{value}' has no '{separator}'.");
+		}
+
+		return (value[..index], value[(index + separator.Length)..]);
+	}
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Timelines;
+
+public interface ITimelineService
+{
+	Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken = default);
+}
