@@ -40,34 +40,34 @@ public static class ServerAppSettingsDefaults
 			.Update("tagging.approvedTagsContainerCache.maxAge", Convert.ToInt32(TimeSpan.FromMinutes(10).TotalSeconds))
 			.Update("tagging.approvedTagsCache.maxAge", Convert.ToInt32(TimeSpan.FromMinutes(10).TotalSeconds))
 			.Update("web.throttling", new Throttling(
-				Enabled: true,
-				Window: 300,
-				BlockDuration: 600,
-				Rules: new[]
+				enabled: true,
+				minRetryAfter: 300,
+				maxRetryAfter: 600,
+				defaultRules: new[]
 				{
 					new ThrottlingRule(
-						Enabled: true, 
-						Filters: new[] {new ThrottlingRuleFilter(null, "POST", "/api/timelines/*/changes"), new ThrottlingRuleFilter(null, "POST", "/api/timelines/*/activityUpdates")},
-						Limit: 1,
-						WindowInSeconds: null,
-						WindowDurationInSeconds: null,
-						BlockDurationInSeconds: 1000),
+						enabled: true, 
+						filters: new[] {new ThrottlingRuleFilter(null, "POST", "/api/timelines/*/changes"), new ThrottlingRuleFilter(null, "POST", "/api/timelines/*/activityUpdates")},
+						maxConcurrency: 1,
+						maxConcurrencyPerUser: null,
+						maxConcurrencyPerIp: null,
+						maxQueueLength: 1000),
 					new ThrottlingRule(
-						Enabled: true, 
-						Filters: new[] {new ThrottlingRuleFilter(null, "POST", "/api/screenshots/*")},
-						Limit: 1,
-						WindowInSeconds: null,
-						WindowDurationInSeconds: null,
-						BlockDurationInSeconds: 1000),
+						enabled: true, 
+						filters: new[] {new ThrottlingRuleFilter(null, "POST", "/api/screenshots/*")},
+						maxConcurrency: 1,
+						maxConcurrencyPerUser: null,
+						maxConcurrencyPerIp: null,
+						maxQueueLength: 1000),
 					new ThrottlingRule(
-						Enabled: true, 
-						Filters: null,
-						Limit: null,
-						WindowInSeconds: null,
-						WindowDurationInSeconds: null,
-						BlockDurationInSeconds: 10000)
+						enabled: true, 
+						filters: null,
+						maxConcurrency: null,
+						maxConcurrencyPerUser: null,
+						maxConcurrencyPerIp: null,
+						maxQueueLength: 10000)
 				},
-				null));
+				rules: null));
 
 		appSettings.Defaults = appSettings.Defaults
 			.Update("workTime.activeTime", new ServerActiveTimeSettings())
