@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Users;
+
+public class ServerUser
+{
+	public int UserId { get; set; }
+}
