@@ -1,0 +1,9 @@
+namespace Oblatix.ManicTime.Shared;
+
+public static class Clock
+{
+	public static DateTimeOffset Now()
+	{
+		return DateTimeOffset.Now;
+	}
+}
