@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Server.Database.Logging;
+
+public enum DatabaseCommandLoggingLevel
+{
+	None,
+	Commands,
+	CommandsAndStackTraces
+}
