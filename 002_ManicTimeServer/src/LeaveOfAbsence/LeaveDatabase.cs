@@ -128,15 +128,15 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
             _documentDatabase =
                 _documentDatabaseFactory.Create(DocumentDatabaseWithCachingConfiguration.Create<LeaveDto, int, LeaveDto>
                 (
-                    documentConfiguration: documentConfiguration,
-                    createKey: a => a,
-                    convertKey: Convert.ToInt32,
-                    createDocument: a => a,
-                    convertId: Convert.ToString,
-                    getId: a => a.Id,
-                    getTimestamp: a => RandomSequence.Parse(a.Timestamp),
-                    getUpdatedUtcTime: a => a.UpdatedUtcTime,
-                    refreshInterval: TimeSpan.FromMinutes(5)));
+                    configuration: documentConfiguration,
+                    convertToDocument: a => a,
+                    convertId: Convert.ToInt32,
+                    convertResultFromDocument: a => a,
+                    convertIdFrom: Convert.ToString,
+                    idFromResult: a => a.Id,
+                    timestampFromResult: a => RandomSequence.Parse(a.Timestamp),
+                    updatedUtcTimeFromResult: a => a.UpdatedUtcTime,
+                    cacheExpireAfter: TimeSpan.FromMinutes(5)));
         }
     }
 }
