@@ -116,7 +116,7 @@ public class DocumentDatabase
 							break;
 						case DocumentDatabaseBatchCommandType.Delete:
 							var id = configuration.GetId(command.Document);
-							await connection.GetTable<DocumentRecord>()
+							await connection.Documents
 								.Where(a => a.DocumentType == configuration.DocumentType && a.Id == id)
 								.DeleteAsync(cancellationToken)
 								.ConfigureAwait(false);
@@ -149,7 +149,7 @@ public class DocumentDatabase
 	private static async Task<T> UpdateAsync<T>(DataConnectionAdapter connection, DocumentConfiguration<T> configuration, T document, CancellationToken cancellationToken)
 	{
 		var id = configuration.GetId(document);
-		var stored = await connection.GetTable<DocumentRecord>()
+		var stored = await connection.Documents
 			.Where(a => a.DocumentType == configuration.DocumentType && a.Id == id)
 			.Select(a => new { a.Timestamp })
 			.FirstOrDefaultAsync(cancellationToken)
@@ -200,7 +200,7 @@ public class DocumentDatabase
 
 	private static IQueryable<DocumentRecord> Query<T>(DataConnectionAdapter connection, DocumentConfiguration<T> configuration, DocumentQuery query)
 	{
-		var records = connection.GetTable<DocumentRecord>().Where(a => a.DocumentType == configuration.DocumentType);
+		var records = connection.Documents.Where(a => a.DocumentType == configuration.DocumentType);
 		if (query.Ids != null)
 		{
 			var ids = query.Ids;
