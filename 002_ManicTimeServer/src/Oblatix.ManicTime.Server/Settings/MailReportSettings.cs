@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared.AppSettings;
 
-public static class GlobalAppSettingsExtensions
+public static partial class GlobalAppSettingsExtensions
 {
 	public static void SetSharedDefaults(this GlobalAppSettings appSettings)
 	{

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Settings;
+
+public enum CustomWorkTimeSettingsOwnerType
+{
+	User,
+	Team
+}

@@ -1,0 +1,15 @@
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+namespace Oblatix.ManicTime.Shared.AppSettings;
+
+public static partial class GlobalAppSettingsExtensions
+{
+	private const string DeploymentFileKey = "deployment.file";
+
+	/// <summary>The client settings file made by the setup page (and by the migration of the legacy setup), null when none was made.</summary>
+	public static ClientSettingsDto? GetDeploymentContent(this IGlobalAppSettingsSnapshot snapshot) =>
+		snapshot.Get<ClientSettingsDto?>(DeploymentFileKey);
+
+	public static void SetDeploymentContent(this IGlobalAppSettingsUpdater updater, ClientSettingsDto value) =>
+		updater.Update(DeploymentFileKey, value);
+}

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Invoicing.Invoices;
+
+public record InvoiceLogo(string Filename, byte[] FileContents);

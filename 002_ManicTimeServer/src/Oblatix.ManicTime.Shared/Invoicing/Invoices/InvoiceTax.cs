@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Invoicing.Invoices;
+
+public record InvoiceTax(string? Id, string Name, decimal Rate);

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+
+public enum Themes
+{
+	Default,
+	Dark
+}
