@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.ClientSettings
 {
-    using Autofac;
+    using global::Autofac;
     
     
     public class ClientSettingsModule : Module
