@@ -49,15 +49,15 @@ public static class MigrateFromLegacyToGlobalAppSettingsExtensions
 			.UpdateOrNull("screenshots.dir", serverSettings.Screenshots.Dir, defaultSettings)
 			.UpdateOrNull("screenshots.keepDays", serverSettings.Screenshots.KeepDays, defaultSettings)
 			.UpdateOrNull("display.hourFormat",
-				serverSettings.HourFormat24 ? DisplayHourFormat.H24 : DisplayHourFormat.H12,
+				serverSettings.HourFormat24 ? DisplayHourFormat.Hour24 : DisplayHourFormat.Hour12,
 				defaultSettings)
 			.UpdateOrNull("display.dateFormat", serverSettings.DateFormat, defaultSettings)
 			.UpdateOrNull("general.firstDayOfWeek", serverSettings.FirstDayOfWeek, defaultSettings)
 			.UpdateOrNull("display.decimalSeparator", serverSettings.DecimalSeparator, defaultSettings)
 			.UpdateOrNull("display.statisticsTimeSpanFormat",
 				serverSettings.UseDecimalHourFormat
-					? TimeSpanFormat.FormatAsDecimalHours
-					: TimeSpanFormat.FormatAsHoursMinutesSeconds,
+					? TimeSpanFormat.HoursDecimal
+					: TimeSpanFormat.HoursMinutesSeconds,
 				defaultSettings)
 			.UpdateOrNull("general.customCategoriesEnabled", serverSettings.CustomCategoriesEnabled,
 				defaultSettings)

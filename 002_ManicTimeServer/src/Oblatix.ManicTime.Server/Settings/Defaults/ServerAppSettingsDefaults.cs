@@ -88,16 +88,14 @@ public static class ServerAppSettingsDefaults
 
 		appSettings.Defaults = appSettings.Defaults.Update("clientSettings", new ClientSettings.ClientSettings
 		(
-			Proxy: null,
-			ForceUpdate: false,
-			Symbols: JsonConvert.SerializeObject(ClientSettings.Dto.ClientSettingsDto.CreateDefaultGlobal(), JsonSettings.Default),
+			Global: JsonConvert.SerializeObject(ClientSettings.Dto.ClientSettingsDto.CreateDefaultGlobal(), JsonSettings.Default),
 			Profiles: new[]
 			{
 				new ClientSettingsProfile(
-					Profile: "everyone",
-					ProfileTitle: null,
-					ProfileMemberIds: null,
-					Symbols: JsonConvert.SerializeObject(ClientSettings.Dto.ClientSettingsDto.CreateDefaultEveryone(), JsonSettings.Default),
+					Id: "everyone",
+					Name: null,
+					UserIds: null,
+					Content: JsonConvert.SerializeObject(ClientSettings.Dto.ClientSettingsDto.CreateDefaultEveryone(), JsonSettings.Default),
 					Enabled: false)
 			}
 		));

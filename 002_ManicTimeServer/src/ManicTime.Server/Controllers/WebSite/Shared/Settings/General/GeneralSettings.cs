@@ -26,12 +26,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Settings.General
             ShiftDayStart = shiftDayStart;
             
             FirstDayOfWeek = appSettings.GetGeneralFirstDayOfWeek();
-            HourFormat24 = appSettings.GetDisplayHourFormat() == DisplayHourFormat.TwentyFour;
+            HourFormat24 = appSettings.GetDisplayHourFormat() == DisplayHourFormat.Hour24;
             
             DecimalSeparator = appSettings.GetDisplayDecimalSeparator();
             DateFormat = appSettings.GetDisplayDateFormat(); 
             
-            UseDecimalHourFormat = appSettings.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.Decimal;
+            UseDecimalHourFormat = appSettings.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.HoursDecimal;
 
             ExpectedUserWorkHoursEnabled = expectedWorkHours.Enabled;
             ExpectedUserWorkHours = expectedWorkHours.Hours;

@@ -366,12 +366,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         {
             var customWorkTimeSetting = customWorkTimeSettings.SingleOrDefault(r => r.OwnerId == ownerId) ?? new CustomWorkTimeSettings();
 
-            if (expectedUserWorkHoursType != CustomWorkTimeSetingsType.Inherit)
+            if (expectedUserWorkHoursType != CustomWorkTimeSetingsType.Same)
             {
                 customWorkTimeSetting.ExpectedWorkHours = new NullableExpectedWorkHoursSettings
                 {
-                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Custom,
-                    Hours = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Custom ? expectedUserWorkHours : null,     // @sync: NullableExpectedWorkHoursSettings.GetSnapshot
+                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Own,
+                    Hours = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Own ? expectedUserWorkHours : null,     // @sync: NullableExpectedWorkHoursSettings.GetSnapshot
                 };
             }
             else
@@ -379,13 +379,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 customWorkTimeSetting.ExpectedWorkHours = null;
             }
             
-            if (requiredPresenceType != CustomWorkTimeSetingsType.Inherit)
+            if (requiredPresenceType != CustomWorkTimeSetingsType.Same)
             {
                 customWorkTimeSetting.RequiredPresence = new NullableRequiredPresenceSettings
                 {
-                    Enabled = requiredPresenceType == CustomWorkTimeSetingsType.Custom,
-                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Custom ? requiredPresenceFrom : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
-                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Custom ? requiredPresenceTo : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
+                    Enabled = requiredPresenceType == CustomWorkTimeSetingsType.Own,
+                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Own ? requiredPresenceFrom : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
+                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Own ? requiredPresenceTo : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
                 };
 
             }

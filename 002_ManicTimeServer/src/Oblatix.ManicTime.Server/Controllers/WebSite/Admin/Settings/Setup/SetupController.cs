@@ -89,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
                 if (!updateClientPassword)
                 {
-                    var deploymentFile = globalAppSettings.GetDeploymentFile();
+                    var deploymentFile = globalAppSettings.GetDeploymentContent();
                     deploymentFile.EnsureApplicable(false);
 
                     clientPassword = deploymentFile?.Server?.Password;
