@@ -128,7 +128,7 @@ public static class MigrateFromLegacyToGlobalAppSettingsExtensions
 				defaultSettings);
 	}
 
-	public static string GetDeviceNameFromUrl(string url)
+	public static string GetDeviceNameFromUrl(this string url)
 	{
 		if (url is null)
 		{

@@ -20,7 +20,7 @@ public static class SettingsExtensions
 
   public static Configuration? GetOffice365CalendarConfiguration(
     this IGlobalAppSettingsSnapshot appSettingsSnapshot,
-    IE ie)
+    IStringEncryptionService ie)
   {
     var configuration = appSettingsSnapshot.Get<Configuration?>(ConfigurationSetting);
 
@@ -37,7 +37,7 @@ public static class SettingsExtensions
   public static void SetOffice365CalendarConfiguration(
     this IGlobalAppSettingsUpdater updater,
     Configuration value,
-    IE ie)
+    IStringEncryptionService ie)
     => updater.Update(ConfigurationSetting, value with
     {
       ClientSecret =
@@ -48,7 +48,7 @@ public static class SettingsExtensions
 
   public static string? GetOffice365CalendarRefreshToken(
     this IGlobalAppSettingsSnapshot appSettingsSnapshot,
-    IE ie)
+    IStringEncryptionService ie)
   {
     var encryptedToken = appSettingsSnapshot.Get<string?>(RefreshTokenSetting);
 
@@ -61,7 +61,7 @@ public static class SettingsExtensions
   public static void SetOffice365CalendarRefreshToken(
     this IGlobalAppSettingsUpdater updater,
     string value,
-    IE ie)
+    IStringEncryptionService ie)
     => updater.Update(RefreshTokenSetting, ie.E(value));
 
   public static void DeleteOffice365Calendar(

@@ -35,7 +35,7 @@ public class SettingsService
   private readonly IUserDatabase _userDatabase;
   private readonly TranslationCache _translationCache;
   private readonly ConnectionUrls _connectionUrls;
-  private readonly IE _ie;
+  private readonly IStringEncryptionService _ie;
   private readonly WebHostConfiguration _configuration;
   private readonly AuthenticationSessionService _authenticationSessionService;
   private readonly IHttpContextAccessor _httpContextAccessor;
@@ -46,7 +46,7 @@ public class SettingsService
     IUserDatabase userDatabase,
     TranslationCache translationCache,
     ConnectionUrls connectionUrls,
-    IE ie,
+    IStringEncryptionService ie,
     WebHostConfiguration configuration,
     AuthenticationSessionService authenticationSessionService,
     IHttpContextAccessor httpContextAccessor)
