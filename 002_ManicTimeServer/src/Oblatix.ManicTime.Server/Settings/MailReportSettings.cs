@@ -94,7 +94,7 @@ public class ServerMailingSettings
 
 public static class MailReportSettingsHelper
 {
-	public static ServerMailReportSettings ToServerMailReportSettings(EmailReport report, EmailReportState reportState)
+	public static ServerMailReportSettings ToServerMailReportSettings(this EmailReport report, EmailReportState reportState)
 	{
 		if (report == null || reportState == null)
 		{
