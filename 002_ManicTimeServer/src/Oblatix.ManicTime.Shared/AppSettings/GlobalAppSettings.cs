@@ -185,7 +185,10 @@ public class GlobalAppSettings
 
 	private SqliteConnection OpenConnection()
 	{
-		var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = GetSnapshotForGlobalScope(Defaults).DatabaseFile() }.ToString());
+		// The database file comes from the defaults and the settings file only: the saved values are read through this connection.
+		var fileLayer = (JObject)Defaults.Root.DeepClone();
+		DynamicSettings.MergeInto(fileLayer, FileSettings.Root);
+		var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = new Snapshot(fileLayer).DatabaseFile() }.ToString());
 		connection.Open();
 		using var command = connection.CreateCommand();
 		command.CommandText = "CREATE TABLE IF NOT EXISTS AppSettings (ScopeType TEXT NOT NULL, ScopeId TEXT NOT NULL, Value TEXT NOT NULL, PRIMARY KEY (ScopeType, ScopeId))";
