@@ -2,29 +2,47 @@ using System.Globalization;
 
 namespace Oblatix.ManicTime.Shared;
 
-/// <summary>The version of a stored document: a random value, replaced by a new one on every save.</summary>
-public readonly record struct RandomSequence(long Value)
+/// <summary>
+/// A version stamp: a number that starts at a random value and grows by a random step with each change,
+/// so that two stamps of one item differ and stamps of different items rarely meet. Kept as its decimal text.
+/// </summary>
+public sealed class RandomSequence : IEquatable<RandomSequence>
 {
-	/// <summary>The sequence a stored timestamp names; the empty sequence when there is none.</summary>
-	public static RandomSequence Parse(string? value)
+	internal RandomSequence(long value)
 	{
-		return string.IsNullOrEmpty(value) ? default : new RandomSequence(long.Parse(value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+		Value = value;
 	}
 
-	public RandomSequence Next()
-	{
-		long next;
-		do
-		{
-			next = Random.Shared.NextInt64();
-		}
-		while (next == Value || next == 0);
+	public long Value { get; }
 
-		return new RandomSequence(next);
+	/// <summary>The sequence written by <see cref="Format"/>; null for a null or empty text (an item not saved yet).</summary>
+	public static RandomSequence? Parse(string? value)
+	{
+		return string.IsNullOrEmpty(value) ? null : new RandomSequence(long.Parse(value, NumberStyles.None, CultureInfo.InvariantCulture));
 	}
 
 	public string Format()
 	{
-		return Value.ToString("x16", CultureInfo.InvariantCulture);
+		return Value.ToString(CultureInfo.InvariantCulture);
+	}
+
+	public bool Equals(RandomSequence? other)
+	{
+		return other != null && other.Value == Value;
+	}
+
+	public override bool Equals(object? obj)
+	{
+		return Equals(obj as RandomSequence);
+	}
+
+	public override int GetHashCode()
+	{
+		return Value.GetHashCode();
+	}
+
+	public override string ToString()
+	{
+		return Format();
 	}
 }

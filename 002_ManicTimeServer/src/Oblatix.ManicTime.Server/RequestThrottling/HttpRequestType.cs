@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.RequestThrottling;
 
-/// <summary>The kind of request a throttling rule filter matches: desktop-client API, web UI script, or other.</summary>
+/// <summary>Who makes a request: a desktop client (the /api API), the web UI's JavaScript, or anything else (pages, files).</summary>
 public enum HttpRequestType
 {
 	Api,

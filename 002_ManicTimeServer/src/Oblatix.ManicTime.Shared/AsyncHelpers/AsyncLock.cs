@@ -1,11 +1,11 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>A lock that can be awaited; <see cref="LockAsync"/> returns the handle that releases it.</summary>
+/// <summary>A lock that can be awaited: <c>using (await _lock.LockAsync(ct)) { ... }</c>.</summary>
 public sealed class AsyncLock : IDisposable
 {
 	private readonly SemaphoreSlim _semaphore = new(1, 1);
 
-	public async Task<IDisposable> LockAsync(CancellationToken cancellationToken = default)
+	public async Task<IDisposable> LockAsync(CancellationToken cancellationToken)
 	{
 		await _semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
 		return new Releaser(_semaphore);

@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
-/// <summary>One awaitable lock per key; a key's lock is dropped when nobody holds or waits for it.</summary>
-public class AsyncLockWithKey
+/// <summary>One awaitable lock a key: callers with the same key wait for each other, other keys go on.</summary>
+public sealed class AsyncLockWithKey
 {
 	private readonly Dictionary<string, Entry> _entries;
 
@@ -10,17 +10,18 @@ public class AsyncLockWithKey
 		_entries = new Dictionary<string, Entry>(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 	}
 
-	public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
+	public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken)
 	{
 		Entry entry;
 		lock (_entries)
 		{
 			if (!_entries.TryGetValue(key, out entry!))
 			{
-				_entries[key] = entry = new Entry();
+				entry = new Entry();
+				_entries.Add(key, entry);
 			}
 
-			entry.Count++;
+			entry.Users++;
 		}
 
 		try
@@ -29,26 +30,23 @@ public class AsyncLockWithKey
 		}
 		catch
 		{
-			Leave(key, entry, false);
+			Leave(key, entry);
 			throw;
 		}
 
-		return new Releaser(() => Leave(key, entry, true));
+		return new Releaser(this, key, entry);
 	}
 
-	private void Leave(string key, Entry entry, bool release)
+	private void Leave(string key, Entry entry)
 	{
 		lock (_entries)
 		{
-			if (--entry.Count == 0)
+			entry.Users--;
+			if (entry.Users == 0)
 			{
 				_entries.Remove(key);
+				entry.Semaphore.Dispose();
 			}
-		}
-
-		if (release)
-		{
-			entry.Semaphore.Release();
 		}
 	}
 
@@ -56,21 +54,30 @@ public class AsyncLockWithKey
 	{
 		public SemaphoreSlim Semaphore { get; } = new(1, 1);
 
-		public int Count { get; set; }
+		public int Users { get; set; }
 	}
 
 	private sealed class Releaser : IDisposable
 	{
-		private Action? _release;
+		private readonly AsyncLockWithKey _owner;
+		private readonly string _key;
+		private Entry? _entry;
 
-		public Releaser(Action release)
+		public Releaser(AsyncLockWithKey owner, string key, Entry entry)
 		{
-			_release = release;
+			_owner = owner;
+			_key = key;
+			_entry = entry;
 		}
 
 		public void Dispose()
 		{
-			Interlocked.Exchange(ref _release, null)?.Invoke();
+			var entry = Interlocked.Exchange(ref _entry, null);
+			if (entry != null)
+			{
+				entry.Semaphore.Release();
+				_owner.Leave(_key, entry);
+			}
 		}
 	}
 }

@@ -1,5 +1,6 @@
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
+/// <summary>The commands of a batch that a document store runs in one transaction.</summary>
 public static class DocumentDatabaseBatchCommand
 {
 	public static DocumentDatabaseBatchCommand<T> Create<T>(T document)

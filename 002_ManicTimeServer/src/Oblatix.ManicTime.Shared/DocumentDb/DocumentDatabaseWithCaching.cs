@@ -1,145 +1,168 @@
-using System.Data;
-using LinqToDB;
-using LinqToDB.Async;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Profiling;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
 /// <summary>
-/// The documents of one type in the Documents table, read all at once and kept in memory until
-/// <see cref="DocumentDatabaseWithCachingConfiguration{TDocument,TId,TResult}.CacheExpireAfter"/> or a change.
+/// The documents of one type held in memory: the first read loads them all; once the configuration's
+/// cacheExpireAfter has passed, the next read compares each document's timestamp and updated time with the
+/// database and loads only what changed there (so changes made by another server on the same database show).
+/// Writes go to the database first and then to the cache.
 /// </summary>
-public class DocumentDatabaseWithCaching<TDocument, TId, TResult>
-	where TId : notnull
+public class DocumentDatabaseWithCaching<TDocument, TKey, TValue>
+	where TKey : notnull
 {
-	private readonly DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult> _configuration;
+	private readonly DocumentDatabase _documentDatabase;
+	private readonly DocumentDatabaseWithCachingConfiguration<TDocument, TKey, TValue> _configuration;
 	private readonly AsyncLock _lock = new();
-	private Dictionary<TId, TResult>? _cache;
-	private DateTime _cacheTime;
+	private Dictionary<TKey, TValue>? _cache;
+	private DateTime _checkedUtcTime;
 
-	public DocumentDatabaseWithCaching(DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult> configuration)
+	public DocumentDatabaseWithCaching(DocumentDatabase documentDatabase, DocumentDatabaseWithCachingConfiguration<TDocument, TKey, TValue> configuration)
 	{
+		_documentDatabase = documentDatabase;
 		_configuration = configuration;
 	}
 
-	private DocumentConfiguration<TDocument> DocumentConfiguration => _configuration.DocumentConfiguration;
-
-	public async Task<TResult[]> GetAllAsync(CancellationToken cancellationToken)
+	public async Task<TValue[]> GetAllAsync(CancellationToken cancellationToken)
 	{
-		return (await GetCacheAsync(cancellationToken).ConfigureAwait(false)).Values.ToArray();
-	}
-
-	public async Task<TResult?> GetSingleAsync(TId id, CancellationToken cancellationToken)
-	{
-		return (await GetCacheAsync(cancellationToken).ConfigureAwait(false)).GetValueOrDefault(id);
-	}
-
-	public async Task<TResult?> CreateAsync(TResult document, CancellationToken cancellationToken)
-	{
-		return (await ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Create(document) }, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-	}
-
-	public async Task<TResult?> UpdateAsync(TResult document, CancellationToken cancellationToken)
-	{
-		return (await ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Update(document) }, cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-	}
-
-	public async Task DeleteAsync(TResult document, CancellationToken cancellationToken)
-	{
-		await ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Delete(document) }, cancellationToken).ConfigureAwait(false);
-	}
-
-	/// <summary>Runs the commands in one transaction; returns the created and updated documents as stored.</summary>
-	public async Task<TResult[]> ExecuteBatchAsync(DocumentDatabaseBatchCommand<TResult>[] commands, CancellationToken cancellationToken)
-	{
-		var documentType = DocumentConfiguration.DocumentType;
+		using (Profiler.Task("DocumentDatabaseWithCaching.GetAllAsync"))
 		using (await _lock.LockAsync(cancellationToken).ConfigureAwait(false))
 		{
-			var result = await Platform.Current.OnDatabaseContextAsync(async a =>
-			{
-				var db = a.DataConnectionAdapter;
-				await using var transaction = await db.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
-				var saved = new List<TResult>();
-				var nextId = (await db.GetTable<DocumentRecord>().Where(b => b.DocumentType == documentType).MaxAsync(b => (int?)b.Id, cancellationToken).ConfigureAwait(false) ?? 0) + 1;
-				foreach (var command in commands)
-				{
-					var document = _configuration.ToDocument(command.Document);
-					var id = DocumentConfiguration.GetId(document);
-					var existing = id == 0 ? null : await db.GetTable<DocumentRecord>().FirstOrDefaultAsync(b => b.DocumentType == documentType && b.Id == id, cancellationToken).ConfigureAwait(false);
-					switch (command.Type)
-					{
-						case DocumentDatabaseBatchCommandType.Delete:
-							await db.GetTable<DocumentRecord>().DeleteAsync(b => b.DocumentType == documentType && b.Id == id, cancellationToken).ConfigureAwait(false);
-							continue;
-						case DocumentDatabaseBatchCommandType.Update when existing == null || existing.Timestamp != DocumentConfiguration.GetTimestamp(document):
-							throw new DBConcurrencyException($"{documentType} {id} was changed or deleted.");
-						case DocumentDatabaseBatchCommandType.Create when existing != null:
-							throw new DuplicateNameException($"{documentType} {id} exists.");
-					}
-
-					var record = new DocumentRecord
-					{
-						DocumentType = documentType,
-						Id = id == 0 ? nextId++ : id,
-						Owner = DocumentConfiguration.GetOwner(document),
-						Key = DocumentConfiguration.GetKey(document),
-						Timestamp = DocumentConfiguration.NextTimestamp(existing?.Timestamp),
-						UpdatedUtcTime = DocumentConfiguration.UpdateUpdatedUtcTime || DocumentConfiguration.GetUpdatedUtcTime == null ? Clock.DateTimeUtcNow() : DocumentConfiguration.GetUpdatedUtcTime(document),
-						Content = Serialize(document)
-					};
-					await db.InsertOrReplaceAsync(record, token: cancellationToken).ConfigureAwait(false);
-					saved.Add(_configuration.FromDocument(Deserialize(record)));
-				}
-
-				await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-				return saved.ToArray();
-			}, forceNonReadOnlyContext: true).ConfigureAwait(false);
-
-			_cache = null;
-			return result;
+			var cache = await GetCacheAsync(cancellationToken).ConfigureAwait(false);
+			return cache.Values.ToArray();
 		}
 	}
 
-	private async Task<Dictionary<TId, TResult>> GetCacheAsync(CancellationToken cancellationToken)
+	/// <summary>The value with the key; one the cache does not hold yet (saved by another server since the last check) is read from the database.</summary>
+	public async Task<TValue?> GetSingleAsync(TKey id, CancellationToken cancellationToken)
 	{
+		using (Profiler.Task("DocumentDatabaseWithCaching.GetSingleAsync"))
 		using (await _lock.LockAsync(cancellationToken).ConfigureAwait(false))
 		{
-			if (_cache == null || Clock.DateTimeUtcNow() - _cacheTime > _configuration.CacheExpireAfter)
+			var cache = await GetCacheAsync(cancellationToken).ConfigureAwait(false);
+			if (cache.TryGetValue(id, out var value))
 			{
-				var documentType = DocumentConfiguration.DocumentType;
-				var records = await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.GetTable<DocumentRecord>().Where(b => b.DocumentType == documentType).ToArrayAsync(cancellationToken)).ConfigureAwait(false);
-				_cache = records.Select(a => _configuration.FromDocument(Deserialize(a))).ToDictionary(_configuration.GetId);
-				_cacheTime = Clock.DateTimeUtcNow();
+				return value;
 			}
 
-			return _cache;
+			var documents = await _documentDatabase.GetAsync<TDocument>(DocumentQuery.ByIds(_configuration.ConvertIdFrom(id)), cancellationToken).ConfigureAwait(false);
+			foreach (var document in documents)
+			{
+				value = _configuration.ConvertResultFromDocument(document);
+				cache[_configuration.IdFromResult(value)] = value;
+				return value;
+			}
+
+			return default;
 		}
 	}
 
-	private string Serialize(TDocument document)
+	public async Task<TValue> CreateAsync(TValue value, CancellationToken cancellationToken)
 	{
-		var json = JObject.FromObject(document!, JsonSerializer.CreateDefault());
-		foreach (var property in json.Properties().Where(a => DocumentConfiguration.NotSerialized.Contains(a.Name)).ToArray())
-		{
-			property.Remove();
-		}
-
-		return json.ToString(Formatting.None);
+		var result = await ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Create(value) }, cancellationToken).ConfigureAwait(false);
+		return result[0];
 	}
 
-	private TDocument Deserialize(DocumentRecord record)
+	public async Task<TValue> UpdateAsync(TValue value, CancellationToken cancellationToken)
 	{
-		var document = JsonConvert.DeserializeObject<TDocument>(record.Content)!;
-		return DocumentConfiguration.UpdateDocumentMetadata(document, new DocumentMetadata
+		var result = await ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Update(value) }, cancellationToken).ConfigureAwait(false);
+		return result[0];
+	}
+
+	public Task DeleteAsync(TValue value, CancellationToken cancellationToken)
+	{
+		return ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Delete(value) }, cancellationToken);
+	}
+
+	/// <summary>Runs the commands in one transaction; returns the created and updated values in command order.</summary>
+	public async Task<TValue[]> ExecuteBatchAsync(DocumentDatabaseBatchCommand<TValue>[] commands, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("DocumentDatabaseWithCaching.ExecuteBatchAsync"))
+		using (await _lock.LockAsync(cancellationToken).ConfigureAwait(false))
 		{
-			Id = record.Id.ToString(),
-			Owner = record.Owner,
-			Key = record.Key,
-			Timestamp = record.Timestamp,
-			UpdatedUtcTime = record.UpdatedUtcTime
-		});
+			var documentCommands = commands
+				.Select(a => new DocumentDatabaseBatchCommand<TDocument>(a.CommandType, _configuration.ConvertToDocument(a.Document)))
+				.ToArray();
+			var documents = await _documentDatabase.ExecuteBatchAsync(documentCommands, cancellationToken).ConfigureAwait(false);
+			var results = documents.Select(_configuration.ConvertResultFromDocument).ToArray();
+
+			if (_cache != null)
+			{
+				foreach (var command in commands.Where(a => a.CommandType == DocumentDatabaseBatchCommandType.Delete))
+				{
+					_cache.Remove(_configuration.IdFromResult(command.Document));
+				}
+
+				foreach (var result in results)
+				{
+					_cache[_configuration.IdFromResult(result)] = result;
+				}
+			}
+
+			return results;
+		}
+	}
+
+	private async Task<Dictionary<TKey, TValue>> GetCacheAsync(CancellationToken cancellationToken)
+	{
+		var utcNow = DateTime.UtcNow;
+		if (_cache == null)
+		{
+			var documents = await _documentDatabase.GetAsync<TDocument>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
+			_cache = documents
+				.Select(_configuration.ConvertResultFromDocument)
+				.ToDictionary(_configuration.IdFromResult);
+			_checkedUtcTime = utcNow;
+		}
+		else if (utcNow - _checkedUtcTime >= _configuration.CacheExpireAfter)
+		{
+			await RefreshAsync(_cache, cancellationToken).ConfigureAwait(false);
+			_checkedUtcTime = utcNow;
+		}
+
+		return _cache;
+	}
+
+	private async Task RefreshAsync(Dictionary<TKey, TValue> cache, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("DocumentDatabaseWithCaching.RefreshAsync"))
+		{
+			var stored = await _documentDatabase.GetMetadataAsync<TDocument>(cancellationToken).ConfigureAwait(false);
+			var storedKeys = new HashSet<TKey>();
+			var changedIds = new List<string>();
+			foreach (var metadata in stored)
+			{
+				var key = _configuration.ConvertId(metadata.Id);
+				storedKeys.Add(key);
+				if (!cache.TryGetValue(key, out var value)
+					|| !Equals(_configuration.TimestampFromResult(value), RandomSequence.Parse(metadata.Timestamp))
+					|| ToMilliseconds(_configuration.UpdatedUtcTimeFromResult(value)) != ToMilliseconds(metadata.UpdatedUtcTime))
+				{
+					changedIds.Add(metadata.Id);
+				}
+			}
+
+			foreach (var key in cache.Keys.Where(a => !storedKeys.Contains(a)).ToArray())
+			{
+				cache.Remove(key);
+			}
+
+			if (changedIds.Count > 0)
+			{
+				var documents = await _documentDatabase.GetAsync<TDocument>(DocumentQuery.ByIds(changedIds.ToArray()), cancellationToken).ConfigureAwait(false);
+				foreach (var document in documents)
+				{
+					var value = _configuration.ConvertResultFromDocument(document);
+					cache[_configuration.IdFromResult(value)] = value;
+				}
+			}
+		}
+	}
+
+	/// <summary>The database keeps times to the millisecond.</summary>
+	private static long ToMilliseconds(DateTime time)
+	{
+		return time.Ticks / TimeSpan.TicksPerMillisecond;
 	}
 }

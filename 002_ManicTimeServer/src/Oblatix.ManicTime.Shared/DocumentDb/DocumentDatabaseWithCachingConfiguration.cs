@@ -2,33 +2,24 @@ namespace Oblatix.ManicTime.Shared.DocumentDb;
 
 public static class DocumentDatabaseWithCachingConfiguration
 {
-	public static DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult> Create<TDocument, TId, TResult>(
+	/// <summary>
+	/// Describes a cached store of <typeparamref name="TValue"/>s kept as <typeparamref name="TDocument"/>s with ids of type <typeparamref name="TKey"/>:
+	/// the document configuration, the conversions between values and documents and between keys and document ids, the id,
+	/// timestamp and updated time of a value, and how long the cache is trusted before it is checked against the database.
+	/// </summary>
+	public static DocumentDatabaseWithCachingConfiguration<TDocument, TKey, TValue> Create<TDocument, TKey, TValue>(
 		DocumentConfiguration<TDocument> configuration,
-		Func<TResult, TDocument> convertToDocument,
-		Func<string, TId> convertId,
-		Func<TDocument, TResult> convertResultFromDocument,
-		Func<TId, string> convertIdFrom,
-		Func<TResult, TId> idFromResult,
-		Func<TResult, RandomSequence> timestampFromResult,
-		Func<TResult, DateTime> updatedUtcTimeFromResult,
+		Func<TValue, TDocument> convertToDocument,
+		Func<string, TKey> convertId,
+		Func<TDocument, TValue> convertResultFromDocument,
+		Func<TKey, string> convertIdFrom,
+		Func<TValue, TKey> idFromResult,
+		Func<TValue, RandomSequence?> timestampFromResult,
+		Func<TValue, DateTime> updatedUtcTimeFromResult,
 		TimeSpan cacheExpireAfter)
-		where TId : notnull
+		where TKey : notnull
 	{
-		return new DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult>(configuration, convertToDocument, convertResultFromDocument, convertIdFrom, idFromResult, cacheExpireAfter);
-	}
-
-	public static DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult> Create<TDocument, TId, TResult>(
-		DocumentConfiguration<TDocument> documentConfiguration,
-		Func<TDocument, TResult> createKey,
-		Func<string, TId> convertKey,
-		Func<TResult, TDocument> createDocument,
-		Func<TId, string> convertId,
-		Func<TResult, TId> getId,
-		Func<TResult, RandomSequence> getTimestamp,
-		Func<TResult, DateTime> getUpdatedUtcTime,
-		TimeSpan refreshInterval)
-		where TId : notnull
-	{
-		return new DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult>(documentConfiguration, createDocument, createKey, convertId, getId, refreshInterval);
+		return new DocumentDatabaseWithCachingConfiguration<TDocument, TKey, TValue>(configuration, convertToDocument, convertId, convertResultFromDocument,
+			convertIdFrom, idFromResult, timestampFromResult, updatedUtcTimeFromResult, cacheExpireAfter);
 	}
 }

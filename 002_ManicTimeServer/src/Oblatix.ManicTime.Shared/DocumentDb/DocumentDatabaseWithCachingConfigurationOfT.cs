@@ -1,28 +1,48 @@
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
-/// <summary>A document store whose callers work with <typeparamref name="TResult"/> and ids of type <typeparamref name="TId"/>.</summary>
-public class DocumentDatabaseWithCachingConfiguration<TDocument, TId, TResult>
-	where TId : notnull
+/// <summary>See <see cref="DocumentDatabaseWithCachingConfiguration.Create{TDocument,TKey,TValue}"/>.</summary>
+public class DocumentDatabaseWithCachingConfiguration<TDocument, TKey, TValue>
+	where TKey : notnull
 {
-	public DocumentDatabaseWithCachingConfiguration(DocumentConfiguration<TDocument> documentConfiguration, Func<TResult, TDocument> toDocument, Func<TDocument, TResult> fromDocument, Func<TId, string> formatId, Func<TResult, TId> getId, TimeSpan cacheExpireAfter)
+	public DocumentDatabaseWithCachingConfiguration(
+		DocumentConfiguration<TDocument> configuration,
+		Func<TValue, TDocument> convertToDocument,
+		Func<string, TKey> convertId,
+		Func<TDocument, TValue> convertResultFromDocument,
+		Func<TKey, string> convertIdFrom,
+		Func<TValue, TKey> idFromResult,
+		Func<TValue, RandomSequence?> timestampFromResult,
+		Func<TValue, DateTime> updatedUtcTimeFromResult,
+		TimeSpan cacheExpireAfter)
 	{
-		DocumentConfiguration = documentConfiguration;
-		ToDocument = toDocument;
-		FromDocument = fromDocument;
-		FormatId = formatId;
-		GetId = getId;
+		Configuration = configuration;
+		ConvertToDocument = convertToDocument;
+		ConvertId = convertId;
+		ConvertResultFromDocument = convertResultFromDocument;
+		ConvertIdFrom = convertIdFrom;
+		IdFromResult = idFromResult;
+		TimestampFromResult = timestampFromResult;
+		UpdatedUtcTimeFromResult = updatedUtcTimeFromResult;
 		CacheExpireAfter = cacheExpireAfter;
 	}
 
-	public DocumentConfiguration<TDocument> DocumentConfiguration { get; }
+	public DocumentConfiguration<TDocument> Configuration { get; }
 
-	public Func<TResult, TDocument> ToDocument { get; }
+	public Func<TValue, TDocument> ConvertToDocument { get; }
 
-	public Func<TDocument, TResult> FromDocument { get; }
+	/// <summary>A document id to its key.</summary>
+	public Func<string, TKey> ConvertId { get; }
 
-	public Func<TId, string> FormatId { get; }
+	public Func<TDocument, TValue> ConvertResultFromDocument { get; }
 
-	public Func<TResult, TId> GetId { get; }
+	/// <summary>A key to its document id.</summary>
+	public Func<TKey, string> ConvertIdFrom { get; }
+
+	public Func<TValue, TKey> IdFromResult { get; }
+
+	public Func<TValue, RandomSequence?> TimestampFromResult { get; }
+
+	public Func<TValue, DateTime> UpdatedUtcTimeFromResult { get; }
 
 	public TimeSpan CacheExpireAfter { get; }
 }

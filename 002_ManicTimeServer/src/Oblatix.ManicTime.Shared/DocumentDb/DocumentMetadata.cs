@@ -1,15 +1,13 @@
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
-/// <summary>What the store keeps beside a document's JSON, handed back to the document when it is read.</summary>
+/// <summary>What the database keeps beside a document's content; handed to the configuration's SetUpdateDocumentMetadata after a load or save.</summary>
 public class DocumentMetadata
 {
-	public string Id { get; init; } = "";
+	public string Id { get; init; } = null!;
 
 	public string? Owner { get; init; }
 
-	public string? Key { get; init; }
-
-	public string Timestamp { get; init; } = "";
+	public string? Timestamp { get; init; }
 
 	public DateTime UpdatedUtcTime { get; init; }
 }

@@ -2,28 +2,30 @@ using LinqToDB.Mapping;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb;
 
-/// <summary>A JSON document of the Documents table.</summary>
+/// <summary>One stored document: its JSON content and the metadata its configuration computes.</summary>
 [Table("Documents")]
 public class DocumentRecord
 {
-	[PrimaryKey(0), Column, NotNull]
-	public string DocumentType { get; set; } = "";
+	[PrimaryKey(0), Column(CanBeNull = false)]
+	public string DocumentType { get; set; } = null!;
 
-	[PrimaryKey(1), Column]
-	public int Id { get; set; }
+	[PrimaryKey(1), Column(CanBeNull = false)]
+	public string Id { get; set; } = null!;
+
+	/// <summary>A computed key, unique within the document type (index made by <see cref="DocumentDatabase"/>).</summary>
+	[Column]
+	public string? Key { get; set; }
 
 	[Column]
 	public string? Owner { get; set; }
 
 	[Column]
-	public string? Key { get; set; }
+	public string? Timestamp { get; set; }
 
-	[Column, NotNull]
-	public string Timestamp { get; set; } = "";
-
+	/// <summary>Kept to the millisecond.</summary>
 	[Column]
 	public DateTime UpdatedUtcTime { get; set; }
 
-	[Column, NotNull]
-	public string Content { get; set; } = "";
+	[Column(CanBeNull = false)]
+	public string Content { get; set; } = null!;
 }

@@ -1,12 +1,4 @@
 namespace Oblatix.ManicTime.Shared.SystemInformation;
 
-/// <summary>The environment (computer) a desktop client runs in.</summary>
-public class SystemEnvironment
-{
-	public SystemEnvironment(string environmentId)
-	{
-		EnvironmentId = environmentId;
-	}
-
-	public string EnvironmentId { get; }
-}
+/// <summary>The device a client runs on, as it tells it: its environment id, device name and operating system.</summary>
+public record SystemEnvironment(string EnvironmentId, string? DeviceSystemName, string? OperatingSystemName);
