@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries;
 using Oblatix.ManicTime.Shared.Timelines;
 
@@ -11,5 +12,6 @@ public class TimelinesModule : Module
 		builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
 		builder.RegisterType<TimelineServiceHelper>().InstancePerLifetimeScope();
 		builder.RegisterType<TimelineFilterFactory>().InstancePerLifetimeScope();
+		builder.RegisterType<ControllerTimelineFilterFactory>().InstancePerLifetimeScope();
 	}
 }
