@@ -188,7 +188,9 @@ public class GlobalAppSettings
 		// The database file comes from the defaults and the settings file only: the saved values are read from it.
 		var values = (JObject)Defaults.Root.DeepClone();
 		DynamicSettings.MergeInto(values, FileSettings.Root);
-		var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = new Snapshot(values).DatabaseFile() }.ToString());
+		var snapshot = new Snapshot(values);
+		Directory.CreateDirectory(snapshot.DataDir());
+		var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = snapshot.DatabaseFile() }.ToString());
 		connection.Open();
 		using var command = connection.CreateCommand();
 		command.CommandText = "CREATE TABLE IF NOT EXISTS AppSettings (ScopeType TEXT NOT NULL, ScopeId TEXT NOT NULL, Value TEXT NOT NULL, PRIMARY KEY (ScopeType, ScopeId))";

@@ -76,7 +76,7 @@ namespace Oblatix.ManicTime.Server.Demo
                 yield return new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name",
                     user.DisplayName);
                 yield return new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/hash",
-                    EncryptHelper.Decrypt(user.CookieSecret));
+                    user.CookieSecret.ToBase64());
                 if (context.Request.Query.ContainsKey("demoAdminKey"))
                 {
                     if (context.Request.Query["demoAdminKey"] == appSettings.GetSnapshot().Get<string>("demo.adminKey"))

@@ -1,7 +1,8 @@
 using System.Reflection;
 using Autofac;
+using Oblatix.ManicTime.Shared.Ioc.Autofac;
 
-namespace Oblatix.ManicTime.Shared.Ioc.Autofac;
+namespace Oblatix.ManicTime.Shared.Ioc;
 
 /// <summary>Builds the server's container: the given instances, and every Autofac module of the given assemblies.</summary>
 public class AutofacConfigurator
