@@ -6,7 +6,7 @@ namespace ManicTimeServer.Tests;
 public class ThrottlingTests
 {
 	[Fact]
-	public async Task Requests_at_once_over_a_rules_limit_with_no_queue_are_refused()
+	public async Task A_request_over_its_rules_limit_with_no_queue_is_refused_and_others_pass()
 	{
 		await using var server = new ServerProcess(new
 		{
@@ -15,23 +15,24 @@ public class ThrottlingTests
 				throttling = new
 				{
 					enabled = true,
-					minRetryAfter = 1,
-					maxRetryAfter = 2,
+					minRetryAfter = 3,
+					maxRetryAfter = 4,
 					rules = new[]
 					{
-						new { enabled = true, filters = new[] { new { method = "POST", path = "/api/token" } }, maxConcurrency = 1, maxQueueLength = 0 }
+						new { enabled = true, filters = new[] { new { method = "GET", path = "/ui-api/roles/*" } }, maxConcurrency = 0, maxQueueLength = 0 }
 					}
 				}
 			}
 		});
 		await server.RunAsync("addadmin", "-u", "busy", "-p", "Busy-Pass-123");
 		await server.StartAsync();
+		var token = await server.GetTokenAsync("busy", "Busy-Pass-123");
 
-		var responses = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => server.RequestTokenAsync("busy", "Busy-Pass-123")));
+		using var refused = await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", token);
+		using var other = await server.SendAsync(HttpMethod.Get, "ui-api/personal/tagKeyShortcuts/get", token);
 
-		Assert.Contains(responses, a => a.StatusCode == HttpStatusCode.OK);
-		var refused = responses.Where(a => a.StatusCode == HttpStatusCode.TooManyRequests).ToArray();
-		Assert.NotEmpty(refused);
-		Assert.All(refused, a => Assert.InRange(a.Headers.RetryAfter!.Delta!.Value.TotalSeconds, 1, 2));
+		Assert.Equal(HttpStatusCode.TooManyRequests, refused.StatusCode);
+		Assert.InRange(refused.Headers.RetryAfter!.Delta!.Value.TotalSeconds, 3, 4);
+		Assert.Equal(HttpStatusCode.OK, other.StatusCode);
 	}
 }
