@@ -60,6 +60,12 @@ public partial class WebHostController
 		try
 		{
 			controller.Start(startupArguments, cancellationTokenSource.Token);
+			if (startupArguments.Wait)
+			{
+				ConsoleWriter.Info("Press Enter to exit.", ConsoleLineEnding.NewLine, ConsoleLogging.None);
+				Console.ReadLine();
+			}
+
 			return 0;
 		}
 		catch (Exception ex)
