@@ -3,7 +3,7 @@ namespace ManicTimeServer.Tests;
 /// <summary>One server for the test classes that share it: its first administrator made with <c>addadmin</c>, then started.</summary>
 public sealed class ServerFixture : IAsyncLifetime
 {
-	public const string AdminName = "admin";
+	public const string AdminName = "admin@example.com";
 	public const string AdminPassword = "Admin-Pass-123";
 
 	public ServerProcess Server { get; } = new();

@@ -10,9 +10,9 @@ public class SettingsTests
 	public async Task A_saved_user_setting_is_still_there_after_a_restart()
 	{
 		await using var server = new ServerProcess();
-		await server.RunAsync("addadmin", "-u", "keeper", "-p", "Keeper-Pass-123");
+		await server.RunAsync("addadmin", "-u", "keeper@example.com", "-p", "Keeper-Pass-123");
 		await server.StartAsync();
-		var token = await server.GetTokenAsync("keeper", "Keeper-Pass-123");
+		var token = await server.GetTokenAsync("keeper@example.com", "Keeper-Pass-123");
 
 		using (var saved = await server.SendAsync(HttpMethod.Post, "ui-api/personal/tagKeyShortcuts/save", token, new { key = "q", tagCombination = "Project, Design" }))
 		{
@@ -21,7 +21,7 @@ public class SettingsTests
 
 		await server.StopAsync();
 		await server.StartAsync();
-		token = await server.GetTokenAsync("keeper", "Keeper-Pass-123");
+		token = await server.GetTokenAsync("keeper@example.com", "Keeper-Pass-123");
 
 		using var read = await server.SendAsync(HttpMethod.Get, "ui-api/personal/tagKeyShortcuts/get", token);
 		var shortcut = Assert.Single(JArray.Parse(await read.Content.ReadAsStringAsync()));

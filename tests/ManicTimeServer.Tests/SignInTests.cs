@@ -43,17 +43,28 @@ public class SignInTests
 	[Fact]
 	public async Task Addadmin_makes_another_administrator_and_finds_an_existing_one()
 	{
-		var (secondExit, secondOutput) = await _server.RunAsync("addadmin", "-u", "second-admin", "-p", "Second-Pass-123");
+		var (secondExit, secondOutput) = await _server.RunAsync("addadmin", "-u", "second@example.com", "-p", "Second-Pass-123");
 		var (againExit, againOutput) = await _server.RunAsync("addadmin", "-u", ServerFixture.AdminName, "-p", "Other-Pass-123");
 
 		Assert.Equal(0, secondExit);
 		Assert.Contains("User created.", secondOutput);
-		var token = await _server.GetTokenAsync("second-admin", "Second-Pass-123");
+		var token = await _server.GetTokenAsync("second@example.com", "Second-Pass-123");
 		using var roles = await _server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", token);
 		Assert.Contains("editServerRoles", await roles.Content.ReadAsStringAsync());
 
 		Assert.Equal(0, againExit);
 		Assert.Contains("User found.", againOutput);
 		Assert.DoesNotContain("User created.", againOutput);
+	}
+
+	[Fact]
+	public async Task Addadmin_refuses_a_name_that_is_not_an_email_address()
+	{
+		var (exitCode, output) = await _server.RunAsync("addadmin", "-u", "not-an-address", "-p", "Some-Pass-123");
+
+		Assert.Equal(1, exitCode);
+		Assert.DoesNotContain("User created.", output);
+		using var token = await _server.RequestTokenAsync("not-an-address", "Some-Pass-123");
+		Assert.Equal(HttpStatusCode.BadRequest, token.StatusCode);
 	}
 }

@@ -24,9 +24,9 @@ public class ThrottlingTests
 				}
 			}
 		});
-		await server.RunAsync("addadmin", "-u", "busy", "-p", "Busy-Pass-123");
+		await server.RunAsync("addadmin", "-u", "busy@example.com", "-p", "Busy-Pass-123");
 		await server.StartAsync();
-		var token = await server.GetTokenAsync("busy", "Busy-Pass-123");
+		var token = await server.GetTokenAsync("busy@example.com", "Busy-Pass-123");
 
 		using var refused = await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", token);
 		using var other = await server.SendAsync(HttpMethod.Get, "ui-api/personal/tagKeyShortcuts/get", token);

@@ -10,8 +10,8 @@ namespace Oblatix.ManicTime.Server.Security;
 
 /// <summary>
 /// ManicTime authentication (user name and password on this server): <c>addadmin -u USERNAME -p PASSWORD</c> gets the
-/// ManicTime user of that name, or creates it with that password as <see cref="IUserService.GetOrCreateUserAsync"/> creates
-/// users (archived when the licence allows no more users), and makes it a member of the Administrator server role.
+/// ManicTime user of that name, or creates it with that password through <see cref="IUserService.CreateUserAsync"/> (the name
+/// must be an e-mail address; archived when the licence allows no more users), and makes it a member of the Administrator server role.
 /// </summary>
 public class ManicTimeSecurity : ISecurityService
 {
@@ -44,15 +44,15 @@ public class ManicTimeSecurity : ISecurityService
 		ConsoleWriter.Info("Setting user " + _startupArguments.Username + " as server administrator.");
 		using (Profiler.Task("AddAdministrator (ManicTimeUser)"))
 		{
-			await _scopedTaskRunner.ExecuteAsync<IUserService, IUserDatabase>(
-				(userService, userDatabase) => CreateManicTimeUserAdministratorAsync(userService, userDatabase, cancellationToken),
+			await _scopedTaskRunner.ExecuteAsync<IUserService>(
+				userService => CreateManicTimeUserAdministratorAsync(userService, cancellationToken),
 				cancellationToken).ConfigureAwait(false);
 		}
 
 		return StartupServiceStartResult.ExitApp;
 	}
 
-	private async Task CreateManicTimeUserAdministratorAsync(IUserService userService, IUserDatabase userDatabase, CancellationToken cancellationToken)
+	private async Task CreateManicTimeUserAdministratorAsync(IUserService userService, CancellationToken cancellationToken)
 	{
 		var userSource = (ManicTimeUser)userService.CreateUserSource(
 			_startupArguments.Username!,
@@ -66,14 +66,7 @@ public class ManicTimeSecurity : ISecurityService
 		var user = await userService.GetAsync(userSource, cancellationToken).ConfigureAwait(false);
 		if (user == null)
 		{
-			user = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username, userSource.DisplayName, userSource.LockSecret!.ToSha256());
-			if (!await userService.IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
-			{
-				user = user.Archive();
-				ConsoleWriter.Info("The licence allows no more users: the user is archived.");
-			}
-
-			await userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
+			await userService.CreateUserAsync(userSource, cancellationToken).ConfigureAwait(false);
 			// Sets the password with the lock secret the user was created with.
 			user = (await userService.UnlockUserAsync(userSource, cancellationToken).ConfigureAwait(false))!;
 			ConsoleWriter.Info("User created.");

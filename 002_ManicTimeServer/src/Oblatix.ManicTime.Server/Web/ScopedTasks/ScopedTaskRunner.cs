@@ -11,6 +11,12 @@ public class ScopedTaskRunner : IScopedTaskRunner
 		_container = container;
 	}
 
+	public Task ExecuteAsync<T>(Func<T, Task> action, CancellationToken cancellationToken)
+		where T : notnull
+	{
+		return ExecuteAsync<T, ILifetimeScope>((service, _) => action(service), cancellationToken);
+	}
+
 	public async Task ExecuteAsync<T1, T2>(Func<T1, T2, Task> action, CancellationToken cancellationToken)
 		where T1 : notnull
 		where T2 : notnull
