@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.Web.Client;
-using Oblatix.ManicTime.Shared.AppSettings.Web.Server;
 using Oblatix.ManicTime.Shared.Display;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Json;
@@ -12,7 +10,6 @@ using Oblatix.ManicTime.Shared.Users;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.CustomTask;
 
 namespace Oblatix.ManicTime.Server.Settings;
 

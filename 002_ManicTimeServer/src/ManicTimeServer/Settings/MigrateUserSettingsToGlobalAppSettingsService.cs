@@ -4,8 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.Web.Client;
-using Oblatix.ManicTime.Shared.AppSettings.Web.Server;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Users;
 

@@ -1,6 +1,6 @@
 using Oblatix.ManicTime.Shared.Logging;
 
-namespace Oblatix.ManicTime.Shared.AsyncHelpers;
+namespace Oblatix.ManicTime.Shared;
 
 public static class TaskExtensions
 {
