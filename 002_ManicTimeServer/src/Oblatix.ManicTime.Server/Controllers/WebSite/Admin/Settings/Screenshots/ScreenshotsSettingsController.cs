@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.Objects;
 using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using JetBrains.Annotations;
 using Microsoft.AspNetCore.Authorization;
