@@ -11,12 +11,21 @@ public class TimelineServiceHelper
 	private readonly RequestStore _requestStore;
 	private readonly IAuthorizer _authorizer;
 	private readonly TeamDatabase _teamDatabase;
+	private readonly ITimelineService _timelineService;
 
-	public TimelineServiceHelper(RequestStore requestStore, IAuthorizer authorizer, TeamDatabase teamDatabase)
+	public TimelineServiceHelper(RequestStore requestStore, IAuthorizer authorizer, TeamDatabase teamDatabase, ITimelineService timelineService)
 	{
 		_requestStore = requestStore;
 		_authorizer = authorizer;
 		_teamDatabase = teamDatabase;
+		_timelineService = timelineService;
+	}
+
+	/// <summary>The timelines the signed-in user may view.</summary>
+	public async Task<Timeline[]> GetTimelinesVisibleToCurrentUserAsync(CancellationToken cancellationToken)
+	{
+		var timelines = await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false);
+		return await GetAuthorizedTimelinesAsync(timelines, Operation.ViewTimelines, cancellationToken).ConfigureAwait(false);
 	}
 
 	/// <summary>

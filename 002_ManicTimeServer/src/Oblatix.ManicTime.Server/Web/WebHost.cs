@@ -40,7 +40,7 @@ public class WebHost : IWebHost, IDisposable
 						a.AddJsonFile(file, optional: true);
 					}
 				})
-				.ConfigureLogging(a => a.AddFilter("Microsoft", LogLevel.Warning))
+				.ConfigureLogging(a => a.AddFilter("Microsoft", LogLevel.Warning).AddProvider(new Logging.ApplicationLogLoggerProvider()))
 				.UseStartup<TStartup>()
 				.Build();
 #pragma warning restore ASPDEPR004, ASPDEPR008

@@ -23,6 +23,10 @@ public static class InvoicingAppSettingsExtensions
 	public static void SetInvoicingLogo(this IGlobalAppSettingsUpdater updater, InvoiceLogo? value) =>
 		updater.Update(LogoKey, value);
 
+	/// <summary>The custom invoice wording, null when none was saved.</summary>
+	public static InvoiceTranslations? GetInvoiceTranslations(this IGlobalAppSettingsSnapshot snapshot) =>
+		snapshot.Get<InvoiceTranslations?>(TranslationsKey);
+
 	public static void SetInvoiceTranslations(this IGlobalAppSettingsUpdater updater, InvoiceTranslations value) =>
 		updater.Update(TranslationsKey, value);
 }
