@@ -12,5 +12,6 @@ public class SecurityModule : Module
 		builder.RegisterType<Authorizer>().As<IAuthorizer>().InstancePerLifetimeScope();
 		builder.RegisterType<PasswordHasher>().SingleInstance();
 		builder.RegisterType<TokenGenerator>().SingleInstance();
+		builder.RegisterType<ResourceService>().SingleInstance();
 	}
 }

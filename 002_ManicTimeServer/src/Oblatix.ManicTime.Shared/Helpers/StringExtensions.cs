@@ -8,6 +8,12 @@ public static class StringExtensions
 		return string.IsNullOrEmpty(value) || char.IsLower(value[0]) ? value : char.ToLowerInvariant(value[0]) + value[1..];
 	}
 
+	/// <summary>The lines of a text (separated by "\r\n", "\n" or "\r").</summary>
+	public static string[] SplitIntoLines(this string value, StringSplitOptions options = StringSplitOptions.None)
+	{
+		return value.Split(new[] { "\r\n", "\n", "\r" }, options);
+	}
+
 	/// <summary>Splits at the last <paramref name="separator"/>: "a;b;c" gives ("a;b", "c").</summary>
 	public static (string, string) SplitLast(this string value, string separator)
 	{

@@ -16,7 +16,23 @@ public record Team
 	public string MembersValue { get; init; } = "";
 
 	[NotColumn]
-	public IReadOnlyCollection<TeamMember> Members => MembersValue.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(TeamMember.Parse).ToArray();
+	public TeamMember[] Members => MembersValue.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(TeamMember.Parse).ToArray();
+
+	/// <summary>A team not saved yet, without members.</summary>
+	public static Team CreateNew(string name)
+	{
+		return new Team { Name = name };
+	}
+
+	public Team UpdateName(string name)
+	{
+		return this with { Name = name };
+	}
+
+	public Team SetMembers(IEnumerable<TeamMember> members)
+	{
+		return this with { MembersValue = string.Join("\n", members.Select(a => a.Format())) };
+	}
 
 	public Team RemoveMember(int userId)
 	{

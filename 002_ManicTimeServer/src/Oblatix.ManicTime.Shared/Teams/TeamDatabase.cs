@@ -8,7 +8,7 @@ namespace Oblatix.ManicTime.Shared.Teams;
 /// <summary>The Teams table.</summary>
 public class TeamDatabase
 {
-	public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken)
+	public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken = default)
 	{
 		using (Profiler.Task("TeamDatabase.GetAllAsync"))
 		{
@@ -16,13 +16,13 @@ public class TeamDatabase
 		}
 	}
 
-	public async Task<Team?> GetAsync(int teamId, CancellationToken cancellationToken)
+	public async Task<Team?> GetAsync(int teamId, CancellationToken cancellationToken = default)
 	{
 		return await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.Teams.FirstOrDefaultAsync(b => b.TeamId == teamId, cancellationToken)).ConfigureAwait(false);
 	}
 
 	/// <summary>Inserts a new team (<see cref="Team.TeamId"/> 0) or updates one; returns it as stored.</summary>
-	public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
+	public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken = default)
 	{
 		using (Profiler.Task("TeamDatabase.SaveAsync"))
 		{

@@ -54,6 +54,11 @@ public class UserDatabase : IUserDatabase
 		return GetAsync(UserDatabaseQuery.All, cancellationToken);
 	}
 
+	public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds)
+	{
+		return GetAsync(UserDatabaseQuery.All.WithUserIds(userIds) with { IncludeMarkedAsDeleted = true }, cancellationToken);
+	}
+
 	public async Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken = default)
 	{
 		using (Profiler.Task("UserDatabase.SaveAsync"))

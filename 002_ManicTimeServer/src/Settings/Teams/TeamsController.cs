@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Shared.Teams;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

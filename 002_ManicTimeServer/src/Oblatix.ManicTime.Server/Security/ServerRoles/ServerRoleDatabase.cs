@@ -22,10 +22,11 @@ public class ServerRoleDatabase
 		}
 	}
 
-	public async Task<ServerRoleMember[]> GetServerRoleMembersAsync(ResourceRoleKey resourceRoleKey, CancellationToken cancellationToken)
+	/// <summary>The ids of the users holding the role on the resource.</summary>
+	public async Task<int[]> GetServerRoleMembersAsync(ResourceRoleKey resourceRoleKey, CancellationToken cancellationToken)
 	{
 		var key = resourceRoleKey.Format();
-		return await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.ServerRoleMembers.Where(b => b.Key == key).ToArrayAsync(cancellationToken)).ConfigureAwait(false);
+		return await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.ServerRoleMembers.Where(b => b.Key == key).Select(b => b.MemberId).ToArrayAsync(cancellationToken)).ConfigureAwait(false);
 	}
 
 	public async Task AddMembersAsync(ResourceRoleKey resourceRoleKey, CancellationToken cancellationToken, params int[] memberIds)
@@ -40,6 +41,27 @@ public class ServerRoleDatabase
 				{
 					await a.DataConnectionAdapter.InsertAsync(new ServerRoleMember { Key = key, MemberId = memberId }, token: cancellationToken).ConfigureAwait(false);
 				}
+			}).ConfigureAwait(false);
+			_serverRoleMembersUpdatedObserver.OnNext(new ServerRoleMembersUpdated());
+		}
+	}
+
+	/// <summary>Makes <paramref name="memberIds"/> the only holders of the role on the resource.</summary>
+	public async Task SetMembersAsync(ResourceRoleKey resourceRoleKey, CancellationToken cancellationToken, params int[] memberIds)
+	{
+		using (Profiler.Task("ServerRoleDatabase.SetMembersAsync"))
+		{
+			var key = resourceRoleKey.Format();
+			await Platform.Current.OnDatabaseContextAsync(async a =>
+			{
+				await using var transaction = await a.DataConnectionAdapter.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+				await a.DataConnectionAdapter.ServerRoleMembers.DeleteAsync(b => b.Key == key, cancellationToken).ConfigureAwait(false);
+				foreach (var memberId in memberIds.Distinct())
+				{
+					await a.DataConnectionAdapter.InsertAsync(new ServerRoleMember { Key = key, MemberId = memberId }, token: cancellationToken).ConfigureAwait(false);
+				}
+
+				await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
 			}).ConfigureAwait(false);
 			_serverRoleMembersUpdatedObserver.OnNext(new ServerRoleMembersUpdated());
 		}

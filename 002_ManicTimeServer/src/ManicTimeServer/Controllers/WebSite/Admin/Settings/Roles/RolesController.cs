@@ -93,7 +93,7 @@ public class RolesController : Controller
             .Select(a => a.MemberId).Distinct()
             .Select(d => members[d].Username).ToArray());
 
-        var translation = await _translationCache.GetTranslationAsync(force: false, cancellationToken).ConfigureAwait(false);
+        var translation = await _translationCache.GetTranslationAsync(includeInvoiceTranslations: false, cancellationToken).ConfigureAwait(false);
 
         var model = new RolesModel
         {
@@ -126,7 +126,7 @@ public class RolesController : Controller
 
         var groupMembers = serverUserIds.Select(a => allUsers[a].Username).ToArray();
 
-        var translation = await _translationCache.GetTranslationAsync(force: false, cancellationToken);
+        var translation = await _translationCache.GetTranslationAsync(includeInvoiceTranslations: false, cancellationToken);
 
         return new SaveRoleGetModel
         {

@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Models;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Roles;
 
