@@ -250,7 +250,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         {
             UserId = user.UserId.ToString();
             Username = user.Username;
-            Name = user.Name;
+            Name = user.DisplayName;
         }
     }
 
