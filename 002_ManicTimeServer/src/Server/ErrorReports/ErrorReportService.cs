@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ErrorReports;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.PublicServer;
 
 namespace Oblatix.ManicTime.Server.ErrorReports
 {
