@@ -18,6 +18,19 @@ public class ManicTimeUser : IUserSource
 		PasswordResetSecret = passwordResetSecret;
 	}
 
+	/// <summary>A user to lock: it sets a new password with <paramref name="lockSecret"/>.</summary>
+	public ManicTimeUser(string username, string? displayName, string lockSecret)
+		: this(username, displayName, null, null, null, lockSecret, null)
+	{
+	}
+
+	/// <summary>A user asking for a password reset with <paramref name="passwordResetSecret"/> at <paramref name="passwordResetDate"/>.</summary>
+	public ManicTimeUser(string username, string passwordResetSecret, DateTime passwordResetDate)
+		: this(username, null, null, null, null, null, passwordResetSecret)
+	{
+		PasswordResetDate = passwordResetDate;
+	}
+
 	public string UserType => Type;
 
 	/// <summary>The lower-case user name.</summary>

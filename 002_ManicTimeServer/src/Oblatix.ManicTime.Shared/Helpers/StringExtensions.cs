@@ -8,6 +8,11 @@ public static class StringExtensions
 		return string.IsNullOrEmpty(value) || char.IsLower(value[0]) ? value : char.ToLowerInvariant(value[0]) + value[1..];
 	}
 
+	public static bool EqualsIgnoringCase(this string? value, string? other)
+	{
+		return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+	}
+
 	/// <summary>The lines of a text (separated by "\r\n", "\n" or "\r").</summary>
 	public static string[] SplitIntoLines(this string value, StringSplitOptions options = StringSplitOptions.None)
 	{

@@ -37,7 +37,7 @@ public record ServerUser
 	[Column]
 	public string? CookieSecret { get; init; }
 
-	/// <summary>While set, the user can't sign in; it sets its password with the secret whose hash this is.</summary>
+	/// <summary>While set, the user can't sign in; it sets its password with the secret this holds encrypted (Server.Users.LockSecretProtector).</summary>
 	[Column]
 	public string? LockSecret { get; init; }
 
@@ -122,6 +122,15 @@ public record ServerUser
 	public ServerUser Archive()
 	{
 		return this with { ActiveStatus = ActiveStatuses.Archived };
+	}
+
+	/// <summary>Back from the archive: active again, or still waiting for its password when it is locked.</summary>
+	public ServerUser RestoreFromArchive()
+	{
+		return this with
+		{
+			ActiveStatus = LockSecret == null ? ActiveStatuses.Active : Password == null ? ActiveStatuses.NotActivated : ActiveStatuses.PasswordReset
+		};
 	}
 
 	public ServerUser Delete()

@@ -22,7 +22,7 @@ public partial class UserService : IUserService
 		{
 			return null;
 		}
-		var newUser = queriedUser.Lock(manicTimeUser.LockSecret.ToSha256());
+		var newUser = queriedUser.Lock(LockSecretProtector.Protect(manicTimeUser.LockSecret));
 		var user2 = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
 		return user2;
 	}

@@ -47,7 +47,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (existing?.LockSecret is null)
                 return null;
 
-            if (existing.LockSecret != u.LockSecret.ToSha256())
+            if (LockSecretProtector.Unprotect(existing.LockSecret) != u.LockSecret)
                 return null;
 
             var hash = _passwordHasher.HashPassword(u.Password);

@@ -14,7 +14,7 @@ public class ServerRoleDatabase
 		_serverRoleMembersUpdatedObserver = serverRoleMembersUpdatedObserver;
 	}
 
-	public async Task<ServerRoleMember[]> GetServerRoleMembersAsync(CancellationToken cancellationToken)
+	public async Task<ServerRoleMember[]> GetServerRoleMembersAsync(CancellationToken cancellationToken = default)
 	{
 		using (Profiler.Task("ServerRoleDatabase.GetServerRoleMembersAsync"))
 		{

@@ -22,6 +22,12 @@ public class UserCache
 		}
 	}
 
+	/// <summary>The user with the id, null when there is none (or it is marked as deleted).</summary>
+	public ServerUser? Get(int userId)
+	{
+		return Users.FirstOrDefault(a => a.UserId == userId);
+	}
+
 	public void Invalidate()
 	{
 		lock (_syncRoot)

@@ -50,7 +50,7 @@ namespace Oblatix.ManicTime.Server.Users
 	            throw new ArgumentException("CreateUser arguments are invalid or missing.");
 	        }
 
-	        var lockSecret = manicTimeUser.LockSecret.ToSha256();
+	        var lockSecret = LockSecretProtector.Protect(manicTimeUser.LockSecret);
 	        var hasLicense = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 
 	        var newUser = ServerUser.CreateNew( "ManicTime", manicTimeUser.UserKey, manicTimeUser.Username, manicTimeUser.DisplayName, lockSecret: lockSecret );

@@ -12,7 +12,6 @@ using Oblatix.ManicTime.Server.PasswordPolicy;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Caching;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Users.Caching;
 using Microsoft.AspNetCore.Authentication;
@@ -86,7 +85,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
 
             var encryptedSecret = secret.ToSha256();
 
-            var user = _userCache.Users.SingleOrDefault(a => a.LockSecret == encryptedSecret);
+            var user = _userCache.Users.SingleOrDefault(a => a.LockSecret != null && LockSecretProtector.Unprotect(a.LockSecret) == secret);
             if (user == null)
             {
                 return new StatusCodeResult(404);
@@ -94,7 +93,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
 
             return new ObjectResult(new SetPasswordUser()
             {
-                Name = user.Name,
+                Name = user.DisplayName,
                 Username = user.Username
             });
         }
@@ -300,7 +299,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             var encryptedSecret = secret.ToSha256();
             var user = setPasswordType == 0 ?
-                _userCache.Users.SingleOrDefault(a => a.LockSecret == encryptedSecret) :
+                _userCache.Users.SingleOrDefault(a => a.LockSecret != null && LockSecretProtector.Unprotect(a.LockSecret) == secret) :
                 _userCache.Users.SingleOrDefault(a => a.PasswordResetSecret == encryptedSecret);
 
             return user;

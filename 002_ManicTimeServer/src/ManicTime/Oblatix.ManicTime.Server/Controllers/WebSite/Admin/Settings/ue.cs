@@ -257,10 +257,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             switch (user.ActiveStatus)
             {
                 case 1:
-                    await _mailer.SendActivationMailAsync(user.UserId, user.Username, lockSecret);
+                    await _mailer.SendActivationMailAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;    
                 case 2:
-                    await _mailer.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, lockSecret);
+                    await _mailer.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;
                     
                 default:
