@@ -171,7 +171,7 @@ public class Mailer
 
 		mail.Subject = subject;
 		mail.HtmlContent = body;
-		attachments.Each(a => mail.Attachments.Add(a));
+		attachments?.Each(a => mail.Attachments.Add(a));
 
 		return mail;
 	}

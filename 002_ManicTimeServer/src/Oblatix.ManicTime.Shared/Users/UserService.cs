@@ -28,7 +28,8 @@ public partial class UserService : IUserService
 
             var updatedServerUser = dbUser.ForgetPassword(manicTimeUser.PasswordResetSecret.ToSha256(), manicTimeUser.PasswordResetDate.Value);
 
-            return await _userDatabase.SaveAsync(updatedServerUser, cancellationToken).ConfigureAwait(false);
+            // The database keeps the secret's hash; the caller gets the secret itself, to mail it.
+            return (await _userDatabase.SaveAsync(updatedServerUser, cancellationToken).ConfigureAwait(false)) with { PasswordResetSecret = manicTimeUser.PasswordResetSecret };
         }
     }
 

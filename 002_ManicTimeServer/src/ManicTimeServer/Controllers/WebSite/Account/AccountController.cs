@@ -159,7 +159,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 return new StatusCodeResult(401);
             }
 
-            await _mailer.SendPasswordResetMailForForgottenPasswordAsync(result.Username, result.PasswordResetSecret.ToBase64(), CancellationToken.None);
+            await _mailer.SendPasswordResetMailForForgottenPasswordAsync(result.Username, result.PasswordResetSecret, CancellationToken.None);
 
             return new StatusCodeResult(200);
         }
