@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Links
 {
-    using Autofac;
+    using global::Autofac;
 
     public class LinksModule : Module
     {

@@ -2,6 +2,7 @@ using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 
 namespace Oblatix.ManicTime.Server.Timelines;
 
@@ -37,5 +38,21 @@ public class TimelineServiceHelper
 			.ToArray();
 		var userId = _requestStore.User?.UserId;
 		return timelines.Where(a => a.OwnerId == userId || teamMembers.Any(b => b.Includes(a.OwnerId, a.EnvironmentId))).ToArray();
+	}
+
+	/// <summary>
+	/// Whether the signed-in user may do <paramref name="accessType"/> on the timeline: on its own timelines it may, on others
+	/// where its roles allow the operation (<see cref="Operation.ViewTimelines"/> to read, <see cref="Operation.EditTimelines"/>
+	/// to change or delete, <see cref="Operation.EditContent"/> to edit or add activities).
+	/// </summary>
+	public async Task<bool> HasAccessToTimelineAsync(Timeline timeline, TimelineEnvironment? timelineEnvironment, TimelineAccessType accessType, CancellationToken cancellationToken)
+	{
+		var operation = accessType switch
+		{
+			TimelineAccessType.Read => Operation.ViewTimelines,
+			TimelineAccessType.Write => Operation.EditTimelines,
+			_ => Operation.EditContent
+		};
+		return (await GetAuthorizedTimelinesAsync(new[] { timeline }, operation, cancellationToken).ConfigureAwait(false)).Any();
 	}
 }

@@ -7,5 +7,6 @@ public class WebModule : Module
 	protected override void Load(ContainerBuilder builder)
 	{
 		builder.RegisterType<WebHost>().As<IWebHost>().SingleInstance();
+		builder.RegisterType<UrlHelper>().InstancePerLifetimeScope();
 	}
 }

@@ -14,6 +14,9 @@ public static class EnvironmentAppSettingsExtensions
 	public static string GetEnvironmentEnvironmentId(this IGlobalAppSettingsSnapshot snapshot) =>
 		snapshot.Get<string>(EnvironmentIdKey);
 
+	public static void SetEnvironmentEnvironmentId(this IGlobalAppSettingsUpdater updater, string value) =>
+		updater.Update(EnvironmentIdKey, value);
+
 	public static string GetEnvironmentDeviceName(this IGlobalAppSettingsSnapshot snapshot) =>
 		snapshot.Get<string>(DeviceNameKey);
 

@@ -6,6 +6,7 @@ public static class GeneralAppSettingsExtensions
 	private const string FirstDayOfWeekKey = "general.firstDayOfWeek";
 	private const string CustomCategoriesEnabledKey = "general.customCategoriesEnabled";
 	private const string NoDataModalClosedKey = "general.noDataModalClosed";
+	private const string MinRepublishTimeKey = "general.minRepublishTime";
 
 	/// <summary>The saved first day of the week, Monday when none is saved.</summary>
 	public static DayOfWeek GetGeneralFirstDayOfWeek(this IGlobalAppSettingsSnapshot snapshot) =>
@@ -26,4 +27,8 @@ public static class GeneralAppSettingsExtensions
 
 	public static void SetNoDataModalClosed(this IGlobalAppSettingsUpdater updater) =>
 		updater.Update(NoDataModalClosedKey, true);
+
+	/// <summary>How old a timeline must be before its owner may publish it anew.</summary>
+	public static TimeSpan GetGeneralMinRepublishTime(this IGlobalAppSettingsSnapshot snapshot) =>
+		snapshot.Get<TimeSpan>(MinRepublishTimeKey);
 }

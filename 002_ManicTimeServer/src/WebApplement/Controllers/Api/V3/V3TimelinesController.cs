@@ -6,8 +6,6 @@ using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Oblatix.ManicTime.Server.Controllers.Api.V2;
-using Oblatix.ManicTime.Server.Extensions;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Resources.V3;
