@@ -10,4 +10,10 @@ public interface IUris
 	string TimelineChanges(string timelineKey);
 
 	string TimelineProperties(string timelineKey);
+
+	string Screenshots();
+
+	string ScreenshotsEnvironment(string environmentId);
+
+	string ScreenshotsByQuery(string environmentId);
 }

@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
+
+/// <summary>Why screenshots are deleted, as the log tells it.</summary>
+public enum ScreenshotDeleteReason
+{
+	/// <summary>A client asked for it through the API.</summary>
+	ApiCommand
+}
