@@ -6,7 +6,7 @@ public sealed class ServerFixture : IAsyncLifetime
 	public const string AdminName = "admin@example.com";
 	public const string AdminPassword = "Admin-Pass-123";
 
-	public ServerProcess Server { get; } = new();
+	public ServerProcess Server { get; } = new(new { screenshots = new { enabled = true } });
 
 	public async Task InitializeAsync()
 	{

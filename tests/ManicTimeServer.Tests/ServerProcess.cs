@@ -125,7 +125,24 @@ public sealed class ServerProcess : IAsyncDisposable
 
 	public async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? token, object? body = null)
 	{
+		return await SendAsync(new HttpRequestMessage(method, path), token, body, "application/json");
+	}
+
+	/// <summary>A desktop client's request: the v3 media type, and the client's environment in its headers.</summary>
+	public async Task<HttpResponseMessage> SendApiAsync(HttpMethod method, string path, string token, object? body = null, string environmentId = "env-1")
+	{
 		var request = new HttpRequestMessage(method, path);
+		request.Headers.Accept.ParseAdd(ApiMediaType);
+		request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
+		request.Headers.Add("ManicTime-Env-DeviceSystemName", "LAPTOP-" + environmentId);
+		request.Headers.Add("ManicTime-Env-OperatingSystemName", "Windows 11");
+		return await SendAsync(request, token, body, ApiMediaType);
+	}
+
+	public const string ApiMediaType = "application/vnd.manictime.v3+json";
+
+	private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, string? token, object? body, string mediaType)
+	{
 		if (token != null)
 		{
 			request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -133,7 +150,7 @@ public sealed class ServerProcess : IAsyncDisposable
 
 		if (body != null)
 		{
-			request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+			request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, mediaType);
 		}
 
 		return await Client.SendAsync(request);

@@ -43,18 +43,23 @@ public class SignInTests
 	[Fact]
 	public async Task Addadmin_makes_another_administrator_and_finds_an_existing_one()
 	{
-		var (secondExit, secondOutput) = await _server.RunAsync("addadmin", "-u", "second@example.com", "-p", "Second-Pass-123");
-		var (againExit, againOutput) = await _server.RunAsync("addadmin", "-u", ServerFixture.AdminName, "-p", "Other-Pass-123");
+		await using var server = new ServerProcess();
+		await server.RunAsync("addadmin", "-u", "first@example.com", "-p", "First-Pass-123");
+
+		var (secondExit, secondOutput) = await server.RunAsync("addadmin", "-u", "second@example.com", "-p", "Second-Pass-123");
+		var (againExit, againOutput) = await server.RunAsync("addadmin", "-u", "first@example.com", "-p", "Other-Pass-123");
+		await server.StartAsync();
 
 		Assert.Equal(0, secondExit);
 		Assert.Contains("User created.", secondOutput);
-		var token = await _server.GetTokenAsync("second@example.com", "Second-Pass-123");
-		using var roles = await _server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", token);
+		var token = await server.GetTokenAsync("second@example.com", "Second-Pass-123");
+		using var roles = await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", token);
 		Assert.Contains("editServerRoles", await roles.Content.ReadAsStringAsync());
 
 		Assert.Equal(0, againExit);
 		Assert.Contains("User found.", againOutput);
 		Assert.DoesNotContain("User created.", againOutput);
+		await server.GetTokenAsync("first@example.com", "First-Pass-123");
 	}
 
 	[Fact]
