@@ -1,41 +1,19 @@
-using Oblatix.ManicTime.Shared;
-
 namespace Oblatix.ManicTime.Server.Links;
 
-/// <summary>Absolute links to the desktop-client API (under "/api/") that API resources hand out.</summary>
+/// <summary>The absolute links of the desktop-client API (under /api/) that resources give their clients.</summary>
 public interface IUris
 {
-	string Home();
-
 	string Timelines();
 
-	string Token();
+	string Timeline(string timelineKey);
 
-	string Environments();
+	string TimelineChanges(string timelineKey);
 
-	string Environment(string environmentId);
+	string TimelineProperties(string timelineKey);
 
 	string Screenshots();
 
 	string ScreenshotsEnvironment(string environmentId);
 
 	string ScreenshotsByQuery(string environmentId);
-
-	string Timeline(string timelineKey);
-
-	string TimelineChanges(string timelineKey);
-
-	string TimelineActivities(string timelineKey);
-
-	string TimelineActivityUpdates(string timelineKey);
-
-	string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence updatedAfterTimestamp);
-
-	string TimelineProperties(string timelineKey);
-
-	string TagCombinationList();
-
-	string ClientState();
-
-	string ClientSettings();
 }

@@ -1,30 +1,21 @@
 using Microsoft.AspNetCore.Http;
-using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Web;
 
-/// <summary>
-/// Absolute URLs of the server's own paths: under the address the current request came to (with its virtual directory),
-/// or, outside a request, under the server URL from the settings.
-/// </summary>
+/// <summary>Absolute URLs of the server, as the current request reaches it (scheme, host and path base).</summary>
 public class UrlHelper
 {
 	private readonly IHttpContextAccessor _httpContextAccessor;
-	private readonly GlobalAppSettings _globalAppSettings;
 
-	public UrlHelper(IHttpContextAccessor httpContextAccessor, GlobalAppSettings globalAppSettings)
+	public UrlHelper(IHttpContextAccessor httpContextAccessor)
 	{
 		_httpContextAccessor = httpContextAccessor;
-		_globalAppSettings = globalAppSettings;
 	}
 
+	/// <summary>The absolute URL of <paramref name="path"/>, a path from the server's root ("/api/timelines").</summary>
 	public string GetAbsoluteUrl(string path)
 	{
-		var request = _httpContextAccessor.HttpContext?.Request;
-		var baseUrl = request != null
-			? $"{request.Scheme}://{request.Host}{request.PathBase}"
-			: _globalAppSettings.GetSnapshot().GetActualServerUrl();
-
-		return baseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
+		var request = _httpContextAccessor.HttpContext!.Request;
+		return $"{request.Scheme}://{request.Host}{request.PathBase}{path}";
 	}
 }
