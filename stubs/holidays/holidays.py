@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the holiday web API (a public-holiday API in the form of date.nager.at) that
+"""Stand-in for the holiday web API that
 WorkFreeDaysHttpClient calls; the server finds it through the setting "workFreeDays.apiUrl".
 
     python3 stubs/holidays/holidays.py [--port 18190]

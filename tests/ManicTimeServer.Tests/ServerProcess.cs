@@ -29,7 +29,7 @@ public sealed class ServerProcess : IAsyncDisposable
 
 		SettingsFile = Path.Combine(Folder, "ManicTimeServerSettings.json");
 		File.WriteAllText(SettingsFile, settings.ToString());
-		Client = new HttpClient { BaseAddress = new Uri($"http://localhost:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
+		Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
 	}
 
 	public string Folder { get; }
@@ -104,6 +104,12 @@ public sealed class ServerProcess : IAsyncDisposable
 		await _process.WaitForExitAsync(timeout.Token);
 		_process.WaitForExit();
 		return _process.ExitCode;
+	}
+
+	/// <summary>A client that keeps cookies, as the web UI's browser does.</summary>
+	public HttpClient CreateBrowser()
+	{
+		return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = Client.BaseAddress, Timeout = Client.Timeout };
 	}
 
 	public async Task<HttpResponseMessage> RequestTokenAsync(string username, string password)
@@ -212,7 +218,7 @@ public sealed class ServerProcess : IAsyncDisposable
 		}
 	}
 
-	private static int GetFreePort()
+	public static int GetFreePort()
 	{
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();

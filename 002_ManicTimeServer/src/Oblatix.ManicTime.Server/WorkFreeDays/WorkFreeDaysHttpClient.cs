@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Profiling;
 namespace Oblatix.ManicTime.Server.WorkFreeDays;
 
 /// <summary>
-/// The holiday web API at the setting "workFreeDays.apiUrl" (a public-holiday API in the form of date.nager.at):
+/// The holiday web API at the setting "workFreeDays.apiUrl":
 /// <c>GET {apiUrl}/api/v3/AvailableCountries</c> gives [{ "countryCode", "name" }],
 /// <c>GET {apiUrl}/api/v3/PublicHolidays/{year}/{countryCode}</c> gives [{ "date": "yyyy-MM-dd", "localName", "name" }].
 /// </summary>
