@@ -1,10 +1,16 @@
+using Oblatix.ManicTime.Server.Settings;
+
 namespace Oblatix.ManicTime.Server.Modes;
 
 public class ModeManager
 {
-	/// <summary>
-	/// Licence keys are verified by the maker's licence service, which this server does not reach, so no key is
-	/// taken as verified and the server runs as it does without a licence.
-	/// </summary>
-	public Mode Mode => Mode.NoLicense;
+	private ILicenseReader? _licenseReader;
+
+	/// <summary>The mode of the licence the server holds now, read and verified on every call; no licence until the container is built.</summary>
+	public Mode Mode => _licenseReader?.GetLicense() is { } license ? new Mode(license) : Mode.NoLicense;
+
+	internal void Initialize(ILicenseReader licenseReader)
+	{
+		_licenseReader = licenseReader;
+	}
 }
