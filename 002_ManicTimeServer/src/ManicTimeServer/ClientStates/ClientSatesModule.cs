@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.ClientStates
 {
-    using Autofac;
+    using global::Autofac;
     
     
     public class ClientStatesModule : Module

@@ -6,12 +6,12 @@ internal class StringEncryptionService : IStringEncryptionService
 {
     public string E(string value)
     {
-        return EncryptHelper.Encrypt(value);
+        return Security.Crypter.Encrypt(value);
     }
 
     public string D(string value)
     {
-        return EncryptHelper.Decrypt(value);
+        return Security.Crypter.Decrypt(value);
     }
 
     public string DOrNull(string value)
