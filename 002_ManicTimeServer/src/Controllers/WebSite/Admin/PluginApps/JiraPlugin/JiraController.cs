@@ -20,10 +20,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
         private readonly JiraAuthentication _authentication;
         private readonly JiraDataProvider _jiraDataProvider;
         private readonly ILogger<JiraController> _logger;
-        private readonly AppSettings.GlobalAppSettings _globalAppSettings;
+        private readonly Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings _globalAppSettings;
         private readonly RequestStore _requestStore;
 
-        public JiraController(AppSettings.GlobalAppSettings globalAppSettings, JiraAuthentication authentication, RequestStore requestStore, JiraDataProvider jiraDataProvider, ILogger<JiraController> logger)
+        public JiraController(Oblatix.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings, JiraAuthentication authentication, RequestStore requestStore, JiraDataProvider jiraDataProvider, ILogger<JiraController> logger)
         {
             _globalAppSettings = globalAppSettings;
             _authentication = authentication;
@@ -146,7 +146,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
             }
             else
             {
-                settings.IssueStatuses = issuesDto.ToArray();
+                settings.IssueStatuses = issuesDto.ToList();
             }
 
             if (settings.Projects != null)
@@ -155,7 +155,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
             }
             else
             {
-                settings.Projects = projectsDto;
+                settings.Projects = projectsDto.ToList();
             }
 
             return settings;

@@ -19,6 +19,9 @@ public static class JiraAppSettingsExtensions
 	public static JiraCredentials? GetJiraCredentials(this IGlobalAppSettingsSnapshot snapshot) =>
 		snapshot.Get<JiraCredentials?>(CredentialsKey);
 
+	public static void SetJiraCredentials(this IGlobalAppSettingsUpdater updater, JiraCredentials value) =>
+		updater.Update(CredentialsKey, value);
+
 	/// <summary>Removes the Jira settings and credentials.</summary>
 	public static void DeleteJira(this IGlobalAppSettingsUpdater updater) =>
 		updater.Delete(JiraKey);

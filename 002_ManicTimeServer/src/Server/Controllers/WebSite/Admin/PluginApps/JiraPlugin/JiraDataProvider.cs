@@ -57,7 +57,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
                 queryClauses.Add(statusesQueryPart);
             }
 
-            if (issuesAssignedOption == IssuesAssignedOptions.OnlyMine) {
+            if (issuesAssignedOption == IssuesAssignedOptions.Assigned) {
                 var assigneeQueryPart = "assignee = '" + EscapeJqlValue(username) + "'";
                 queryClauses.Add(assigneeQueryPart);
             }

@@ -3,4 +3,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 /// <summary>The Jira projects and issue statuses chosen for the Jira plug-in.</summary>
 public class JiraSettingsDto
 {
+	public List<JiraProjectDto>? Projects { get; set; }
+
+	public List<JiraIssueStatusesDto>? IssueStatuses { get; set; }
 }
