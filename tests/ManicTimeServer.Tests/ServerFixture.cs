@@ -2,27 +2,39 @@ namespace ManicTimeServer.Tests;
 
 /// <summary>
 /// One server for the test classes that share it: its first administrator made with <c>addadmin</c>, then started,
-/// with the holiday web API stand-in (stubs/holidays) beside it.
+/// with the stand-ins of the outside servers it calls (stubs/) beside it.
 /// </summary>
 public sealed class ServerFixture : IAsyncLifetime
 {
 	public const string AdminName = "admin@example.com";
 	public const string AdminPassword = "Admin-Pass-123";
 
+	public const string LatestVersion = "2099.1.0";
+
 	private readonly SideProcess _holidays;
+	private readonly SideProcess _manicTimeWeb;
+	private readonly SideProcess _jira;
 	private readonly int _holidaysPort = ServerProcess.GetFreePort();
+	private readonly int _manicTimeWebPort = ServerProcess.GetFreePort();
 
 	public ServerFixture()
 	{
 		_holidays = new SideProcess("python3", RepositoryPath("stubs", "holidays", "holidays.py"), "--port", _holidaysPort.ToString());
+		_manicTimeWeb = new SideProcess("python3", RepositoryPath("stubs", "manictime-web", "manictime_web.py"), "--port", _manicTimeWebPort.ToString(), "--latest-version", LatestVersion);
+		_jira = new SideProcess("python3", RepositoryPath("stubs", "jira", "jira.py"), "--port", JiraPort.ToString(), "--client-id", "jira-client", "--client-secret", "jira-secret",
+			"--project", "ALPHA:Alpha", "--project", "BETA:Beta:nobrowse", "--status", "To Do", "--status", "Done");
 		Server = new ServerProcess(new
 		{
 			screenshots = new { enabled = true },
-			workFreeDays = new { apiUrl = $"http://127.0.0.1:{_holidaysPort}" }
+			workFreeDays = new { apiUrl = $"http://127.0.0.1:{_holidaysPort}" },
+			serviceUrls = new { latestVersionService = $"http://127.0.0.1:{_manicTimeWebPort}" },
+			jiraPlugin = new { authUrl = $"http://127.0.0.1:{JiraPort}", apiUrl = $"http://127.0.0.1:{JiraPort}", clientId = "jira-client", clientSecret = "jira-secret" }
 		});
 	}
 
 	public ServerProcess Server { get; }
+
+	public int JiraPort { get; } = ServerProcess.GetFreePort();
 
 	public async Task InitializeAsync()
 	{
@@ -32,14 +44,18 @@ public sealed class ServerFixture : IAsyncLifetime
 			throw new InvalidOperationException("addadmin failed: " + output);
 		}
 
+		await SideProcess.WaitForPortAsync(_manicTimeWebPort);
 		await Server.StartAsync();
 		await SideProcess.WaitForPortAsync(_holidaysPort);
+		await SideProcess.WaitForPortAsync(JiraPort);
 	}
 
 	public async Task DisposeAsync()
 	{
 		await Server.DisposeAsync();
 		_holidays.Dispose();
+		_manicTimeWeb.Dispose();
+		_jira.Dispose();
 	}
 
 	public static string RepositoryPath(params string[] parts)

@@ -29,7 +29,7 @@ public sealed class ServerProcess : IAsyncDisposable
 
 		SettingsFile = Path.Combine(Folder, "ManicTimeServerSettings.json");
 		File.WriteAllText(SettingsFile, settings.ToString());
-		Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
+		Client = new HttpClient(new HttpClientHandler { UseCookies = false, AllowAutoRedirect = false }) { BaseAddress = new Uri($"http://localhost:{Port}/"), Timeout = TimeSpan.FromSeconds(30) };
 	}
 
 	public string Folder { get; }
@@ -135,13 +135,17 @@ public sealed class ServerProcess : IAsyncDisposable
 	}
 
 	/// <summary>A desktop client's request: the v3 media type, and the client's environment in its headers.</summary>
-	public async Task<HttpResponseMessage> SendApiAsync(HttpMethod method, string path, string token, object? body = null, string environmentId = "env-1")
+	public async Task<HttpResponseMessage> SendApiAsync(HttpMethod method, string path, string token, object? body = null, string? environmentId = "env-1")
 	{
 		var request = new HttpRequestMessage(method, path);
 		request.Headers.Accept.ParseAdd(ApiMediaType);
-		request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
-		request.Headers.Add("ManicTime-Env-DeviceSystemName", "LAPTOP-" + environmentId);
-		request.Headers.Add("ManicTime-Env-OperatingSystemName", "Windows 11");
+		if (environmentId != null)
+		{
+			request.Headers.Add("ManicTime-Env-EnvironmentId", environmentId);
+			request.Headers.Add("ManicTime-Env-DeviceSystemName", "LAPTOP-" + environmentId);
+			request.Headers.Add("ManicTime-Env-OperatingSystemName", "Windows 11");
+		}
+
 		return await SendAsync(request, token, body, ApiMediaType);
 	}
 

@@ -1,0 +1,46 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+
+namespace ManicTimeServer.Tests;
+
+/// <summary>What desktop clients read and report besides timelines: client settings and client state.</summary>
+[Collection(ServerCollection.Name)]
+public class ClientApiTests
+{
+	private readonly ServerProcess _server;
+
+	public ClientApiTests(ServerFixture fixture)
+	{
+		_server = fixture.Server;
+	}
+
+	[Fact]
+	public async Task Client_settings_answer_not_modified_for_the_etag_they_gave()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+
+		using var settings = await _server.SendApiAsync(HttpMethod.Get, "api/clientSettings", token);
+		var again = new HttpRequestMessage(HttpMethod.Get, "api/clientSettings");
+		again.Headers.Accept.ParseAdd(ServerProcess.ApiMediaType);
+		again.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+		again.Headers.IfNoneMatch.Add(settings.Headers.ETag!);
+		using var notModified = await _server.Client.SendAsync(again);
+
+		Assert.Equal(HttpStatusCode.OK, settings.StatusCode);
+		Assert.NotNull(JObject.Parse(await settings.Content.ReadAsStringAsync())["server"]);
+		Assert.Equal(HttpStatusCode.NotModified, notModified.StatusCode);
+	}
+
+	[Fact]
+	public async Task Client_state_is_taken_from_a_client_that_names_its_environment_only()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+		var state = new { stopwatchState = new { tags = "Project A, Task 1", startTime = "2026-12-10T10:00:00+00:00" } };
+
+		using var saved = await _server.SendApiAsync(HttpMethod.Post, "api/clientState", token, state);
+		using var anonymousEnvironment = await _server.SendApiAsync(HttpMethod.Post, "api/clientState", token, state, environmentId: null);
+
+		Assert.Equal(HttpStatusCode.NoContent, saved.StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, anonymousEnvironment.StatusCode);
+	}
+}

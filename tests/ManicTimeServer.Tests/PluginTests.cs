@@ -1,0 +1,63 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+
+namespace ManicTimeServer.Tests;
+
+/// <summary>The outside services the server works with: the latest-version check and the Jira plug-in, against their stand-ins.</summary>
+[Collection(ServerCollection.Name)]
+public class PluginTests
+{
+	private readonly ServerFixture _fixture;
+	private readonly ServerProcess _server;
+
+	public PluginTests(ServerFixture fixture)
+	{
+		_fixture = fixture;
+		_server = fixture.Server;
+	}
+
+	[Fact]
+	public async Task A_newer_version_becomes_a_notification_that_is_marked_read()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+
+		var notification = (await ReadArrayAsync(await _server.SendAsync(HttpMethod.Get, "ui-api/notifications", token)))
+			.Single(a => ((string?)a["content"])!.Contains(ServerFixture.LatestVersion));
+		using var marked = await _server.SendAsync(HttpMethod.Post, "ui-api/notifications/markAsRead", token, new { notificationIds = new[] { (int)notification["id"]! } });
+		var read = (await ReadArrayAsync(await _server.SendAsync(HttpMethod.Get, "ui-api/notifications", token))).Single(a => (int?)a["id"] == (int?)notification["id"]);
+
+		Assert.True((bool?)notification["isNew"]);
+		Assert.Equal(HttpStatusCode.OK, marked.StatusCode);
+		Assert.False((bool?)read["isNew"]);
+	}
+
+	[Fact]
+	public async Task Jira_is_connected_by_its_authorisation_code_and_lists_the_sites_projects_and_statuses()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+		using var jira = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+		var callback = $"http://localhost:{_server.Port}/ui-api/jira/callback";
+
+		using var authorized = await jira.GetAsync($"http://127.0.0.1:{_fixture.JiraPort}/authorize?client_id=jira-client&redirect_uri={Uri.EscapeDataString(callback)}&state=s1");
+		using var connected = await _server.SendAsync(HttpMethod.Get, authorized.Headers.Location!.PathAndQuery.TrimStart('/'), token);
+		using var refused = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/callback?code=bogus", token);
+		var form = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/jira/settings", token)).Content.ReadAsStringAsync());
+
+		Assert.Equal(HttpStatusCode.Redirect, connected.StatusCode);
+		Assert.EndsWith("/myPlugins/jira/settings", connected.Headers.Location!.OriginalString);
+		Assert.Contains("/myPlugins/error/Jira", refused.Headers.Location!.OriginalString);
+		var labels = form.SelectTokens("$.fields[*].options[*].label").Select(a => (string)a!).ToArray();
+		Assert.Contains("Alpha", labels);
+		Assert.Contains("Beta", labels);
+		Assert.Contains("Done", labels);
+	}
+
+	private static async Task<JArray> ReadArrayAsync(HttpResponseMessage response)
+	{
+		using (response)
+		{
+			response.EnsureSuccessStatusCode();
+			return JArray.Parse(await response.Content.ReadAsStringAsync());
+		}
+	}
+}
