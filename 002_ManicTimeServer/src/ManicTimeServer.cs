@@ -314,5 +314,5 @@ namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.Work
 {
     public record ActivityTimeTimelineQuery(DateOnly From, DateOnly To, Func<Timeline, bool> Filter);
 
-    public record ActivityTimeTimeline(int OwnerId, string EnvironmentId, string SchemaName, DateTimeSeconds FirstActivityStartTime, DateTimeSeconds LastActivityEndTime, ActivityReport.ActivityTime[] ActivityTimes);
+    public record ActivityTimeTimeline(int OwnerId, string EnvironmentId, string SchemaName, DateTimeSeconds FirstActivityStartTime, DateTimeSeconds LastActivityEndTime, Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityTime[] ActivityTimes);
 }

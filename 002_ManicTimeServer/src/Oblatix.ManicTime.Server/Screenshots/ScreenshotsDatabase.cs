@@ -24,6 +24,14 @@ public class ScreenshotsDatabase : IDocumentDatabase
 			.SetComputedOwner(a => a.UserId));
 	}
 
+	public async Task<ScreenshotDocument[]> GetAllAsync(CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("ScreenshotsDatabase.GetAllAsync"))
+		{
+			return await _documentDatabase.GetAsync<ScreenshotDocument>(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
+		}
+	}
+
 	public async Task<ScreenshotDocument[]> GetByUserAsync(string userId, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("ScreenshotsDatabase.GetByUserAsync"))

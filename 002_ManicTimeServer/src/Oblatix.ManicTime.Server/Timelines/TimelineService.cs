@@ -215,6 +215,9 @@ public class TimelineService : ITimelineService
 							break;
 					}
 
+					var activityValues = DeserializeValues(activity.Values);
+					activity.StartTime = ActivityValues.GetTime(activityValues, ActivityValues.StartTime);
+					activity.EndTime = ActivityValues.GetTime(activityValues, ActivityValues.EndTime);
 					await db.UpdateAsync(activity, token: cancellationToken).ConfigureAwait(false);
 
 					changeId = changeId.Next();

@@ -53,6 +53,12 @@ public class TimelinesHandlerHelper
 		return new GetTimelinesResult(result, timelineEnvironments, users.ToDictionary(a => a.UserId));
 	}
 
+	/// <summary>The timelines the web UI shows the signed-in user: those it may see, as <see cref="GetTimelinesAsync"/> with access checked.</summary>
+	public Task<GetTimelinesResult> GetTimelinesForWebsiteAsync(string? timelineKey, bool ownedOnly, string? environmentId, string? schemaName, CancellationToken cancellationToken)
+	{
+		return GetTimelinesAsync(timelineKey, ownedOnly, environmentId, schemaName, true, cancellationToken);
+	}
+
 	/// <summary>
 	/// Whether the user may publish the timeline anew (delete it and create it again with the same key): its own timeline,
 	/// created at least "general.minRepublishTime" ago.

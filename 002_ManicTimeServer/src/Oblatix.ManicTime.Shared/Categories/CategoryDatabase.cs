@@ -41,4 +41,14 @@ public class CategoryDatabase : ICategoryDatabase
 			await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.GetTable<Category>().DeleteAsync(b => b.CategoryId == categoryId, cancellationToken), forceNonReadOnlyContext: true).ConfigureAwait(false);
 		}
 	}
+
+	public async Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken = default)
+	{
+		using (Profiler.Task("CategoryDatabase.GetCategoryGroupsAsync"))
+		{
+			return await Platform.Current.OnDatabaseContextAsync(a => a.DataConnectionAdapter.GetTable<CategoryGroup>()
+				.Where(b => b.CategoryName == categoryName)
+				.ToArrayAsync(cancellationToken)).ConfigureAwait(false);
+		}
+	}
 }

@@ -11,4 +11,7 @@ public interface ICategoryDatabase
 	Task UpdateCategoryAsync(Category category, CancellationToken cancellationToken = default);
 
 	Task DeleteCategoryAsync(int categoryId, CancellationToken cancellationToken = default);
+
+	/// <summary>The groups put in the category of that name.</summary>
+	Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken = default);
 }

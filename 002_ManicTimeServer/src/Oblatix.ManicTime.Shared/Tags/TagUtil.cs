@@ -19,4 +19,28 @@ public static class TagUtil
 	{
 		return !string.IsNullOrWhiteSpace(tag) && !tag.Contains(',');
 	}
+
+	/// <summary>The name tags are shown with: the tags that are not labels, separated by ", ".</summary>
+	public static string GetDisplayName(IEnumerable<string> tags)
+	{
+		return GetDisplayKey(tags.Where(a => !Labels.TagLabels.IsLabel(a)));
+	}
+
+	/// <summary>The tags as one tag combination, separated by ", ".</summary>
+	public static string GetDisplayKey(this IEnumerable<string> tags)
+	{
+		return string.Join(", ", tags.Select(a => a.Trim()).Where(a => a.Length > 0));
+	}
+
+	/// <summary>The labels (<see cref="Labels.TagLabels"/>) among the tags.</summary>
+	public static string[] GetLabels(IEnumerable<string> tags)
+	{
+		return tags.Where(Labels.TagLabels.IsLabel).Select(a => a.Trim()).ToArray();
+	}
+
+	/// <summary>The tag combination as it is shown: its tags without the labels, separated by ", ".</summary>
+	public static string GetTagCombinationDisplayName(string? tagCombination)
+	{
+		return GetDisplayName((tagCombination ?? "").GetAllSingleTagsInSingleCasingFromTagCombination());
+	}
 }

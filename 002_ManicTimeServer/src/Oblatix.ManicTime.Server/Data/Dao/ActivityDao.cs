@@ -27,4 +27,12 @@ public class ActivityDao
 
 	[Column]
 	public bool Deleted { get; set; }
+
+	/// <summary>The local time the entity starts at, its "StartTime" value (an activity's); read by date range for the reports.</summary>
+	[Column]
+	public DateTime? StartTime { get; set; }
+
+	/// <summary>The local time the entity ends at, its "EndTime" value.</summary>
+	[Column]
+	public DateTime? EndTime { get; set; }
 }

@@ -21,6 +21,12 @@ public static class ChangeLogSchemas
 		return All.FirstOrDefault(a => a.Type.Name == name);
 	}
 
+	/// <summary>The name a timeline type is shown with: "Tags" for "ManicTime/Tags"; null for a type the server does not keep.</summary>
+	public static string? GetDisplayName(string? name)
+	{
+		return Find(name)?.Type.Name.Split('/').Last();
+	}
+
 	private static TimelineSchema Create(string name)
 	{
 		return new TimelineSchema(new TimelineType(name));

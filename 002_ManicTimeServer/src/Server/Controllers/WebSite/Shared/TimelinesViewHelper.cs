@@ -11,13 +11,13 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared.EnvironmentDisplay;
 using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Categories;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.DeviceInformation;
-using Oblatix.ManicTime.Shared.Paths;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
@@ -68,7 +68,7 @@ public class TimelinesViewHelper
 
 	private async Task Init(TranslationCache cache)
 	{
-		_translation = await cache.GetTranslationAsync(cached: false).ConfigureAwait(continueOnCapturedContext: false);
+		_translation = await cache.GetTranslationAsync(false).ConfigureAwait(continueOnCapturedContext: false);
 	}
 
 	public async Task<UserDetailsViewModel[]> GetUserEnvironmentsAsync(string[] timelineSchemas, int? teamId, string[] userIds, bool userDefinedOrder, string serverDisplayName, bool asAnotherUser, CancellationToken cancellationToken)
@@ -195,7 +195,7 @@ public class TimelinesViewHelper
 		HashSet<string> observedTimelineKeys = userViewModels.SelectMany((UserDetailsViewModel a) => a.Environments).SelectMany((EnvironmentDetailsViewModel a) => a.Timelines).Select((TimelineDetailsViewModel a) => a.TimelineKey)
 			.ToHashSet();
 		HashSet<string> archivedTimelineKeysWithNoData = await (from a in GetArchivedTimelinesWithNoDataAsync(observedTimelineKeys, date, cancellationToken)
-			select a.TimelineKey).ToHashSetAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			select a.TimelineKey).ToHashSetAsync(cancellationToken: cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		return FilterOutArchivedUsersWithNoData(userViewModels, archivedTimelineKeysWithNoData);
 	}
 

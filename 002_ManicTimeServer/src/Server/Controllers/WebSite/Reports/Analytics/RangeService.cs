@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Administration.CustomWorkTimeSettings;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
-using Oblatix.ManicTime.Server.Reports.ReportQueries;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;

@@ -1,9 +1,0 @@
-using Oblatix.ManicTime.Shared.Time;
-
-namespace Oblatix.ManicTime.Shared.Reporting;
-
-public static class ActivityReport
-{
-	/// <summary>When an activity of a timeline ran.</summary>
-	public record ActivityTime(DateTimeSeconds StartTime, DateTimeSeconds EndTime);
-}

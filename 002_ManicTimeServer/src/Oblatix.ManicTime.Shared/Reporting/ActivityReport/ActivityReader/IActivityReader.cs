@@ -1,0 +1,8 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+
+/// <summary>Reads the activities of timelines by time range, with their groups and tag combinations.</summary>
+public interface IActivityReader
+{
+	/// <summary>The activities, by start time.</summary>
+	IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+
+/// <summary>A timeline a report reads, with its owner.</summary>
+public record CommonReportTimeline(string TimelineKey, string TimelinePublishKey, string SchemaName, string EnvironmentId, ServerUser Owner);

@@ -1,0 +1,9 @@
+using Oblatix.ManicTime.Server.Data.Dao;
+
+namespace Oblatix.ManicTime.Shared.Users;
+
+/// <summary>Values of <see cref="ServerUser.ActiveStatus"/> as the reports name them.</summary>
+public static class ActiveStatus
+{
+	public const int Archived = ActiveStatuses.Archived;
+}

@@ -1,0 +1,9 @@
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.ActiveTime;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
+
+/// <summary>The days one group (user, team, ...) was active on.</summary>
+public class ActiveDaysGroupViewModel
+{
+	public GetActiveTimeDay[] ActiveDays { get; init; } = Array.Empty<GetActiveTimeDay>();
+}
