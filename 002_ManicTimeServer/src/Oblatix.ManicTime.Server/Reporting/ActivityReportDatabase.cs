@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using LinqToDB;
 using LinqToDB.Async;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
@@ -9,8 +10,41 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 namespace Oblatix.ManicTime.Server.Reporting;
 
 /// <summary>The reports of the timelines, read from their change logs as they are now (<see cref="ActivityReportLoader"/>).</summary>
-public class ActivityReportDatabase : IActivityReportDatabase
+public class ActivityReportDatabase : IActivityReportDatabase, IEntityReportDatabase
 {
+	public IEntityReportDatabase EntityReportDatabase => this;
+
+	public async Task<TimelineActivityReport?> GetReportAsync(string publishKey, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("ActivityReportDatabase.GetReportAsync"))
+		{
+			return await Platform.Current.OnDatabaseContextAsync(async a =>
+			{
+				var db = a.DataConnectionAdapter;
+				var timeline = await db.Timelines.FirstOrDefaultAsync(b => b.PublishKey == publishKey, cancellationToken).ConfigureAwait(false);
+				if (timeline == null)
+				{
+					return null;
+				}
+
+				var (groups, groupLists) = await ActivityReportLoader.LoadGroupsAsync(db, timeline, cancellationToken).ConfigureAwait(false);
+				return new TimelineActivityReport(timeline.TimelineKey, timeline.PublishKey, groups, groupLists);
+			}).ConfigureAwait(false);
+		}
+	}
+
+	public async Task<ReportGroupList[]> GetGroupListsAsync(string publishKey, string[] keys, CancellationToken cancellationToken)
+	{
+		var report = await GetReportAsync(publishKey, cancellationToken).ConfigureAwait(false);
+		return report?.GroupLists.Values.Where(a => keys.Contains(a.Key, StringComparer.OrdinalIgnoreCase)).ToArray() ?? Array.Empty<ReportGroupList>();
+	}
+
+	public async Task<ReportGroup[]> GetGroupsAsync(string publishKey, int[] groupIds, CancellationToken cancellationToken)
+	{
+		var report = await GetReportAsync(publishKey, cancellationToken).ConfigureAwait(false);
+		return report?.Groups.Values.Where(a => groupIds.Contains(a.GroupId)).ToArray() ?? Array.Empty<ReportGroup>();
+	}
+
 	public async IAsyncEnumerable<TimelineActivitySummary> GetTimelineActivitySummaries(string[] timelinePublishKeys, [EnumeratorCancellation] CancellationToken cancellationToken)
 	{
 		TimelineActivitySummary[] summaries;

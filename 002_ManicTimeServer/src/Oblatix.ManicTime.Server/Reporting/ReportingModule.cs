@@ -1,5 +1,10 @@
 using Autofac;
+using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.TimelineEntities;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 
 namespace Oblatix.ManicTime.Server.Reporting;
@@ -10,5 +15,10 @@ public class ReportingModule : Module
 	{
 		builder.RegisterType<ActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
 		builder.RegisterType<ActivityReader>().As<IActivityReader>().SingleInstance();
+		builder.RegisterType<ReportService>().SingleInstance();
+		builder.RegisterType<ActivityService>().SingleInstance();
+		builder.RegisterType<TagService>().SingleInstance();
+		builder.RegisterType<UntaggedTimeReports>().SingleInstance();
+		builder.RegisterType<RecentTagsReport>().SingleInstance();
 	}
 }

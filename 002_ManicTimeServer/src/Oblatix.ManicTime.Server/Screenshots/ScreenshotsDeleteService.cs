@@ -1,3 +1,6 @@
+using System.Globalization;
+using Oblatix.ManicTime.Shared.Intervals;
+using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
@@ -10,10 +13,44 @@ namespace Oblatix.ManicTime.Server.Screenshots;
 public class ScreenshotsDeleteService
 {
 	private readonly ScreenshotStorageService _screenshotStorageService;
+	private readonly ScreenshotsDatabase _screenshotsDatabase;
 
-	public ScreenshotsDeleteService(ScreenshotStorageService screenshotStorageService)
+	public ScreenshotsDeleteService(ScreenshotStorageService screenshotStorageService, ScreenshotsDatabase screenshotsDatabase)
 	{
 		_screenshotStorageService = screenshotStorageService;
+		_screenshotsDatabase = screenshotsDatabase;
+	}
+
+	/// <summary>Deletes the user's screenshots of the environments taken (local time) within the selections.</summary>
+	public async Task MarkScreenshotsForDeletionByIntervalAsync(int userId, string[] environmentIds, Interval<DateTimeSeconds>[] selections)
+	{
+		using (Profiler.Task("ScreenshotsDeleteService.MarkScreenshotsForDeletionByIntervalAsync"))
+		{
+			var deleted = 0;
+			foreach (var environmentId in environmentIds)
+			{
+				var document = await _screenshotsDatabase.GetAsync(userId.ToString(), environmentId, CancellationToken.None).ConfigureAwait(false);
+				var folder = document == null ? null : _screenshotStorageService.GetStorageFolder(userId, document.StorageId);
+				if (folder == null || !Directory.Exists(folder))
+				{
+					continue;
+				}
+
+				foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).ToArray())
+				{
+					var parts = Path.GetFileNameWithoutExtension(file).Split('_');
+					if (parts.Length == 7
+						&& DateTime.TryParseExact(parts[0] + "_" + parts[1], "yyyy-MM-dd_HH-mm-ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var time)
+						&& selections.Any(a => time >= a.Start.Value && time < a.End.Value))
+					{
+						File.Delete(file);
+						deleted++;
+					}
+				}
+			}
+
+			ApplicationLog.WriteInfo($"{deleted} screenshots of user {userId} deleted ({ScreenshotDeleteReason.EntityChange}).");
+		}
 	}
 
 	/// <summary>Deletes the screenshots whose sequence is one of <paramref name="sequences"/> or is up to <paramref name="toSequence"/>, writing how many and why to the log.</summary>

@@ -58,4 +58,23 @@ public class ServerTagTimelineService
 				new SystemEnvironment(device.EnvironmentId, device.DeviceName, null), user.UserId, null, ChangeLogSchemas.Tag, properties, environment), cancellationToken).ConfigureAwait(false);
 		}
 	}
+
+	/// <summary>The user's server tag timeline, created when the user has none yet.</summary>
+	public async Task<Timeline> EnsureServerTagTimelineCreatedForUserAsync(ServerUser user, CancellationToken cancellationToken)
+	{
+		var timeline = await GetServerTagTimelineAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+		if (timeline != null)
+		{
+			return timeline;
+		}
+
+		try
+		{
+			return await CreateServerTagTimelineAsync(user, null, null, cancellationToken).ConfigureAwait(false);
+		}
+		catch (DBConcurrencyException)
+		{
+			return (await GetServerTagTimelineAsync(user.UserId, cancellationToken).ConfigureAwait(false))!;
+		}
+	}
 }

@@ -8,5 +8,6 @@ public class ServerTaggingModule : Module
 	{
 		builder.RegisterType<ServerTagTimelineService>().SingleInstance();
 		builder.RegisterType<ServerAutoTagTimelineService>().SingleInstance();
+		builder.RegisterType<Validation.ApprovedTagsService>().InstancePerLifetimeScope();
 	}
 }

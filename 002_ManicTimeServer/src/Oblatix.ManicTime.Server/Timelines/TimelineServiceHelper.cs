@@ -64,4 +64,10 @@ public class TimelineServiceHelper
 		};
 		return (await GetAuthorizedTimelinesAsync(new[] { timeline }, operation, cancellationToken).ConfigureAwait(false)).Any();
 	}
+
+	/// <summary>Whether the signed-in user may do <paramref name="accessType"/> on a timeline of that owner and environment (device).</summary>
+	public Task<bool> HasAccessToTimelineAsync(int ownerId, string? deviceName, string? environmentId, TimelineAccessType accessType, CancellationToken cancellationToken)
+	{
+		return HasAccessToTimelineAsync(new Timeline("", ownerId, environmentId!), null, accessType, cancellationToken);
+	}
 }

@@ -43,4 +43,28 @@ public static class TagUtil
 	{
 		return GetDisplayName((tagCombination ?? "").GetAllSingleTagsInSingleCasingFromTagCombination());
 	}
+
+	/// <summary>The tag combination a user typed as it is kept: its tags trimmed, each once, separated by ", ".</summary>
+	public static string GetTagCombinationDisplayKeyFromName(string? name)
+	{
+		return (name ?? "").GetAllSingleTagsInSingleCasingFromTagCombination().GetDisplayKey();
+	}
+
+	/// <summary>The tags that are not labels.</summary>
+	public static string[] GetDisplayNameWithoutLabels(this string[] tags)
+	{
+		return tags.Where(a => !Labels.TagLabels.IsLabel(a)).ToArray();
+	}
+
+	/// <summary>
+	/// The colour of a tag combination, hex digits without '#': its own, else that of its first tag that has one and
+	/// does not skip it, else grey.
+	/// </summary>
+	public static string GetColor<T>(string? groupListColor, IEnumerable<T> groups, Func<T, string?> getColor, Func<T, bool> getSkipColor)
+	{
+		return (!string.IsNullOrEmpty(groupListColor) ? groupListColor : groups.Where(a => !getSkipColor(a)).Select(getColor).FirstOrDefault(a => !string.IsNullOrEmpty(a)))?.TrimStart('#')
+			?? DefaultColor;
+	}
+
+	public const string DefaultColor = "808080";
 }

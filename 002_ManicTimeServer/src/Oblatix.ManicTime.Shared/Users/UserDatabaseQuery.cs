@@ -20,6 +20,11 @@ public record UserDatabaseQuery
 		return this with { UserIds = userIds };
 	}
 
+	public UserDatabaseQuery WithUserId(int userId)
+	{
+		return WithUserIds(userId);
+	}
+
 	public UserDatabaseQuery WithUserTypeAndKey(string userType, string userKey)
 	{
 		return this with { UserType = userType, UserKey = userKey };

@@ -5,4 +5,7 @@ public interface IActivityReader
 {
 	/// <summary>The activities, by start time.</summary>
 	IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
+
+	/// <summary>The activities at once, with the groups and tag combinations of their timelines.</summary>
+	Task<ActivitiesBatch> GetBatchAsync(GetActivitiesQuery query, CancellationToken cancellationToken);
 }

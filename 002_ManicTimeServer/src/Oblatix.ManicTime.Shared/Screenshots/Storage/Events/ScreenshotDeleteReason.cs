@@ -4,5 +4,8 @@ namespace Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
 public enum ScreenshotDeleteReason
 {
 	/// <summary>A client asked for it through the API.</summary>
-	ApiCommand
+	ApiCommand,
+
+	/// <summary>The activities of the time they were taken in were deleted.</summary>
+	EntityChange
 }

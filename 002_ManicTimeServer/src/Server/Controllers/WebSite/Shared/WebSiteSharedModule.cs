@@ -8,5 +8,6 @@ public class WebSiteSharedModule : Module
 	protected override void Load(ContainerBuilder builder)
 	{
 		builder.RegisterType<TimelinesViewHelper>().InstancePerLifetimeScope();
+		builder.RegisterType<Reports.Personal.DayView.TagEditingUserHelper>().InstancePerLifetimeScope();
 	}
 }

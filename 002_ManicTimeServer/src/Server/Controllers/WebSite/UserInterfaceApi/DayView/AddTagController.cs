@@ -55,7 +55,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.DayView
             if (serverTagTimeline == null)
                 return null;
 
-            int? serverChangeId = serverTagTimeline.GetLastChangeId()?.Sequence;
+            var serverChangeId = serverTagTimeline.GetLastChangeId();
             if (serverChangeId != null)
             {
                 await _reportService.WaitForReportAsync(

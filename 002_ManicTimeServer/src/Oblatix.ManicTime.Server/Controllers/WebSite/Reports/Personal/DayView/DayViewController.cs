@@ -406,7 +406,7 @@ public class DayViewController : Controller
 
         var reports = timelines
             .Where(a => a.GetLastChangeId() != null)
-            .Select(a => _reportService.WaitForReportAsync("Activity", a.PublishKey, a.GetLastChangeId().Sequence,
+            .Select(a => _reportService.WaitForReportAsync("Activity", a.PublishKey, a.GetLastChangeId().Value,
                 TimeSpan.FromSeconds(5), cancellationToken
             ))
             .ToArray();
