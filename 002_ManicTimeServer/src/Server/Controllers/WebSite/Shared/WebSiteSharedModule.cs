@@ -8,6 +8,7 @@ public class WebSiteSharedModule : Module
 	protected override void Load(ContainerBuilder builder)
 	{
 		builder.RegisterType<TimelinesViewHelper>().InstancePerLifetimeScope();
+		builder.RegisterType<ErrorHelper>().InstancePerLifetimeScope();
 		builder.RegisterType<Reports.Personal.DayView.TagEditingUserHelper>().InstancePerLifetimeScope();
 	}
 }
