@@ -8,10 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ClientSettings;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
-using Oblatix.ManicTime.Server.Controllers.Api.Cli;
-using Oblatix.ManicTime.Server.Helpers;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.TagLabels;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -20,13 +17,10 @@ using Newtonsoft.Json.Serialization;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DataExport;
-using Oblatix.ManicTime.Shared.DotNetCore.Json.Serialization;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
 using Oblatix.ManicTime.Server.Users;
-using Oblatix.ManicTime.Shared.Agent;
-using Oblatix.ManicTime.Shared.Commands;
 using Oblatix.ManicTime.Shared.Json;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.Tags.Labels;
@@ -253,7 +247,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.ClientSett
 						.GetClientSettings()
 						.DeserializeProfile(clientSettingsViewModel.Guid);
 
-					settings.mix(false);
+					settings.EnsureApplicable(false);
 
 					return settings;
 				});
@@ -717,7 +711,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.ClientSett
 					serverSettings.AllowSyncPause = clientSettingsViewModel.AllowSyncPause;
 				}
 
-				jsonSettings.mix();
+				jsonSettings.EnsureApplicable();
 				
 				jsonSettings._override = "forbid";
 			

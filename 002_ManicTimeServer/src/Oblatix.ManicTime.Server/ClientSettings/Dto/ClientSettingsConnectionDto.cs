@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+/// <summary>The "connection" section of client settings.</summary>
+public class ClientSettingsConnectionDto
+{
+	public ClientSettingsConnectionProxyDto? Proxy { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
+
+/// <summary>The "stopwatch" section of client settings.</summary>
+public class ClientSettingsStopwatchDto
+{
+	public bool? StopOnAppExit { get; set; }
+}
