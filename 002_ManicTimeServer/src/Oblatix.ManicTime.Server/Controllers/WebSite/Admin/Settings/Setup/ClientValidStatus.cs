@@ -4,6 +4,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
     {
         Success = 0,
         Invalid = 1,
-        UserNotActive = 2
+        UserNotActive = 2,
+        InvalidCredentials = 3
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Webserver.Auth;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Http;
 using Oblatix.ManicTime.Shared.Logging;
@@ -38,7 +37,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
 
             var content = GlobalAppSettingsExtensions.GetDeploymentContent(_globalAppSettings.GetSnapshot());
-            content.EnsureApplicable(true);
+            content?.EnsureApplicable(true);
 
             return content;
         }
@@ -90,7 +89,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 if (!updateClientPassword)
                 {
                     var deploymentFile = globalAppSettings.GetDeploymentContent();
-                    deploymentFile.EnsureApplicable(false);
+                    deploymentFile?.EnsureApplicable(false);
 
                     clientPassword = deploymentFile?.Server?.Password;
                 }
@@ -143,7 +142,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                             else
                             {
                                 var oldDeploymentFile = globalAppSettings.GetDeploymentContent();
-                                oldDeploymentFile.EnsureApplicable(false);
+                                oldDeploymentFile?.EnsureApplicable(false);
                                 server.Password = oldDeploymentFile?.Server?.Password;
                             }
                         }

@@ -389,7 +389,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
             if (!updatePassword)
             {
-                if (!string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
+                if (string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
                 {
                     newDeploymentFile.Database.Password = deploymentFile?.Database?.Password;
                 }
