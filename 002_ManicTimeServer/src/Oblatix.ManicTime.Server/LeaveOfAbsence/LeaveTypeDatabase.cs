@@ -18,6 +18,32 @@ public class LeaveTypeDatabase : IDocumentDatabase
 		_tenantAccessor = tenantAccessor;
 	}
 
+	/// <summary>The leave types of the current tenant (all of them when the tenant is everybody).</summary>
+	public async Task<LeaveType[]> GetAllAsync(CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("LeaveTypeDatabase.GetAllAsync"))
+		{
+			var tenant = _tenantAccessor.Tenant?.UserId;
+			var leaveTypes = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+			return leaveTypes
+				.Where(a => tenant == null || a.UserId == tenant)
+				.OrderBy(a => a.Id)
+				.Select(a => a.CreateLeaveType())
+				.ToArray();
+		}
+	}
+
+	/// <summary>The leave type with the id; null when there is none (or it is another tenant's).</summary>
+	public async Task<LeaveType?> GetAsync(int id, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("LeaveTypeDatabase.GetAsync"))
+		{
+			var tenant = _tenantAccessor.Tenant?.UserId;
+			var dto = await _documentDatabase.GetSingleAsync(id, cancellationToken).ConfigureAwait(false);
+			return dto == null || (tenant != null && dto.UserId != tenant) ? null : dto.CreateLeaveType();
+		}
+	}
+
 	/// <summary>Deletes the leave types of the current tenant (all of them when the tenant is everybody).</summary>
 	public async Task DeleteAllForTenantAsync(CancellationToken cancellationToken)
 	{

@@ -7,7 +7,13 @@ public class LeaveTypeDto
 
 	public int UserId { get; set; }
 
+	public string Name { get; set; } = "";
+
+	public string Color { get; set; } = "";
+
 	public string? Timestamp { get; set; }
 
 	public DateTime UpdatedUtcTime { get; set; }
+
+	public LeaveType CreateLeaveType() => new(Id, Name, Color);
 }

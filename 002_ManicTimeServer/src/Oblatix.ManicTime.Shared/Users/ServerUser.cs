@@ -26,22 +26,22 @@ public record ServerUser
 	public string DisplayName { get; init; } = "";
 
 	/// <summary>The password hash (<see cref="Server.Security.PasswordHasher"/>) of a ManicTime user.</summary>
-	[Column]
+	[Column, Newtonsoft.Json.JsonIgnore]
 	public string? Password { get; init; }
 
 	/// <summary>The secret the desktop-client access tokens of this user are signed with; a new one invalidates them.</summary>
-	[Column]
+	[Column, Newtonsoft.Json.JsonIgnore]
 	public string? Token { get; init; }
 
 	/// <summary>The secret the sign-in cookies of this user carry; a new one signs the user out everywhere.</summary>
-	[Column]
+	[Column, Newtonsoft.Json.JsonIgnore]
 	public string? CookieSecret { get; init; }
 
 	/// <summary>While set, the user can't sign in; it sets its password with the secret this holds encrypted (Server.Users.LockSecretProtector).</summary>
-	[Column]
+	[Column, Newtonsoft.Json.JsonIgnore]
 	public string? LockSecret { get; init; }
 
-	[Column]
+	[Column, Newtonsoft.Json.JsonIgnore]
 	public string? PasswordResetSecret { get; init; }
 
 	[Column]

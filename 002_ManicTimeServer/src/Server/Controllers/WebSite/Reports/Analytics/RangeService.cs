@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Administration.CustomWorkTimeSettings;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
-using Oblatix.ManicTime.Server.Reports.ReportQueries;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared;
@@ -69,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics
             return dates.Select(a => a.StartDateTime()).ToArray();
         }
 
-        public DateTime[] GetWorkDays(Date fromDate, Date toDate, bool tillToday)
+        public DateTime[] GetWorkDays(Date fromDate, Date toDate, bool tillToday = false)
         {
             if (fromDate > toDate)
             {

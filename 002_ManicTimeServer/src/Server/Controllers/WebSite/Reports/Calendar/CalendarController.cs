@@ -72,7 +72,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Calendar
         .Where(a => a.User.UserId == _requestStore.User.UserId)
         .OrderByDescending(a => a.Archived)
         .ThenBy(a => a.Position ?? int.MaxValue)
-        .ThenBy(a => a.User.Name)
+        .ThenBy(a => a.User.DisplayName)
         .Select(a => new CalendarUserViewModel(a.User.UserId, a.User.DisplayName, a.User.Username, pinnedUserIds?.Contains(a.User.UserId) ?? false))
         .ToArray();
 
@@ -195,7 +195,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Calendar
 
     private static CalendarDateInfo[] CreateWithFromAndTo(RangeService rangeService, WorkFreeDay[] workFreeDays, Date from, Date to)
     {
-      var days = rangeService.GetAllDays(from, to, cutTimeZone: false);
+      var days = rangeService.GetAllDays(from, to, tillToday: false);
       return days
         .Select(a => new CalendarDateInfo(a, workFreeDays.FirstOrDefault(c => c.Date == DateOnly.FromDateTime(a)), IsWeekend: rangeService.IsWeekend(a)))
         .ToArray();

@@ -168,13 +168,4 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
 			};
 		}
 	}
-
-	public class AttendanceUserViewModel
-	{
-		public string DisplayName { get; set; }
-		public AttendanceStatus AttendanceStatus { get; set; }
-
-		public bool IsOverLimit { get; set; }
-		public bool IsUnderLimit { get; set; }
-	}
 }

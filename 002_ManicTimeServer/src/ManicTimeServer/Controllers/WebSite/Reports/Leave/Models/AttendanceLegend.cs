@@ -1,10 +1,8 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave.Models;
 
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
-using Oblatix.ManicTime.Server.Datastore.Models;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Server.Leave.Model;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 
 public class AttendanceLegend

@@ -1,7 +1,6 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Leave.Models;
 
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
-using Oblatix.ManicTime.Server.Datastore.Models;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Helpers;
 using System;

@@ -1,0 +1,22 @@
+using System.Globalization;
+
+namespace Oblatix.ManicTime.Shared;
+
+/// <summary>Days as <see cref="Date"/>.</summary>
+public static class DateExtensions
+{
+	public static Date ToDate(this DateOnly date) => new(date);
+
+	/// <summary>The day a "yyyy-MM-dd" text (or a date and time) names.</summary>
+	public static Date ToDate(this string date)
+	{
+		return DateOnly.TryParseExact(date, Date.Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var value)
+			? new Date(value)
+			: new Date(DateTime.Parse(date, CultureInfo.InvariantCulture));
+	}
+
+	public static Date ToDate(this DateTime dateTime) => new(dateTime);
+
+	/// <summary>Midnight at the start of the day.</summary>
+	public static DateTime ToDateTime(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
+}

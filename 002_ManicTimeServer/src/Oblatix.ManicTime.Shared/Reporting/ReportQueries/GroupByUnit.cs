@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+
+/// <summary>What the reports put in one row (group).</summary>
+public enum GroupByUnit
+{
+	Team
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
+
+/// <summary>The active days of each group (user, team, ...) between two days.</summary>
+public class ActiveDaysResult
+{
+	public ActiveDaysGroupViewModel[] Groups { get; init; } = Array.Empty<ActiveDaysGroupViewModel>();
+}
