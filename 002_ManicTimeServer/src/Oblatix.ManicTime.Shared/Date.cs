@@ -39,6 +39,10 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	/// <summary>Monday to Friday.</summary>
 	public bool IsWeekDay => DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday);
 
+	public static Date Max(Date a, Date b) => a >= b ? a : b;
+
+	public static Date Min(Date a, Date b) => a <= b ? a : b;
+
 	public Date AddDays(int days) => new(_value.AddDays(days));
 
 	/// <summary>Every day from this one to <paramref name="toDate"/>, both included.</summary>

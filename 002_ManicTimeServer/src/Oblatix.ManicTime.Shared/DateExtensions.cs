@@ -16,4 +16,7 @@ public static class DateExtensions
 	}
 
 	public static Date ToDate(this DateTime dateTime) => new(dateTime);
+
+	/// <summary>Midnight at the start of the day.</summary>
+	public static DateTime ToDateTime(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
 }

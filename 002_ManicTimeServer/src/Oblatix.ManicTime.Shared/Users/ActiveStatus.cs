@@ -6,4 +6,7 @@ namespace Oblatix.ManicTime.Shared.Users;
 public static class ActiveStatus
 {
 	public const int Archived = ActiveStatuses.Archived;
+
+	/// <summary>Archived: kept for its data but no longer active.</summary>
+	public const int NotActive = ActiveStatuses.Archived;
 }

@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics
             return dates.Select(a => a.StartDateTime()).ToArray();
         }
 
-        public DateTime[] GetWorkDays(Date fromDate, Date toDate, bool tillToday)
+        public DateTime[] GetWorkDays(Date fromDate, Date toDate, bool tillToday = false)
         {
             if (fromDate > toDate)
             {
