@@ -12,5 +12,6 @@ public class ScreenshotsModule : Module
 		builder.RegisterType<ScreenshotStorageService>().SingleInstance();
 		builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
 		builder.RegisterType<ScreenshotsDeleteService>().SingleInstance();
+		builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
 	}
 }
