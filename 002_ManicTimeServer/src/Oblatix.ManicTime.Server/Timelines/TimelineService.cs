@@ -78,6 +78,7 @@ public class TimelineService : ITimelineService
 					Name = createTimeline.Name,
 					SchemaName = createTimeline.Schema.Type.Name,
 					Properties = SerializeProperties(createTimeline.Properties ?? Array.Empty<TimelineProperty>()),
+					Source = createTimeline.Source == null ? null : JsonConvert.SerializeObject(createTimeline.Source, JsonSettings.Default),
 					Timestamp = ((RandomSequence?)null).Next().Value,
 					CreatedUtcTime = Clock.DateTimeUtcNow()
 				}, token: cancellationToken).ConfigureAwait(false);
@@ -293,6 +294,7 @@ public class TimelineService : ITimelineService
 			Name = dao.Name,
 			Schema = ChangeLogSchemas.Find(dao.SchemaName) ?? new TimelineSchema(new TimelineType(dao.SchemaName)),
 			Properties = DeserializeProperties(dao.Properties),
+			Source = dao.Source == null ? null : JsonConvert.DeserializeObject<TimelineSource>(dao.Source, JsonSettings.Default),
 			Timestamp = new RandomSequence(dao.Timestamp),
 			CreatedUtcTime = DateTime.SpecifyKind(dao.CreatedUtcTime, DateTimeKind.Utc),
 			LastChangeId = row.LastChangeId == null ? null : new RandomSequence(row.LastChangeId.Value)

@@ -24,7 +24,7 @@ public class TranslationCache
 		_globalAppSettings = globalAppSettings;
 	}
 
-	public async Task<Translation> GetTranslationAsync(bool includeInvoiceTranslations, CancellationToken cancellationToken = default)
+	public async Task<Translation> GetTranslationAsync(bool includeInvoiceTranslations = false, CancellationToken cancellationToken = default)
 	{
 		using (Profiler.Task("TranslationCache.GetTranslationAsync"))
 		{

@@ -18,6 +18,9 @@ public record Timeline(string TimelineKey, int OwnerId, string EnvironmentId)
 
 	public TimelineProperty[] Properties { get; init; } = Array.Empty<TimelineProperty>();
 
+	/// <summary>Where the activities of an external timeline come from; null for one with a change log.</summary>
+	public TimelineSource? Source { get; init; }
+
 	public RandomSequence Timestamp { get; init; } = null!;
 
 	public DateTime CreatedUtcTime { get; init; }

@@ -31,6 +31,10 @@ public class TimelineDao
 	[Column]
 	public string? Properties { get; set; }
 
+	/// <summary>The <see cref="Shared.Timelines.TimelineSource"/> of an external timeline as JSON; null for one with a change log.</summary>
+	[Column]
+	public string? Source { get; set; }
+
 	/// <summary>The <see cref="Shared.RandomSequence"/> value that is new with every update of the timeline.</summary>
 	[Column]
 	public long Timestamp { get; set; }

@@ -261,7 +261,7 @@ public class SettingsService
       if (timelineKey != null)
       {
         await _timelineService.DeleteTimelineAsync(timelineKey,
-            "Admin removed Google Calendar plugin",
+            "Admin removed Office 365 calendar plugin",
             null)
           .ConfigureAwait(false);
 

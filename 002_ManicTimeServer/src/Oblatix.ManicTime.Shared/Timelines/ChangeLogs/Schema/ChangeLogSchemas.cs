@@ -13,6 +13,9 @@ public static class ChangeLogSchemas
 	public static readonly TimelineSchema Location = Create("ManicTime/Locations");
 	public static readonly TimelineSchema PhoneCall = Create("ManicTime/PhoneCalls");
 
+	/// <summary>Groups of activities; the base of external timelines such as a calendar (not one clients publish).</summary>
+	public static readonly TimelineSchema Group = Create("ManicTime/Groups");
+
 	public static readonly TimelineSchema[] All = { Tag, AutoTag, ComputerUsage, Application, Document, Location, PhoneCall };
 
 	/// <summary>The schema of that type name; null for one the server does not keep.</summary>
