@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.Invoicing.Invoices;

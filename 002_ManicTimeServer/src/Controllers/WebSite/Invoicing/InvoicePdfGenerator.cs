@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -96,7 +97,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 			using MemoryStream stream = new();
 			PdfReader reader = new(pdfBytes);
 			PdfStamper pdfStamper = new(reader, stream);
-			Hashtable info = reader.Info;
+			var info = reader.Info;
 			info["Title"] = "ManicTime Invoice";
 			info["Author"] = "ManicTime";
 			info["Subject"] = "ManicTime Invoice";
