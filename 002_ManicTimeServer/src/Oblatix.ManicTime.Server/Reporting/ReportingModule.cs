@@ -1,4 +1,6 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
@@ -20,5 +22,8 @@ public class ReportingModule : Module
 		builder.RegisterType<TagService>().SingleInstance();
 		builder.RegisterType<UntaggedTimeReports>().SingleInstance();
 		builder.RegisterType<RecentTagsReport>().SingleInstance();
+		builder.RegisterType<WorkSettingsParametersReader>().InstancePerLifetimeScope();
+		builder.RegisterType<DayWorkSummaryReader>().InstancePerLifetimeScope();
+		builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
 	}
 }

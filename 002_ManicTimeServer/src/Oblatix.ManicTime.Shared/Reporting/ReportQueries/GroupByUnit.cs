@@ -3,5 +3,8 @@ namespace Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 /// <summary>What the reports put in one row (group).</summary>
 public enum GroupByUnit
 {
-	Team
+	Team,
+	Person,
+	PersonDevice,
+	Global
 }

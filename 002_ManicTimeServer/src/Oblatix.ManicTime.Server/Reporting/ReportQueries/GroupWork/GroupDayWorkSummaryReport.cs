@@ -53,7 +53,7 @@ namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork
             var appSettingsSnapshot = _appSettings.GetSnapshot();
 
             var dayStartShift = appSettingsSnapshot.GetDayStartShift();
-            var workTimeEqualsActiveTime = appSettingsSnapshot.GetWorkTimeActiveTime().Source != default(WorkTimeActiveTimeSource);
+            var workTimeEqualsActiveTime = appSettingsSnapshot.GetWorkTimeActiveTime().Source != Settings.ActiveTimeSource.AverageStartEndTime;
 
             Func<DayWorkSummary, bool> dayOfWeekFilter = query.DaysOfWeek == null
                 ? _ => true
