@@ -20,6 +20,9 @@ public readonly record struct TimeOnlySeconds : IComparable<TimeOnlySeconds>
 
 	public static explicit operator TimeOnlySeconds(TimeOnly value) => new((long)value.ToTimeSpan().TotalSeconds);
 
+	/// <summary>The time since midnight.</summary>
+	public TimeSpanSeconds ToTimeSpanSeconds() => new(SecondsSinceMidnight);
+
 	public TimeSpan ToTimeSpan() => TimeSpan.FromSeconds(SecondsSinceMidnight);
 
 	public override string ToString() => TimeOnly.FromTimeSpan(ToTimeSpan()).ToString("HH:mm:ss");

@@ -39,4 +39,18 @@ public class AnalyticsService
 				.ToArray();
 		}
 	}
+
+	/// <summary>The days of the week of a report's filter, as their numbers separated by commas (0 Sunday to 6 Saturday); null (all days) when none is given.</summary>
+	public static DayOfWeek[]? ParseDaysOfWeek(string? daysOfWeek)
+	{
+		if (string.IsNullOrWhiteSpace(daysOfWeek))
+		{
+			return null;
+		}
+
+		return daysOfWeek.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+			.Select(a => (DayOfWeek)int.Parse(a))
+			.Distinct()
+			.ToArray();
+	}
 }
