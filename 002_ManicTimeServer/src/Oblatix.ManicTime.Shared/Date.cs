@@ -57,6 +57,9 @@ public readonly struct Date : IEquatable<Date>, IComparable<Date>
 	/// <summary>Midnight at the start of the day.</summary>
 	public DateTime StartDateTime() => _value.ToDateTime(TimeOnly.MinValue);
 
+	/// <summary>Midnight at the end of the day (the start of the next).</summary>
+	public DateTime EndDateTime() => StartDateTime().AddDays(1);
+
 	public DateOnly ToDateOnly() => _value;
 
 	public override string ToString() => _value.ToString(Format, CultureInfo.InvariantCulture);

@@ -16,5 +16,14 @@ namespace Oblatix.ManicTime.Server
                 action(item);
             }
         }
+
+        public static void Each<T>(this IEnumerable<T> items, System.Action<T, int> action)
+        {
+            var index = 0;
+            foreach (var item in items)
+            {
+                action(item, index++);
+            }
+        }
     }
 }

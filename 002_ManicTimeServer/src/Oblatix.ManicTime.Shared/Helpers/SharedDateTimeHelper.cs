@@ -7,4 +7,14 @@ public static class SharedDateTimeHelper
 	{
 		return new Date(dateTime);
 	}
+
+	/// <summary>How much of the time from <paramref name="start"/> to <paramref name="end"/> falls on the day of <paramref name="date"/>.</summary>
+	public static TimeSpan GetDateDuration(DateTime date, DateTime start, DateTime end)
+	{
+		var dayStart = date.Date;
+		var dayEnd = dayStart.AddDays(1);
+		var from = start > dayStart ? start : dayStart;
+		var to = end < dayEnd ? end : dayEnd;
+		return to > from ? to - from : TimeSpan.Zero;
+	}
 }

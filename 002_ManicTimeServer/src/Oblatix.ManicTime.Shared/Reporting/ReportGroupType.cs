@@ -10,5 +10,8 @@ public enum ReportGroupType : byte
 	/// <summary>Automatic tags (ManicTime/AutoTags): groups put in categories by rules.</summary>
 	Category = 4,
 
-	ComputerUsage = 5
+	ComputerUsage = 5,
+
+	/// <summary>The tag timelines, as a timesheet reads them.</summary>
+	TimeSheet = 6
 }

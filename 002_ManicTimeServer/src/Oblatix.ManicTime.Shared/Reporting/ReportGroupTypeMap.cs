@@ -11,7 +11,8 @@ public static class ReportGroupTypeMap
 		(ReportGroupType.Document, ChangeLogSchemas.Document.Type.Name),
 		(ReportGroupType.Tag, ChangeLogSchemas.Tag.Type.Name),
 		(ReportGroupType.Category, ChangeLogSchemas.AutoTag.Type.Name),
-		(ReportGroupType.ComputerUsage, ChangeLogSchemas.ComputerUsage.Type.Name)
+		(ReportGroupType.ComputerUsage, ChangeLogSchemas.ComputerUsage.Type.Name),
+		(ReportGroupType.TimeSheet, ChangeLogSchemas.Tag.Type.Name)
 	};
 
 	public static string GetSchemaName(ReportGroupType type)

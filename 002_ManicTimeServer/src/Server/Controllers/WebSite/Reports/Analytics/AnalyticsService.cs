@@ -1,6 +1,8 @@
+using System.Globalization;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -38,5 +40,37 @@ public class AnalyticsService
 				.Select(a => new CommonReportTimeline(a.TimelineKey, a.PublishKey, a.Schema.Type.Name, a.EnvironmentId, owners[a.OwnerId]))
 				.ToArray();
 		}
+	}
+
+	/// <summary>The timelines of the group type (<see cref="GetTimelinesAsync"/>) a report reads.</summary>
+	public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType groupType, int? teamId, string[]? userIds, CancellationToken cancellationToken, bool includeRecentTimelines = false)
+	{
+		using (Profiler.Task("AnalyticsService.CreateReportQueryAsync"))
+		{
+			// Reports read the stored change logs, which hold every published change at once: recent timelines are always included.
+			var schemaName = ReportGroupTypeMap.GetSchemaName(groupType);
+			var timelines = await GetTimelinesAsync(teamId, userIds, cancellationToken).ConfigureAwait(false);
+			return new CommonReportQuery(timelines.Where(a => a.SchemaName == schemaName).ToArray());
+		}
+	}
+
+	/// <summary>"1,2,5" (days of the week, Sunday 0) as days; null for none given.</summary>
+	public static DayOfWeek[]? ParseDaysOfWeek(string? daysOfWeek)
+	{
+		return string.IsNullOrWhiteSpace(daysOfWeek)
+			? null
+			: daysOfWeek.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(a => (DayOfWeek)int.Parse(a.Trim(), CultureInfo.InvariantCulture)).ToArray();
+	}
+
+	/// <summary>"8,17" (from hour, to hour) as [8, 17]; null for none given.</summary>
+	public static int[]? ParseHoursOfDayRange(string? hoursOfDay)
+	{
+		if (string.IsNullOrWhiteSpace(hoursOfDay))
+		{
+			return null;
+		}
+
+		var hours = hoursOfDay.Split(new[] { ',', '-' }, StringSplitOptions.RemoveEmptyEntries).Select(a => int.Parse(a.Trim(), CultureInfo.InvariantCulture)).ToArray();
+		return hours.Length == 2 ? hours : throw new FormatException($"'{hoursOfDay}' is not a range of hours.");
 	}
 }

@@ -144,7 +144,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
         [Authorize]
         [HttpGet]
         [Route("getSavedTimesheets")]
-        public async Task<Shared.Timesheets.Timesheet[]> GetSavedTimesheets(CancellationToken cancellationToken)
+        public async Task<Oblatix.ManicTime.Shared.Timesheets.Timesheet[]> GetSavedTimesheets(CancellationToken cancellationToken)
         {
             return await _timesheetDatabase.GetAllByOwnerIdAsync(_requestStore.User.UserId, cancellationToken);
         }
@@ -152,7 +152,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
         [Authorize]
         [HttpPost]
         [Route("saveTimesheet")]
-        public async Task<Shared.Timesheets.Timesheet> SaveTimesheet([FromBody] Shared.Timesheets.Timesheet timesheet)
+        public async Task<Oblatix.ManicTime.Shared.Timesheets.Timesheet> SaveTimesheet([FromBody] Oblatix.ManicTime.Shared.Timesheets.Timesheet timesheet)
         {
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, CancellationToken.None))
                 return null;
