@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Shared.TimeSheet;
 
 /// <summary>
 /// Builds a timesheet from activities: a row for each combination of values in the grouping columns, with the time
-/// (seconds) in each totals column; with two or more grouping columns, each group of the first column also gets a totals row before its rows.
+/// (seconds) in each totals column; with two or more grouping columns, each group of the first column with more than one row also gets a totals row before its rows.
 /// </summary>
 public class TimeSheetTreeBuilder
 {
@@ -118,6 +118,12 @@ public class TimeSheetTreeBuilder
 		var result = new List<TagNode>();
 		foreach (var group in rows.GroupBy(a => ValueKey(a.Values[0])))
 		{
+			if (group.Count() == 1)
+			{
+				result.Add(group.Single().Node);
+				continue;
+			}
+
 			var totals = new TagNode(new Dictionary<string, object> { [columns[0].Name] = group.First().Values[0] }, _columnGenerator.ColumnsCount, true);
 			foreach (var (_, node) in group)
 			{
