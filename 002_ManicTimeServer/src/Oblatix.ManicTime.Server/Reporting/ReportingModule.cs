@@ -1,6 +1,7 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 using Oblatix.ManicTime.Shared.Tagging;
@@ -20,5 +21,6 @@ public class ReportingModule : Module
 		builder.RegisterType<TagService>().SingleInstance();
 		builder.RegisterType<UntaggedTimeReports>().SingleInstance();
 		builder.RegisterType<RecentTagsReport>().SingleInstance();
+		builder.RegisterType<CommonReportingQueries>().SingleInstance();
 	}
 }

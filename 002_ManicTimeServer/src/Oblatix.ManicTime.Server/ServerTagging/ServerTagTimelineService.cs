@@ -35,6 +35,12 @@ public class ServerTagTimelineService
 		return Equals(timeline.Schema.Type, ChangeLogSchemas.Tag.Type) && timeline.EnvironmentId == deviceEnvironmentId;
 	}
 
+	/// <summary>Whether a timeline of the environment and type (schema name) is a tags timeline of the server environment <paramref name="deviceEnvironmentId"/>.</summary>
+	public bool IsServerTagTimeline(string environmentId, string schemaName, string deviceEnvironmentId)
+	{
+		return schemaName == ChangeLogSchemas.Tag.Type.Name && environmentId == deviceEnvironmentId;
+	}
+
 	/// <summary>The user's server tag timeline; null while it has none.</summary>
 	public async Task<Timeline?> GetServerTagTimelineAsync(int userId, CancellationToken cancellationToken)
 	{
