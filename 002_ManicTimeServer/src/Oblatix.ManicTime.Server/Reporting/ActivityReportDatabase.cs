@@ -48,6 +48,33 @@ public class ActivityReportDatabase : IActivityReportDatabase, IEntityReportData
 		return report?.Groups.Values.Where(a => groupIds.Contains(a.GroupId)).ToArray() ?? Array.Empty<ReportGroup>();
 	}
 
+	public async Task<ActivityReportCommonGroup[]> GetCommonGroupsAsync(ReportGroupType groupType, string[] keys, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("ActivityReportDatabase.GetCommonGroupsAsync"))
+		{
+			var schemaName = ReportGroupTypeMap.GetSchemaName(groupType);
+			var groups = await Platform.Current.OnDatabaseContextAsync(async a =>
+			{
+				var db = a.DataConnectionAdapter;
+				var timelines = await db.Timelines.Where(b => b.SchemaName == schemaName).ToArrayAsync(cancellationToken).ConfigureAwait(false);
+				var result = new List<ReportGroup>();
+				foreach (var timeline in timelines)
+				{
+					var (timelineGroups, _) = await ActivityReportLoader.LoadGroupsAsync(db, timeline, cancellationToken).ConfigureAwait(false);
+					result.AddRange(timelineGroups.Values.Where(b => keys.Contains(b.Key, StringComparer.OrdinalIgnoreCase)));
+				}
+
+				return result;
+			}).ConfigureAwait(false);
+
+			return keys
+				.Select(key => groups.Where(a => string.Equals(a.Key, key, StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Icon16 == null).FirstOrDefault())
+				.Where(a => a != null)
+				.Select(a => new ActivityReportCommonGroup(a!.Key, a.Name, a.Color, a.Icon16, a.Icon32))
+				.ToArray();
+		}
+	}
+
 	public async IAsyncEnumerable<TimelineActivitySummary> GetTimelineActivitySummaries(string[] timelinePublishKeys, [EnumeratorCancellation] CancellationToken cancellationToken)
 	{
 		TimelineActivitySummary[] summaries;

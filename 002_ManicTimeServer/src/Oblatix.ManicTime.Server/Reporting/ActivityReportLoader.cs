@@ -37,6 +37,8 @@ public static class ActivityReportLoader
 				Name = name,
 				Color = ActivityValues.Get(values, ActivityValues.Color)?.TrimStart('#'),
 				SkipColor = string.Equals(ActivityValues.Get(values, ActivityValues.SkipColor), "true", StringComparison.OrdinalIgnoreCase),
+				Icon16 = ActivityValues.GetBytes(values, ActivityValues.Icon16),
+				Icon32 = ActivityValues.GetBytes(values, ActivityValues.Icon32),
 				ReportGroupType = reportGroupType
 			};
 		}).ToDictionary(a => a.GroupId);

@@ -18,6 +18,11 @@ public record ReportGroup
 	/// <summary>The colour as hex digits, without '#'; null for none.</summary>
 	public string? Color { get; init; }
 
+	/// <summary>Its 16 and 32 pixel icons (PNG), as the client published them; null for none.</summary>
+	public byte[]? Icon16 { get; init; }
+
+	public byte[]? Icon32 { get; init; }
+
 	/// <summary>Whether the colour of a tag combination is not taken from this tag.</summary>
 	public bool SkipColor { get; init; }
 

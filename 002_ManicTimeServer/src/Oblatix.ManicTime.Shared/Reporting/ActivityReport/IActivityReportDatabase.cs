@@ -11,6 +11,9 @@ public interface IActivityReportDatabase
 	/// <summary>For each of the timelines (by publish key) that has activities, when its first one starts and its last one ends.</summary>
 	IAsyncEnumerable<TimelineActivitySummary> GetTimelineActivitySummaries(string[] timelinePublishKeys, CancellationToken cancellationToken);
 
+	/// <summary>The groups of the type with those keys (ignoring case), one a key, in the order of the keys; a key no timeline has is left out.</summary>
+	Task<ActivityReportCommonGroup[]> GetCommonGroupsAsync(ReportGroupType groupType, string[] keys, CancellationToken cancellationToken);
+
 	/// <summary>What the reports database is: its engine and version, e.g. "SQLite 3.46.1".</summary>
 	Task<string> GetReportsServerInfoAsync(CancellationToken cancellationToken);
 }
