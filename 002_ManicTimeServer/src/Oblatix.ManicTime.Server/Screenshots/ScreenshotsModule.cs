@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
@@ -12,5 +13,6 @@ public class ScreenshotsModule : Module
 		builder.RegisterType<ScreenshotStorageService>().SingleInstance();
 		builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
 		builder.RegisterType<ScreenshotsDeleteService>().SingleInstance();
+		builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().InstancePerLifetimeScope();
 	}
 }

@@ -20,6 +20,9 @@ public record Timeline(string TimelineKey, int OwnerId, string EnvironmentId)
 
 	public RandomSequence Timestamp { get; init; } = null!;
 
+	/// <summary>Where its activities come from when not from its change log (<see cref="ExternalSources.TimelineSourceRegistry"/>); null for a change log.</summary>
+	public ExternalSources.TimelineSource? Source { get; init; }
+
 	public DateTime CreatedUtcTime { get; init; }
 
 	internal RandomSequence? LastChangeId { get; init; }

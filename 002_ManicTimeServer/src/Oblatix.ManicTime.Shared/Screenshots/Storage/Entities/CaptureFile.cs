@@ -37,6 +37,11 @@ public class CaptureFile
 
 	public bool? IsApplicationChange { get; }
 
+	public CaptureFileKey Key => new(Time, Width, Height);
+
+	/// <summary>Its thumbnail's file, beside it ("{name}.thumbnail{extension}").</summary>
+	public string ThumbnailFilePath => Path.ChangeExtension(FilePath, null) + Helpers.CaptureFileHelper.ThumbnailSuffix + Path.GetExtension(FilePath);
+
 	/// <summary>"{local time yyyy-MM-dd_HH-mm-ss}_{UTC offset minutes}_{width}_{height}_{sequence}_{1, 0 or n: application changed}{extension}".</summary>
 	public static string GetFileName(DateTimeOffset time, int width, int height, long sequence, bool? isApplicationChange, string extension)
 	{

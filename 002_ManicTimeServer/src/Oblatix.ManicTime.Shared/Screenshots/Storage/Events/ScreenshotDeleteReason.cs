@@ -7,5 +7,8 @@ public enum ScreenshotDeleteReason
 	ApiCommand,
 
 	/// <summary>The activities of the time they were taken in were deleted.</summary>
-	EntityChange
+	EntityChange,
+
+	/// <summary>Its user deleted it in the web UI.</summary>
+	UserDemand
 }

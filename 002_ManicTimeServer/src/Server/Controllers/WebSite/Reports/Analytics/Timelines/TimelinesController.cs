@@ -25,7 +25,6 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
-using Oblatix.ManicTime.Shared.Reporting.Entities;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Helpers;
 using Oblatix.ManicTime.Shared.Screenshots.Image;
@@ -39,7 +38,6 @@ using Oblatix.ManicTime.Shared.Tags.Labels;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
-using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Helpers;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Timelines.ExternalSources;
@@ -118,7 +116,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
         {
             var translation = await _translationCache.GetTranslationAsync(false, cancellationToken: cancellationToken).ConfigureAwait(false);
             var userTimelines = await _timelinesViewHelper
-                .GetUserEnvironmentsAsync(timelineTypes, teamId, userIds, false, tagsNameInTranslation: translation.Mapper.GetValueOrDefault("ManicTime/Tags"), cancellationToken: cancellationToken).ConfigureAwait(false);
+                .GetUserEnvironmentsAsync(timelineTypes, teamId, userIds, false, serverDisplayName: translation.Mapper.GetValueOrDefault("ManicTime/Tags"), asAnotherUser: false, cancellationToken: cancellationToken).ConfigureAwait(false);
 
             var viewModel = new TimelinesResult()
             {
@@ -171,13 +169,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                 {
                     var report = string.IsNullOrWhiteSpace(lastChange)
                         ? await _activityReportDatabase.EntityReportDatabase.GetReportAsync(timeline.PublishKey, cancellationToken)
-                        : await _reportService.WaitForReportAsync(nameof(Activity), timeline.PublishKey, RandomSequence.Parse(lastChange), TimeSpan.FromSeconds(5), cancellationToken);
+                        : await _reportService.WaitForReportAsync(ActivityValues.ActivityEntity, timeline.PublishKey, RandomSequence.Parse(lastChange), TimeSpan.FromSeconds(5), cancellationToken);
 
                     reportActivities = Array.Empty<ActivityReportActivity>();
                     if (report != null)
                     {
                         reportActivities = await _activityReader.GetAsync(
-                                new GetActivitiesQuery.General(new[] { timeline.TimelineKey }, fromTime: fromTime, toTime: toTime),
+                                new GetActivitiesQuery.General(new[] { timeline.TimelineKey }, FromTime: fromTime, ToTime: toTime),
                                 cancellationToken)
                             .ToArrayAsync(cancellationToken).ConfigureAwait(false);
                     }
@@ -289,14 +287,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                 return new StatusCodeResult(StatusCodes.Status404NotFound);
             }
 
-            var extension = Path.GetExtension(screenshot.Path);
+            var extension = Path.GetExtension(screenshot.FilePath);
 
             if (!string.IsNullOrEmpty(extension))
             {
                 extension = extension.Remove(0, 1); //Remove .
             }
 
-            var stream = await _screenshotCaptureFileService.OpenDownloadScreenshotStreamAsync(screenshot.Path, cancellationToken);
+            var stream = await _screenshotCaptureFileService.OpenDownloadScreenshotStreamAsync(screenshot.FilePath, cancellationToken);
             return File(stream, $"image/{extension}");
         }
 

@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Shared.Screenshots.Image;
+
+public record ImageSize(int Width, int Height);
