@@ -73,6 +73,13 @@ public class ScreenshotCaptureFileService
 		return Task.FromResult(next);
 	}
 
+	/// <summary>The last screenshot of the same storage taken before the file; null when there is none.</summary>
+	public Task<CaptureFile?> GetPreviousSnapAsync(CaptureFile file, CancellationToken cancellationToken)
+	{
+		var previous = GetScreenshots(file.UserId, file.StorageId, null, file.Time.DateTime, cancellationToken).MaxBy(a => a.Time.DateTime);
+		return Task.FromResult(previous);
+	}
+
 	/// <summary>Makes the screenshot's thumbnail (JPEG screenshots) unless it has one; whether it has one.</summary>
 	public async Task<bool> EnsureThumbnailExistsAsync(CaptureFile file, CancellationToken cancellationToken)
 	{

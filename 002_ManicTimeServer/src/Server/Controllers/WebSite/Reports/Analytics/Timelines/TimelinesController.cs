@@ -503,7 +503,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                 return new StatusCodeResult(StatusCodes.Status404NotFound);
             }
 
-            var previousSnap = await _screenshotCaptureFileService.GetNextSnapAsync(snappedFile, cancellationToken);
+            var previousSnap = await _screenshotCaptureFileService.GetPreviousSnapAsync(snappedFile, cancellationToken);
             var nextSnap = await _screenshotCaptureFileService.GetNextSnapAsync(snappedFile, cancellationToken);
 
             var upScaledImageSize =
