@@ -20,4 +20,7 @@ public record CategoryGroup
 	/// <summary>The hash of the group's key.</summary>
 	[Column, NotNull]
 	public string GroupKeyHash { get; init; } = "";
+
+	[NotColumn]
+	public CategoryGroupKey CategoryGroupKey => new(TimelineType, GroupKeyHash);
 }

@@ -30,4 +30,26 @@ public static class Interval
 
 		return parts;
 	}
+
+	/// <summary>The intervals joined where they overlap or touch, in order.</summary>
+	public static List<Interval<T>> JoinIntervals<T>(this IEnumerable<Interval<T>> intervals) where T : IComparable<T>
+	{
+		var result = new List<Interval<T>>();
+		foreach (var interval in intervals.OrderBy(a => a.Start))
+		{
+			if (result.Count > 0 && interval.Start.CompareTo(result[^1].End) <= 0)
+			{
+				if (interval.End.CompareTo(result[^1].End) > 0)
+				{
+					result[^1] = result[^1] with { End = interval.End };
+				}
+			}
+			else
+			{
+				result.Add(interval);
+			}
+		}
+
+		return result;
+	}
 }

@@ -13,6 +13,9 @@ public record ReportGroup
 	/// <summary>What identifies the group among the timeline's groups: its "Key" value, else its name.</summary>
 	public string Key { get; init; } = "";
 
+	/// <summary>The hash categories know the group by (<see cref="ReportHelper.CreateKeyHash"/>).</summary>
+	public string KeyHash => ReportHelper.CreateKeyHash(Key);
+
 	public string Name { get; init; } = "";
 
 	/// <summary>The colour as hex digits, without '#'; null for none.</summary>

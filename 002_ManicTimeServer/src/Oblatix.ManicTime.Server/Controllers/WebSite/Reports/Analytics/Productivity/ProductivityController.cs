@@ -2,6 +2,7 @@ using Oblatix.ManicTime.Server.Categories;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Timelines;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Categories;
 using Oblatix.ManicTime.Shared.DayStartShifting;
