@@ -21,6 +21,23 @@ public record CategoryGroup
 	[Column, NotNull]
 	public string GroupKeyHash { get; init; } = "";
 
+	/// <summary>The group's key, as shown (its display key).</summary>
+	[Column]
+	public string? GroupKey { get; init; }
+
+	/// <summary>The group's name.</summary>
+	[Column]
+	public string? GroupName { get; init; }
+
+	[Column, NotNull]
+	public Reporting.ReportGroupType GroupType { get; init; }
+
 	[NotColumn]
 	public CategoryGroupKey CategoryGroupKey => new(TimelineType, GroupKeyHash);
+
+	/// <summary>A group not yet in a category.</summary>
+	public static CategoryGroup CreateNew(CategoryGroupKey key, string groupKey, string? groupName, Reporting.ReportGroupType groupType)
+	{
+		return new CategoryGroup { TimelineType = key.TimelineType, GroupKeyHash = key.GroupKeyHash, GroupKey = groupKey, GroupName = groupName, GroupType = groupType };
+	}
 }

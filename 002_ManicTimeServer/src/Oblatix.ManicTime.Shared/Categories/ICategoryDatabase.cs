@@ -14,4 +14,10 @@ public interface ICategoryDatabase
 
 	/// <summary>The groups put in the category of that name.</summary>
 	Task<CategoryGroup[]> GetCategoryGroupsAsync(string categoryName, CancellationToken cancellationToken = default);
+
+	/// <summary>Puts the groups in the category of that name (made when there is none), out of any other; returns the category.</summary>
+	Task<Category> SetCategoryAsync(CategoryGroup[] groups, string categoryName, CancellationToken cancellationToken = default);
+
+	/// <summary>Takes the groups out of their categories.</summary>
+	Task ClearCategoryAsync(CategoryGroupKey[] keys, CancellationToken cancellationToken = default);
 }

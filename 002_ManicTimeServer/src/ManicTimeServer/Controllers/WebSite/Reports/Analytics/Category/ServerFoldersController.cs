@@ -15,12 +15,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Categor
 	[Route("ui-api/analytics/serverFolders")]
 	public class ServerFoldersController : Controller
 	{
-		private readonly Shared.Categories.ICategoryDatabase _categoryDatabase;
-		private readonly Security.IAuthorizer _authorizer;
+		private readonly ICategoryDatabase _categoryDatabase;
+		private readonly IAuthorizer _authorizer;
 
 		public ServerFoldersController(
-			Shared.Categories.ICategoryDatabase CategoryDatabase,
-			Security.IAuthorizer authorizer)
+			ICategoryDatabase CategoryDatabase,
+			IAuthorizer authorizer)
 		{
 			_categoryDatabase = CategoryDatabase;
 			_authorizer = authorizer;
