@@ -20,6 +20,17 @@ public class ActivityReader : IActivityReader
 		}
 	}
 
+	public async IAsyncEnumerable<ActivityReportActivity> GetAsync(GetActivitiesQuery query, GetActivitiesOptions options, [EnumeratorCancellation] CancellationToken cancellationToken)
+	{
+		await foreach (var activity in GetAsync(query, cancellationToken).ConfigureAwait(false))
+		{
+			if (options.Filter == null || options.Filter(activity))
+			{
+				yield return activity;
+			}
+		}
+	}
+
 	public async Task<ActivitiesBatch> GetBatchAsync(GetActivitiesQuery query, CancellationToken cancellationToken)
 	{
 		var general = (GetActivitiesQuery.General)query;

@@ -95,6 +95,7 @@ public static class ActivityReportLoader
 			ActivityId = row.ActivityId,
 			EntityId = row.EntityId,
 			TimelineKey = timeline.TimelineKey,
+			TimelinePublishKey = timeline.PublishKey,
 			StartTime = new DateTimeOffset(row.StartTime!.Value, TimeSpan.Zero),
 			EndTime = new DateTimeOffset(row.EndTime!.Value, TimeSpan.Zero),
 			Name = ActivityValues.Get(values, ActivityValues.Name) ?? groupList?.Name ?? group?.Name ?? "",

@@ -13,6 +13,8 @@ public record ActivityReportActivity
 
 	public string TimelineKey { get; init; } = "";
 
+	public string TimelinePublishKey { get; init; } = "";
+
 	public DateTimeOffset StartTime { get; init; }
 
 	public DateTimeOffset EndTime { get; init; }

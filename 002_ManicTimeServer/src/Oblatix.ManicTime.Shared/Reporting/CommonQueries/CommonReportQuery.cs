@@ -1,4 +1,7 @@
 namespace Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 
-/// <summary>What a report reads: its timelines, with their owners.</summary>
-public record CommonReportQuery(CommonReportTimeline[] Timelines);
+/// <summary>What a report reads: its timelines, with their owners, and the group type they were chosen by.</summary>
+public record CommonReportQuery(CommonReportTimeline[] Timelines)
+{
+	public ReportGroupType? GroupType { get; init; }
+}

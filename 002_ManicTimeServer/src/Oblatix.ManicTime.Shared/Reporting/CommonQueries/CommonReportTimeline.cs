@@ -7,4 +7,7 @@ public record CommonReportTimeline(string TimelineKey, string TimelinePublishKey
 {
 	/// <summary>Only its owner sees what it holds.</summary>
 	public bool IsPrivate { get; init; }
+
+	/// <summary>The name of the device it comes from.</summary>
+	public string? DeviceName { get; init; }
 }

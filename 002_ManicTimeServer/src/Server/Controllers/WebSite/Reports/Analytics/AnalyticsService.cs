@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
@@ -15,9 +16,12 @@ public class AnalyticsService
 	private readonly ControllerTimelineFilterFactory _timelineFilterFactory;
 	private readonly ITimelineService _timelineService;
 	private readonly IUserDatabase _userDatabase;
+	private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
 
-	public AnalyticsService(ControllerTimelineFilterFactory timelineFilterFactory, ITimelineService timelineService, IUserDatabase userDatabase)
+	public AnalyticsService(ControllerTimelineFilterFactory timelineFilterFactory, ITimelineService timelineService, IUserDatabase userDatabase,
+		TimelineEnvironmentDatabase timelineEnvironmentDatabase)
 	{
+		_timelineEnvironmentDatabase = timelineEnvironmentDatabase;
 		_timelineFilterFactory = timelineFilterFactory;
 		_timelineService = timelineService;
 		_userDatabase = userDatabase;
@@ -35,9 +39,14 @@ public class AnalyticsService
 			var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(filter).ToArray();
 			var owners = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(timelines.Select(a => a.OwnerId).Distinct().ToArray()), cancellationToken).ConfigureAwait(false))
 				.ToDictionary(a => a.UserId);
+			var environments = (await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(a => a.Environment.EnvironmentId);
 			return timelines
 				.Where(a => owners.ContainsKey(a.OwnerId))
-				.Select(a => new CommonReportTimeline(a.TimelineKey, a.PublishKey, a.Schema.Type.Name, a.EnvironmentId, owners[a.OwnerId]))
+				.Select(a => new CommonReportTimeline(a.TimelineKey, a.PublishKey, a.Schema.Type.Name, a.EnvironmentId, owners[a.OwnerId])
+				{
+					IsPrivate = a.IsTimelinePrivate(),
+					DeviceName = a.GetDeviceDisplayName(a.EnvironmentId == null ? null : environments.GetValueOrDefault(a.EnvironmentId))
+				})
 				.ToArray();
 		}
 	}
@@ -50,7 +59,7 @@ public class AnalyticsService
 			// Reports read the stored change logs, which hold every published change at once: recent timelines are always included.
 			var schemaName = ReportGroupTypeMap.GetSchemaName(groupType);
 			var timelines = await GetTimelinesAsync(teamId, userIds, cancellationToken).ConfigureAwait(false);
-			return new CommonReportQuery(timelines.Where(a => a.SchemaName == schemaName).ToArray());
+			return new CommonReportQuery(timelines.Where(a => a.SchemaName == schemaName).ToArray()) { GroupType = groupType };
 		}
 	}
 
@@ -60,6 +69,13 @@ public class AnalyticsService
 		return string.IsNullOrWhiteSpace(daysOfWeek)
 			? null
 			: daysOfWeek.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(a => (DayOfWeek)int.Parse(a.Trim(), CultureInfo.InvariantCulture)).ToArray();
+	}
+
+	/// <summary>"8,17" (from hour, to hour) as the hours it holds, [8, 9, ..., 16]; null for none given.</summary>
+	public static int[]? ParseHoursOfDay(string? hoursOfDay)
+	{
+		var range = ParseHoursOfDayRange(hoursOfDay);
+		return range == null ? null : Enumerable.Range(range[0], Math.Max(0, range[1] - range[0])).ToArray();
 	}
 
 	/// <summary>"8,17" (from hour, to hour) as [8, 17]; null for none given.</summary>

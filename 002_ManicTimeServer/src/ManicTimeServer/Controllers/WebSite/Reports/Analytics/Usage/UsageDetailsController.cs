@@ -145,14 +145,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
                 {
                     Timeline = new DetailRow
                     {
-                        DisplayName = commonTimelines[a.TimelinePublishKey].Timeline.Owner.DisplayName,
-                        ClientName = commonTimelines[a.TimelinePublishKey].Timeline.DeviceName,
+                        DisplayName = commonTimelines[a.TimelinePublishKey].Owner.DisplayName,
+                        ClientName = commonTimelines[a.TimelinePublishKey].DeviceName,
                         Group = a.Group.Name,
                         GroupKey = a.Group.Key,
                         GroupType = ReportGroupType.Application,
-                        Title = a.Activity.Name,
-                        Start = a.Activity.StartTime.DateTime, // Note: DateTime is in client's time
-                        End = a.Activity.EndTime.DateTime // Note: DateTime is in client's time
+                        Title = a.Name,
+                        Start = a.StartTime.DateTime, // Note: DateTime is in client's time
+                        End = a.EndTime.DateTime // Note: DateTime is in client's time
                     },
                 })
                 .GroupBy(a => a.Timeline.Start.Date)
