@@ -28,11 +28,12 @@ public class TagService
 
 	/// <summary>
 	/// Tags the intervals with the tag combination and notes: the time they cover is taken from the tag activities there
-	/// (cut out of them), and a tag activity is created for each. With <paramref name="activityId"/>, that tag activity is
+	/// (cut out of them, unless <paramref name="keepTaggedTime"/>), and a tag activity is created for each. With <paramref name="activityId"/>, that tag activity is
 	/// replaced (in its own time when no interval is given). Returns the activities of <paramref name="readResult"/>'s range after it.
 	/// </summary>
 	public async Task<SaveTagActivityResult> SaveTagActivityAsync(Timeline timeline, TimelineActivityReport? report, ActivitiesBatch readResult, int? activityId,
-		string tagCombination, string? notes, ActivityTimeInterval[] intervals, SystemEnvironment? environment, CancellationToken cancellationToken = default)
+		string tagCombination, string? notes, ActivityTimeInterval[] intervals, SystemEnvironment? environment, CancellationToken cancellationToken = default,
+		bool keepTaggedTime = false)
 	{
 		using (Profiler.Task("TagService.SaveTagActivityAsync"))
 		{
@@ -52,7 +53,11 @@ public class TagService
 				}
 			}
 
-			changes.AddRange(ActivityService.CreateCutChanges(activities, cuts.ToArray()));
+			if (!keepTaggedTime)
+			{
+				changes.AddRange(ActivityService.CreateCutChanges(activities, cuts.ToArray()));
+			}
+
 			var groupListEntityId = AddGroupListChanges(report, tagCombination, changes);
 			foreach (var cut in cuts)
 			{

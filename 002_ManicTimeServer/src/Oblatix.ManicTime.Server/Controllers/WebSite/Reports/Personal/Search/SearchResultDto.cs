@@ -1,0 +1,3 @@
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Search;
+
+public record SearchResultDto(SearchActivityDto[] Activities, SearchQuery? NextSearchQuery);
