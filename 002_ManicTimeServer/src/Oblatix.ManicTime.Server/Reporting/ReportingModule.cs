@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 using Oblatix.ManicTime.Shared.Tagging;
@@ -25,5 +26,6 @@ public class ReportingModule : Module
 		builder.RegisterType<WorkSettingsParametersReader>().InstancePerLifetimeScope();
 		builder.RegisterType<DayWorkSummaryReader>().InstancePerLifetimeScope();
 		builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
+		builder.RegisterType<CommonReportingQueries>().SingleInstance();
 	}
 }

@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.Screenshots.Storage;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
@@ -13,5 +14,6 @@ public class ScreenshotsModule : Module
 		builder.RegisterType<ScreenshotCaptureFileService>().SingleInstance();
 		builder.RegisterType<ScreenshotsDeleteService>().SingleInstance();
 		builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+		builder.RegisterType<ScreenshotUrlProvider>().As<IScreenshotUrlProvider>().InstancePerLifetimeScope();
 	}
 }
