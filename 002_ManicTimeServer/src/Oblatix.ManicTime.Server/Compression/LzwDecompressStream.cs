@@ -37,7 +37,7 @@ namespace Oblatix.ManicTime.Server.Compression
             private const int StoredLengthKey = 0x12CE;
 
             private RawDecompressStream input;
-            private ayx trees;
+            private HuffmanTrees trees;
             private bool isFinalBlock;
             private int storedBytesRemaining;
             private long blockStartPosition;
@@ -97,16 +97,16 @@ namespace Oblatix.ManicTime.Server.Compression
                 else if (blockType == FixedBlock)
                 {
                     storedBytesRemaining = 0;
-                    trees = ayr.mrd;
+                    trees = Pako.StaticTrees;
                     endOfBlock = false;
                 }
                 else if (blockType == DynamicBlock)
                 {
-                    ayv[] literalCodes;
-                    ayv[] distanceCodes;
+                    HuffmanCode[] literalCodes;
+                    HuffmanCode[] distanceCodes;
                     ReadDynamicTrees(input, out literalCodes, out distanceCodes);
                     storedBytesRemaining = 0;
-                    trees = ayr.mrn(literalCodes, distanceCodes);
+                    trees = Pako.BuildTrees(literalCodes, distanceCodes);
                     endOfBlock = false;
                 }
 
@@ -139,7 +139,7 @@ namespace Oblatix.ManicTime.Server.Compression
                     {
                         do
                         {
-                            int symbol = DecodeSymbol(input, trees.mso);
+                            int symbol = DecodeSymbol(input, trees.Literals);
                             endOfBlock = symbol == EndOfBlockSymbol;
                             if (endOfBlock)
                                 break;
@@ -155,7 +155,7 @@ namespace Oblatix.ManicTime.Server.Compression
                             if (symbol <= LastLengthSymbol)
                             {
                                 int length = ReadLength(input, symbol);
-                                int matchDistance = ReadDistance(input, trees.msp);
+                                int matchDistance = ReadDistance(input, trees.Distances);
                                 if (matchDistance <= 0 || matchDistance >= window.size || matchDistance > window.totalWritten)
                                     throw new InvalidDataException("Invalid back-reference distance.");
                                 distance = matchDistance;
@@ -207,63 +207,63 @@ namespace Oblatix.ManicTime.Server.Compression
                 }
             }
 
-            private static int DecodeSymbol(RawDecompressStream reader, ayw node)
+            private static int DecodeSymbol(RawDecompressStream reader, HuffmanNode node)
             {
-                while (node != null && !node.msk)
-                    node = reader.ReadBits(1) > 0 ? node.msn : node.msm;
+                while (node != null && !node.IsLeaf)
+                    node = reader.ReadBits(1) > 0 ? node.One : node.Zero;
                 if (node == null)
                     throw new InvalidDataException("Invalid Huffman code.");
-                return node.msl;
+                return node.Symbol;
             }
 
             private static int ReadLength(RawDecompressStream reader, int symbol)
             {
                 int baseLength;
                 int extraBits;
-                ayr.mrq(symbol, out baseLength, out extraBits);
+                Pako.GetLengthBase(symbol, out baseLength, out extraBits);
                 if (extraBits > 0)
                     return baseLength + reader.ReadBits(extraBits);
                 return baseLength;
             }
 
-            private static int ReadDistance(RawDecompressStream reader, ayw tree)
+            private static int ReadDistance(RawDecompressStream reader, HuffmanNode tree)
             {
                 int symbol = DecodeSymbol(reader, tree);
-                if (symbol < 0 || symbol >= ayr.mrh.Length || symbol >= ayr.mri.Length)
+                if (symbol < 0 || symbol >= Pako.DistanceBase.Length || symbol >= Pako.DistanceExtraBits.Length)
                     throw new InvalidDataException("Invalid distance symbol.");
-                int baseDistance = ayr.mrh[symbol];
-                int extraBits = ayr.mri[symbol];
+                int baseDistance = Pako.DistanceBase[symbol];
+                int extraBits = Pako.DistanceExtraBits[symbol];
                 if (extraBits <= 0)
                     return baseDistance;
                 int extra = reader.ReadBits(extraBits);
                 return baseDistance + extra;
             }
 
-            private void ReadDynamicTrees(RawDecompressStream reader, out ayv[] literalCodes, out ayv[] distanceCodes)
+            private void ReadDynamicTrees(RawDecompressStream reader, out HuffmanCode[] literalCodes, out HuffmanCode[] distanceCodes)
             {
                 int literalCount = reader.ReadBits(5) + 257;
                 int distanceCount = reader.ReadBits(5) + 1;
                 int codeLengthCount = reader.ReadBits(4) + 4;
-                int[] order = ayr.mre;
+                int[] order = Pako.CodeLengthOrder;
                 int[] codeLengths = new int[19];
                 for (int i = 0; i < codeLengthCount; i++)
                     codeLengths[order[i]] = reader.ReadBits(3);
 
-                ayw codeLengthTree = ayr.mro(ayr.mrl(codeLengths));
+                HuffmanNode codeLengthTree = Pako.BuildTree(Pako.BuildCodes(codeLengths));
                 int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
 
-                literalCodes = new ayv[literalCount];
+                literalCodes = new HuffmanCode[literalCount];
                 for (int i = 0; i < literalCount; i++)
-                    literalCodes[i].msj = lengths[i];
-                ayr.mrm(literalCodes);
+                    literalCodes[i].Length = lengths[i];
+                Pako.AssignCodes(literalCodes);
 
-                distanceCodes = new ayv[distanceCount];
+                distanceCodes = new HuffmanCode[distanceCount];
                 for (int i = 0; i < distanceCount; i++)
-                    distanceCodes[i].msj = lengths[i + literalCount];
-                ayr.mrm(distanceCodes);
+                    distanceCodes[i].Length = lengths[i + literalCount];
+                Pako.AssignCodes(distanceCodes);
             }
 
-            private static int[] ReadCodeLengths(RawDecompressStream reader, ayw tree, int count)
+            private static int[] ReadCodeLengths(RawDecompressStream reader, HuffmanNode tree, int count)
             {
                 int[] lengths = new int[count];
                 for (int i = 0; i < count; i++)
