@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
-using Oblatix.ManicTime.Server.ReportHelperData;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Microsoft.AspNetCore.Authorization;

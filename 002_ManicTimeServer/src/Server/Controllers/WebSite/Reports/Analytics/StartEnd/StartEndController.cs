@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
-using Oblatix.ManicTime.Server.Extensions;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.WorkFreeDays;

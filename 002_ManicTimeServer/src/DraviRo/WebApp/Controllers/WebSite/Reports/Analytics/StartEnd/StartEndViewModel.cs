@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
 
@@ -87,9 +88,9 @@ public class StartEndViewModel
     {
         switch (groupBy)
         {
-            case 2:
+            case (int)GroupByUnit.Person:
                 return int.Parse(groupId);
-            case 3:
+            case (int)GroupByUnit.PersonDevice:
                 return int.Parse(groupId.Split(';')[0]);
             default:
                 return null;
@@ -107,7 +108,7 @@ public class StartEndViewModel
         var items = GetItems(result, requiredPresenceFrom, requiredPresenceTo, expectedUserWorkHours, groupBy,
             expectedPresenceByUser, expectedDurationByUser).ToArray();
 
-        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != 1;
+        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != (int)GroupByUnit.Team;
 
         var r = CreateHeader(items, calculatePresence);
         return new StartEndViewModel
