@@ -105,7 +105,7 @@ public class ActiveDaysReport
 					groups.AddRange(byUserEnvironment.Select(a => (
 						TimelineDevice.CreateId(a.Key.UserId, a.Key.EnvironmentId),
 						TimelineDevice.CreateName(
-							_timelinesViewHelper.GetDeviceName(a.Key.EnvironmentId, appEnvironment.EnvironmentId, () => environments[a.Key.EnvironmentId].DeviceDisplayName),
+							_timelinesViewHelper.GetDeviceName(a.Key.EnvironmentId, appEnvironment.EnvironmentId, () => a.Key.EnvironmentId == null ? null : environments.GetValueOrDefault(a.Key.EnvironmentId)?.DeviceDisplayName),
 							users[a.Key.UserId].DisplayName),
 						new[] { (a.Key.UserId, a.Value) },
 						timelines.Where(c => c.OwnerId == a.Key.UserId && c.EnvironmentId == a.Key.EnvironmentId).ToArray())));

@@ -91,7 +91,7 @@ public class StartEndViewModel
             case (int)GroupByUnit.Person:
                 return int.Parse(groupId);
             case (int)GroupByUnit.PersonDevice:
-                return int.Parse(groupId.Split(';')[0]);
+                return int.Parse(groupId.Split('/')[0]);
             default:
                 return null;
         }
