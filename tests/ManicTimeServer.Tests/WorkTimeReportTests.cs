@@ -3,21 +3,26 @@ using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>Work-time reports, from the computer usage a client publishes: overtime against the expected hours.</summary>
-public class WorkTimeReportTests
+/// <summary>
+/// A server with one user's computer usage: Monday 2026-11-02 active 08:00-12:00, away 12:00-12:30, active 12:30-17:00,
+/// and Saturday 2026-11-07 active 10:00-11:00; the default 8 expected hours and 09:30-15:30 required presence.
+/// </summary>
+public sealed class WorkTimeFixture : IAsyncLifetime
 {
-	[Fact]
-	public async Task Overtime_counts_active_time_against_eight_hours_a_weekday_leaving_out_away_time()
+	public ServerProcess Server { get; } = new();
+
+	public string Token { get; private set; } = "";
+
+	public async Task InitializeAsync()
 	{
-		await using var server = new ServerProcess();
-		await server.RunAsync("addadmin", "-u", "worker@example.com", "-p", "Worker-Pass-1");
-		await server.StartAsync();
-		var token = await server.GetTokenAsync("worker@example.com", "Worker-Pass-1");
-		using (await server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "usage", name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } }))
+		await Server.RunAsync("addadmin", "-u", "worker@example.com", "-p", "Worker-Pass-1");
+		await Server.StartAsync();
+		Token = await Server.GetTokenAsync("worker@example.com", "Worker-Pass-1");
+		using (await Server.SendApiAsync(HttpMethod.Post, "api/timelines", Token, new { timelineKey = "usage", name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } }))
 		{
 		}
 
-		using var changes = await server.SendApiAsync(HttpMethod.Post, "api/timelines/usage/changes", token, new
+		using var changes = await Server.SendApiAsync(HttpMethod.Post, "api/timelines/usage/changes", Token, new
 		{
 			expectedLastChangeId = (string?)null,
 			schema = new { name = "ManicTime/ComputerUsage" },
@@ -32,16 +37,67 @@ public class WorkTimeReportTests
 			}
 		});
 		changes.EnsureSuccessStatusCode();
+	}
 
-		using var week = await server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1", token);
-		using var monday = await server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1&daysOfWeek=1", token);
-		using var anonymous = await server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1", null);
+	public async Task DisposeAsync()
+	{
+		await Server.DisposeAsync();
+	}
+}
 
-		var total = Assert.Single(JArray.Parse(await week.Content.ReadAsStringAsync()));
-		Assert.Equal(8.5 * 3600 + 3600, (double)total["workTime"]!);
-		Assert.Equal(5 * 8 * 3600, (double)total["expectedWorkTime"]!);
-		var mondayOnly = Assert.Single(JArray.Parse(await monday.Content.ReadAsStringAsync()));
-		Assert.Equal(1800, (double)mondayOnly["overtime"]!);
+/// <summary>Work-time reports from the computer usage a client publishes.</summary>
+public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
+{
+	private readonly ServerProcess _server;
+	private readonly string _token;
+
+	public WorkTimeReportTests(WorkTimeFixture fixture)
+	{
+		_server = fixture.Server;
+		_token = fixture.Token;
+	}
+
+	[Fact]
+	public async Task Overtime_counts_active_time_against_eight_hours_a_weekday_leaving_out_away_time()
+	{
+		var week = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1"));
+		var monday = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1&daysOfWeek=1"));
+		using var anonymous = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1", null);
+
+		Assert.Equal(8.5 * 3600 + 3600, (double)week["workTime"]!);
+		Assert.Equal(5 * 8 * 3600, (double)week["expectedWorkTime"]!);
+		Assert.Equal(1800, (double)monday["overtime"]!);
 		Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+	}
+
+	[Fact]
+	public async Task Total_hours_sum_the_active_days_and_keep_to_the_hours_of_day_asked_for()
+	{
+		var week = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=1"));
+		var mornings = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=1&hoursOfDay=9,12"));
+
+		Assert.Equal(8.5 * 3600 + 3600, (double)week["totalWorkTime"]!);
+		Assert.Equal(2, (int)week["totalWorkDays"]!);
+		Assert.Equal(3 * 3600 + 3600, (double)mornings["totalWorkTime"]!);
+	}
+
+	[Fact]
+	public async Task Start_and_end_times_are_measured_against_the_required_presence()
+	{
+		var item = Assert.Single(await GetAsync("ui-api/analytics/startEnd?from=2026-11-02&to=2026-11-02&groupBy=1"));
+
+		Assert.Equal(8 * 3600, (double)item["averageStartTime"]!);
+		Assert.Equal(17 * 3600, (double)item["averageEndTime"]!);
+		Assert.Equal(0, (int)item["daysLateForWork"]!);
+		Assert.Equal(0, (int)item["daysEarlyLeave"]!);
+		Assert.Equal(9.5 * 3600, (double)item["expectedStartTime"]!);
+	}
+
+	private async Task<JArray> GetAsync(string path)
+	{
+		using var response = await _server.SendAsync(HttpMethod.Get, path, _token);
+		response.EnsureSuccessStatusCode();
+		var body = JToken.Parse(await response.Content.ReadAsStringAsync());
+		return body as JArray ?? (JArray)body["items"]!;
 	}
 }
