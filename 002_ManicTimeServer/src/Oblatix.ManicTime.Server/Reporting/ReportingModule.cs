@@ -5,6 +5,7 @@ using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.UntaggedTime;
 using Oblatix.ManicTime.Shared.Tagging;
 using Oblatix.ManicTime.Shared.TimelineEntities;
@@ -23,6 +24,7 @@ public class ReportingModule : Module
 		builder.RegisterType<TagService>().SingleInstance();
 		builder.RegisterType<UntaggedTimeReports>().SingleInstance();
 		builder.RegisterType<RecentTagsReport>().SingleInstance();
+		builder.RegisterType<TagReports>().SingleInstance();
 		builder.RegisterType<WorkSettingsParametersReader>().InstancePerLifetimeScope();
 		builder.RegisterType<DayWorkSummaryReader>().InstancePerLifetimeScope();
 		builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();

@@ -13,5 +13,8 @@ public enum ReportGroupType : byte
 	ComputerUsage = 5,
 
 	/// <summary>The tag timelines, as a timesheet reads them.</summary>
-	TimeSheet = 6
+	TimeSheet = 6,
+
+	/// <summary>The tag timelines, as a shared report reads them.</summary>
+	Shared = 7
 }

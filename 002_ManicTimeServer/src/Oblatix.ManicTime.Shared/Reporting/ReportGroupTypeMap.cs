@@ -12,7 +12,8 @@ public static class ReportGroupTypeMap
 		(ReportGroupType.Tag, ChangeLogSchemas.Tag.Type.Name),
 		(ReportGroupType.Category, ChangeLogSchemas.AutoTag.Type.Name),
 		(ReportGroupType.ComputerUsage, ChangeLogSchemas.ComputerUsage.Type.Name),
-		(ReportGroupType.TimeSheet, ChangeLogSchemas.Tag.Type.Name)
+		(ReportGroupType.TimeSheet, ChangeLogSchemas.Tag.Type.Name),
+		(ReportGroupType.Shared, ChangeLogSchemas.Tag.Type.Name)
 	};
 
 	public static string GetSchemaName(ReportGroupType type)

@@ -7,5 +7,12 @@ public enum TotalType
 	Day = 1,
 	Week = 2,
 	Month = 3,
-	Year = 4
+	Year = 4,
+
+	// What a tag report totals (TagReportTotalBy) as a timesheet totals it: in one totals column.
+	Count = None,
+	Duration = None,
+	PeaksVsIdlePercentage = None,
+	Transition = None,
+	AverageDurations = None
 }

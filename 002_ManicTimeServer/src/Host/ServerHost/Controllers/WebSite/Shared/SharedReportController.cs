@@ -9,10 +9,12 @@ using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.SharedReports;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
@@ -131,8 +133,8 @@ public class SharedReportController : Controller
         var queryMatcher = new QueryToActivityMatcher(_queryParser, $"#\"(?i:^{sharedReport.TagCombinations[0]})\"");
         var onlyBillable = sharedReport.BillableFilterType == 1;
         var totalBy = GetTimeSheetTotalByFromGroupByParam(groupBy);
-        var totalsColumnGenerator = new TotalsColumnGenerator(settingsSnapshot.GetGeneralFirstDayOfWeek(), totalBy, fromDate.StartDateTime(), toDate.StartDateTime());
-        var tagOptions = Reports.Analytics.TimeSheet.ColumnOptions.Columns.Where(a => a.ColumnType == ColumnType.Tag);
+        var totalsColumnGenerator = new TotalsColumnGenerator(settingsSnapshot.GetGeneralFirstDayOfWeek(), totalBy, fromDate.StartDateTime(), toDate.StartDateTime(), null);
+        var tagOptions = Reports.Analytics.TimeSheet.ColumnOptions.Columns.Where(a => a.ColumnType == ColumnType.Tags);
         var timeSheetTreeBuilder = new TimeSheetTreeBuilder(tagOptions, true, totalsColumnGenerator, dayStartShift);
         await AddActivitesToTimesheetTreeBuilderAsync(reportQuery, fromDate, toDate, onlyBillable, queryMatcher, timeSheetTreeBuilder, dayStartShift, cancellationToken);
         
@@ -173,7 +175,7 @@ public class SharedReportController : Controller
             var user = (await _userDatabase.GetUsersAsync(cancellationToken, reportQueryTimeline.Owner.UserId)).Single();
             var timeline = await _timelineService.GetTimelineAsync(reportQueryTimeline.TimelineKey, cancellationToken);
             var environment = await _timelineEnvironmentDatabase.GetAsync(timeline.EnvironmentId, cancellationToken);
-            await _timeSheetActivityReader.EnumerateActivitiesAsync(user, timeline, environment, fromDate.StartDateTime(), toDate.EndDateTime(), onlyBillable, shiftDayStart, AddActivityToTreeBuilder);
+            await _timeSheetActivityReader.EnumerateActivitiesAsync(user, timeline, environment, fromDate.StartDateTime(), toDate.EndDateTime(), onlyBillable, shiftDayStart, AddActivityToTreeBuilder, cancellationToken);
         }
     }
 
