@@ -17,6 +17,9 @@ public static class DateExtensions
 
 	public static Date ToDate(this DateTime dateTime) => new(dateTime);
 
+	/// <summary>The first day of the day's week.</summary>
+	public static Date WeekStartDate(this Date date, DayOfWeek firstDayOfWeek) => new(Helpers.DateTimeExtensions.GetWeekFirstDate(date.StartDateTime(), firstDayOfWeek));
+
 	/// <summary>Midnight at the start of the day.</summary>
 	public static DateTime ToDateTime(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
 }

@@ -8,7 +8,6 @@ using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.TranslationServices;
-using Oblatix.ManicTime.Server.Util;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DayStartShifting;
@@ -125,7 +124,7 @@ public class MailTemplateViewModelBuilderInstance
             {
                 Url = GetApplicationsUrl(mailPeriod.Current, serverUrl),
                 Name = _translation.Mapper.GetValueOrDefault("groups.tracked.title"),
-                Items = await GetTopGroupsAsync([ReportGroupType.Applications, ReportGroupType.Domains], new Date(mailPeriod.Current.Item1), new Date(mailPeriod.Current.Item2), null, 10, null, null, cancellationToken).ConfigureAwait(false),
+                Items = await GetTopGroupsAsync([ReportGroupType.Application, ReportGroupType.Document], new Date(mailPeriod.Current.Item1), new Date(mailPeriod.Current.Item2), null, 10, null, null, cancellationToken).ConfigureAwait(false),
             },
             new MailTemplateGroupViewModel
             {
@@ -416,7 +415,7 @@ public class MailTemplateViewModelBuilderInstance
     private async Task<MailTemplateGroupItemViewModel[]> GetTopTagsAsync(Tuple<DateTime, DateTime> dateRange, CancellationToken cancellationToken)
     {
         TagReportTotalBy totalByType = _reportType == MailReportType.Weekly ? TagReportTotalBy.Day : (_reportType == MailReportType.Monthly ? TagReportTotalBy.Week : TagReportTotalBy.Day);
-        CommonReportQuery a = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Tags, _teamId, null, cancellationToken, false).ConfigureAwait(false);
+        CommonReportQuery a = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Tag, _teamId, null, cancellationToken, false).ConfigureAwait(false);
         TagReportResult reportResult = await _tagReports.GetAsync(new GetTagsQuery(dateRange.Item1.ToDate(), dateRange.Item2.ToDate(), null, null, null, totalByType, null, a), cancellationToken).ConfigureAwait(false);
 
         if (reportResult.Rows.Length == 0) {return Array.Empty<MailTemplateGroupItemViewModel>();}

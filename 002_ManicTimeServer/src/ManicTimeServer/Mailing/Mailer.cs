@@ -102,7 +102,7 @@ public class Mailer
 	{
 		var reportGroupTypes = _analyticsService.GetActiveTimeReportGroupTypes();
 		var query = await _analyticsService.CreateReportQueryAsync(reportGroupTypes, showInactive: false, cancellationToken: cancellationToken).ConfigureAwait(false);
-		var getLastActiveTimeQuery = _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.Day, query);
+		var getLastActiveTimeQuery = _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.Person, query);
 		var report = await _lastActiveTimeReport.GetAsync(getLastActiveTimeQuery, cancellationToken).ConfigureAwait(false);
 		if (report == null || report.Length == 0)
 			return null;
@@ -321,7 +321,7 @@ public class Mailer
 		var emailReports = globalSettingsSnapshot.GetEmailReportingReports();
 		var stateReports = globalSettingsSnapshot.GetEmailReportingStateReports();
 
-		var translation = await _translationCache.GetTranslationAsync(ignoreCache: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+		var translation = await _translationCache.GetTranslationAsync(false, cancellationToken: cancellationToken).ConfigureAwait(false);
 
 		foreach (var emailReport in emailReports)
 		{
@@ -362,7 +362,7 @@ public class Mailer
 		var globalSettingsSnapshot = _globalAppSettings.GetSnapshot();
 		var fromDisplayName = globalSettingsSnapshot.GetEmailFromDisplayName();
 
-		var translation = await _translationCache.GetTranslationAsync(ignoreCache: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+		var translation = await _translationCache.GetTranslationAsync(false, cancellationToken: cancellationToken).ConfigureAwait(false);
 
 		foreach (var rt in reportTypes)
 		{
@@ -379,7 +379,7 @@ public class Mailer
 
 	public async Task SendTestMailAsync(string recipients, CancellationToken cancellationToken)
 	{
-		var translation = await _translationCache.GetTranslationAsync(ignoreCache: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+		var translation = await _translationCache.GetTranslationAsync(false, cancellationToken: cancellationToken).ConfigureAwait(false);
 
 		var templateViewModel = new MailTestTemplateViewModel
 		{

@@ -12,6 +12,12 @@ public class MailUrlBuilder
 		_globalAppSettings = globalAppSettings;
 	}
 
+	/// <summary>The server's web address, from the settings, as the mails link to it.</summary>
+	public string GetServerUrlAsync()
+	{
+		return _globalAppSettings.GetSnapshot().GetActualServerUrl();
+	}
+
 	/// <summary>
 	/// The page where a user sets its password with <paramref name="secret"/>: a lock secret (type 0, activation or a password reset
 	/// by an administrator) or a password-reset secret (type 1, a forgotten password); the page posts to ui-api/account/setPassword/{secret}.

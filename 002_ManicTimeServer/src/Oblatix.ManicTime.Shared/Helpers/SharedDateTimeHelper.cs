@@ -8,6 +8,12 @@ public static class SharedDateTimeHelper
 		return new Date(dateTime);
 	}
 
+	public static DateTime GetWeekFirstDate(DateTime date, DayOfWeek firstDayOfWeek) => date.GetWeekFirstDate(firstDayOfWeek);
+
+	public static DateTime GetMonthFirstDate(DateTime date) => date.GetMonthFirstDate();
+
+	public static DateTime GetYearFirstDate(DateTime date) => date.GetYearFirstDate();
+
 	/// <summary>How much of the time from <paramref name="start"/> to <paramref name="end"/> falls on the day of <paramref name="date"/>.</summary>
 	public static TimeSpan GetDateDuration(DateTime date, DateTime start, DateTime end)
 	{

@@ -2,7 +2,6 @@ using System;
 using Autofac;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Management.ReportWindows.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
 

@@ -1,4 +1,6 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Mailing.Smtp;
+using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
@@ -9,6 +11,9 @@ namespace Oblatix.ManicTime.Server.Mailing
             builder.RegisterType<Mailer>().InstancePerLifetimeScope();
             builder.RegisterType<MailTemplateViewModelInstanceBuilder>().InstancePerLifetimeScope();
             builder.RegisterType<MailUrlBuilder>().SingleInstance();
+            builder.RegisterType<RazorViewToStringRenderer>().InstancePerLifetimeScope();
+            // SMTP until MailingStartupService chooses the sender by the settings.
+            builder.RegisterType<SmtpMailSender>().As<IMailSender>().SingleInstance();
         }
     }
 }

@@ -99,7 +99,10 @@ public class DayWorkSummaryReader
 			isWorkDay ? settings.ExpectedWorkDayWorkTime : TimeSpanSeconds.Zero,
 			awayTime,
 			activeTimes,
-			withMetadata ? leaveType : null);
+			withMetadata ? leaveType : null)
+		{
+			ShouldBeAtWork = isWorkDay
+		};
 	}
 
 	/// <summary>The active times of the timelines, joined, cut at the starts of the (shifted) days, by day.</summary>

@@ -31,24 +31,15 @@ public class TagReports
 			TimeSpan dayStartShift = settings.GetDayStartShift();
 			var firstDayOfWeek = settings.GetGeneralFirstDayOfWeek();
 
-			var days = query.From.Through(query.To).Where(a => query.DaysOfWeek == null || query.DaysOfWeek.Contains(a.DayOfWeek)).ToArray();
+			var windows = new ReportTimeWindows(query.From, query.To, query.DaysOfWeek, query.HoursOfDay, dayStartShift);
 			Date GetColumn(Date day) => query.TotalBy == TagReportTotalBy.Week ? day.StartDateTime().GetWeekFirstDate(firstDayOfWeek).ToDate() : day;
-			var columns = query.TotalBy is TagReportTotalBy.Day or TagReportTotalBy.Week ? days.Select(GetColumn).Distinct().ToArray() : Array.Empty<Date>();
+			var columns = query.TotalBy is TagReportTotalBy.Day or TagReportTotalBy.Week ? windows.Days.Select(GetColumn).Distinct().ToArray() : Array.Empty<Date>();
 			var columnIndexes = columns.Select((a, i) => (a, i)).ToDictionary(a => a.a, a => a.i);
-
-			// The times counted on each day: the whole (shifted) day, or its hours asked for.
-			var windowsByDay = days.ToDictionary(a => a, a =>
-			{
-				var dayStart = a.StartDateTime() + dayStartShift;
-				return query.HoursOfDay == null
-					? new[] { (Start: dayStart, End: dayStart.AddDays(1)) }
-					: query.HoursOfDay.Distinct().Select(b => (Start: dayStart.AddHours(b), End: dayStart.AddHours(b + 1))).ToArray();
-			});
 
 			var combinationTags = query.TagCombination?.GetAllSingleTagsInSingleCasingFromTagCombination();
 			var timelineKeys = query.Query.Timelines.Select(a => a.TimelineKey).Distinct().ToArray();
 			var rows = new Dictionary<string, (ActivityReportCommonGroupList Group, long[] Seconds)>(StringComparer.OrdinalIgnoreCase);
-			var activitiesQuery = new GetActivitiesQuery.General(timelineKeys, query.From.StartDateTime() + dayStartShift, query.To.EndDateTime() + dayStartShift);
+			var activitiesQuery = new GetActivitiesQuery.General(timelineKeys, windows.FromTime, windows.ToTime);
 			await foreach (var activity in _activityReader.GetAsync(activitiesQuery, cancellationToken).ConfigureAwait(false))
 			{
 				var groupList = activity.GroupList;
@@ -57,21 +48,8 @@ public class TagReports
 					continue;
 				}
 
-				var start = activity.StartTime.DateTime;
-				var end = activity.EndTime.DateTime;
-				for (var day = (start - dayStartShift).ToDate(); day <= (end - dayStartShift).ToDate(); day = day.AddDays(1))
+				foreach (var (day, seconds) in windows.GetSeconds(activity.StartTime.DateTime, activity.EndTime.DateTime))
 				{
-					if (!windowsByDay.TryGetValue(day, out var windows))
-					{
-						continue;
-					}
-
-					var seconds = windows.Sum(a => Math.Max(0L, (long)((end < a.End ? end : a.End) - (start > a.Start ? start : a.Start)).TotalSeconds));
-					if (seconds == 0)
-					{
-						continue;
-					}
-
 					if (!rows.TryGetValue(groupList.Key, out var row))
 					{
 						var color = TagUtil.GetColor(groupList.Color, groupList.Groups, a => a.Color, a => a.SkipColor);

@@ -107,7 +107,7 @@ public class DashboardViewModel
 		Dictionary<int, Tuple<int, int>> expectedPresenceByUser
 	)
 	{
-		var workTotalDays = rangeService.GetWorkDays(from, to, excludeFreeDays: false);
+		var workTotalDays = rangeService.GetWorkDays(from, to);
 		var summaries = dayWorkSummaries.SelectMany(a => a.Value).ToArray();
 
 		var allActiveSummaries = summaries.Where(a => a.ActiveTime > TimeSpanSeconds.Zero).ToArray();
@@ -124,7 +124,7 @@ public class DashboardViewModel
 		var end = new DashboardViewModel
 		{
 			WorkTotalDays = workTotalDays,
-			WorkFreeDays = rangeService.GetWorkFreeDays(from, to, excludeEmpty: true),
+			WorkFreeDays = rangeService.GetWorkFreeDays(from, to),
 			WeekendDays = rangeService.GetWeekendDays(from, to),
 			NoOfAllUsers = noOfUsers,
 			NoOfActiveUsers = noOfUsersActive,
@@ -287,7 +287,7 @@ public class DashboardViewModel
 
 				return new TopAchiever
 				{
-					Name = x.Key.Name,
+					Name = x.Key.DisplayName,
 					Value = validSummaries.Any() ? (long)validSummaries.Select(a => (long)a.ActiveStart!.Value.StartTimeToElapsedSinceDayStart(shiftDayStart)).Average() : null,
 				};
 			})

@@ -24,4 +24,10 @@ public record DayWorkSummary(
 	public TimeSpanSeconds ActiveTime => (TimeSpanSeconds)ActiveTimes.Sum(a => a.End == a.Start ? TimeOnlySeconds.SecondsPerDay : (long)(a.End - a.Start));
 
 	public TimeSpanSeconds Overtime => WorkTime - ExpectedWorkTime;
+
+	/// <summary>A work day of the user: not a weekend, a work-free day or a day of leave.</summary>
+	public bool ShouldBeAtWork { get; init; }
+
+	/// <summary>Not before the user started being tracked (every day, until the reader knows the user's first activity).</summary>
+	public bool IsAfterFirstActivityTime { get; init; } = true;
 }

@@ -1,9 +1,13 @@
 using System.Globalization;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Users;
@@ -17,10 +21,12 @@ public class AnalyticsService
 	private readonly ITimelineService _timelineService;
 	private readonly IUserDatabase _userDatabase;
 	private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
+	private readonly GlobalAppSettings _appSettings;
 
 	public AnalyticsService(ControllerTimelineFilterFactory timelineFilterFactory, ITimelineService timelineService, IUserDatabase userDatabase,
-		TimelineEnvironmentDatabase timelineEnvironmentDatabase)
+		TimelineEnvironmentDatabase timelineEnvironmentDatabase, GlobalAppSettings appSettings)
 	{
+		_appSettings = appSettings;
 		_timelineEnvironmentDatabase = timelineEnvironmentDatabase;
 		_timelineFilterFactory = timelineFilterFactory;
 		_timelineService = timelineService;
@@ -61,6 +67,40 @@ public class AnalyticsService
 			var timelines = await GetTimelinesAsync(teamId, userIds, cancellationToken).ConfigureAwait(false);
 			return new CommonReportQuery(timelines.Where(a => a.SchemaName == schemaName).ToArray()) { GroupType = groupType };
 		}
+	}
+
+	/// <summary>
+	/// The timelines of any of the group types (<see cref="GetTimelinesAsync"/>) a report reads; without those of archived
+	/// (inactive) users unless <paramref name="showInactive"/>.
+	/// </summary>
+	public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType[] groupTypes, int? teamId = null, string[]? userIds = null, CancellationToken cancellationToken = default, bool showInactive = true)
+	{
+		using (Profiler.Task("AnalyticsService.CreateReportQueryAsync"))
+		{
+			var schemaNames = groupTypes.Select(ReportGroupTypeMap.GetSchemaName).ToArray();
+			var timelines = await GetTimelinesAsync(teamId, userIds, cancellationToken).ConfigureAwait(false);
+			return new CommonReportQuery(timelines.Where(a => schemaNames.Contains(a.SchemaName) && (showInactive || a.Owner.ActiveStatus != ActiveStatus.NotActive)).ToArray())
+			{
+				GroupType = groupTypes.Length == 1 ? groupTypes[0] : null
+			};
+		}
+	}
+
+	/// <summary>The group types whose timelines the active (work) time comes from, after the work time setting (<see cref="ActiveTimeSource"/>).</summary>
+	public ReportGroupType[] GetActiveTimeReportGroupTypes()
+	{
+		return _appSettings.GetSnapshot().GetWorkTimeActiveTime().Source switch
+		{
+			ActiveTimeSource.Tags => new[] { ReportGroupType.Tag, ReportGroupType.Category },
+			ActiveTimeSource.Both => new[] { ReportGroupType.ComputerUsage, ReportGroupType.Application, ReportGroupType.Tag, ReportGroupType.Category },
+			_ => new[] { ReportGroupType.ComputerUsage, ReportGroupType.Application }
+		};
+	}
+
+	/// <summary>The first and last active time on the query's timelines, a row a group of <paramref name="groupBy"/>.</summary>
+	public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query)
+	{
+		return new GetLastActiveTimeQuery(groupBy, query);
 	}
 
 	/// <summary>"1,2,5" (days of the week, Sunday 0) as days; null for none given.</summary>
