@@ -6,6 +6,8 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Oblatix.ManicTime.Shared.Users;
@@ -67,14 +69,20 @@ public class AnalyticsService
 		}
 	}
 
-	/// <summary>The timelines of any of the group types (<see cref="GetTimelinesAsync"/>) a report reads.</summary>
-	public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType[] groupTypes, int? teamId, string[]? userIds, CancellationToken cancellationToken)
+	/// <summary>
+	/// The timelines of any of the group types (<see cref="GetTimelinesAsync"/>) a report reads; without those of archived
+	/// (inactive) users unless <paramref name="showInactive"/>.
+	/// </summary>
+	public async Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType[] groupTypes, int? teamId = null, string[]? userIds = null, CancellationToken cancellationToken = default, bool showInactive = true)
 	{
 		using (Profiler.Task("AnalyticsService.CreateReportQueryAsync"))
 		{
 			var schemaNames = groupTypes.Select(ReportGroupTypeMap.GetSchemaName).ToArray();
 			var timelines = await GetTimelinesAsync(teamId, userIds, cancellationToken).ConfigureAwait(false);
-			return new CommonReportQuery(timelines.Where(a => schemaNames.Contains(a.SchemaName)).ToArray()) { GroupType = groupTypes.Length == 1 ? groupTypes[0] : null };
+			return new CommonReportQuery(timelines.Where(a => schemaNames.Contains(a.SchemaName) && (showInactive || a.Owner.ActiveStatus != ActiveStatus.NotActive)).ToArray())
+			{
+				GroupType = groupTypes.Length == 1 ? groupTypes[0] : null
+			};
 		}
 	}
 
@@ -87,6 +95,12 @@ public class AnalyticsService
 			ActiveTimeSource.Both => new[] { ReportGroupType.ComputerUsage, ReportGroupType.Application, ReportGroupType.Tag, ReportGroupType.Category },
 			_ => new[] { ReportGroupType.ComputerUsage, ReportGroupType.Application }
 		};
+	}
+
+	/// <summary>The first and last active time on the query's timelines, a row a group of <paramref name="groupBy"/>.</summary>
+	public GetLastActiveTimeQuery CreateGetLastActiveTimeQuery(GroupByUnit groupBy, CommonReportQuery query)
+	{
+		return new GetLastActiveTimeQuery(groupBy, query);
 	}
 
 	/// <summary>"1,2,5" (days of the week, Sunday 0) as days; null for none given.</summary>
