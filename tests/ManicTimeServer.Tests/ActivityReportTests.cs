@@ -160,6 +160,23 @@ public class ActivityReportTests : IClassFixture<ActivityReportFixture>
 	}
 
 	[Fact]
+	public async Task A_shared_report_shows_its_tags_hours_to_anyone_with_its_hash_only()
+	{
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/sharedReportSettings/edit?name=Client%20B&tagCombinations=Project%20A&billableFilterType=0", _token))
+		{
+		}
+
+		var hash = (string)(await GetArrayAsync("ui-api/sharedReportSettings/getAll")).Single(a => (string?)a["name"] == "Client B")["hash"]!;
+		using var report = await _server.SendAsync(HttpMethod.Get, $"ui-api/sharedReport/getSharedReport?from=2026-11-01&to=2026-11-07&groupBy=Durations&hash={hash}", null);
+		using var wrongHash = await _server.SendAsync(HttpMethod.Get, "ui-api/sharedReport/getSharedReport?from=2026-11-01&to=2026-11-07&groupBy=Durations&hash=0123456789abcdef0123456789abcdef", null);
+
+		var group = Assert.Single(JObject.Parse(await report.Content.ReadAsStringAsync())["groups"]!);
+		Assert.Equal("Project A", (string?)group["tagCombination"]);
+		Assert.Equal(1.0, (double)group["totalHours"]!);
+		Assert.False(wrongHash.IsSuccessStatusCode);
+	}
+
+	[Fact]
 	public async Task Diagnostics_give_the_logs_as_a_zip_and_the_reports_progress()
 	{
 		var progress = await GetArrayAsync("ui-api/diagnostics/getReportProgress");

@@ -1,0 +1,39 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+
+namespace ManicTimeServer.Tests;
+
+/// <summary>Mail settings, the test mail and report mails, sent to an SMTP server of the test's own.</summary>
+public class MailingTests
+{
+	[Fact]
+	public async Task Saved_mail_settings_send_the_test_mail_and_a_report_mail_to_each_recipient()
+	{
+		var smtpPort = ServerProcess.GetFreePort();
+		using var smtp = new SideProcess("/usr/bin/python3", "-u", "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{smtpPort}");
+		await using var server = new ServerProcess();
+		await server.RunAsync("addadmin", "-u", "mailer@example.com", "-p", "Mailer-Pass-1");
+		await server.StartAsync();
+		await SideProcess.WaitForPortAsync(smtpPort);
+		var token = await server.GetTokenAsync("mailer@example.com", "Mailer-Pass-1");
+
+		using var saved = await server.SendAsync(HttpMethod.Post, $"ui-api/mailingSettings/postMailingSettings?fromMail=MT%20Reports&fromMailAddress=reports@example.com&predefinedSmtpProviderId=0&port={smtpPort}&hostName=127.0.0.1&sslEnabled=false&authEnabled=false&passwordChanged=false", token);
+		var settings = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/mailingSettings/getMailingSettings", token)).Content.ReadAsStringAsync());
+		using var testMail = await server.SendAsync(HttpMethod.Post, "ui-api/mailingSettings/sendTestMail?recipients=boss@example.com", token);
+		await smtp.WaitForOutputAsync(a => a.Contains("Subject: ManicTime Server test e-mail"));
+		using var savedReport = await server.SendAsync(HttpMethod.Post, "ui-api/emailReportsSettings/saveMailReport?mailReportId=&teamId=0&recipients=boss@example.com%0Ahr@example.com&isWeeklySelected=true&isMonthlySelected=false&isAnnualSelected=false&subjectTemplate=Weekly%20report%20for%20%5Brange%5D&startTime=08:30", token);
+		Assert.Equal(HttpStatusCode.OK, savedReport.StatusCode);
+
+		var reports = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/emailReportsSettings/getMailingSettings", token)).Content.ReadAsStringAsync())["mailReports"]!;
+		using var reportMail = await server.SendAsync(HttpMethod.Post, $"ui-api/emailReportsSettings/sendMailReport?mailReportId={Assert.Single(reports)["id"]}", token);
+		var mails = await smtp.WaitForOutputAsync(a => a.Contains("To: hr@example.com"));
+
+		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+		Assert.Equal("reports@example.com", (string?)settings["fromMailAddress"]);
+		Assert.Equal("xxxxxxxxx", (string?)settings["password"]);
+		Assert.Equal(HttpStatusCode.OK, testMail.StatusCode);
+		Assert.Equal(HttpStatusCode.OK, reportMail.StatusCode);
+		Assert.Contains("From: \"MT Reports\" <reports@example.com>", mails);
+		Assert.Contains("Subject: Weekly report for week", mails);
+	}
+}
