@@ -20,6 +20,9 @@ public static class DateExtensions
 	/// <summary>The first day of the day's week.</summary>
 	public static Date WeekStartDate(this Date date, DayOfWeek firstDayOfWeek) => new(Helpers.DateTimeExtensions.GetWeekFirstDate(date.StartDateTime(), firstDayOfWeek));
 
+	/// <summary>The first day of the day's month.</summary>
+	public static Date MonthStartDate(this Date date) => new(date.Year, date.Month, 1);
+
 	/// <summary>Midnight at the start of the day.</summary>
 	public static DateTime ToDateTime(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
 }

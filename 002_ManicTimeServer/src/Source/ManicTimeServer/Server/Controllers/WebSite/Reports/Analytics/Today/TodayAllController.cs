@@ -75,7 +75,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
                 .CreateReportQueryAsync(groupTypes, teamId, userIds, cancellationToken);
 
             var lastActiveTimeGroups = await _lastActiveTimeReport.GetAsync(
-                _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.Day, reportQuery),
+                _analyticsService.CreateGetLastActiveTimeQuery(GroupByUnit.Person, reportQuery),
                 cancellationToken);
 
             var rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken);
