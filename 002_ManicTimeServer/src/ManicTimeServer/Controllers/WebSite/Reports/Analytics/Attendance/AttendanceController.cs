@@ -96,7 +96,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
 			int.TryParse(attendanceFilter, out var attendanceFilterValue);
 
 			LeaveWithUserAndDateTime[] leaves = Array.Empty<LeaveWithUserAndDateTime>();
-			if (groupByUnit != GroupByUnit.User && !singleUserDetails
+			if (groupByUnit != GroupByUnit.Person && !singleUserDetails
 			    || singleUserDetails)
 			{
 				leaves = await _leaveControllerService.GetForUsersAsync(

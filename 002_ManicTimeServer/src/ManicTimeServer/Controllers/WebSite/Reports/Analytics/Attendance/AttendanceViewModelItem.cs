@@ -38,7 +38,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
             var isSingleUser = userIds?.Length == 1;
 
             var leavesByUsers = Array.Empty<LeaveByGroup>();
-            if (groupByUnit != GroupByUnit.QUARTER && !isSingleUser || isSingleUser) {
+            if (groupByUnit != GroupByUnit.Global && !isSingleUser || isSingleUser) {
                 leavesByUsers = await leaveControllerService.CreateDataForAttendanceDetailsAsync(teamId, userIds, currentUserId, fromDate.ToDateOnly(), toDate.ToDateOnly(), groupByUnit).ConfigureAwait(false);
             }
 
@@ -48,16 +48,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
                     GroupId = a.GroupId,
                     GroupName = a.GroupName,
                     ActiveWorkdayCount = a.WorkedWorkDays.Select(f => f.Day.StartDateTime()).Except(leavesForGroup?.LeaveWorkDays ?? Array.Empty<DateTime>()).ToArray().Length,
-                    AbsentWorkdayCount = groupByUnit == GroupByUnit.USER ?
+                    AbsentWorkdayCount = groupByUnit == GroupByUnit.Person ?
                         a.AbsentDays.Length : // if user, don't look for leaves
                         a.AbsentDays.Except(leavesForGroup?.LeaveWorkDays ?? Array.Empty<DateTime>()).ToArray().Length,
                     ActiveWorkFreeDayCount = a.NoOfWorkingWorkFreeDays,
-                    LeaveWorkdaysCount = groupByUnit == GroupByUnit.QUARTER && !isSingleUser ? 0 : leavesForGroup?.LeaveWorkDays?.Length ?? 0,
+                    LeaveWorkdaysCount = groupByUnit == GroupByUnit.Global && !isSingleUser ? 0 : leavesForGroup?.LeaveWorkDays?.Length ?? 0,
                     TotalWorkdayCount = workDays.Length,
                 };
             });
 
-            if (groupByUnit is GroupByUnit.USER or GroupByUnit.TEAM) {
+            if (groupByUnit is GroupByUnit.Person or GroupByUnit.Team) {
                 var userIdsFromActiveDaysResult = activeDaysResult.Groups.Select(a => a.GroupId.Contains(";") ? a.GroupId.Split(";").First() : a.GroupId).ToArray();
 
                 var resultAdditionalUsers = leavesByUsers.Where(a => !userIdsFromActiveDaysResult.Contains(a.GroupId)).Select(a => new AttendanceViewModelItem {
@@ -66,7 +66,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
                     ActiveWorkdayCount = 0,
                     AbsentWorkdayCount = 0,
                     ActiveWorkFreeDayCount = 0,
-                    LeaveWorkdaysCount = groupByUnit == GroupByUnit.QUARTER && !isSingleUser ? -1 : a?.LeaveWorkDays?.Length ?? 0,
+                    LeaveWorkdaysCount = groupByUnit == GroupByUnit.Global && !isSingleUser ? -1 : a?.LeaveWorkDays?.Length ?? 0,
                     TotalWorkdayCount = workDays.Length
                 });
 
