@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -32,6 +33,28 @@ public class UsageChartData
 					Date = a.Key,
 					StartTime = (int)new TimeSpanSeconds((long)a.Select(b => (long)b.ActiveStart!.Value.StartTimeToElapsedSinceDayStart(shiftDayStart)).Average()).ElapsedSinceDayStartToStartTime(shiftDayStart).ToTimeSpanSeconds(),
 					EndTime = (int)new TimeSpanSeconds((long)a.Select(b => (long)b.ActiveEnd!.Value.EndTimeToElapsedSinceDayStart(shiftDayStart)).Average()).ElapsedSinceDayStartToEndTime(shiftDayStart).ToTimeSpanSeconds()
+				})
+				.ToArray()
+		};
+	}
+
+	/// <summary>The chart from the active days of the groups: a day's times are the averages of its groups' average start and end times.</summary>
+	public static UsageChartData CreateFromResult(ActiveDaysResult result, DayStartShift shiftDayStart)
+	{
+		var startEnd = RangeService.GetStartAndEndTime(result);
+		return new UsageChartData
+		{
+			AvgStartTime = startEnd.Item1,
+			AvgEndTime = startEnd.Item2,
+			Days = result.Groups
+				.SelectMany(a => a.ActiveDays)
+				.GroupBy(a => a.Day)
+				.OrderBy(a => a.Key)
+				.Select(a => new UsageChartDataDay
+				{
+					Date = a.Key.ToDateOnly(),
+					StartTime = (int)new TimeSpanSeconds((long)a.Select(b => (long)new TimeOnlySeconds((long)b.ActiveAverageStartTime.TotalSeconds).StartTimeToElapsedSinceDayStart(shiftDayStart)).Average()).ElapsedSinceDayStartToStartTime(shiftDayStart).ToTimeSpanSeconds(),
+					EndTime = (int)new TimeSpanSeconds((long)a.Select(b => (long)new TimeOnlySeconds((long)b.ActiveAverageEndTime.TotalSeconds).EndTimeToElapsedSinceDayStart(shiftDayStart)).Average()).ElapsedSinceDayStartToEndTime(shiftDayStart).ToTimeSpanSeconds()
 				})
 				.ToArray()
 		};
