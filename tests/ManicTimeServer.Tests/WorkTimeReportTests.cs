@@ -93,6 +93,30 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		Assert.Equal(9.5 * 3600, (double)item["expectedStartTime"]!);
 	}
 
+	[Fact]
+	public async Task Today_for_a_past_day_gives_its_worked_and_away_time()
+	{
+		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/todayAll?dayDate=2026-11-02", _token);
+		var today = JToken.Parse(await response.Content.ReadAsStringAsync());
+
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		Assert.Equal(8 * 3600, (double)today.SelectToken("$..startTime")!);
+		Assert.Equal(1800, (double)today.SelectToken("$..awayDuringWork")!);
+		Assert.Equal(8.5 * 3600, (double)today.SelectToken("$..duration")!);
+	}
+
+	[Fact]
+	public async Task Attendance_counts_active_and_absent_work_days()
+	{
+		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/attendance?from=2026-11-02&to=2026-11-06&groupBy=1", _token);
+		var attendance = JToken.Parse(await response.Content.ReadAsStringAsync());
+
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		var text = attendance.ToString(Newtonsoft.Json.Formatting.None);
+		Assert.Equal(20.0, (double)attendance.SelectToken("$..percentWorkdaysWorked")!);
+		Assert.Contains("worker@example.com", text);
+	}
+
 	private async Task<JArray> GetAsync(string path)
 	{
 		using var response = await _server.SendAsync(HttpMethod.Get, path, _token);
