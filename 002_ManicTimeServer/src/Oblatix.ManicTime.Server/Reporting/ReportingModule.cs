@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.CommonQueries;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries.FirstLastActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.RecentTags;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries.Tags;
@@ -27,6 +28,7 @@ public class ReportingModule : Module
 		builder.RegisterType<RecentTagsReport>().SingleInstance();
 		builder.RegisterType<TagReports>().SingleInstance();
 		builder.RegisterType<LastActiveTimeReport>().SingleInstance();
+		builder.RegisterType<FirstLastActiveTimeReport>().SingleInstance();
 		builder.RegisterType<WorkSettingsParametersReader>().InstancePerLifetimeScope();
 		builder.RegisterType<DayWorkSummaryReader>().InstancePerLifetimeScope();
 		builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();

@@ -13,4 +13,7 @@ public static class DateOnlyExtensions
 
 	/// <summary>Saturday or Sunday.</summary>
 	public static bool IsWeekend(this DateOnly date) => date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
+
+	/// <summary>The last day of the day's month.</summary>
+	public static DateOnly MonthEnd(this DateOnly date) => new(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month));
 }

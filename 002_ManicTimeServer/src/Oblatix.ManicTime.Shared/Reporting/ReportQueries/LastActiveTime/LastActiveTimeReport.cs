@@ -42,7 +42,7 @@ public class LastActiveTimeReport
 		}
 	}
 
-	private static async Task<ActivityDao?> FirstActiveAsync(IQueryable<ActivityDao> activities, CancellationToken cancellationToken)
+	internal static async Task<ActivityDao?> FirstActiveAsync(IQueryable<ActivityDao> activities, CancellationToken cancellationToken)
 	{
 		await foreach (var activity in activities.AsAsyncEnumerable().WithCancellation(cancellationToken).ConfigureAwait(false))
 		{

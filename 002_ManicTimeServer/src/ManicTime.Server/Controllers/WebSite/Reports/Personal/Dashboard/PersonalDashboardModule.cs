@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Dashboard;
 

@@ -1,0 +1,27 @@
+using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Intervals;
+using Oblatix.ManicTime.Shared.Time;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Dashboard.ViewModels;
+
+/// <summary>The work time of the week of the day, and the work time expected that week when expected work hours are on.</summary>
+public record PersonalDashboardHeaderViewModel(DateOnly WeekStart, TimeSpanSeconds WorkTime, TimeSpanSeconds? ExpectedWorkTime)
+{
+	/// <summary>The week of the day (both ends included).</summary>
+	public static Interval<DateOnly> GetDataDateInterval(DateOnly date, DayOfWeek firstDayOfWeek)
+	{
+		var weekStart = DateOnly.FromDateTime(date.ToDateTime(TimeOnly.MinValue).GetWeekFirstDate(firstDayOfWeek));
+		return Interval.Create(weekStart, weekStart.AddDays(6));
+	}
+
+	public static PersonalDashboardHeaderViewModel Create(DateOnly date, DayOfWeek firstDayOfWeek, bool expectedWorkHoursEnabled, DayWorkSummary[] summaries)
+	{
+		var week = GetDataDateInterval(date, firstDayOfWeek);
+		var days = summaries.Where(a => a.Date >= week.Start && a.Date <= week.End).ToArray();
+		return new PersonalDashboardHeaderViewModel(
+			week.Start,
+			(TimeSpanSeconds)days.Sum(a => a.WorkTime.TotalSeconds),
+			expectedWorkHoursEnabled ? (TimeSpanSeconds)days.Sum(a => a.ExpectedWorkTime.TotalSeconds) : null);
+	}
+}
