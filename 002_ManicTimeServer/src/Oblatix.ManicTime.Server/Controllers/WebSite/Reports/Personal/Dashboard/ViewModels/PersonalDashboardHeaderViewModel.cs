@@ -1,12 +1,11 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
-using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Dashboard.ViewModels;
 
-/// <summary>The work time of the week of the day, and the work time expected that week when expected work hours are on.</summary>
-public record PersonalDashboardHeaderViewModel(DateOnly WeekStart, TimeSpanSeconds WorkTime, TimeSpanSeconds? ExpectedWorkTime)
+/// <summary>The work time (seconds) of the week of the day, and the work time expected that week when expected work hours are on.</summary>
+public record PersonalDashboardHeaderViewModel(DateOnly WeekStart, double WorkTime, double? ExpectedWorkTime)
 {
 	/// <summary>The week of the day (both ends included).</summary>
 	public static Interval<DateOnly> GetDataDateInterval(DateOnly date, DayOfWeek firstDayOfWeek)
@@ -21,7 +20,7 @@ public record PersonalDashboardHeaderViewModel(DateOnly WeekStart, TimeSpanSecon
 		var days = summaries.Where(a => a.Date >= week.Start && a.Date <= week.End).ToArray();
 		return new PersonalDashboardHeaderViewModel(
 			week.Start,
-			(TimeSpanSeconds)days.Sum(a => a.WorkTime.TotalSeconds),
-			expectedWorkHoursEnabled ? (TimeSpanSeconds)days.Sum(a => a.ExpectedWorkTime.TotalSeconds) : null);
+			days.Sum(a => a.WorkTime.TotalSeconds),
+			expectedWorkHoursEnabled ? days.Sum(a => a.ExpectedWorkTime.TotalSeconds) : null);
 	}
 }

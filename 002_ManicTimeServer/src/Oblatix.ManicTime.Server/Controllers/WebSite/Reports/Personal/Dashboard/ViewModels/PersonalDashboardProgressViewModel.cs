@@ -5,13 +5,13 @@ using Oblatix.ManicTime.Shared.Time;
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Personal.Dashboard.ViewModels;
 
 /// <summary>
-/// The day's work so far: the work time against the expected hours, and the first and last active time (local clock times)
+/// The day's work so far: the work time (seconds) against the expected hours, and the first and last active time (local clock times)
 /// against the required presence.
 /// </summary>
 public record PersonalDashboardProgressViewModel(
 	DateOnly Date,
-	TimeSpanSeconds WorkTime,
-	TimeSpanSeconds? ExpectedWorkTime,
+	double WorkTime,
+	double? ExpectedWorkTime,
 	DateTime? ActiveStart,
 	DateTime? ActiveEnd,
 	TimeOnly? RequiredStartTime,
@@ -31,8 +31,8 @@ public record PersonalDashboardProgressViewModel(
 		var day = summaries.SingleOrDefault(a => a.Date == date);
 		return new PersonalDashboardProgressViewModel(
 			date,
-			day?.WorkTime ?? TimeSpanSeconds.Zero,
-			expectedHours is { } hours ? (TimeSpanSeconds)TimeSpan.FromHours(hours) : null,
+			day?.WorkTime.TotalSeconds ?? 0,
+			expectedHours * 3600,
 			ToDateTime(date, day?.ActiveStart, dayStartShift, false),
 			ToDateTime(date, day?.ActiveEnd, dayStartShift, true),
 			requiredStartTime,
