@@ -117,6 +117,19 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		Assert.Contains("worker@example.com", text);
 	}
 
+	[Fact]
+	public async Task The_personal_dashboard_gives_the_days_and_the_weeks_work_against_the_expected_hours()
+	{
+		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/personal/dashboard?dayDate=2026-11-02", _token);
+		var dashboard = JObject.Parse(await response.Content.ReadAsStringAsync());
+
+		Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+		Assert.Equal(8.5 * 3600, (double)dashboard.SelectToken("progress.workTime")!);
+		Assert.Equal(8 * 3600, (double)dashboard.SelectToken("progress.expectedWorkTime")!);
+		Assert.Equal(8.5 * 3600 + 3600, (double)dashboard.SelectToken("header.workTime")!);
+		Assert.Equal(5 * 8 * 3600, (double)dashboard.SelectToken("header.expectedWorkTime")!);
+	}
+
 	private async Task<JArray> GetAsync(string path)
 	{
 		using var response = await _server.SendAsync(HttpMethod.Get, path, _token);
