@@ -118,8 +118,18 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 	}
 
 	[Fact]
-	public async Task The_personal_dashboard_gives_the_days_and_the_weeks_work_against_the_expected_hours()
+	public async Task The_personal_dashboard_gives_the_days_and_the_weeks_work_against_the_expected_hours_and_the_untagged_time()
 	{
+		using (var tagged = await _server.SendAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", _token, new
+		{
+			tagCombination = "Project A",
+			timeIntervals = new[] { new { fromMilliSeconds = new DateTimeOffset(2026, 11, 2, 9, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds(), toMilliSeconds = new DateTimeOffset(2026, 11, 2, 10, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds() } },
+			date = "2026-11-02"
+		}))
+		{
+			tagged.EnsureSuccessStatusCode();
+		}
+
 		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/personal/dashboard?dayDate=2026-11-02", _token);
 		var dashboard = JObject.Parse(await response.Content.ReadAsStringAsync());
 
@@ -128,6 +138,8 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		Assert.Equal(8 * 3600, (double)dashboard.SelectToken("progress.expectedWorkTime")!);
 		Assert.Equal(8.5 * 3600 + 3600, (double)dashboard.SelectToken("header.workTime")!);
 		Assert.Equal(5 * 8 * 3600, (double)dashboard.SelectToken("header.expectedWorkTime")!);
+		var monday = dashboard["untaggedTime"]!["days"]!.Single(a => (string?)a["date"] == "2026-11-02");
+		Assert.Equal(7.5 * 3600, (double)monday["untaggedTime"]!);
 	}
 
 	private async Task<JArray> GetAsync(string path)

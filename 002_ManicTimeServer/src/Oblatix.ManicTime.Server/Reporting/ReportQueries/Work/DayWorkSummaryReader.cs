@@ -60,8 +60,14 @@ public class DayWorkSummaryReader
 			{
 				var settings = workSettingsByUserId[timelines[0].OwnerId];
 				var activeTimesByDate = await GetActiveTimesByDateAsync(timelines, query.From, query.To, settings, cancellationToken).ConfigureAwait(false);
+				var untaggedTimesByDate = query.WithMetadata
+					? await GetUntaggedTimesByDateAsync(timelines, query.From, query.To, settings, cancellationToken).ConfigureAwait(false)
+					: null;
 				result[key] = query.From.Through(query.To)
-					.Select(a => CreateSummary(a, activeTimesByDate.GetValueOrDefault(a) ?? Array.Empty<DayTimeInterval>(), settings, query.WithMetadata))
+					.Select(a => CreateSummary(a, activeTimesByDate.GetValueOrDefault(a) ?? Array.Empty<DayTimeInterval>(), settings, query.WithMetadata) with
+					{
+						UntaggedTime = untaggedTimesByDate == null ? null : (TimeSpanSeconds)(untaggedTimesByDate.GetValueOrDefault(a) ?? Array.Empty<DayTimeInterval>()).Sum(b => b.End == b.Start ? TimeOnlySeconds.SecondsPerDay : (long)(b.End - b.Start))
+					})
 					.ToArray();
 			}
 
@@ -115,10 +121,44 @@ public class DayWorkSummaryReader
 			_ => ComputerSchemaNames
 		};
 
+		return SplitByDate(await GetJoinedTimesAsync(timelines, schemaNames, from, to, settings, cancellationToken).ConfigureAwait(false), settings);
+	}
+
+	/// <summary>The times active at the computer that no tag covers, by day.</summary>
+	private async Task<Dictionary<DateOnly, DayTimeInterval[]>> GetUntaggedTimesByDateAsync(Timeline[] timelines, DateOnly from, DateOnly to, WorkSettings settings, CancellationToken cancellationToken)
+	{
+		var computer = await GetJoinedTimesAsync(timelines, ComputerSchemaNames, from, to, settings, cancellationToken).ConfigureAwait(false);
+		var tagged = await GetJoinedTimesAsync(timelines, TagSchemaNames, from, to, settings, cancellationToken).ConfigureAwait(false);
+		var untagged = new List<Interval<DateTime>>();
+		foreach (var interval in computer)
+		{
+			var start = interval.Start;
+			foreach (var tag in tagged.Where(a => a.End > interval.Start && a.Start < interval.End))
+			{
+				if (tag.Start > start)
+				{
+					untagged.Add(Interval.Create(start, tag.Start));
+				}
+
+				start = tag.End > start ? tag.End : start;
+			}
+
+			if (start < interval.End)
+			{
+				untagged.Add(Interval.Create(start, interval.End));
+			}
+		}
+
+		return SplitByDate(untagged, settings);
+	}
+
+	/// <summary>The active times of the timelines of the schemas in the range, joined into ordered intervals that don't overlap.</summary>
+	private async Task<List<Interval<DateTime>>> GetJoinedTimesAsync(Timeline[] timelines, string[] schemaNames, DateOnly from, DateOnly to, WorkSettings settings, CancellationToken cancellationToken)
+	{
 		var keys = timelines.Where(a => schemaNames.Contains(a.Schema.Type.Name)).Select(a => a.TimelineKey).ToArray();
 		if (keys.Length == 0)
 		{
-			return new Dictionary<DateOnly, DayTimeInterval[]>();
+			return new List<Interval<DateTime>>();
 		}
 
 		TimeSpan shift = settings.DayStartShift;
@@ -143,6 +183,13 @@ public class DayWorkSummaryReader
 			}
 		}
 
+		return joined;
+	}
+
+	/// <summary>The intervals cut at the starts of the (shifted) days, by day.</summary>
+	private static Dictionary<DateOnly, DayTimeInterval[]> SplitByDate(List<Interval<DateTime>> joined, WorkSettings settings)
+	{
+		TimeSpan shift = settings.DayStartShift;
 		var parts = new List<(DateOnly Date, DayTimeInterval Interval)>();
 		foreach (var interval in joined)
 		{

@@ -28,6 +28,9 @@ public record DayWorkSummary(
 	/// <summary>A work day of the user: not a weekend, a work-free day or a day of leave.</summary>
 	public bool ShouldBeAtWork { get; init; }
 
+	/// <summary>The time active at the computer that no tag covers (asked for with the metadata; else null).</summary>
+	public TimeSpanSeconds? UntaggedTime { get; init; }
+
 	/// <summary>Not before the user started being tracked (every day, until the reader knows the user's first activity).</summary>
 	public bool IsAfterFirstActivityTime { get; init; } = true;
 }
