@@ -76,18 +76,25 @@ public class AdministrationTests
 	}
 
 	[Fact]
-	public async Task Public_holidays_come_from_the_holiday_web_api_and_saved_work_free_days_are_kept()
+	public async Task Public_holidays_come_from_the_holiday_web_api_and_saved_work_free_days_are_kept_when_a_bad_date_is_refused()
 	{
 		var token = await GetTokenAsync();
 
+		using var savedCountry = await _server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveCountry", token, new { countryCode = "SI", name = "Slovenia" });
+		var countries = await ReadAsync<JObject>(await _server.SendAsync(HttpMethod.Get, "ui-api/workFreeDays/countries", token));
 		var holidays = await ReadAsync<JToken>(await _server.SendAsync(HttpMethod.Get, "ui-api/workFreeDays/fromapi?country=SI&year=2026", token));
 		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", token, new { days = new[] { new { date = "2026-12-25T00:00:00", name = "Christmas Day" } } });
+		using var badDate = await _server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", token, new { days = new[] { new { date = "31.12.2026", name = "New Year's Eve" } } });
 		var workFreeDays = await ReadAsync<JObject>(await _server.SendAsync(HttpMethod.Get, "ui-api/workFreeDays", token));
 
 		var dates = holidays.SelectTokens("$..date").Select(a => (string)a!).ToArray();
+		Assert.Equal(HttpStatusCode.OK, savedCountry.StatusCode);
+		Assert.Contains(countries["countries"]!, a => (string?)a["countryCode"] == "SI");
+		Assert.Equal("SI", (string?)countries.SelectToken("selectedCountry.countryCode"));
 		Assert.Contains("2026-04-06", dates);
 		Assert.Contains("2026-12-25", dates);
 		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+		Assert.Equal(HttpStatusCode.BadRequest, badDate.StatusCode);
 		Assert.Equal("2026-12-25", (string?)Assert.Single(workFreeDays["workFreeDays"]!)["date"]);
 	}
 

@@ -1,13 +1,9 @@
 using System.Net;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
 
-/// <summary>
-/// A server whose database holds two leave types (the first commit has no page that makes them, so they are written
-/// into the database as the program stores them, between <c>initdb</c> and the start).
-/// </summary>
+/// <summary>A new server: its first administrator made with <c>addadmin</c>, no work-free days saved.</summary>
 public sealed class LeaveFixture : IAsyncLifetime
 {
 	public ServerProcess Server { get; } = new();
@@ -16,21 +12,9 @@ public sealed class LeaveFixture : IAsyncLifetime
 
 	public async Task InitializeAsync()
 	{
-		await Server.RunAsync("initdb");
-		using (var connection = new SqliteConnection($"Data Source={Path.Combine(Server.Folder, "Data", "ManicTimeServer.db")};Pooling=False"))
-		{
-			connection.Open();
-			using var command = connection.CreateCommand();
-			command.CommandText = "INSERT INTO Documents (DocumentType, Id, Owner, UpdatedUtcTime, Content) VALUES " +
-			                      "('LeaveType', '1', '0', '2026-01-01 00:00:00', '{\"id\":1,\"name\":\"Vacation\",\"color\":\"#2e7d32\"}'), " +
-			                      "('LeaveType', '2', '0', '2026-01-01 00:00:00', '{\"id\":2,\"name\":\"Sick leave\",\"color\":\"#c62828\"}')";
-			command.ExecuteNonQuery();
-		}
-
 		await Server.RunAsync("addadmin", "-u", "leave@example.com", "-p", "Leave-Pass-123");
 		await Server.StartAsync();
 		Token = await Server.GetTokenAsync("leave@example.com", "Leave-Pass-123");
-		using var workFreeDays = await Server.SendAsync(HttpMethod.Post, "ui-api/workFreeDays/saveWorkFreeDays", Token, new { days = new[] { new { date = "2026-01-06T00:00:00", name = "Epiphany" } } });
 	}
 
 	public async Task DisposeAsync()
@@ -52,33 +36,74 @@ public class LeaveTests : IClassFixture<LeaveFixture>
 	}
 
 	[Fact]
-	public async Task A_leave_counts_its_working_days_and_an_overlapping_leave_is_refused()
+	public async Task Own_leave_is_saved_with_a_listed_type_counted_charted_opened_and_deleted_and_an_overlapping_leave_is_refused()
 	{
-		var types = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leaveType/all", _token)).Content.ReadAsStringAsync());
-		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/leave/edit?from=1-5-2026&to=1-9-2026&typeId=1", _token);
-		using var overlapping = await _server.SendAsync(HttpMethod.Post, "ui-api/leave/edit?from=1-7-2026&to=1-12-2026&typeId=2", _token);
+		var types = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leaveType/all", _token)).Content.ReadAsStringAsync())["leaveTypes"]!;
+		var vacation = (int)types.Single(a => (string?)a["name"] == "Vacation")["id"]!;
+		var sickLeave = (int)types.Single(a => (string?)a["name"] == "Sick leave")["id"]!;
+		using var first = await _server.SendAsync(HttpMethod.Post, $"ui-api/leave/edit?from=1-5-2026&to=1-9-2026&typeId={vacation}", _token);
+		using var second = await _server.SendAsync(HttpMethod.Post, $"ui-api/leave/edit?from=2-2-2026&to=2-3-2026&typeId={sickLeave}", _token);
+		using var overlapping = await _server.SendAsync(HttpMethod.Post, $"ui-api/leave/edit?from=1-7-2026&to=1-12-2026&typeId={sickLeave}", _token);
 		var leaves = JArray.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leave/currentUserAll?year=2026", _token)).Content.ReadAsStringAsync());
+		var chart = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leave/userChartData?year=2026", _token)).Content.ReadAsStringAsync());
+		var legend = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leave/leaveLegendForUsers?year=2026", _token)).Content.ReadAsStringAsync());
+		var sick = leaves.Single(a => (int?)a.SelectToken("leaveType.id") == sickLeave);
+		var opened = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, $"ui-api/leave?id={sick["id"]}", _token)).Content.ReadAsStringAsync());
+		using var deleted = await _server.SendAsync(HttpMethod.Post, $"ui-api/leave/delete?id={sick["id"]}", _token);
+		var after = JArray.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leave/currentUserAll?year=2026", _token)).Content.ReadAsStringAsync());
 
-		Assert.Equal(new[] { "Vacation", "Sick leave" }, types["leaveTypes"]!.Select(a => (string)a["name"]!));
-		Assert.Equal("true", await saved.Content.ReadAsStringAsync());
-		Assert.Equal("false", await overlapping.Content.ReadAsStringAsync());
-		var leave = Assert.Single(leaves);
-		Assert.Equal(4, (int?)leave["noOfWorkingDays"]);
+		Assert.Equal(new[] { "true", "true", "false" }, new[] { await first.Content.ReadAsStringAsync(), await second.Content.ReadAsStringAsync(), await overlapping.Content.ReadAsStringAsync() });
+		Assert.Equal(new[] { 5, 2 }, leaves.Select(a => (int)a["noOfWorkingDays"]!));
+		Assert.Equal(new[] { 5, 2 }, chart["headerItems"]!.Select(a => (int)a["totalWorkdays"]!));
+		Assert.Equal(new[] { "Vacation", "Sick leave" }, legend["types"]!.Select(a => (string)a.SelectToken("type.name")!));
+		Assert.Equal("2026-02-02T00:00:00", opened.Value<DateTime>("from").ToString("s"));
+		Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
+		Assert.Equal(vacation, (int?)Assert.Single(after).SelectToken("leaveType.id"));
 	}
 
 	[Fact]
-	public async Task The_calendar_shows_a_leave_saved_there_and_takes_it_off_when_deleted()
+	public async Task The_calendar_lists_a_colleagues_leave_and_the_pinned_people_in_their_order()
 	{
-		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/calendar/edit?from=2026-03-02&to=2026-03-04&typeId=2&userId=1", _token);
-		var calendar = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/calendar?from=2026-03-01&to=2026-03-07", _token)).Content.ReadAsStringAsync());
-		var leave = calendar["leaves"]!.Single(a => (DateTime)a["from"]! == new DateTime(2026, 3, 2));
+		// a second and a third user (archived: without a licence one user is active); the administrator is made a content editor
+		var bob = await CreateUserAsync("bob@example.com", "Bob");
+		var carol = await CreateUserAsync("carol@example.com", "Carol");
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/roles/edit?roleId=Server:%3B7&selectedUsers=leave%40example.com", _token))
+		{
+		}
+
+		using var saved = await _server.SendAsync(HttpMethod.Post, $"ui-api/calendar/edit?from=2026-03-02&to=2026-03-04&typeId=2&userId={bob}", _token);
+		foreach (var user in new[] { carol, bob, 1, 1 })
+		{
+			using (await _server.SendAsync(HttpMethod.Post, $"ui-api/calendar/addOrRemovePinnedItem?itemId={user}", _token))
+			{
+			}
+		}
+
+		var pinned = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/calendar?from=2026-03-01&to=2026-03-07", _token)).Content.ReadAsStringAsync());
+		using (await _server.SendAsync(HttpMethod.Post, $"ui-api/calendar/reorderPinnedItems?itemIds={bob},{carol}", _token))
+		{
+		}
+
+		var reordered = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/calendar?from=2026-03-01&to=2026-03-07", _token)).Content.ReadAsStringAsync());
+		var leave = Assert.Single(reordered["leaves"]!);
 		using var deleted = await _server.SendAsync(HttpMethod.Post, $"ui-api/calendar/delete?id={leave["id"]}", _token);
 		var after = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/calendar?from=2026-03-01&to=2026-03-07", _token)).Content.ReadAsStringAsync());
 
 		Assert.Equal("true", await saved.Content.ReadAsStringAsync());
+		Assert.Equal(new[] { carol, bob, 1 }, pinned["users"]!.Select(a => (int)a["userId"]!));
+		Assert.Equal(new[] { true, true, false }, pinned["users"]!.Select(a => (bool)a["isPinned"]!));
+		Assert.Equal(new[] { bob, carol, 1 }, reordered["users"]!.Select(a => (int)a["userId"]!));
+		Assert.Equal(bob, (int)leave["userId"]!);
 		Assert.Equal("Sick leave", (string?)leave.SelectToken("type.name"));
-		Assert.Equal(7, calendar["dates"]!.Count());
+		Assert.Equal(7, reordered["dates"]!.Count());
 		Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
-		Assert.DoesNotContain(after["leaves"]!, a => (DateTime)a["from"]! == new DateTime(2026, 3, 2));
+		Assert.Empty(after["leaves"]!);
+	}
+
+	private async Task<int> CreateUserAsync(string username, string name)
+	{
+		using var created = await _server.SendAsync(HttpMethod.Post, $"ui-api/users/create?username={Uri.EscapeDataString(username)}&name={name}&roleId=4", _token);
+		created.EnsureSuccessStatusCode();
+		return (int)JObject.Parse(await created.Content.ReadAsStringAsync())["userId"]!;
 	}
 }

@@ -5,7 +5,8 @@ namespace ManicTimeServer.Tests;
 
 /// <summary>
 /// A server with one user's computer usage: Monday 2026-11-02 active 08:00-12:00, away 12:00-12:30, active 12:30-17:00,
-/// and Saturday 2026-11-07 active 10:00-11:00; the default 8 expected hours and 09:30-15:30 required presence.
+/// and Saturday 2026-11-07 active 10:00-11:00, Monday 2026-11-09 active 08:00-16:00; the default 8 expected hours and
+/// 09:30-15:30 required presence.
 /// </summary>
 public sealed class WorkTimeFixture : IAsyncLifetime
 {
@@ -33,7 +34,8 @@ public sealed class WorkTimeFixture : IAsyncLifetime
 				new { changeType = "Create", entityType = "Activity", entityId = "a1", values = (object)new { StartTime = "2026-11-02T08:00:00", EndTime = "2026-11-02T12:00:00", GroupId = "on" } },
 				new { changeType = "Create", entityType = "Activity", entityId = "a2", values = (object)new { StartTime = "2026-11-02T12:00:00", EndTime = "2026-11-02T12:30:00", GroupId = "off", IsActive = "false" } },
 				new { changeType = "Create", entityType = "Activity", entityId = "a3", values = (object)new { StartTime = "2026-11-02T12:30:00", EndTime = "2026-11-02T17:00:00", GroupId = "on" } },
-				new { changeType = "Create", entityType = "Activity", entityId = "a4", values = (object)new { StartTime = "2026-11-07T10:00:00", EndTime = "2026-11-07T11:00:00", GroupId = "on" } }
+				new { changeType = "Create", entityType = "Activity", entityId = "a4", values = (object)new { StartTime = "2026-11-07T10:00:00", EndTime = "2026-11-07T11:00:00", GroupId = "on" } },
+				new { changeType = "Create", entityType = "Activity", entityId = "a5", values = (object)new { StartTime = "2026-11-09T08:00:00", EndTime = "2026-11-09T16:00:00", GroupId = "on" } }
 			}
 		});
 		changes.EnsureSuccessStatusCode();
@@ -115,6 +117,22 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		var text = attendance.ToString(Newtonsoft.Json.Formatting.None);
 		Assert.Equal(20.0, (double)attendance.SelectToken("$..percentWorkdaysWorked")!);
 		Assert.Contains("worker@example.com", text);
+	}
+
+	[Fact]
+	public async Task A_leave_day_is_neither_expected_work_time_nor_an_absent_day()
+	{
+		using (var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/leave/edit?from=11-10-2026&to=11-10-2026&typeId=1", _token))
+		{
+			Assert.Equal("true", await saved.Content.ReadAsStringAsync());
+		}
+
+		var overtime = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-09&to=2026-11-15&groupBy=1"));
+		var attendance = Assert.Single(await GetAsync("ui-api/analytics/attendance?from=2026-11-09&to=2026-11-13&groupBy=1"));
+
+		Assert.Equal(4 * 8 * 3600, (double)overtime["expectedWorkTime"]!);
+		Assert.Equal(1, (int)attendance["leaveWorkdaysCount"]!);
+		Assert.Equal(3, (int)attendance["absentWorkdayCount"]!);
 	}
 
 	[Fact]

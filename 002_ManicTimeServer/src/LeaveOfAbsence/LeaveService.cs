@@ -6,6 +6,7 @@ using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Multitenancy;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 {
@@ -14,13 +15,33 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
         private readonly LeaveDatabase _leaveDatabase;
         private readonly RequestStore _requestStore;
         private readonly IAuthorizer _authorizer;
+        private readonly LeaveTypeDatabase _leaveTypeDatabase;
+        private readonly TenantScopeFactory _tenantScopeFactory;
         private readonly AsyncLockWithKey _updateLockWithKey = new(true);
 
-        public LeaveService(LeaveDatabase leaveDatabase, RequestStore requestStore, IAuthorizer authorizer)
+        /// <summary>The leave types every tenant starts with: name and colour.</summary>
+        private static readonly (string Name, string Color)[] DefaultLeaveTypes = [("Vacation", "#2e7d32"), ("Sick leave", "#c62828")];
+
+        public LeaveService(LeaveDatabase leaveDatabase, RequestStore requestStore, IAuthorizer authorizer, LeaveTypeDatabase leaveTypeDatabase, TenantScopeFactory tenantScopeFactory)
         {
             _leaveDatabase = leaveDatabase;
             _requestStore = requestStore;
             _authorizer = authorizer;
+            _leaveTypeDatabase = leaveTypeDatabase;
+            _tenantScopeFactory = tenantScopeFactory;
+        }
+
+        /// <summary>Gives the user's tenant the leave types it does not have yet (without multitenancy one set serves everybody).</summary>
+        public async Task CreateLeaveForUser(int userId, CancellationToken cancellationToken = default)
+        {
+            using (_tenantScopeFactory.Create(userId))
+            {
+                var leaveTypes = await _leaveTypeDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+                foreach (var (name, color) in DefaultLeaveTypes.Where(a => leaveTypes.All(c => c.Name != a.Name)))
+                {
+                    await _leaveTypeDatabase.CreateAsync(userId, name, color, cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
 
         public async Task<Leave?> GetAsync(int id, CancellationToken cancellationToken)

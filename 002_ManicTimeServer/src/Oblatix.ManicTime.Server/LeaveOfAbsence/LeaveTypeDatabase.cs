@@ -44,6 +44,16 @@ public class LeaveTypeDatabase : IDocumentDatabase
 		}
 	}
 
+	/// <summary>Saves a new leave type of the tenant <paramref name="userId"/>.</summary>
+	public async Task<LeaveType> CreateAsync(int userId, string name, string color, CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("LeaveTypeDatabase.CreateAsync"))
+		{
+			var created = await _documentDatabase.CreateAsync(new LeaveTypeDto { UserId = userId, Name = name, Color = color }, cancellationToken).ConfigureAwait(false);
+			return created.CreateLeaveType();
+		}
+	}
+
 	/// <summary>Deletes the leave types of the current tenant (all of them when the tenant is everybody).</summary>
 	public async Task DeleteAllForTenantAsync(CancellationToken cancellationToken)
 	{

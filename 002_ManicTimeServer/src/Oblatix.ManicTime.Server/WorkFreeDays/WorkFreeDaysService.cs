@@ -24,11 +24,11 @@ public class WorkFreeDaysService
 		_multitenancySettings = multitenancySettings;
 	}
 
-	/// <summary>The saved work-free days by date; null when none were ever saved.</summary>
-	public Task<WorkFreeDay[]?> GetAsync(CancellationToken cancellationToken)
+	/// <summary>The saved work-free days by date; none when none were ever saved.</summary>
+	public Task<WorkFreeDay[]> GetAsync(CancellationToken cancellationToken)
 	{
 		var days = _globalAppSettings.GetSnapshot().Get<WorkFreeDayDateStringDto[]?>(WorkFreeDaysKey);
-		return Task.FromResult(days?
+		return Task.FromResult((days ?? [])
 			.Select(a => new WorkFreeDay(DateOnly.ParseExact(a.Date, WorkFreeDayDateFormat, CultureInfo.InvariantCulture), a.Name))
 			.OrderBy(a => a.Date)
 			.ToArray());

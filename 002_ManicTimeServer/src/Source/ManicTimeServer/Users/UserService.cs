@@ -61,6 +61,9 @@ namespace Oblatix.ManicTime.Server.Users
 	        }
 	        
 	        var newServerUser = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+
+	        // create all leave, so users don't have to a record yet, to use sick-leave status
+	        await _leaveService.CreateLeaveForUser(newServerUser.UserId, cancellationToken).ConfigureAwait(false);
 			
 	        return newServerUser;
 	    }

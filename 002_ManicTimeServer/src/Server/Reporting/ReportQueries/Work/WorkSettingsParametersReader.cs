@@ -25,7 +25,7 @@ public class WorkSettingsParametersReader
 	public async Task<WorkSettingsByUserIdParameters> GetByUserAsync(WorkSettingsParametersQuery query,
 		CancellationToken cancellationToken = default)
 	{
-		var workFreeDays = (await _workFreeDayService.GetAsync(cancellationToken) ?? []).Where(a => a.Date >= query.From && a.Date <= query.To).ToArray();
+		var workFreeDays = (await _workFreeDayService.GetAsync(cancellationToken)).Where(a => a.Date >= query.From && a.Date <= query.To).ToArray();
 		var leaveTypes = await _leaveTypeDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 		var leaves = (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(a =>
 			a.From <= query.To && a.To >= query.From).ToArray();

@@ -69,7 +69,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Calendar
       var calendarUsers = users
         .Select(a => (User: a, Position: positionByUserId?.GetValueOrDefault(a.UserId), Archived: a.ActiveStatus == ActiveStatus.NotActive))
         .Where(a => !a.Archived || a.Position is not null || userIdsWithLeave.Contains(a.User.UserId))
-        .Where(a => a.User.UserId == _requestStore.User.UserId)
         .OrderByDescending(a => a.Archived)
         .ThenBy(a => a.Position ?? int.MaxValue)
         .ThenBy(a => a.User.DisplayName)

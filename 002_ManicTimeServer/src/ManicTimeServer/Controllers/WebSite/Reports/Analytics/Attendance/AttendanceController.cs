@@ -108,7 +108,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
 				).ConfigureAwait(false);
 			}
 
-			var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken).ConfigureAwait(false) ?? [];
+			var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken).ConfigureAwait(false);
 
 			return AttendanceDetailsViewModel.CreateFromResult(
 				fromDate,

@@ -51,7 +51,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TotalHo
             var rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken);
 			var globalSettingsSnapshot = _globalAppSettings.GetSnapshot();
 
-			var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken) ?? [];
+			var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken);
 
             return TotalHoursDetailsViewModel.CreateFromResult(result, rangeService, globalSettingsSnapshot.GetWorkTimeExpectedWorkHours().Hours, parsedDaysOfWeek, globalSettingsSnapshot.GetWorkTimeActiveTime().Source, workFreeDays);
         }

@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.Security;
@@ -34,6 +35,7 @@ public class ActiveDaysReport
 	private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
 	private readonly RangeServiceProvider _rangeServiceProvider;
 	private readonly GlobalAppSettings _appSettings;
+	private readonly LeaveDatabase _leaveDatabase;
 
 	public ActiveDaysReport(
 		ControllerTimelineFilterFactory controllerTimelineFilterFactory,
@@ -44,7 +46,8 @@ public class ActiveDaysReport
 		TimelinesViewHelper timelinesViewHelper,
 		TimelineEnvironmentDatabase timelineEnvironmentDatabase,
 		RangeServiceProvider rangeServiceProvider,
-		GlobalAppSettings appSettings)
+		GlobalAppSettings appSettings,
+		LeaveDatabase leaveDatabase)
 	{
 		_controllerTimelineFilterFactory = controllerTimelineFilterFactory;
 		_dayWorkSummaryReader = dayWorkSummaryReader;
@@ -55,6 +58,7 @@ public class ActiveDaysReport
 		_timelineEnvironmentDatabase = timelineEnvironmentDatabase;
 		_rangeServiceProvider = rangeServiceProvider;
 		_appSettings = appSettings;
+		_leaveDatabase = leaveDatabase;
 	}
 
 	public async Task<ActiveDaysResult> GetAsync(string from, string to, int? teamId, string[] userIds, int groupBy, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken)
@@ -144,17 +148,20 @@ public class ActiveDaysReport
 			}
 
 			var dates = fromDate.Through(toDate).Where(a => parsedDaysOfWeek == null || parsedDaysOfWeek.Contains(a.DayOfWeek)).ToArray();
+			var leaveDaysByUser = (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+				.GroupBy(a => a.UserId)
+				.ToDictionary(a => a.Key, a => a.SelectMany(c => c.From.Through(c.To)).ToHashSet());
 
 			return new ActiveDaysResult
 			{
 				FromDate = fromDate,
 				ToDate = toDate,
-				Groups = groups.Select(a => CreateGroup(a.GroupId, a.GroupName, a.Members, a.Timelines, dates, rangeService)).ToArray()
+				Groups = groups.Select(a => CreateGroup(a.GroupId, a.GroupName, a.Members, a.Timelines, dates, rangeService, leaveDaysByUser)).ToArray()
 			};
 		}
 	}
 
-	private static ActiveDaysGroupViewModel CreateGroup(string groupId, string groupName, (int UserId, GroupDayWorkSummary[] Summaries)[] members, Timeline[] timelines, Date[] dates, RangeService rangeService)
+	private static ActiveDaysGroupViewModel CreateGroup(string groupId, string groupName, (int UserId, GroupDayWorkSummary[] Summaries)[] members, Timeline[] timelines, Date[] dates, RangeService rangeService, Dictionary<int, HashSet<DateOnly>> leaveDaysByUser)
 	{
 		var activeDays = dates
 			.Select(date =>
@@ -196,7 +203,8 @@ public class ActiveDaysReport
 			ActiveDays = activeDays,
 			WorkedWorkDays = activeDays.Where(a => rangeService.IsWorkDay(a.Day)).ToArray(),
 			AbsentDays = dates
-				.Where(a => rangeService.IsWorkDay(a) && a.StartDateTime() >= firstActivityDate && a <= Date.Today && activeDays.All(c => c.Day != a))
+				.Where(a => rangeService.IsWorkDay(a) && a.StartDateTime() >= firstActivityDate && a <= Date.Today && activeDays.All(c => c.Day != a)
+					&& !members.All(c => leaveDaysByUser.GetValueOrDefault(c.UserId)?.Contains(a.ToDateOnly()) == true))
 				.Select(a => a.StartDateTime())
 				.ToArray(),
 			NoOfWorkingWorkFreeDays = activeDays.Count(a => !rangeService.IsWorkDay(a.Day))

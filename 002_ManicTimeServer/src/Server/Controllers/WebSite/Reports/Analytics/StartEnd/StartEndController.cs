@@ -85,7 +85,7 @@ public class StartEndController : Controller
 		RangeService rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken);
 		Dictionary<int, Tuple<int, int>> expectedPresenceByUser = CustomWorkTimeSettingsHelper.GetExpectedPresenceByUser(settingsSnapshot);
 		Dictionary<int, int> expectedWorkHoursByUser = CustomWorkTimeSettingsHelper.GetExpectedWorkHoursByUser(settingsSnapshot);
-		WorkFreeDay[] workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken) ?? [];
+		WorkFreeDay[] workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken);
 		return StartEndDetailsViewModel.CreateFromResult(result,
 			expectedWorkHours.Enabled
 				? expectedWorkHours.Hours.ExpectedWorkHoursToSeconds()

@@ -61,7 +61,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Overtim
             var parsedDaysOfWeek = AnalyticsService.ParseDaysOfWeek(daysOfWeek);
 
             var rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken);
-            var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken) ?? [];
+            var workFreeDays = await _workFreeDaysService.GetAsync(cancellationToken);
 
             var filter = await _controllerTimelineFilterFactory.CreateTimelineFilterAsync(Operation.ViewTimelines, teamId, userIds, cancellationToken);
 
