@@ -8,8 +8,9 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Authentication.OAuth;
 
 /// <summary>
-/// Access tokens: "userId.expiry.signature", the signature an HMAC-SHA256 keyed with the user's <see cref="ServerUser.Token"/>.
-/// They hold across restarts, and end with their expiry or when the user gets a new token secret (new password).
+/// Access tokens: "userId.expiry.signature", the signature an HMAC-SHA256 keyed with the user's <see cref="ServerUser.CookieSecret"/>,
+/// and the user's <see cref="ServerUser.Token"/> itself, the tracker's access token of the setup file (ui-api/setup).
+/// They hold across restarts, and end with their expiry or when the user gets new secrets (new password).
 /// </summary>
 public static class RopcgAccessToken
 {
@@ -23,6 +24,12 @@ public static class RopcgAccessToken
 	public static ServerUser? Validate(string token, IEnumerable<ServerUser> users, DateTimeOffset now)
 	{
 		var parts = token.Split('.');
+		if (parts.Length == 1)
+		{
+			return users.FirstOrDefault(a => a.UserType == ManicTimeUser.Type && a.LockSecret == null && a.Token != null
+				&& CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(a.Token), Encoding.UTF8.GetBytes(token)));
+		}
+
 		if (parts.Length != 3
 			|| !int.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var userId)
 			|| !long.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out var expires)
@@ -32,7 +39,7 @@ public static class RopcgAccessToken
 		}
 
 		var user = users.FirstOrDefault(a => a.UserId == userId && a.UserType == ManicTimeUser.Type && a.LockSecret == null);
-		return user?.Token != null
+		return user?.CookieSecret != null
 			&& CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Sign(user, parts[0] + "." + parts[1])), Encoding.ASCII.GetBytes(parts[2]))
 				? user
 				: null;
@@ -40,6 +47,6 @@ public static class RopcgAccessToken
 
 	private static string Sign(ServerUser user, string payload)
 	{
-		return WebEncoders.Base64UrlEncode(HMACSHA256.HashData(Encoding.UTF8.GetBytes(user.Token!), Encoding.UTF8.GetBytes(payload)));
+		return WebEncoders.Base64UrlEncode(HMACSHA256.HashData(Encoding.UTF8.GetBytes(user.CookieSecret!), Encoding.UTF8.GetBytes(payload)));
 	}
 }

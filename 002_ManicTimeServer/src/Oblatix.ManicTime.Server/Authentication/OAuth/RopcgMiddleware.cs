@@ -54,7 +54,7 @@ public class RopcgMiddleware
 			var user = string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)
 				? null
 				: userCache.Users.SingleOrDefault(a => a.UserType == ManicTimeUser.Type && a.UserKey == username.ToLowerInvariant() && a.LockSecret == null);
-			if (user?.Token == null || !passwordHasher.VerifyHashedPassword(user.Password, password!))
+			if (user?.CookieSecret == null || !passwordHasher.VerifyHashedPassword(user.Password, password!))
 			{
 				await WriteAsync(context, StatusCodes.Status400BadRequest, new { error = "invalid_grant" });
 				return;
