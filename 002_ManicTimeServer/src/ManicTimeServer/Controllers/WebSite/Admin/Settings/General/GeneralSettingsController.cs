@@ -268,7 +268,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             await _authorizer.AssertAuthorizationAsync(Operation.EditServerRoles);
 
             if (new[] { ServerRole.AnonymousAdmin.ServerRoleId, ServerRole.AnonymousRegular.ServerRoleId }.Contains(roleId)
-                && ServerRole.All.All(a => a.ServerRoleId != roleId))
+                || ServerRole.All.All(a => a.ServerRoleId != roleId))
             {
                 return;
             }
