@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 
 namespace Oblatix.ManicTime.Shared.Xml;
 
-/// <summary>Writes <typeparamref name="T"/> as an XML document (UTF-8) in memory.</summary>
+/// <summary>Writes <typeparamref name="T"/> as an XML document (UTF-8) in memory, and reads it back.</summary>
 public class MemoryXmlSerializer<T>
 {
 	private static readonly XmlSerializer Serializer = new(typeof(T));
@@ -17,5 +17,11 @@ public class MemoryXmlSerializer<T>
 		}
 
 		return Encoding.UTF8.GetString(stream.ToArray());
+	}
+
+	public T Deserialize(string xml)
+	{
+		using var reader = new StringReader(xml);
+		return (T)Serializer.Deserialize(reader)!;
 	}
 }

@@ -1,5 +1,7 @@
 using System.Reflection;
-using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+using Oblatix.ManicTime.Shared.UserSettings.Dto;
+using Oblatix.ManicTime.Shared.Xml;
 
 namespace Oblatix.ManicTime.Server.ClientSettings.Dto;
 
@@ -96,17 +98,65 @@ public class ClientSettingsDto
 	public static ClientSettingsDto CreateDefaultEveryone() => new() { Server = new ClientSettingsServerDto() };
 
 	/// <summary>
-	/// The client settings of the XML deployment file (ManicTimeSettings.xml) that servers before the JSON deployment file kept:
-	/// none when there was none. Its conversion waits for the legacy file's types (the setup area); until then a legacy file is
-	/// not carried over, which is logged, and a new one is made on the setup page.
+	/// The client settings of the XML deployment file (ManicTimeSettings.xml) that servers before the JSON deployment file kept,
+	/// the reverse of <see cref="JsonDeploymentFile.CreateManicTimeSettingsFromJson"/>: none when there was none.
 	/// </summary>
 	public static ClientSettingsDto? FromXmlDeploymentFile(string? xml)
 	{
-		if (!string.IsNullOrWhiteSpace(xml))
+		if (string.IsNullOrWhiteSpace(xml))
 		{
-			ApplicationLog.WriteInfo("The legacy XML deployment file was not carried over to the client settings; make a new one on the setup page.");
+			return null;
 		}
 
-		return null;
+		var settings = new MemoryXmlSerializer<ManicTimeSettings>().Deserialize(xml);
+		var user = settings.UserSettings ?? new UserSettingsDto();
+		var lists = user.TrackingLists;
+		var server = settings.Servers?.FirstOrDefault();
+		var result = new ClientSettingsDto
+		{
+			Licensing = new ClientSettingsLicensingDto { License = settings.License?.Value },
+			Paths = new ClientSettingsPathsDto { DataDir = settings.DataDirectory?.Path },
+			Database = new ClientSettingsDatabaseDto { ForcedPassword = settings.Password?.Value },
+			AutomaticVersionCheck = new ClientSettingsAutomaticVersionCheckDto { Enabled = settings.Upgrade?.Check },
+			General = new ClientSettingsGeneralDto { AllowEditSettings = user.AllowEdit },
+			Screenshots = new ClientSettingsScreenshotsDto { Enabled = user.EnableScreenshots },
+			PrivacyAndNotifications = new ClientSettingsPrivacyAndNotificationsDto
+			{
+				ShowTrayIcon = settings.TrayIcon?.Show == false ? false : null,
+				ComingFromAwayNotification = user.ComingFromAwayNotification
+			},
+			Tracking = new ClientSettingsTrackingDto
+			{
+				AllowOffTheRecord = user.AllowOffTheRecord,
+				AwayWhenInactiveFor = user.AwayWhenInactiveFor,
+				TrackPrivateBrowsing = user.TrackPrivateBrowsing,
+				TrackingLists = lists == null ? null : new ClientSettingsTrackingTrackingListDto
+				{
+					ProcessWhitelist = lists.ProcessWhitelist,
+					ProcessBlacklist = lists.ProcessBlacklist,
+					WebsiteWhitelist = lists.WebsiteWhitelist,
+					WebsiteBlacklist = lists.WebsiteBlacklist
+				},
+				Schedule = user.TrackingSchedule == null ? null : new ClientSettingsTrackingScheduleDto
+				{
+					Days = user.TrackingSchedule.Entries.GroupBy(a => a.DayOfWeek).Select(day => new ClientSettingsTrackingScheduleDayDto
+					{
+						DayOfWeek = day.Key,
+						TrackingEnabled = day.Select(a => new ClientSettingsTrackingScheduleDayTrackingEnabledDto { StartTimeOfDay = a.From, EndTimeOfDay = a.To }).ToArray()
+					}).ToArray()
+				}
+			},
+			Server = server == null ? null : new ClientSettingsServerDto
+			{
+				Url = server.Url,
+				Username = server.Username,
+				Password = server.Password,
+				Timelines = server.Timelines?.Select(a => new ClientSettingsServerTimelineDto { Home = a.Home, SchemaName = a.SchemaName }).ToArray(),
+				PublishScreenshots = server.PublishScreenshots,
+				SyncInterval = settings.TimelinePublisher?.PublishInterval
+			}
+		};
+		result.EnsureApplicable();
+		return result;
 	}
 }
