@@ -1,4 +1,5 @@
 using System.Globalization;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Logging;
@@ -9,16 +10,45 @@ using Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
 
-/// <summary>Deletes screenshots of a user's storage folder by their sequence numbers.</summary>
+/// <summary>Deletes screenshots of a user's storage folder by their sequence numbers, and those older than "screenshots.keepDays".</summary>
 public class ScreenshotsDeleteService
 {
 	private readonly ScreenshotStorageService _screenshotStorageService;
 	private readonly ScreenshotsDatabase _screenshotsDatabase;
+	private readonly ScreenshotCaptureFileService _screenshotCaptureFileService;
+	private readonly GlobalAppSettings _appSettings;
 
-	public ScreenshotsDeleteService(ScreenshotStorageService screenshotStorageService, ScreenshotsDatabase screenshotsDatabase)
+	public ScreenshotsDeleteService(ScreenshotStorageService screenshotStorageService, ScreenshotsDatabase screenshotsDatabase,
+		ScreenshotCaptureFileService screenshotCaptureFileService, GlobalAppSettings appSettings)
 	{
 		_screenshotStorageService = screenshotStorageService;
 		_screenshotsDatabase = screenshotsDatabase;
+		_screenshotCaptureFileService = screenshotCaptureFileService;
+		_appSettings = appSettings;
+	}
+
+	/// <summary>Deletes the screenshots taken (clock time of their computer) more than "screenshots.keepDays" days ago.</summary>
+	public async Task DeleteOldScreenshotsAsync(CancellationToken cancellationToken)
+	{
+		using (Profiler.Task("ScreenshotsDeleteService.DeleteOldScreenshotsAsync"))
+		{
+			var keepDays = _appSettings.GetSnapshot().GetScreenshotsSettings().KeepDays;
+			if (keepDays == null)
+			{
+				return;
+			}
+
+			var before = DateTimeOffset.Now.AddDays(-keepDays.Value);
+			foreach (var document in await _screenshotsDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+			{
+				var files = await _screenshotCaptureFileService.GetScreenshotsInRangeAsync(int.Parse(document.UserId, CultureInfo.InvariantCulture), document.StorageId, null, before,
+					CaptureFileOrder.Ascending, cancellationToken).ConfigureAwait(false);
+				foreach (var file in files)
+				{
+					await _screenshotCaptureFileService.DeleteCaptureFileAsync(file, ScreenshotDeleteReason.KeepDays, cancellationToken).ConfigureAwait(false);
+				}
+			}
+		}
 	}
 
 	/// <summary>Deletes the user's screenshots of the environments taken (local time) within the selections.</summary>

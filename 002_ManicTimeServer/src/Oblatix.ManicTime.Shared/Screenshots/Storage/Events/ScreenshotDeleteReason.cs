@@ -10,5 +10,8 @@ public enum ScreenshotDeleteReason
 	EntityChange,
 
 	/// <summary>Its user deleted it in the web UI.</summary>
-	UserDemand
+	UserDemand,
+
+	/// <summary>It was taken more than "screenshots.keepDays" days ago.</summary>
+	KeepDays
 }
