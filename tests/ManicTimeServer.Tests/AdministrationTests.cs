@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
@@ -89,6 +90,27 @@ public class AdministrationTests
 		Assert.Contains("2026-12-25", dates);
 		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
 		Assert.Equal("2026-12-25", (string?)Assert.Single(workFreeDays["workFreeDays"]!)["date"]);
+	}
+
+	[Fact]
+	public async Task A_default_role_that_is_no_role_is_not_saved_and_a_real_one_is_given_to_a_new_user()
+	{
+		await using var server = new ServerProcess();
+		await server.RunAsync("addadmin", "-u", "roles@example.com", "-p", "Roles-Pass-123");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("roles@example.com", "Roles-Pass-123");
+
+		using var unknown = await server.SendAsync(HttpMethod.Post, "ui-api/generalSettings/saveDefaultRole?roleId=99", token);
+		var roles = await ReadAsync<JArray>(await server.SendAsync(HttpMethod.Get, "ui-api/users/getRoles", token));
+		using var saved = await server.SendAsync(HttpMethod.Post, "ui-api/generalSettings/saveDefaultRole?roleId=1", token);
+		var created = await ReadAsync<JObject>(await server.SendAsync(HttpMethod.Post, "ui-api/users/create?username=newcomer@example.com&name=Newcomer&roleId=1", token));
+		var secret = Regex.Match((string)created["setPasswordUrl"]!, "setPassword/([0-9a-f]+)").Groups[1].Value;
+		using var password = await server.SendAsync(HttpMethod.Post, $"ui-api/account/setPassword/{secret}", null, new { password = "Newcomer-Pass-1", confirmPassword = "Newcomer-Pass-1", setPasswordType = 0 });
+		using var newcomer = await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", await server.GetTokenAsync("newcomer@example.com", "Newcomer-Pass-1"));
+
+		Assert.Equal("4", (string?)roles.Single(a => (bool?)a["isDefault"] == true)["roleId"]);
+		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+		Assert.Contains("editServerRoles", await newcomer.Content.ReadAsStringAsync());
 	}
 
 	private Task<string> GetTokenAsync()

@@ -27,7 +27,7 @@ public sealed class ServerFixture : IAsyncLifetime
 		{
 			screenshots = new { enabled = true },
 			workFreeDays = new { apiUrl = $"http://127.0.0.1:{_holidaysPort}" },
-			serviceUrls = new { latestVersionService = $"http://127.0.0.1:{_manicTimeWebPort}" },
+			serviceUrls = new { latestVersionService = $"http://127.0.0.1:{_manicTimeWebPort}", errorReportService = $"http://127.0.0.1:{_manicTimeWebPort}" },
 			jiraPlugin = new { authUrl = $"http://127.0.0.1:{JiraPort}", apiUrl = $"http://127.0.0.1:{JiraPort}", clientId = "jira-client", clientSecret = "jira-secret" }
 		});
 	}

@@ -1,4 +1,9 @@
+using System.Buffers.Text;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
@@ -64,5 +69,61 @@ public class SetupTests
 		Assert.Equal("D:\\MT", (string?)written.SelectToken("paths.dataDir"));
 		Assert.False(string.IsNullOrEmpty((string?)written.SelectToken("server.accessToken")));
 		Assert.Null(kept.SelectToken("server.accessToken"));
+	}
+
+	[Fact]
+	public async Task The_setup_files_access_token_signs_the_tracker_in_as_its_user_and_signs_no_other_token()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+		var post = new HttpRequestMessage(HttpMethod.Post, "ui-api/setup")
+		{
+			Content = new MultipartFormDataContent { { new StringContent(_server.Client.BaseAddress!.ToString()), "serverUrl" }, { new StringContent(ServerFixture.AdminName), "clientUsername" } }
+		};
+		post.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+		using var file = await _server.Client.SendAsync(post);
+		var accessToken = (string)JObject.Parse(await file.Content.ReadAsStringAsync()).SelectToken("server.accessToken")!;
+		using var published = await _server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "setup-token-1", name = "Applications", schema = new { name = "ManicTime/Applications" } });
+		var payload = token.Split('.')[0] + "." + DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+		var madeToken = payload + "." + Base64Url.EncodeToString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(accessToken), Encoding.UTF8.GetBytes(payload)));
+
+		using var settings = await _server.SendApiAsync(HttpMethod.Get, "api/clientSettings", accessToken);
+		using var timelines = await _server.SendApiAsync(HttpMethod.Get, "api/timelines?ownedOnly=true", accessToken);
+		using var made = await _server.SendApiAsync(HttpMethod.Get, "api/timelines", madeToken);
+
+		Assert.Equal(HttpStatusCode.OK, settings.StatusCode);
+		Assert.Equal(HttpStatusCode.OK, timelines.StatusCode);
+		Assert.Contains("setup-token-1", await timelines.Content.ReadAsStringAsync());
+		Assert.Equal(HttpStatusCode.Unauthorized, made.StatusCode);
+	}
+
+	[Fact]
+	public async Task An_older_servers_xml_setup_is_shown_by_the_setup_page_after_the_start()
+	{
+		await using var server = new ServerProcess();
+		await server.RunAsync("initdb");
+		using (var connection = new SqliteConnection($"Data Source={Path.Combine(server.Folder, "Data", "ManicTimeServer.db")};Pooling=False"))
+		{
+			connection.Open();
+			using var command = connection.CreateCommand();
+			command.CommandText = "INSERT INTO Documents (DocumentType, Id, UpdatedUtcTime, Content) VALUES ('ServerSettings', '1', '2020-01-01 00:00:00', $content)";
+			command.Parameters.AddWithValue("$content", JsonConvert.SerializeObject(new
+			{
+				Setup = "<ManicTimeSettings><DataDirectory><Path>D:\\MT</Path></DataDirectory><TimelinePublisher><PublishInterval>15</PublishInterval></TimelinePublisher>" +
+				        "<UserSettings><AllowEdit>false</AllowEdit></UserSettings><Servers><Server><Url>http://old.example/</Url><Username>DOM\\jane</Username></Server></Servers></ManicTimeSettings>"
+			}));
+			command.ExecuteNonQuery();
+		}
+
+		await server.RunAsync("addadmin", "-u", "legacy@example.com", "-p", "Legacy-Pass-123");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("legacy@example.com", "Legacy-Pass-123");
+
+		var setup = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/setup", token)).Content.ReadAsStringAsync());
+
+		Assert.Equal("http://old.example/", (string?)setup.SelectToken("server.url"));
+		Assert.Equal("DOM\\jane", (string?)setup.SelectToken("server.username"));
+		Assert.Equal(15, (int?)setup.SelectToken("server.syncInterval"));
+		Assert.Equal("D:\\MT", (string?)setup.SelectToken("paths.dataDir"));
+		Assert.False((bool?)setup.SelectToken("general.allowEditSettings"));
 	}
 }

@@ -116,6 +116,37 @@ public class TimelinesApiTests
 		Assert.Equal(1, (int?)environment["lastSequence"]);
 	}
 
+	[Fact]
+	public async Task Screenshots_older_than_the_keep_days_are_gone_after_the_next_start()
+	{
+		await using var server = new ServerProcess(new { screenshots = new { enabled = true, keepDays = 2 } });
+		await server.RunAsync("addadmin", "-u", "keeper@example.com", "-p", "Keeper-Pass-123");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("keeper@example.com", "Keeper-Pass-123");
+		using var published = await server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "keep-1", name = "Applications", schema = new { name = "ManicTime/Applications" } });
+		foreach (var (time, sequence) in new[] { (DateTimeOffset.Now.AddDays(-3), 1), (DateTimeOffset.Now, 2) })
+		{
+			var request = new HttpRequestMessage(HttpMethod.Post, $"api/screenshots/env-1?time={Uri.EscapeDataString(time.ToString("yyyy-MM-ddTHH:mm:sszzz"))}&width=1920&height=1080&sequence={sequence}")
+			{
+				Content = new ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }) { Headers = { ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg") } }
+			};
+			request.Headers.Accept.ParseAdd(ServerProcess.ApiMediaType);
+			request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+			using var uploaded = await server.Client.SendAsync(request);
+			uploaded.EnsureSuccessStatusCode();
+		}
+
+		await server.StopAsync();
+		await server.StartAsync();
+		var folder = Path.Combine(server.Folder, "Data", "Screenshots");
+		for (var until = DateTime.UtcNow.AddSeconds(10); Directory.GetFiles(folder, "*.jpeg", SearchOption.AllDirectories).Length > 1 && DateTime.UtcNow < until; await Task.Delay(100))
+		{
+		}
+
+		var kept = Assert.Single(Directory.GetFiles(folder, "*.jpeg", SearchOption.AllDirectories));
+		Assert.StartsWith(DateTimeOffset.Now.ToString("yyyy-MM-dd"), Path.GetFileName(kept));
+	}
+
 	private async Task<HttpResponseMessage> SendScreenshotAsync(string token, string environmentId, HttpContent image)
 	{
 		var request = new HttpRequestMessage(HttpMethod.Post, $"api/screenshots/{environmentId}?time=2026-12-10T09:15:30%2B01:00&width=1920&height=1080&sequence=1&applicationChanged=true") { Content = image };
