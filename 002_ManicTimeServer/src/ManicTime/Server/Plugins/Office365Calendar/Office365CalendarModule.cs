@@ -15,7 +15,7 @@ public class Office365CalendarModule : Module
 		builder.RegisterType<SettingsService>()
 			.WithParameter(TypedParameter.From(new ConnectionUrls(PluginName)))
 			.InstancePerLifetimeScope();
-		builder.RegisterType<AuthenticationSessionService>().SingleInstance();
+		builder.RegisterType<AuthenticationSessionService>().InstancePerLifetimeScope();
 		builder.RegisterType<GarbageCollector>().InstancePerLifetimeScope();
 	}
 }

@@ -21,7 +21,7 @@ public class AuthenticationSessionService
 	public const string DefaultAuthorityUrl = "https://login.microsoftonline.com/common/oauth2/v2.0";
 	public static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(15);
 
-	private readonly ConcurrentDictionary<string, (AuthenticationSession Session, DateTime ExpiresUtcTime)> _sessions = new();
+	private static readonly ConcurrentDictionary<string, (AuthenticationSession Session, DateTime ExpiresUtcTime)> _sessions = new();
 	private readonly GlobalAppSettings _globalAppSettings;
 	private readonly IHttpClientFactory _httpClientFactory;
 
