@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlugin.Models;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 
@@ -81,7 +82,7 @@ public class JiraAuthentication
 		using (Profiler.Task("JiraAuthentication.EnsureAuthenticatedAsync"))
 		{
 			var credentials = _globalAppSettings.GetSnapshot().GetJiraCredentials()
-			                  ?? throw new InvalidOperationException("Jira is not connected.");
+			                  ?? throw new NotFoundException("Jira is not connected.");
 			if (credentials.ExpiresUtcTime > DateTime.UtcNow.AddMinutes(1))
 			{
 				return;
