@@ -113,7 +113,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
                    "ShowIssues",
                    false,
                    settings.IssueStatuses.Select(status => new ConnectionOption(status.StatusName, status.Id)).ToArray(),
-                   settings.Projects.Where(project => project.IsSelected).Select(project => project.Id).ToArray(),
+                   settings.IssueStatuses.Where(status => status.IsSelected).Select(status => status.Id).ToArray(),
                    null)
         };
 
