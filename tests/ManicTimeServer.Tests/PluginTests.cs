@@ -32,7 +32,19 @@ public class PluginTests
 	}
 
 	[Fact]
-	public async Task Jira_is_connected_by_its_authorisation_code_and_lists_the_sites_projects_and_statuses()
+	public async Task Jira_settings_before_connecting_answer_not_found()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+		using var disconnected = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/disconnect", token);
+
+		using var settings = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/settings", token);
+
+		Assert.Equal(HttpStatusCode.NotFound, settings.StatusCode);
+		Assert.Equal("Jira is not connected.", await settings.Content.ReadAsStringAsync());
+	}
+
+	[Fact]
+	public async Task Jira_is_connected_by_its_authorisation_code_and_lists_the_sites_projects_and_statuses_marking_the_saved_ones()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
 		using var jira = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
@@ -41,6 +53,14 @@ public class PluginTests
 		using var authorized = await jira.GetAsync($"http://127.0.0.1:{_fixture.JiraPort}/authorize?client_id=jira-client&redirect_uri={Uri.EscapeDataString(callback)}&state=s1");
 		using var connected = await _server.SendAsync(HttpMethod.Get, authorized.Headers.Location!.PathAndQuery.TrimStart('/'), token);
 		using var refused = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/callback?code=bogus", token);
+		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/jira/settings", token, new
+		{
+			issueStatuses = new[]
+			{
+				new { id = "1", statusName = "To Do", isSelected = true }, new { id = "2", statusName = "Done", isSelected = false },
+				new { id = "3", statusName = "In Progress", isSelected = true }
+			}
+		});
 		var form = JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/jira/settings", token)).Content.ReadAsStringAsync());
 
 		Assert.Equal(HttpStatusCode.Redirect, connected.StatusCode);
@@ -50,6 +70,7 @@ public class PluginTests
 		Assert.Contains("Alpha", labels);
 		Assert.Contains("Beta", labels);
 		Assert.Contains("Done", labels);
+		Assert.Equal(new[] { "1", "3" }, form.SelectToken("$.fields[?(@.name == 'IssueList')].selected")!.Select(a => (string)a!));
 	}
 
 	private static async Task<JArray> ReadArrayAsync(HttpResponseMessage response)

@@ -22,7 +22,7 @@ public sealed class ServerFixture : IAsyncLifetime
 		_holidays = new SideProcess("python3", RepositoryPath("stubs", "holidays", "holidays.py"), "--port", _holidaysPort.ToString());
 		_manicTimeWeb = new SideProcess("python3", RepositoryPath("stubs", "manictime-web", "manictime_web.py"), "--port", _manicTimeWebPort.ToString(), "--latest-version", LatestVersion);
 		_jira = new SideProcess("python3", RepositoryPath("stubs", "jira", "jira.py"), "--port", JiraPort.ToString(), "--client-id", "jira-client", "--client-secret", "jira-secret",
-			"--project", "ALPHA:Alpha", "--project", "BETA:Beta:nobrowse", "--status", "To Do", "--status", "Done");
+			"--project", "ALPHA:Alpha", "--project", "BETA:Beta:nobrowse", "--status", "To Do", "--status", "Done", "--status", "In Progress");
 		Server = new ServerProcess(new
 		{
 			screenshots = new { enabled = true },
