@@ -48,6 +48,21 @@ public class AccountTests
 	}
 
 	[Fact]
+	public async Task A_user_signs_in_with_a_changed_email_written_with_capitals_and_is_found_by_it()
+	{
+		await SetPasswordAsync(await CreateUserAsync("carol@example.com", "Carol King"), "Carol-Pass-123");
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+		var userId = (int)JObject.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/users/getByUsername?username=carol@example.com", token)).Content.ReadAsStringAsync())["userId"]!;
+
+		using var changed = await _server.SendAsync(HttpMethod.Post, $"ui-api/users/changeEmail?userId={userId}&email=Carol.King@Example.com", token);
+		using var found = await _server.SendAsync(HttpMethod.Get, "ui-api/users/getByUsername?username=Carol.King@Example.com", token);
+
+		Assert.Equal(HttpStatusCode.OK, changed.StatusCode);
+		Assert.Equal(userId, (int)JObject.Parse(await found.Content.ReadAsStringAsync())["userId"]!);
+		Assert.False(string.IsNullOrEmpty(await _server.GetTokenAsync("Carol.King@Example.com", "Carol-Pass-123")));
+	}
+
+	[Fact]
 	public async Task A_changed_password_ends_the_old_cookie_and_the_old_password()
 	{
 		await using var server = new ServerProcess();

@@ -82,7 +82,7 @@ namespace Oblatix.ManicTime.Server.Users
 			    throw new UserNotFoundException();
 		    }
 		    
-		    await _userDatabase.SaveAsync(serverUser.Update(email, serverUser.DisplayName, email).ResetPasswordHard(serverUser.Password, _tokenGenerator.Generate().ToSha256(),_tokenGenerator.Generate().ToSha256())).ConfigureAwait(false);
+		    await _userDatabase.SaveAsync(serverUser.Update(email, serverUser.DisplayName, email.ToLowerInvariant()).ResetPasswordHard(serverUser.Password, _tokenGenerator.Generate().ToSha256(),_tokenGenerator.Generate().ToSha256())).ConfigureAwait(false);
 
 		   _logger.LogInformation($"User updated: {serverUser.UserId},{serverUser.UserKey},{serverUser.Username}");
 	    }
