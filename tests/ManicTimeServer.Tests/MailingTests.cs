@@ -36,4 +36,45 @@ public class MailingTests
 		Assert.Contains("From: \"MT Reports\" <reports@example.com>", mails);
 		Assert.Contains("Subject: Weekly report for week", mails);
 	}
+
+	[Fact]
+	public async Task With_a_mail_relay_the_test_mail_a_report_sent_now_and_a_forgotten_password_mail_go_to_the_relay_and_none_to_smtp()
+	{
+		var (smtpPort, relayPort) = (ServerProcess.GetFreePort(), ServerProcess.GetFreePort());
+		using var smtp = new SideProcess("/usr/bin/python3", "-u", "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{smtpPort}");
+		using var relay = new SideProcess("/usr/bin/python3", "-u", "-c", $$"""
+			import http.server
+			class H(http.server.BaseHTTPRequestHandler):
+			    def do_POST(self):
+			        print(self.rfile.read(int(self.headers["Content-Length"])).decode(), flush=True)
+			        self.send_response(200)
+			        self.end_headers()
+			http.server.HTTPServer(("127.0.0.1", {{relayPort}}), H).serve_forever()
+			""");
+		await using var server = new ServerProcess(new { email = new { hostName = "127.0.0.1", port = smtpPort, fromAddress = "server@example.com" }, mailing = new { url = $"http://127.0.0.1:{relayPort}/" } });
+		await server.RunAsync("addadmin", "-u", "relayed@example.com", "-p", "Relayed-Pass-1");
+		await server.StartAsync();
+		await SideProcess.WaitForPortAsync(smtpPort);
+		await SideProcess.WaitForPortAsync(relayPort);
+		var token = await server.GetTokenAsync("relayed@example.com", "Relayed-Pass-1");
+
+		using (await server.SendAsync(HttpMethod.Post, "ui-api/mailingSettings/sendTestMail?recipients=boss@example.com", token))
+		{
+		}
+
+		using (await server.SendAsync(HttpMethod.Post, "ui-api/emailReportsSettings/saveMailReport?mailReportId=&teamId=0&recipients=boss@example.com&isWeeklySelected=true&isMonthlySelected=false&isAnnualSelected=false&subjectTemplate=Weekly%20report&startTime=08:30", token))
+		{
+		}
+
+		var reports = JObject.Parse(await (await server.SendAsync(HttpMethod.Get, "ui-api/emailReportsSettings/getMailingSettings", token)).Content.ReadAsStringAsync())["mailReports"]!;
+		using (await server.SendAsync(HttpMethod.Post, $"ui-api/emailReportsSettings/sendMailReport?mailReportId={Assert.Single(reports)["id"]}", token))
+		using (await server.SendAsync(HttpMethod.Post, "ui-api/account/resetPassword", null, new { email = "relayed@example.com" }))
+		{
+		}
+
+		var mails = await relay.WaitForOutputAsync(a => a.Contains("test e-mail") && a.Contains("Weekly report") && a.Contains("setPasswordType"));
+
+		Assert.Contains("groupBy=2", mails);
+		Assert.DoesNotContain("MESSAGE FOLLOWS", smtp.Output);
+	}
 }

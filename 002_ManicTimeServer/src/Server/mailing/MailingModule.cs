@@ -1,6 +1,8 @@
 using Autofac;
 using Oblatix.ManicTime.Server.Mailing.Smtp;
+using Oblatix.ManicTime.Server.Mailing.Web;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Server.Mailing
 {
@@ -12,8 +14,12 @@ namespace Oblatix.ManicTime.Server.Mailing
             builder.RegisterType<MailTemplateViewModelInstanceBuilder>().InstancePerLifetimeScope();
             builder.RegisterType<MailUrlBuilder>().SingleInstance();
             builder.RegisterType<RazorViewToStringRenderer>().InstancePerLifetimeScope();
-            // SMTP until MailingStartupService chooses the sender by the settings.
-            builder.RegisterType<SmtpMailSender>().As<IMailSender>().SingleInstance();
+            // The web mail relay (mailing.url) sends all mail when it is set, else SMTP.
+            builder.RegisterType<SmtpMailSender>();
+            builder.RegisterType<WebMailSender>();
+            builder.Register<IMailSender>(a => string.IsNullOrEmpty(a.Resolve<IGlobalAppSettingsSnapshot>().MailingUrl())
+                ? a.Resolve<SmtpMailSender>()
+                : a.Resolve<WebMailSender>());
         }
     }
 }
