@@ -60,9 +60,9 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 	[Fact]
 	public async Task Overtime_counts_active_time_against_eight_hours_a_weekday_leaving_out_away_time()
 	{
-		var week = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1"));
-		var monday = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1&daysOfWeek=1"));
-		using var anonymous = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=1", null);
+		var week = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=2"));
+		var monday = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=2&daysOfWeek=1"));
+		using var anonymous = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/overtime?from=2026-11-02&to=2026-11-08&groupBy=2", null);
 
 		Assert.Equal(8.5 * 3600 + 3600, (double)week["workTime"]!);
 		Assert.Equal(5 * 8 * 3600, (double)week["expectedWorkTime"]!);
@@ -73,8 +73,8 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 	[Fact]
 	public async Task Total_hours_sum_the_active_days_and_keep_to_the_hours_of_day_asked_for()
 	{
-		var week = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=1"));
-		var mornings = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=1&hoursOfDay=9,12"));
+		var week = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=2"));
+		var mornings = Assert.Single(await GetAsync("ui-api/analytics/totalHours?from=2026-11-02&to=2026-11-08&groupBy=2&hoursOfDay=9,12"));
 
 		Assert.Equal(8.5 * 3600 + 3600, (double)week["totalWorkTime"]!);
 		Assert.Equal(2, (int)week["totalWorkDays"]!);
@@ -84,13 +84,28 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 	[Fact]
 	public async Task Start_and_end_times_are_measured_against_the_required_presence()
 	{
-		var item = Assert.Single(await GetAsync("ui-api/analytics/startEnd?from=2026-11-02&to=2026-11-02&groupBy=1"));
+		var item = Assert.Single(await GetAsync("ui-api/analytics/startEnd?from=2026-11-02&to=2026-11-02&groupBy=2"));
 
 		Assert.Equal(8 * 3600, (double)item["averageStartTime"]!);
 		Assert.Equal(17 * 3600, (double)item["averageEndTime"]!);
 		Assert.Equal(0, (int)item["daysLateForWork"]!);
 		Assert.Equal(0, (int)item["daysEarlyLeave"]!);
 		Assert.Equal(9.5 * 3600, (double)item["expectedStartTime"]!);
+	}
+
+	[Fact]
+	public async Task Reports_grouped_by_1_2_and_3_give_team_person_and_device_rows_and_a_devices_start_end_details_are_its_users()
+	{
+		var teamId = JToken.Parse(await (await _server.SendAsync(HttpMethod.Post, "ui-api/teams/saveTeam?name=Workers&userIds=1", _token)).Content.ReadAsStringAsync()).ToString();
+
+		foreach (var report in new[] { "totalHours", "startEnd", "overtime", "attendance" })
+		{
+			var rows = new[] { 1, 2, 3 }.Select(async a => (string?)Assert.Single(await GetAsync($"ui-api/analytics/{report}?from=2026-11-02&to=2026-11-06&groupBy={a}"))["groupId"]);
+			Assert.Equal(new[] { teamId, "1", "1;env-1" }, await Task.WhenAll(rows));
+		}
+
+		var details = await GetAsync("ui-api/analytics/startEnd/details?from=2026-11-02&to=2026-11-02&groupBy=3&userIds=1%3Benv-1");
+		Assert.Equal(9.5 * 3600, (double)Assert.Single(details)["expectedStartTime"]!);
 	}
 
 	[Fact]
@@ -108,7 +123,7 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 	[Fact]
 	public async Task Attendance_counts_active_and_absent_work_days()
 	{
-		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/attendance?from=2026-11-02&to=2026-11-06&groupBy=1", _token);
+		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/attendance?from=2026-11-02&to=2026-11-06&groupBy=2", _token);
 		var attendance = JToken.Parse(await response.Content.ReadAsStringAsync());
 
 		Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -35,7 +35,7 @@ public class AnalyticsService
 
 	/// <summary>
 	/// The timelines the signed-in user may view, of the team's members when <paramref name="teamId"/> is given and of the
-	/// users ("userId", "userId/environmentId", "0" for the signed-in user) when <paramref name="userIds"/> are; with their owners.
+	/// users ("userId", "userId;environmentId", "0" for the signed-in user) when <paramref name="userIds"/> are; with their owners.
 	/// </summary>
 	public async Task<CommonReportTimeline[]> GetTimelinesAsync(int? teamId = null, string[]? userIds = null, CancellationToken cancellationToken = default)
 	{

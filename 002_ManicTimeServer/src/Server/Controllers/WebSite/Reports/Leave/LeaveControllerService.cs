@@ -196,7 +196,7 @@ public class LeaveControllerService(
         }
         else if (userIds?.Length > 0)
         {
-            userIdsArray = userIds.Select(a => a.Contains("/") ? int.Parse(a.Split("/").First()) : int.Parse(a)).ToArray();
+            userIdsArray = userIds.Select(a => a.Contains(";") ? int.Parse(a.Split(";").First()) : int.Parse(a)).ToArray();
         }
         else if (userIds?.Length == 0)
         {
@@ -272,7 +272,7 @@ public class LeaveControllerService(
             };
         }
 
-        return leavesByGroups.SingleOrDefault(a => a.GroupId == (groupId.Contains('/') ? groupId.Split("/").First() : groupId));
+        return leavesByGroups.SingleOrDefault(a => a.GroupId == (groupId.Contains(';') ? groupId.Split(";").First() : groupId));
     }
 
     public async Task<LeaveChartViewModel> GetUserChartDataAsync(int year, int currentUserId, CancellationToken cancellationToken)

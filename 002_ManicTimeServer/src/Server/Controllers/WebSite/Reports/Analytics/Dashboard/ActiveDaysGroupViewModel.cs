@@ -5,7 +5,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboa
 /// <summary>The days one group (user, team, ...) was active on.</summary>
 public class ActiveDaysGroupViewModel
 {
-	/// <summary>The user id, "userId/environmentId" for a user's device, the team id, or null for everyone.</summary>
+	/// <summary>The user id, "userId;environmentId" for a user's device, the team id, or null for everyone.</summary>
 	public string GroupId { get; init; } = "";
 
 	public string GroupName { get; init; } = "";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
-using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
 
@@ -88,10 +87,10 @@ public class StartEndViewModel
     {
         switch (groupBy)
         {
-            case (int)GroupByUnit.Person:
+            case 2:
                 return int.Parse(groupId);
-            case (int)GroupByUnit.PersonDevice:
-                return int.Parse(groupId.Split('/')[0]);
+            case 3:
+                return int.Parse(groupId.Split(';')[0]);
             default:
                 return null;
         }
@@ -108,7 +107,7 @@ public class StartEndViewModel
         var items = GetItems(result, requiredPresenceFrom, requiredPresenceTo, expectedUserWorkHours, groupBy,
             expectedPresenceByUser, expectedDurationByUser).ToArray();
 
-        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != (int)GroupByUnit.Team;
+        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != 1;
 
         var r = CreateHeader(items, calculatePresence);
         return new StartEndViewModel
