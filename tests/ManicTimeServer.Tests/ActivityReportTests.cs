@@ -160,6 +160,24 @@ public class ActivityReportTests : IClassFixture<ActivityReportFixture>
 	}
 
 	[Fact]
+	public async Task Editing_a_shared_report_saves_it_and_editing_a_gone_one_changes_nothing()
+	{
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/sharedReportSettings/edit?name=Client%20C&tagCombinations=Project%20A&billableFilterType=0", _token))
+		{
+		}
+
+		var id = (await GetArrayAsync("ui-api/sharedReportSettings/getAll")).Single(a => (string?)a["name"] == "Client C")["id"];
+		using var edited = await _server.SendAsync(HttpMethod.Post, $"ui-api/sharedReportSettings/edit?id={id}&name=Client%20D&tagCombinations=Project%20B&billableFilterType=0", _token);
+		var saved = (await GetArrayAsync("ui-api/sharedReportSettings/getAll")).ToString();
+		using var gone = await _server.SendAsync(HttpMethod.Post, "ui-api/sharedReportSettings/edit?id=99999&name=Client%20E&tagCombinations=Project%20B&billableFilterType=0", _token);
+
+		Assert.Equal(HttpStatusCode.OK, edited.StatusCode);
+		Assert.Contains("Client D", saved);
+		Assert.Equal(HttpStatusCode.OK, gone.StatusCode);
+		Assert.Equal(saved, (await GetArrayAsync("ui-api/sharedReportSettings/getAll")).ToString());
+	}
+
+	[Fact]
 	public async Task A_shared_report_shows_its_tags_hours_to_anyone_with_its_hash_only()
 	{
 		using (await _server.SendAsync(HttpMethod.Post, "ui-api/sharedReportSettings/edit?name=Client%20B&tagCombinations=Project%20A&billableFilterType=0", _token))

@@ -44,9 +44,14 @@ public class SharedReportsDatabase
 		}
 	}
 
-	/// <summary>Adds the report (Id 0) or replaces the one with its Id.</summary>
-	public async Task SaveSharedReportAsync(SharedReport report, CancellationToken cancellationToken)
+	/// <summary>Adds the report (Id 0) or replaces the one with its Id; saves nothing for no report.</summary>
+	public async Task SaveSharedReportAsync(SharedReport? report, CancellationToken cancellationToken)
 	{
+		if (report == null)
+		{
+			return;
+		}
+
 		using (Profiler.Task("SharedReportsDatabase.SaveSharedReportAsync"))
 		{
 			await Platform.Current.OnDatabaseContextAsync(async a =>
