@@ -142,8 +142,8 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 			Assert.Equal("true", await saved.Content.ReadAsStringAsync());
 		}
 
-		var overtime = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-09&to=2026-11-15&groupBy=1"));
-		var attendance = Assert.Single(await GetAsync("ui-api/analytics/attendance?from=2026-11-09&to=2026-11-13&groupBy=1"));
+		var overtime = Assert.Single(await GetAsync("ui-api/analytics/overtime?from=2026-11-09&to=2026-11-15&groupBy=2"));
+		var attendance = Assert.Single(await GetAsync("ui-api/analytics/attendance?from=2026-11-09&to=2026-11-13&groupBy=2"));
 
 		Assert.Equal(4 * 8 * 3600, (double)overtime["expectedWorkTime"]!);
 		Assert.Equal(1, (int)attendance["leaveWorkdaysCount"]!);

@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Server.Mailing
             builder.RegisterType<MailTemplateViewModelInstanceBuilder>().InstancePerLifetimeScope();
             builder.RegisterType<MailUrlBuilder>().SingleInstance();
             builder.RegisterType<RazorViewToStringRenderer>().InstancePerLifetimeScope();
-            // The web mail relay (mailing.url) sends all mail when it is set, else SMTP.
+            // The web mail relay (mailing.url) sends all mail when it is set, else SMTP: chosen so for every scope, as MailingStartupService chooses it for the container.
             builder.RegisterType<SmtpMailSender>();
             builder.RegisterType<WebMailSender>();
             builder.Register<IMailSender>(a => string.IsNullOrEmpty(a.Resolve<IGlobalAppSettingsSnapshot>().MailingUrl())
