@@ -15,6 +15,24 @@ public class ClientApiTests
 	}
 
 	[Fact]
+	public async Task Every_link_of_the_api_home_answers_its_resource()
+	{
+		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
+
+		using var home = await _server.SendApiAsync(HttpMethod.Get, "api", token);
+
+		foreach (var (name, link) in (JObject)JObject.Parse(await home.Content.ReadAsStringAsync())["links"]!)
+		{
+			// the token and the client state are posted (GetTokenAsync above, the client state test below)
+			if (name is not ("token" or "clientState"))
+			{
+				using var resource = await _server.SendApiAsync(HttpMethod.Get, (string)link!, token);
+				Assert.True(resource.Content.Headers.ContentType?.MediaType == ServerProcess.ApiMediaType, $"{name}: {resource.StatusCode} {resource.Content.Headers.ContentType}");
+			}
+		}
+	}
+
+	[Fact]
 	public async Task Client_settings_answer_not_modified_for_the_etag_they_gave()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);

@@ -36,7 +36,6 @@ public class ApiHomeMiddleware
 				["home"] = apiUrl,
 				["token"] = apiUrl + "token",
 				["timelines"] = apiUrl + "timelines",
-				["environments"] = apiUrl + "environments",
 				["screenshots"] = apiUrl + "screenshots",
 				["tagCombinationList"] = apiUrl + "tagcombinationlist",
 				["clientState"] = apiUrl + "clientState",
