@@ -98,6 +98,22 @@ public class TimelinesApiTests
 	}
 
 	[Fact]
+	public async Task A_tag_combination_list_sent_in_v3_by_a_client_accepting_json_is_saved_and_answered()
+	{
+		var request = new HttpRequestMessage(HttpMethod.Post, "api/tagCombinationList")
+		{
+			Content = new StringContent("{\"tagCombinations\":[\"Project C, Review\"]}", System.Text.Encoding.UTF8, ServerProcess.ApiMediaType)
+		};
+		request.Headers.Accept.ParseAdd("application/json");
+		request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await GetTokenAsync());
+
+		using var saved = await _server.Client.SendAsync(request);
+
+		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+		Assert.Equal("Project C, Review", (string?)(await ReadAsync(saved))["tagCombinations"]![0]);
+	}
+
+	[Fact]
 	public async Task A_screenshot_is_uploaded_for_a_known_environment_only()
 	{
 		var token = await GetTokenAsync();

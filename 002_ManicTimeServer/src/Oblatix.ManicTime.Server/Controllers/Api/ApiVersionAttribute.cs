@@ -19,7 +19,10 @@ public class ApiVersionAttribute : Attribute, IActionConstraint
 
 	public bool Accept(ActionConstraintContext context)
 	{
-		return context.RouteContext.HttpContext.Request.GetTypedHeaders().Accept
-			.Any(a => a.MediaType.HasValue && ParsedMediaType.Parse(a.MediaType.Value).Version == Version);
+		HttpRequest request = context.RouteContext.HttpContext.Request;
+		string? selected = ContentFormatSelectorMiddleware.SelectMediaType(request);
+		return selected != null
+			? ParsedMediaType.Parse(selected).Version == Version
+			: request.GetTypedHeaders().Accept.Any(a => a.MediaType.HasValue && ParsedMediaType.Parse(a.MediaType.Value).Version == Version);
 	}
 }

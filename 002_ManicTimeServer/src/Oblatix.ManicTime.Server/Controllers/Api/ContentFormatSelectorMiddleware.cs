@@ -18,15 +18,29 @@ public class ContentFormatSelectorMiddleware
 
 	public Task Invoke(HttpContext context)
 	{
-		HttpRequest request = context.Request;
+		string? selected = SelectMediaType(context.Request);
+		if (selected != null)
+		{
+			context.Request.Headers[HeaderNames.Accept] = selected;
+		}
+
+		return _next(context);
+	}
+
+	/// <summary>
+	/// The media type the request is answered in when it is not the one it accepts, else null. Routing reads it too
+	/// (<see cref="ApiVersionAttribute"/>): the action is chosen before this middleware runs.
+	/// </summary>
+	public static string? SelectMediaType(HttpRequest request)
+	{
 		string? contentType = request.ContentType;
 		if (contentType != null
 			&& contentType.StartsWith(ApiHelper.ManicTimeMediaTypePrefix, StringComparison.OrdinalIgnoreCase)
 			&& !request.GetTypedHeaders().Accept.Any(a => a.MediaType.StartsWith(ApiHelper.ManicTimeMediaTypePrefix, StringComparison.OrdinalIgnoreCase)))
 		{
-			request.Headers[HeaderNames.Accept] = contentType.Split(';')[0].Trim();
+			return contentType.Split(';')[0].Trim();
 		}
 
-		return _next(context);
+		return null;
 	}
 }
