@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Controllers.Api;
 
 namespace Oblatix.ManicTime.Server.ErrorStatusCodePage
 {
@@ -18,6 +19,14 @@ namespace Oblatix.ManicTime.Server.ErrorStatusCodePage
         public async Task Invoke(HttpContext context)
         {
             await _next.Invoke(context);
+
+            HttpResponse response = context.Response;
+            if (IsErrorStatusCode(response) && !HasResponseStarted(response)
+                && !context.Request.IsApiRequest() && !context.Request.IsJavascriptRequest())
+            {
+                response.ContentType = "text/html; charset=utf-8";
+                await response.WriteAsync(ErrorStatusCodePageResources.Error);
+            }
         }
 
         private bool HasResponseStarted(HttpResponse response)
