@@ -59,10 +59,10 @@ public sealed class ServerProcess : IAsyncDisposable
 		return (process.ExitCode, output.ToString());
 	}
 
-	/// <summary>Starts the server and waits until <c>GET /api</c> answers.</summary>
-	public async Task StartAsync()
+	/// <summary>Starts the server (with options such as <c>-wait</c>) and waits until <c>GET /api</c> answers.</summary>
+	public async Task StartAsync(params string[] args)
 	{
-		_process = Start(Array.Empty<string>(), _output);
+		_process = Start(args, _output);
 		var until = DateTime.UtcNow.AddSeconds(60);
 		while (true)
 		{
@@ -104,6 +104,12 @@ public sealed class ServerProcess : IAsyncDisposable
 		await _process.WaitForExitAsync(timeout.Token);
 		_process.WaitForExit();
 		return _process.ExitCode;
+	}
+
+	/// <summary>Presses Enter in the server's console.</summary>
+	public void PressEnter()
+	{
+		_process!.StandardInput.WriteLine();
 	}
 
 	/// <summary>A client that keeps cookies, as the web UI's browser does.</summary>
@@ -193,6 +199,7 @@ public sealed class ServerProcess : IAsyncDisposable
 			WorkingDirectory = Folder,
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
+			RedirectStandardInput = true,
 			UseShellExecute = false
 		};
 		info.ArgumentList.Add(typeof(global::Server.Shell.WebHostController).Assembly.Location);

@@ -10,7 +10,8 @@ public class ServerStartupArguments
 {
 	public ServerStartupArguments(string[] args)
 	{
-		var result = CommandLineParser.Parse(args);
+		// a first argument that is an option means no command
+		var result = CommandLineParser.Parse(args.Length > 0 && args[0].StartsWith('-') ? args.Prepend("").ToArray() : args);
 		Command = result?.Command?.ToLowerInvariant() ?? "";
 		var parameters = result?.Parameters ?? new Dictionary<string, string>();
 		Username = parameters.GetValueOrDefault(CommandLineParser.UsernameParam.Name);
