@@ -2,6 +2,7 @@ using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.DataProvider.SQLite;
 using LinqToDB.Mapping;
+using Oblatix.ManicTime.Server.Database.Logging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 
@@ -42,7 +43,7 @@ public partial class Platform
 
 	public DataConnectionAdapter CreateDataConnection()
 	{
-		return new DataConnectionAdapter(new DataOptions().UseSQLite(_connectionString, SQLiteProvider.Microsoft));
+		return new DataConnectionAdapter(new DataOptions().UseSQLite(_connectionString, SQLiteProvider.Microsoft).UseInterceptor(DatabaseCommandLogInterceptor.Instance));
 	}
 
 	private static void CreateTableIfMissing<T>(DataConnection connection) where T : notnull

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Database.Logging;
 using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Server.Host.WindowsService;
 using Oblatix.ManicTime.Server.Settings;
@@ -92,6 +93,12 @@ public partial class WebHostController
 		var settings = _appSettings.GetSnapshot();
 		Directory.CreateDirectory(settings.LogsDir());
 		ApplicationLog.Initialize(settings.LogsDir());
+		var commandLogFile = settings.Get<string>("database.commandLog.filePath");
+		if (commandLogFile != null)
+		{
+			DatabaseCommandLog.Enable(Path.Combine(settings.LogsDir(), commandLogFile), settings.Get<DatabaseCommandLoggingLevel?>("database.commandLog.level") ?? DatabaseCommandLoggingLevel.Commands);
+		}
+
 		Directory.CreateDirectory(settings.DataDir());
 		Platform.Initialize(settings);
 
