@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Server.Common;
+
+/// <summary>Registered by <c>StartupModule</c>; nothing calls it.</summary>
+public interface IInitializer
+{
+}
