@@ -35,7 +35,7 @@ public class ActiveDaysReport
 	private readonly TimelineEnvironmentDatabase _timelineEnvironmentDatabase;
 	private readonly RangeServiceProvider _rangeServiceProvider;
 	private readonly GlobalAppSettings _appSettings;
-	private readonly LeaveDatabase _leaveDatabase;
+	private readonly LeaveService _leaveService;
 
 	public ActiveDaysReport(
 		ControllerTimelineFilterFactory controllerTimelineFilterFactory,
@@ -47,7 +47,7 @@ public class ActiveDaysReport
 		TimelineEnvironmentDatabase timelineEnvironmentDatabase,
 		RangeServiceProvider rangeServiceProvider,
 		GlobalAppSettings appSettings,
-		LeaveDatabase leaveDatabase)
+		LeaveService leaveService)
 	{
 		_controllerTimelineFilterFactory = controllerTimelineFilterFactory;
 		_dayWorkSummaryReader = dayWorkSummaryReader;
@@ -58,7 +58,7 @@ public class ActiveDaysReport
 		_timelineEnvironmentDatabase = timelineEnvironmentDatabase;
 		_rangeServiceProvider = rangeServiceProvider;
 		_appSettings = appSettings;
-		_leaveDatabase = leaveDatabase;
+		_leaveService = leaveService;
 	}
 
 	public async Task<ActiveDaysResult> GetAsync(string from, string to, int? teamId, string[] userIds, int groupBy, string daysOfWeek, string hoursOfDay, CancellationToken cancellationToken)
@@ -148,7 +148,7 @@ public class ActiveDaysReport
 			}
 
 			var dates = fromDate.Through(toDate).Where(a => parsedDaysOfWeek == null || parsedDaysOfWeek.Contains(a.DayOfWeek)).ToArray();
-			var leaveDaysByUser = (await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
+			var leaveDaysByUser = (await _leaveService.GetAsync(new LeaveQuery(null, fromDate.ToDateOnly(), toDate.ToDateOnly()), cancellationToken).ConfigureAwait(false))
 				.GroupBy(a => a.UserId)
 				.ToDictionary(a => a.Key, a => a.SelectMany(c => c.From.Through(c.To)).ToHashSet());
 
