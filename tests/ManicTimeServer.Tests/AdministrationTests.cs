@@ -114,10 +114,12 @@ public class AdministrationTests
 		var secret = Regex.Match((string)created["setPasswordUrl"]!, "setPassword/([0-9a-f]+)").Groups[1].Value;
 		using var password = await server.SendAsync(HttpMethod.Post, $"ui-api/account/setPassword/{secret}", null, new { password = "Newcomer-Pass-1", confirmPassword = "Newcomer-Pass-1", setPasswordType = 0 });
 		using var newcomer = await server.SendAsync(HttpMethod.Get, "ui-api/roles/getLoggedUserRoles", await server.GetTokenAsync("newcomer@example.com", "Newcomer-Pass-1"));
+		var defaultRole = (await ReadAsync<JObject>(await server.SendAsync(HttpMethod.Get, "ui-api/roles", token)))["roleWithUsers"]!.Single(a => (bool?)a["isDefault"] == true);
 
 		Assert.Equal("4", (string?)roles.Single(a => (bool?)a["isDefault"] == true)["roleId"]);
 		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
 		Assert.Contains("editServerRoles", await newcomer.Content.ReadAsStringAsync());
+		Assert.Equal("Server:;1", (string?)defaultRole["roleId"]);
 	}
 
 	private Task<string> GetTokenAsync()
