@@ -112,9 +112,7 @@ public class AccountTests
 	private async Task<string> CreateUserAsync(string username, string name)
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
-		using var created = await _server.SendAsync(HttpMethod.Post, $"ui-api/users/create?username={Uri.EscapeDataString(username)}&name={Uri.EscapeDataString(name)}&roleId=4", token);
-		created.EnsureSuccessStatusCode();
-		var url = (string)JObject.Parse(await created.Content.ReadAsStringAsync())["setPasswordUrl"]!;
+		var url = (string)(await _server.CreateUserAsync(token, username, name))["setPasswordUrl"]!;
 		return Regex.Match(url, @"setPassword/([0-9a-f]+)").Groups[1].Value;
 	}
 

@@ -102,8 +102,6 @@ public class LeaveTests : IClassFixture<LeaveFixture>
 
 	private async Task<int> CreateUserAsync(string username, string name)
 	{
-		using var created = await _server.SendAsync(HttpMethod.Post, $"ui-api/users/create?username={Uri.EscapeDataString(username)}&name={name}&roleId=4", _token);
-		created.EnsureSuccessStatusCode();
-		return (int)JObject.Parse(await created.Content.ReadAsStringAsync())["userId"]!;
+		return (int)(await _server.CreateUserAsync(_token, username, name))["userId"]!;
 	}
 }

@@ -135,6 +135,14 @@ public sealed class ServerProcess : IAsyncDisposable
 		return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["access_token"]!;
 	}
 
+	/// <summary>Creates a user with the regular-user role through the users page, as <paramref name="token"/>'s holder: the created user.</summary>
+	public async Task<JObject> CreateUserAsync(string token, string username, string name)
+	{
+		using var created = await SendAsync(HttpMethod.Post, $"ui-api/users/create?username={Uri.EscapeDataString(username)}&name={Uri.EscapeDataString(name)}&roleId=4", token);
+		created.EnsureSuccessStatusCode();
+		return JObject.Parse(await created.Content.ReadAsStringAsync());
+	}
+
 	public async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string? token, object? body = null)
 	{
 		return await SendAsync(new HttpRequestMessage(method, path), token, body, "application/json");
