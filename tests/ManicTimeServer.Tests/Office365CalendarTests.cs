@@ -40,6 +40,7 @@ public sealed class Office365CalendarTests : IDisposable
 
 		using var connected = await ConnectAsync(server);
 		using var refused = await ConnectAsync(server, true);
+		using var bare = await server.SendAsync(HttpMethod.Get, Plugin + "callback", _token);
 
 		Assert.Equal("/private/administration/myPlugins", connected.Headers.Location!.OriginalString);
 		Assert.Equal(1, await CountCalendarTimelinesAsync(server));
@@ -50,6 +51,23 @@ public sealed class Office365CalendarTests : IDisposable
 		}));
 		Assert.Equal(HttpStatusCode.BadRequest, plain.StatusCode);
 		Assert.Equal("/private/administration/myPlugins/error/Office365Calendar", refused.Headers.Location!.OriginalString);
+		Assert.Equal("/private/administration/myPlugins/error/Office365Calendar", bare.Headers.Location!.OriginalString);
+	}
+
+	[Fact]
+	public async Task Testing_the_connection_signs_in_with_the_posted_application_and_saves_nothing()
+	{
+		await using var server = await StartConfiguredAsync(false);
+
+		using var test = await server.SendAsync(HttpMethod.Post, Plugin + "testconnection", _token, new { clientId = "calendar-app", clientSecret = "calendar-secret" });
+		using var authorized = await server.Client.GetAsync((string)JObject.Parse(await test.Content.ReadAsStringAsync())["url"]!);
+		using var callback = await server.SendAsync(HttpMethod.Get, authorized.Headers.Location!.PathAndQuery.TrimStart('/'), _token);
+		using var form = await server.SendAsync(HttpMethod.Get, Plugin + "configuration", _token);
+
+		Assert.Equal("/private/administration/myPlugins", callback.Headers.Location!.OriginalString);
+		Assert.Null((string?)JObject.Parse(await form.Content.ReadAsStringAsync())["fields"]![0]!["value"]);
+		Assert.Equal(0, await CountCalendarTimelinesAsync(server));
+		Assert.DoesNotContain("office365Calendar", Execute(server, "SELECT group_concat(Value) FROM AppSettings"));
 	}
 
 	[Fact]
@@ -102,14 +120,19 @@ public sealed class Office365CalendarTests : IDisposable
 		Assert.Contains("\"tagCombination\":\"A\"", await shortcuts.Content.ReadAsStringAsync());
 	}
 
-	/// <summary>A server pointed at the stand-in, its administrator's token kept, the plug-in configured with the stand-in's application.</summary>
-	private async Task<ServerProcess> StartConfiguredAsync()
+	/// <summary>A server pointed at the stand-in, its administrator's token kept, the plug-in configured with the stand-in's application (unless not asked to).</summary>
+	private async Task<ServerProcess> StartConfiguredAsync(bool configure = true)
 	{
 		var server = new ServerProcess(new { office365CalendarPlugin = new { authorityUrl = $"http://127.0.0.1:{_office365Port}/common/oauth2/v2.0" } });
 		await server.RunAsync("addadmin", "-u", "calendar@example.com", "-p", "Calendar-Pass-1");
 		await server.StartAsync();
 		await SideProcess.WaitForPortAsync(_office365Port);
 		_token = await server.GetTokenAsync("calendar@example.com", "Calendar-Pass-1");
+		if (!configure)
+		{
+			return server;
+		}
+
 		using var configured = await server.SendAsync(HttpMethod.Post, Plugin + "configure", _token, new { clientId = "calendar-app", clientSecret = "calendar-secret" });
 		configured.EnsureSuccessStatusCode();
 		return server;

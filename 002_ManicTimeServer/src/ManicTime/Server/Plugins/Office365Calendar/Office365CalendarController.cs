@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
+using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace ManicTime.Server.Plugins.Office365Calendar;
@@ -28,7 +29,12 @@ public class Office365CalendarController : Controller
 	[HttpGet, Route("configuration")]
 	public Task<ConnectionForm> GetConfigurationForm() => _settingsService.GetConfigurationFormAsync();
 
-	[HttpPost, Route("testconnection"), Route("configure")]
+	/// <summary>Saves nothing: a sign-in with the posted application (<see cref="AuthenticationSession.IsTestConnection"/>), redirect URI as <see cref="SettingsService.GetOAuthUriAction"/> forms it.</summary>
+	[HttpPost, Route("testconnection")]
+	public ConnectionAction TestConnection([FromBody] Configuration configuration) => new("OAuthUri", _authenticationSessionService.StartSession(new AuthenticationSession(
+		configuration with { RedirectUri = configuration.RedirectUri ?? Request.GetAbsoluteUrl(new ConnectionUrls(Office365CalendarModule.PluginName).RedirectUriEndpoint()) }, true, null)), ConnectionActionType.Redirect);
+
+	[HttpPost, Route("configure")]
 	public Task<ConnectionAction> SaveConfiguration([FromBody] Configuration configuration) => _settingsService.SaveConfigurationFormAsync(configuration);
 
 	[HttpPost, Route("editconfiguration")]
@@ -45,12 +51,17 @@ public class Office365CalendarController : Controller
 	public ConnectionAction Connect() => _settingsService.GetOAuthUriAction();
 
 	[HttpGet, Route("callback")]
-	public async Task<IActionResult> GetAuthCallback(string state, string code, CancellationToken cancellationToken)
+	public async Task<IActionResult> GetAuthCallback(string? state, string? code, CancellationToken cancellationToken)
 	{
 		var completed = await _authenticationSessionService.CompleteSessionAsync(state, code, cancellationToken).ConfigureAwait(false);
 		if (completed?.Tokens.RefreshToken == null)
 		{
 			return Redirect("~/private/administration/myPlugins/error/Office365Calendar");
+		}
+
+		if (completed.Value.Session.IsTestConnection)
+		{
+			return Redirect(ConnectionUrls.ConnectionsConfiguration);
 		}
 
 		await _settingsService.CreateTimelineAndSaveRefreshTokenAsync(_requestStore.User,

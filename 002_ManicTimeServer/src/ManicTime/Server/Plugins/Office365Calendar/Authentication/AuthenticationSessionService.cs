@@ -12,7 +12,7 @@ namespace ManicTime.Server.Plugins.Office365Calendar.Authentication;
 /// "office365CalendarPlugin.authorityUrl", by default https://login.microsoftonline.com/common/oauth2/v2.0):
 /// <see cref="StartSession"/> keeps the session under a random state and gives the <c>{authority}/authorize</c> URL to send
 /// the browser to; <see cref="CompleteSessionAsync"/> takes the state and code Microsoft sends to the redirect URI and swaps
-/// the code at <c>POST {authority}/token</c>; <see cref="RefreshAccessTokenAsync"/> swaps a refresh token there.
+/// the code at <c>POST {authority}/token</c>.
 /// A session not completed within <see cref="SessionLifetime"/> is dropped.
 /// </summary>
 public class AuthenticationSessionService
@@ -56,13 +56,13 @@ public class AuthenticationSessionService
 
 	/// <summary>
 	/// Ends the session of <paramref name="state"/> and swaps <paramref name="code"/> for tokens; null when there is no such
-	/// session (unknown or expired) or Microsoft refuses the code.
+	/// session (none given, unknown or expired), no code, or Microsoft refuses the code.
 	/// </summary>
-	public async Task<(AuthenticationSession Session, AuthenticationTokens Tokens)?> CompleteSessionAsync(string state, string code, CancellationToken cancellationToken)
+	public async Task<(AuthenticationSession Session, AuthenticationTokens Tokens)?> CompleteSessionAsync(string? state, string? code, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("AuthenticationSessionService.CompleteSessionAsync"))
 		{
-			if (!_sessions.TryRemove(state, out var entry) || entry.ExpiresUtcTime < Clock.DateTimeUtcNow())
+			if (state == null || code == null || !_sessions.TryRemove(state, out var entry) || entry.ExpiresUtcTime < Clock.DateTimeUtcNow())
 			{
 				return null;
 			}
@@ -74,19 +74,6 @@ public class AuthenticationSessionService
 				["redirect_uri"] = entry.Session.Configuration.RedirectUri!,
 			}, cancellationToken).ConfigureAwait(false);
 			return tokens == null ? null : (entry.Session, tokens);
-		}
-	}
-
-	/// <summary>Swaps a refresh token for new tokens; null when Microsoft refuses it.</summary>
-	public async Task<AuthenticationTokens?> RefreshAccessTokenAsync(Configuration configuration, string refreshToken, CancellationToken cancellationToken)
-	{
-		using (Profiler.Task("AuthenticationSessionService.RefreshAccessTokenAsync"))
-		{
-			return await RequestTokensAsync(configuration, new Dictionary<string, string>
-			{
-				["grant_type"] = "refresh_token",
-				["refresh_token"] = refreshToken,
-			}, cancellationToken).ConfigureAwait(false);
 		}
 	}
 
