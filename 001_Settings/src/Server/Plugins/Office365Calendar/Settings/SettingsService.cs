@@ -227,13 +227,14 @@ public class SettingsService
       .ConfigureAwait(false);
   }
   
-  public ConnectionAction GetOAuthUriAction()
+  public ConnectionAction GetOAuthUriAction() => GetOAuthUriAction(
+    _globalAppSettings.GetSnapshot().GetOffice365CalendarConfiguration(_ie)!, false);
+
+  /// <summary>A sign-in with <paramref name="configuration"/>; a test connection (<paramref name="isTestConnection"/>) saves nothing.</summary>
+  public ConnectionAction GetOAuthUriAction(Configuration configuration, bool isTestConnection)
   {
     if (_httpContextAccessor.HttpContext == null)
       throw new InvalidOperationException("HttpContext not set");
-    
-    var configuration = _globalAppSettings.GetSnapshot()
-      .GetOffice365CalendarConfiguration(_ie)!;
 
     var uri = _authenticationSessionService.StartSession(
       new AuthenticationSession(
@@ -242,7 +243,7 @@ public class SettingsService
           configuration.RedirectUri ??
           _httpContextAccessor.HttpContext.Request.GetAbsoluteUrl(
             _connectionUrls.RedirectUriEndpoint()
-          )), false, null));
+          )), isTestConnection, null));
 
     return new ConnectionAction("OAuthUri", uri, ConnectionActionType.Redirect);
   }

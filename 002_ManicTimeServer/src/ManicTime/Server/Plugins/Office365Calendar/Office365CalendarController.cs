@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Plugins.Connections;
 using Oblatix.ManicTime.Server.Plugins.Connections.Forms;
-using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.SystemInformation;
 
 namespace ManicTime.Server.Plugins.Office365Calendar;
@@ -29,10 +28,8 @@ public class Office365CalendarController : Controller
 	[HttpGet, Route("configuration")]
 	public Task<ConnectionForm> GetConfigurationForm() => _settingsService.GetConfigurationFormAsync();
 
-	/// <summary>Saves nothing: a sign-in with the posted application (<see cref="AuthenticationSession.IsTestConnection"/>), redirect URI as <see cref="SettingsService.GetOAuthUriAction"/> forms it.</summary>
 	[HttpPost, Route("testconnection")]
-	public ConnectionAction TestConnection([FromBody] Configuration configuration) => new("OAuthUri", _authenticationSessionService.StartSession(new AuthenticationSession(
-		configuration with { RedirectUri = configuration.RedirectUri ?? Request.GetAbsoluteUrl(new ConnectionUrls(Office365CalendarModule.PluginName).RedirectUriEndpoint()) }, true, null)), ConnectionActionType.Redirect);
+	public ConnectionAction TestConnection([FromBody] Configuration configuration) => _settingsService.GetOAuthUriAction(configuration, true);
 
 	[HttpPost, Route("configure")]
 	public Task<ConnectionAction> SaveConfiguration([FromBody] Configuration configuration) => _settingsService.SaveConfigurationFormAsync(configuration);
