@@ -91,6 +91,24 @@ public class ActivityReportTests : IClassFixture<ActivityReportFixture>
 	}
 
 	[Fact]
+	public async Task A_saved_timesheet_is_listed_saved_again_under_its_id_and_deleted()
+	{
+		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/analytics/timesheet/saveTimesheet", _token, new { name = "Weekly" });
+		var id = (int)JObject.Parse(await saved.Content.ReadAsStringAsync())["id"]!;
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/analytics/timesheet/saveTimesheet", _token, new { id, name = "Weekly hours" }))
+		{
+		}
+
+		var renamed = Assert.Single(await GetArrayAsync("ui-api/analytics/timesheet/getSavedTimesheets"));
+		using var deleted = await _server.SendAsync(HttpMethod.Post, $"ui-api/analytics/timesheet/deleteTimesheet?timesheetId={id}", _token);
+
+		Assert.Equal(id, (int)renamed["id"]!);
+		Assert.Equal("Weekly hours", (string?)renamed["name"]);
+		Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
+		Assert.Empty(await GetArrayAsync("ui-api/analytics/timesheet/getSavedTimesheets"));
+	}
+
+	[Fact]
 	public async Task The_timelines_report_lists_a_days_activities_of_a_timeline()
 	{
 		var activities = await GetObjectAsync("ui-api/analytics/timelines/getActivities?timelineKey=apps1&date=2026-11-03&timezoneOffsetInSeconds=0");
@@ -120,19 +138,34 @@ public class ActivityReportTests : IClassFixture<ActivityReportFixture>
 	}
 
 	[Fact]
-	public async Task Groups_put_in_categories_give_productive_and_unproductive_time()
+	public async Task Groups_put_in_categories_give_productive_and_unproductive_time_of_each_timeline_of_the_listed_productivity_timeline()
 	{
+		// a document called Notepad, read 11-03 11:00-12:00, is productive; the application Notepad is not
+		using (await _server.SendApiAsync(HttpMethod.Post, "api/timelines", _token, new { timelineKey = "docs1", name = "Documents", schema = new { name = "ManicTime/Documents" } }))
+		using (await _server.SendApiAsync(HttpMethod.Post, "api/timelines/docs1/changes", _token, new
+		{
+			expectedLastChangeId = (string?)null,
+			schema = new { name = "ManicTime/Documents" },
+			changes = new object[]
+			{
+				new { changeType = "Create", entityType = "Group", entityId = "d1", values = (object)new { Name = "Notepad" } },
+				new { changeType = "Create", entityType = "Activity", entityId = "r1", values = (object)new { StartTime = "2026-11-03T11:00:00", EndTime = "2026-11-03T12:00:00", GroupId = "d1" } }
+			}
+		}))
 		using (await _server.SendAsync(HttpMethod.Post, "ui-api/analytics/serverFolders/setServerFolder?folderName=Productive&type=1&displayKey=code.exe&name=Code%20editor", _token))
 		using (await _server.SendAsync(HttpMethod.Post, "ui-api/analytics/serverFolders/setServerFolder?folderName=Unproductive&type=1&displayKey=Notepad&name=Notepad", _token))
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/analytics/serverFolders/setServerFolder?folderName=Productive&type=2&displayKey=Notepad&name=Notepad", _token))
 		{
 		}
 
-		var productivity = await GetObjectAsync("ui-api/analytics/productivity/getActivities?timelineKey=productivity;apps1&date=2026-11-03");
+		var timelines = await GetObjectAsync("ui-api/analytics/timelines/getTimelines?date=2026-11-03");
+		var key = (string)timelines.SelectToken("$.users[*].environments[?(@.environmentType == 'Productivity')].timelines[0].timelineKey")!;
+		var productivity = await GetObjectAsync($"ui-api/analytics/productivity/getActivities?timelineKey={Uri.EscapeDataString(key)}&date=2026-11-03");
 
 		var groups = productivity["groups"]!.ToDictionary(a => (string)a["groupId"]!, a => (string)a["displayName"]!);
-		var byCategory = productivity["activities"]!.ToDictionary(a => groups[(string)a["groupId"]!], a => (long)a["startTime"]!);
-		Assert.Equal(ActivityReportFixture.At(3, 9), byCategory["Productive"]);
-		Assert.Equal(ActivityReportFixture.At(3, 13), byCategory["Unproductive"]);
+		var byCategory = productivity["activities"]!.Select(a => (groups[(string)a["groupId"]!], (long)a["startTime"]!)).OrderBy(a => a.Item2);
+		Assert.Equal(new[] { "apps1", "docs1" }, key.Split(';')[1].Split(',').Order());
+		Assert.Equal(new[] { ("Productive", ActivityReportFixture.At(3, 9)), ("Productive", ActivityReportFixture.At(3, 11)), ("Unproductive", ActivityReportFixture.At(3, 13)) }, byCategory);
 	}
 
 	[Fact]
@@ -192,6 +225,51 @@ public class ActivityReportTests : IClassFixture<ActivityReportFixture>
 		Assert.Equal("Project A", (string?)group["tagCombination"]);
 		Assert.Equal(1.0, (double)group["totalHours"]!);
 		Assert.False(wrongHash.IsSuccessStatusCode);
+	}
+
+	[Fact]
+	public async Task A_shared_reports_table_gives_the_hours_of_its_tag_written_with_brackets()
+	{
+		using (var tagged = await _server.SendAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", _token, new
+		{
+			tagCombination = "Client (Beta)",
+			timeIntervals = new[] { new { fromMilliSeconds = ActivityReportFixture.At(4, 10), toMilliSeconds = ActivityReportFixture.At(4, 11) } },
+			date = "2026-11-04"
+		}))
+		using (await _server.SendAsync(HttpMethod.Post, "ui-api/sharedReportSettings/edit?name=Client%20T&tagCombinations=Client%20(Beta)&billableFilterType=0", _token))
+		{
+			tagged.EnsureSuccessStatusCode();
+		}
+
+		var hash = (string)(await GetArrayAsync("ui-api/sharedReportSettings/getAll")).Single(a => (string?)a["name"] == "Client T")["hash"]!;
+		using var table = await _server.SendAsync(HttpMethod.Get, $"ui-api/sharedReport/getSharedReportTable?from=2026-11-01&to=2026-11-07&groupBy=Durations&hash={hash}&maxResultCount=10", null);
+
+		var item = JObject.Parse(await table.Content.ReadAsStringAsync()).SelectToken("$.groups[*].items[?(@.name == 'Client (Beta)')]");
+		Assert.Equal(1.0, (double?)item?["totalHours"]);
+	}
+
+	[Fact]
+	public async Task On_a_server_west_of_utc_the_timesheet_splits_a_tag_at_midnight()
+	{
+		await using var server = new ServerProcess();
+		server.Environment["TZ"] = "America/New_York";
+		await server.RunAsync("addadmin", "-u", "west@example.com", "-p", "West-Pass-123");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("west@example.com", "West-Pass-123");
+		using (var tagged = await server.SendAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", token, new
+		{
+			tagCombination = "Night shift",
+			timeIntervals = new[] { new { fromMilliSeconds = ActivityReportFixture.At(4, 22), toMilliSeconds = ActivityReportFixture.At(5, 2) } },
+			date = "2026-11-04"
+		}))
+		{
+			tagged.EnsureSuccessStatusCode();
+		}
+
+		using var timesheet = await server.SendAsync(HttpMethod.Get, "ui-api/analytics/timesheet?type=0&from=2026-11-01&to=2026-11-07&totalBy=1&groupBy=0&includeNotes=false&enableRounding=false&neverRoundToZero=false&roundAccuracyInSeconds=0&roundType=0", token);
+		var table = JArray.Parse(await timesheet.Content.ReadAsStringAsync());
+
+		Assert.Equal(new[] { 0, 0, 0, 2.0, 2.0, 0, 0, 4.0 }, Rows(table).Single(a => (string?)a[0] == "Night shift").Skip(1).Select(a => (double)a!));
 	}
 
 	[Fact]

@@ -33,7 +33,7 @@ public class ClientApiTests
 	}
 
 	[Fact]
-	public async Task Client_settings_answer_not_modified_for_the_etag_they_gave()
+	public async Task Client_settings_answer_in_the_accepted_api_media_type_and_not_modified_for_the_etag_they_gave()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
 
@@ -43,8 +43,13 @@ public class ClientApiTests
 		again.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
 		again.Headers.IfNoneMatch.Add(settings.Headers.ETag!);
 		using var notModified = await _server.Client.SendAsync(again);
+		var listing = new HttpRequestMessage(HttpMethod.Get, "api/clientSettings");
+		listing.Headers.Accept.ParseAdd(ServerProcess.ApiMediaType + ", application/json");
+		listing.Headers.Authorization = again.Headers.Authorization;
+		using var listed = await _server.Client.SendAsync(listing);
 
 		Assert.Equal(HttpStatusCode.OK, settings.StatusCode);
+		Assert.Equal(ServerProcess.ApiMediaType, listed.Content.Headers.ContentType?.MediaType);
 		Assert.NotNull(JObject.Parse(await settings.Content.ReadAsStringAsync())["server"]);
 		Assert.Equal(HttpStatusCode.NotModified, notModified.StatusCode);
 	}

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ManicTimeServer.Tests;
@@ -18,9 +19,9 @@ public class DayViewTests
 	public async Task Tagged_time_leaves_the_untagged_time_and_comes_back_when_its_tag_is_deleted()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
-		await PublishDayAsync(token);
+		await PublishDayAsync(_server, token);
 
-		var before = await GetUntaggedAsync(token);
+		var before = await GetUntaggedAsync(_server, token);
 		using var saved = await _server.SendAsync(HttpMethod.Post, "ui-api/personal/dayView/saveTag", token, new
 		{
 			tagCombination = "Project A, Design",
@@ -30,10 +31,10 @@ public class DayViewTests
 			isBillable = true
 		});
 		var tagged = JObject.Parse(await saved.Content.ReadAsStringAsync());
-		var afterTagging = await GetUntaggedAsync(token);
+		var afterTagging = await GetUntaggedAsync(_server, token);
 		var activity = Assert.Single((JArray)tagged["activities"]!);
 		using var deleted = await _server.SendAsync(HttpMethod.Post, $"ui-api/personal/dayView/deleteTag?activityId={activity["activityId"]}", token);
-		var afterDeleting = await GetUntaggedAsync(token);
+		var afterDeleting = await GetUntaggedAsync(_server, token);
 
 		Assert.Equal(new[] { (At(9), At(11)) }, before);
 		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
@@ -48,7 +49,7 @@ public class DayViewTests
 	public async Task With_a_tag_combination_list_only_its_tags_are_taken()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
-		await PublishDayAsync(token);
+		await PublishDayAsync(_server, token);
 		using (await _server.SendApiAsync(HttpMethod.Post, "api/tagCombinationList", token, new { tagCombinations = new[] { "Project A, Design", "Project A, Code" } }))
 		{
 		}
@@ -63,15 +64,43 @@ public class DayViewTests
 		Assert.Equal(HttpStatusCode.NotAcceptable, refused.StatusCode);
 	}
 
-	private async Task PublishDayAsync(string token)
+	[Fact]
+	public async Task A_demo_visitor_deletes_no_days_data_and_gets_neither_the_reports_progress_nor_the_setup_user_check()
 	{
-		using var published = await _server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "dayview-apps", name = "Applications", schema = new { name = "ManicTime/Applications" } });
+		await using var server = new ServerProcess(new { demo = new { enabled = true } });
+		await server.RunAsync("addadmin", "-u", "demo@example.com", "-p", "Demo-Pass-123");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("demo@example.com", "Demo-Pass-123");
+		await PublishDayAsync(server, token);
+		using var visitor = server.CreateBrowser();
+		visitor.DefaultRequestHeaders.Add("DemoUserRole", "4");
+		using (await visitor.GetAsync(""))
+		{
+		}
+
+		using var deleted = await visitor.PostAsJsonAsync("ui-api/personal/dayView/deleteDataByDay", new
+		{
+			timeIntervals = new[] { new { fromMilliSeconds = At(0), toMilliSeconds = At(23) } },
+			date = "2026-11-02",
+			environmentIds = new[] { "env-1" }
+		});
+		using var progress = await visitor.GetAsync("ui-api/diagnostics/getReportProgress");
+		using var checkedUser = await visitor.GetAsync("ui-api/setup-obsolete/checkUser?clientUsername=DOM%5Cjane&updateClientPassword=true");
+
+		Assert.Equal(new[] { (At(9), At(11)) }, await GetUntaggedAsync(server, token));
+		Assert.Equal(HttpStatusCode.Forbidden, progress.StatusCode);
+		Assert.Equal(HttpStatusCode.Forbidden, checkedUser.StatusCode);
+	}
+
+	private static async Task PublishDayAsync(ServerProcess server, string token)
+	{
+		using var published = await server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "dayview-apps", name = "Applications", schema = new { name = "ManicTime/Applications" } });
 		if (published.StatusCode == HttpStatusCode.Conflict)
 		{
 			return;
 		}
 
-		using var changes = await _server.SendApiAsync(HttpMethod.Post, "api/timelines/dayview-apps/changes", token, new
+		using var changes = await server.SendApiAsync(HttpMethod.Post, "api/timelines/dayview-apps/changes", token, new
 		{
 			expectedLastChangeId = (string?)null,
 			schema = new { name = "ManicTime/Applications" },
@@ -85,9 +114,9 @@ public class DayViewTests
 		changes.EnsureSuccessStatusCode();
 	}
 
-	private async Task<(long, long)[]> GetUntaggedAsync(string token)
+	private static async Task<(long, long)[]> GetUntaggedAsync(ServerProcess server, string token)
 	{
-		using var response = await _server.SendAsync(HttpMethod.Get, "ui-api/personal/dayView/untagged?dayDate=2026-11-02", token);
+		using var response = await server.SendAsync(HttpMethod.Get, "ui-api/personal/dayView/untagged?dayDate=2026-11-02", token);
 		return ((JArray)JObject.Parse(await response.Content.ReadAsStringAsync())["dateIntervals"]!)
 			.Select(a => ((long)a["start"]!, (long)a["end"]!))
 			.ToArray();

@@ -62,6 +62,20 @@ public class LeaveTests : IClassFixture<LeaveFixture>
 	}
 
 	[Fact]
+	public async Task Overlapping_leaves_saved_at_the_same_time_are_kept_once()
+	{
+		var saved = await Task.WhenAll(Enumerable.Range(0, 8).Select(async _ =>
+		{
+			using var response = await _server.SendAsync(HttpMethod.Post, "ui-api/leave/edit?from=3-1-2027&to=3-5-2027&typeId=1", _token);
+			return await response.Content.ReadAsStringAsync();
+		}));
+		var leaves = JArray.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/leave/currentUserAll?year=2027", _token)).Content.ReadAsStringAsync());
+
+		Assert.Equal(1, saved.Count(a => a == "true"));
+		Assert.Single(leaves);
+	}
+
+	[Fact]
 	public async Task The_calendar_lists_a_colleagues_leave_and_the_pinned_people_in_their_order()
 	{
 		// a second and a third user (archived: without a licence one user is active); the administrator is made a content editor

@@ -34,10 +34,12 @@ public sealed class Office365CalendarTests : IDisposable
 	}
 
 	[Fact]
-	public async Task A_user_connects_a_calendar_timeline_keeping_the_refresh_token_encrypted_and_a_refused_code_ends_on_the_error_page()
+	public async Task A_user_connects_a_calendar_timeline_keeping_the_refresh_token_encrypted_and_a_refused_code_or_another_users_sign_in_ends_on_the_error_page()
 	{
-		await using var server = await StartConfiguredAsync();
+		await using var server = await StartConfiguredAsync(colleague: "colleague@example.com");
+		var colleague = await server.GetTokenAsync("colleague@example.com", "Calendar-Pass-1");
 
+		using var taken = await ConnectAsync(server, callbackToken: colleague);
 		using var connected = await ConnectAsync(server);
 		using var refused = await ConnectAsync(server, true);
 		using var bare = await server.SendAsync(HttpMethod.Get, Plugin + "callback", _token);
@@ -52,6 +54,7 @@ public sealed class Office365CalendarTests : IDisposable
 		Assert.Equal(HttpStatusCode.BadRequest, plain.StatusCode);
 		Assert.Equal("/private/administration/myPlugins/error/Office365Calendar", refused.Headers.Location!.OriginalString);
 		Assert.Equal("/private/administration/myPlugins/error/Office365Calendar", bare.Headers.Location!.OriginalString);
+		Assert.Equal("/private/administration/myPlugins/error/Office365Calendar", taken.Headers.Location!.OriginalString);
 	}
 
 	[Fact]
@@ -120,11 +123,19 @@ public sealed class Office365CalendarTests : IDisposable
 		Assert.Contains("\"tagCombination\":\"A\"", await shortcuts.Content.ReadAsStringAsync());
 	}
 
-	/// <summary>A server pointed at the stand-in, its administrator's token kept, the plug-in configured with the stand-in's application (unless not asked to).</summary>
-	private async Task<ServerProcess> StartConfiguredAsync(bool configure = true)
+	/// <summary>
+	/// A server pointed at the stand-in, its administrator's token kept, the plug-in configured with the stand-in's application
+	/// (unless not asked to); a <paramref name="colleague"/> is a second administrator (archived: one user is active without a licence).
+	/// </summary>
+	private async Task<ServerProcess> StartConfiguredAsync(bool configure = true, string? colleague = null)
 	{
 		var server = new ServerProcess(new { office365CalendarPlugin = new { authorityUrl = $"http://127.0.0.1:{_office365Port}/common/oauth2/v2.0" } });
 		await server.RunAsync("addadmin", "-u", "calendar@example.com", "-p", "Calendar-Pass-1");
+		if (colleague != null)
+		{
+			await server.RunAsync("addadmin", "-u", colleague, "-p", "Calendar-Pass-1");
+		}
+
 		await server.StartAsync();
 		await SideProcess.WaitForPortAsync(_office365Port);
 		_token = await server.GetTokenAsync("calendar@example.com", "Calendar-Pass-1");
@@ -138,13 +149,16 @@ public sealed class Office365CalendarTests : IDisposable
 		return server;
 	}
 
-	/// <summary>The user's way through the sign-in: the connect action, the stand-in's authorize page, and the callback it sends back to (with its code, or a refused one).</summary>
-	private async Task<HttpResponseMessage> ConnectAsync(ServerProcess server, bool refusedCode = false)
+	/// <summary>
+	/// The user's way through the sign-in: the connect action, the stand-in's authorize page, and the callback it sends back to
+	/// (with its code, or a refused one; opened by the user, or by the holder of <paramref name="callbackToken"/>).
+	/// </summary>
+	private async Task<HttpResponseMessage> ConnectAsync(ServerProcess server, bool refusedCode = false, string? callbackToken = null)
 	{
 		using var connect = await server.SendAsync(HttpMethod.Get, Plugin + "connect", _token);
 		using var authorized = await server.Client.GetAsync((string)JObject.Parse(await connect.Content.ReadAsStringAsync())["url"]!);
 		var callback = authorized.Headers.Location!.PathAndQuery.TrimStart('/');
-		return await server.SendAsync(HttpMethod.Get, refusedCode ? Regex.Replace(callback, "code=[^&]+", "code=refused") : callback, _token);
+		return await server.SendAsync(HttpMethod.Get, refusedCode ? Regex.Replace(callback, "code=[^&]+", "code=refused") : callback, callbackToken ?? _token);
 	}
 
 	private async Task<int> CountCalendarTimelinesAsync(ServerProcess server)

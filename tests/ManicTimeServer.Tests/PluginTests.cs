@@ -32,13 +32,16 @@ public class PluginTests
 	}
 
 	[Fact]
-	public async Task Jira_settings_before_connecting_answer_not_found()
+	public async Task Jira_settings_before_connecting_answer_not_found_and_only_a_post_disconnects()
 	{
 		var token = await _server.GetTokenAsync(ServerFixture.AdminName, ServerFixture.AdminPassword);
-		using var disconnected = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/disconnect", token);
+		using var linked = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/disconnect", token);
+		using var disconnected = await _server.SendAsync(HttpMethod.Post, "ui-api/jira/disconnect", token);
 
 		using var settings = await _server.SendAsync(HttpMethod.Get, "ui-api/jira/settings", token);
 
+		Assert.Equal(HttpStatusCode.MethodNotAllowed, linked.StatusCode);
+		Assert.Equal(HttpStatusCode.OK, disconnected.StatusCode);
 		Assert.Equal(HttpStatusCode.NotFound, settings.StatusCode);
 		Assert.Equal("Jira is not connected.", await settings.Content.ReadAsStringAsync());
 	}

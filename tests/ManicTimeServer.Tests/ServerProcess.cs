@@ -37,6 +37,9 @@ public sealed class ServerProcess : IAsyncDisposable
 	public string SettingsFile { get; }
 	public HttpClient Client { get; }
 
+	/// <summary>Environment variables the program is started with besides this process's own (such as TZ).</summary>
+	public Dictionary<string, string> Environment { get; } = new();
+
 	public string Output
 	{
 		get
@@ -217,6 +220,11 @@ public sealed class ServerProcess : IAsyncDisposable
 		}
 
 		info.Environment[global::Server.Shell.WebHostController.SettingsFileVariable] = SettingsFile;
+		foreach (var (key, value) in Environment)
+		{
+			info.Environment[key] = value;
+		}
+
 		var process = new Process { StartInfo = info };
 		process.OutputDataReceived += (_, e) => Append(output, e.Data);
 		process.ErrorDataReceived += (_, e) => Append(output, e.Data);

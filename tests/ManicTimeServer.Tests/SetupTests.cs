@@ -34,11 +34,22 @@ public class SetupTests
 			password = " s3cret ",
 			tagConflictStrategy = "FillBlanks"
 		});
+		using var badTime = await _server.SendAsync(HttpMethod.Post, "ui-api/clientsettings", token, new
+		{
+			name = "Night",
+			enabled = true,
+			users = Array.Empty<string>(),
+			trackingScheduleOverride = true,
+			trackingScheduleWeekdays = new[] { "1" },
+			trackingScheduleFrom = "late",
+			trackingScheduleTo = "06:00"
+		});
 		using var client = await _server.SendApiAsync(HttpMethod.Get, "api/clientSettings", token);
 		var settings = JObject.Parse(await client.Content.ReadAsStringAsync());
 		var profiles = JArray.Parse(await (await _server.SendAsync(HttpMethod.Get, "ui-api/clientsettings", token)).Content.ReadAsStringAsync());
 
 		Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+		Assert.False(badTime.IsSuccessStatusCode);
 		Assert.Equal("s3cret", (string?)settings.SelectToken("database.forcedPassword"));
 		var office = profiles.Single(a => (string?)a["name"] == "Office");
 		Assert.Null(office.SelectToken("settings.database"));

@@ -16,14 +16,20 @@ public sealed class WorkTimeFixture : IAsyncLifetime
 
 	public async Task InitializeAsync()
 	{
-		await Server.RunAsync("addadmin", "-u", "worker@example.com", "-p", "Worker-Pass-1");
-		await Server.StartAsync();
-		Token = await Server.GetTokenAsync("worker@example.com", "Worker-Pass-1");
-		using (await Server.SendApiAsync(HttpMethod.Post, "api/timelines", Token, new { timelineKey = "usage", name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } }))
+		Token = await StartWithUsageAsync(Server);
+	}
+
+	/// <summary>Makes the worker the first administrator, starts the server and publishes the worker's computer usage: the worker's token.</summary>
+	public static async Task<string> StartWithUsageAsync(ServerProcess server)
+	{
+		await server.RunAsync("addadmin", "-u", "worker@example.com", "-p", "Worker-Pass-1");
+		await server.StartAsync();
+		var token = await server.GetTokenAsync("worker@example.com", "Worker-Pass-1");
+		using (await server.SendApiAsync(HttpMethod.Post, "api/timelines", token, new { timelineKey = "usage", name = "Computer usage", schema = new { name = "ManicTime/ComputerUsage" } }))
 		{
 		}
 
-		using var changes = await Server.SendApiAsync(HttpMethod.Post, "api/timelines/usage/changes", Token, new
+		using var changes = await server.SendApiAsync(HttpMethod.Post, "api/timelines/usage/changes", token, new
 		{
 			expectedLastChangeId = (string?)null,
 			schema = new { name = "ManicTime/ComputerUsage" },
@@ -39,6 +45,7 @@ public sealed class WorkTimeFixture : IAsyncLifetime
 			}
 		});
 		changes.EnsureSuccessStatusCode();
+		return token;
 	}
 
 	public async Task DisposeAsync()
@@ -120,6 +127,8 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		Assert.Equal(8 * 3600, (double)today.SelectToken("$..startTime")!);
 		Assert.Equal(1800, (double)today.SelectToken("$..awayDuringWork")!);
 		Assert.Equal(8.5 * 3600, (double)today.SelectToken("$..duration")!);
+		using var workless = await _server.SendAsync(HttpMethod.Get, "ui-api/analytics/todayAll?dayDate=2026-11-03", _token);
+		Assert.Null((double?)JToken.Parse(await workless.Content.ReadAsStringAsync()).SelectToken("$..percentAway"));
 	}
 
 	[Fact]
@@ -173,6 +182,27 @@ public class WorkTimeReportTests : IClassFixture<WorkTimeFixture>
 		Assert.Equal(5 * 8 * 3600, (double)dashboard.SelectToken("header.expectedWorkTime")!);
 		var monday = dashboard["untaggedTime"]!["days"]!.Single(a => (string?)a["date"] == "2026-11-02");
 		Assert.Equal(7.5 * 3600, (double)monday["untaggedTime"]!);
+	}
+
+	[Fact]
+	public async Task A_user_with_expected_hours_of_their_own_is_measured_against_them_when_the_servers_are_off()
+	{
+		await using var server = new ServerProcess();
+		var token = await WorkTimeFixture.StartWithUsageAsync(server);
+		var own = Uri.EscapeDataString("[{\"ownerId\":1,\"expectedUserWorkHoursType\":1,\"expectedUserWorkHours\":6}]");
+		using (var saved = await server.SendAsync(HttpMethod.Post, "ui-api/generalSettings/postWorktime?shiftDayStart=0&requiredPresenceEnabled=true&requiredPresenceFrom=09:30&requiredPresenceTo=15:30" +
+		                                                        $"&expectedUserWorkHours=8&expectedUserWorkHoursEnabled=false&activeTimeSource=0&activeTagsType=0&customWorktimeSettingsJson={own}", token))
+		{
+			saved.EnsureSuccessStatusCode();
+		}
+
+		using var details = await server.SendAsync(HttpMethod.Get, "ui-api/analytics/startEnd/details?from=2026-11-02&to=2026-11-02&groupBy=2&userIds=1", token);
+		using var dashboard = await server.SendAsync(HttpMethod.Get, "ui-api/personal/dashboard?dayDate=2026-11-02", token);
+
+		var monday = Assert.Single(JObject.Parse(await details.Content.ReadAsStringAsync())["items"]!);
+		Assert.Equal(6 * 3600, (int)monday["expectedDuration"]!);
+		Assert.Equal((int)monday["duration"]! - 6 * 3600, (int?)monday["durationDiff"]);
+		Assert.Equal(5 * 6 * 3600, (double?)JObject.Parse(await dashboard.Content.ReadAsStringAsync()).SelectToken("header.expectedWorkTime"));
 	}
 
 	private async Task<JArray> GetAsync(string path)

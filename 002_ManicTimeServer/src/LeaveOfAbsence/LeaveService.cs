@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
         private readonly IAuthorizer _authorizer;
         private readonly LeaveTypeDatabase _leaveTypeDatabase;
         private readonly TenantScopeFactory _tenantScopeFactory;
-        private readonly AsyncLockWithKey _updateLockWithKey = new(true);
+        private static readonly AsyncLockWithKey _updateLockWithKey = new(true);
 
         /// <summary>The leave types every tenant starts with: name and colour.</summary>
         private static readonly (string Name, string Color)[] DefaultLeaveTypes = [("Vacation", "#2e7d32"), ("Sick leave", "#c62828")];

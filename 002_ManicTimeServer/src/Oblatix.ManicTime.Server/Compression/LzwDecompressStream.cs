@@ -360,8 +360,8 @@ namespace Oblatix.ManicTime.Server.Compression
 
             internal void ReadBytes(byte[] buffer, int offset, int count)
             {
-                int read = stream.Read(buffer, offset, count);
-                position += read << 3;
+                stream.ReadExactly(buffer, offset, count);
+                position += count << 3;
             }
         }
 

@@ -28,7 +28,7 @@ public partial class UserService : IUserService
                     : null;
 
                 var activeUser = windowsUser != null
-                    ? pair.Value.SingleOrDefault(u => u.Username != null && u.Username.Equals(windowsUser.SamAccountName, StringComparison.OrdinalIgnoreCase))
+                    ? pair.Value.FirstOrDefault(u => u.Username != null && u.Username.Equals(windowsUser.SamAccountName, StringComparison.Ordinal))
                         ?? pair.Value[0]
                     : pair.Value[0];
 

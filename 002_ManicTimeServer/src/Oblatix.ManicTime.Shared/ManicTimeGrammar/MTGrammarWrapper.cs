@@ -10,6 +10,9 @@ namespace Oblatix.ManicTime.Shared.ManicTimeGrammar;
 /// </summary>
 public class MTGrammarWrapper
 {
+	/// <summary>How long a quoted term's expression may take to match one text.</summary>
+	private static readonly TimeSpan MatchTimeout = TimeSpan.FromSeconds(1);
+
 	public MTQueryTerm[] Parse(string query)
 	{
 		var terms = new List<MTQueryTerm>();
@@ -55,7 +58,7 @@ public class MTGrammarWrapper
 				}
 
 				i++;
-				pattern = new Regex(text.ToString());
+				pattern = new Regex(text.ToString(), RegexOptions.None, MatchTimeout);
 			}
 			else
 			{

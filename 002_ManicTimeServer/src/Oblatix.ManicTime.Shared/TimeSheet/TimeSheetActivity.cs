@@ -28,7 +28,7 @@ public class TimeSheetActivity
 		while (start < EndTime)
 		{
 			var dayStart = start.Date.Add(dayStartShift);
-			if (dayStart > start)
+			if (dayStart > start.DateTime)
 			{
 				dayStart = dayStart.AddDays(-1);
 			}

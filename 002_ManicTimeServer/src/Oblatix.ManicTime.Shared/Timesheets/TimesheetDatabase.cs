@@ -38,7 +38,7 @@ public class TimesheetDatabase : ITimesheetDatabase
 			{
 				var table = a.DataConnectionAdapter.GetTable<TimesheetRecord>();
 				if (record.TimesheetId == 0 || await table.UpdateAsync(
-						b => b.TimesheetId == record.TimesheetId,
+						b => b.TimesheetId == record.TimesheetId && b.OwnerId == record.OwnerId,
 						b => new TimesheetRecord { OwnerId = record.OwnerId, Settings = record.Settings },
 						cancellationToken).ConfigureAwait(false) == 0)
 				{

@@ -147,6 +147,7 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
       _cacheEnabled = enabled;
       _authorizedOperationsByMemberId = [];
       _authorizedResourceIds = [];
+      _timeSinceLastFullUpdate = null;
    }
 
    private IEnumerable<((int memberId, bool isMemberArchived, ResourceType resourceType, Operation operation) Key, string[] ResourceIds)> GetGroupedOperations(ServerRoleMember[] roleMembers,

@@ -34,6 +34,7 @@ public class V3ClientSettingsController : Controller
 			return StatusCode(StatusCodes.Status304NotModified);
 		}
 
-		return Content(settings.Content, Request.Headers[HeaderNames.Accept].FirstOrDefault(a => a != null && a.StartsWith(ApiHelper.ManicTimeMediaTypePrefix)) ?? "application/json");
+		return Content(settings.Content, Request.GetTypedHeaders().Accept.Select(a => a.MediaType.Value)
+			.FirstOrDefault(a => a != null && a.StartsWith(ApiHelper.ManicTimeMediaTypePrefix, StringComparison.OrdinalIgnoreCase)) ?? "application/json");
 	}
 }

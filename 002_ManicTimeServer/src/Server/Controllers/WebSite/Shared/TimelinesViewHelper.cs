@@ -95,7 +95,7 @@ public class TimelinesViewHelper
 			.Select((Timeline a) => new { Timeline = a, Environment = timelineEnvironmentByEnvironmentId[a.EnvironmentId] })
 			.GroupBy(a => a.Timeline.OwnerId)
 			.ToDictionary(a => a.Key, a => a.GroupBy(e => e.Environment).Select(e => GetEnvironmentDetailsViewModel(e.Key, e.Select(t => t.Timeline))).ToArray());
-		bool isProductivityDefined = timelineSchemas == null || timelineSchemas.Contains(ProductivityTimelineType);
+		bool isProductivityDefined = timelineSchemas == null || timelineSchemas.Length == 0 || timelineSchemas.Contains(ProductivityTimelineType);
 		if (isProductivityDefined)
 		{
 			isProductivityDefined = await IsProductivityDefinedAsync(globalAppSettingsSnapshot, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);

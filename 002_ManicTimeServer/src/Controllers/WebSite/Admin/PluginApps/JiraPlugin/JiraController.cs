@@ -80,7 +80,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 
         }
    
-        [HttpGet, Route("disconnect")]
+        [HttpPost, Route("disconnect")]
         public async Task DeleteData(CancellationToken cancellationToken)
         {
             using var updater = await _globalAppSettings.GetUpdaterAsync(cancellationToken).ConfigureAwait(false);

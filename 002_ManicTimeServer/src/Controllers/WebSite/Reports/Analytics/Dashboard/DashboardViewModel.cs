@@ -136,8 +136,8 @@ public class DashboardViewModel
 			RequiredPresenceFromInSeconds = requiredPresenceFromInSeconds,
 			RequiredPresenceToInSeconds = requiredPresenceToInSeconds,
 			RequiredWorkTime = summaries.Where(a => a.ShouldBeAtWork).Sum(a => (long)a.ExpectedWorkTime),
-			ActualWorkTime = summaries.Where(a => a.ShouldBeAtWork).Sum(a => (int)a.WorkTime),
-			ActualWorkTimeOnWorkFreeDays = summaries.Where(a => a.ShouldBeAtWork == false).Sum(a => (int)a.WorkTime),
+			ActualWorkTime = summaries.Where(a => a.ShouldBeAtWork).Sum(a => (long)a.WorkTime),
+			ActualWorkTimeOnWorkFreeDays = summaries.Where(a => a.ShouldBeAtWork == false).Sum(a => (long)a.WorkTime),
 		};
 
 		var today = DateOnly.FromDateTime(DateTime.Today);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics;
@@ -122,6 +123,11 @@ public class SharedReportController : Controller
             return StatusCode(403);
         }
 
+        if (sharedReport.TagCombinations.Length == 0)
+        {
+            return new ObjectResult(null);
+        }
+
         var settingsSnapshot = _globalAppSettings.GetSnapshot();
         var dayStartShift = settingsSnapshot.GetDayStartShift();
 
@@ -130,7 +136,7 @@ public class SharedReportController : Controller
 
         var userScope = _multitenancySettings.Enabled ? new[] { _requestStore.User.UserId.ToString() } : null;
         var reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Shared, null, userScope, cancellationToken, includeRecentTimelines: true);
-        var queryMatcher = new QueryToActivityMatcher(_queryParser, $"#\"(?i:^{sharedReport.TagCombinations[0]})\"");
+        var queryMatcher = new QueryToActivityMatcher(_queryParser, $"#\"(?i:^{Regex.Escape(sharedReport.TagCombinations[0]).Replace("\"", "\\\"")})\"");
         var onlyBillable = sharedReport.BillableFilterType == 1;
         var totalBy = GetTimeSheetTotalByFromGroupByParam(groupBy);
         var totalsColumnGenerator = new TotalsColumnGenerator(settingsSnapshot.GetGeneralFirstDayOfWeek(), totalBy, fromDate.StartDateTime(), toDate.StartDateTime(), null);

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using ManicTime.Server.Plugins.Office365Calendar.Settings;
 using Newtonsoft.Json;
+using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -12,7 +13,7 @@ namespace ManicTime.Server.Plugins.Office365Calendar.Authentication;
 /// "office365CalendarPlugin.authorityUrl", by default https://login.microsoftonline.com/common/oauth2/v2.0):
 /// <see cref="StartSession"/> keeps the session under a random state and gives the <c>{authority}/authorize</c> URL to send
 /// the browser to; <see cref="CompleteSessionAsync"/> takes the state and code Microsoft sends to the redirect URI and swaps
-/// the code at <c>POST {authority}/token</c>.
+/// the code at <c>POST {authority}/token</c>, for the user who started the session only.
 /// A session not completed within <see cref="SessionLifetime"/> is dropped.
 /// </summary>
 public class AuthenticationSessionService
@@ -21,14 +22,16 @@ public class AuthenticationSessionService
 	public const string DefaultAuthorityUrl = "https://login.microsoftonline.com/common/oauth2/v2.0";
 	public static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(15);
 
-	private static readonly ConcurrentDictionary<string, (AuthenticationSession Session, DateTime ExpiresUtcTime)> _sessions = new();
+	private static readonly ConcurrentDictionary<string, (AuthenticationSession Session, DateTime ExpiresUtcTime, int? UserId)> _sessions = new();
 	private readonly GlobalAppSettings _globalAppSettings;
 	private readonly IHttpClientFactory _httpClientFactory;
+	private readonly RequestStore _requestStore;
 
-	public AuthenticationSessionService(GlobalAppSettings globalAppSettings, IHttpClientFactory httpClientFactory)
+	public AuthenticationSessionService(GlobalAppSettings globalAppSettings, IHttpClientFactory httpClientFactory, RequestStore requestStore)
 	{
 		_globalAppSettings = globalAppSettings;
 		_httpClientFactory = httpClientFactory;
+		_requestStore = requestStore;
 	}
 
 	/// <summary>Keeps the session and returns the Microsoft sign-in URL for it.</summary>
@@ -40,7 +43,7 @@ public class AuthenticationSessionService
 		}
 
 		var state = Guid.NewGuid().ToString("N");
-		_sessions[state] = (session, Clock.DateTimeUtcNow().Add(SessionLifetime));
+		_sessions[state] = (session, Clock.DateTimeUtcNow().Add(SessionLifetime), _requestStore.User?.UserId);
 
 		var query = new Dictionary<string, string>
 		{
@@ -56,13 +59,13 @@ public class AuthenticationSessionService
 
 	/// <summary>
 	/// Ends the session of <paramref name="state"/> and swaps <paramref name="code"/> for tokens; null when there is no such
-	/// session (none given, unknown or expired), no code, or Microsoft refuses the code.
+	/// session (none given, unknown, expired or started by another user), no code, or Microsoft refuses the code.
 	/// </summary>
 	public async Task<(AuthenticationSession Session, AuthenticationTokens Tokens)?> CompleteSessionAsync(string? state, string? code, CancellationToken cancellationToken)
 	{
 		using (Profiler.Task("AuthenticationSessionService.CompleteSessionAsync"))
 		{
-			if (state == null || code == null || !_sessions.TryRemove(state, out var entry) || entry.ExpiresUtcTime < Clock.DateTimeUtcNow())
+			if (state == null || code == null || !_sessions.TryRemove(state, out var entry) || entry.ExpiresUtcTime < Clock.DateTimeUtcNow() || entry.UserId != _requestStore.User?.UserId)
 			{
 				return null;
 			}

@@ -101,7 +101,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics
                 case SumBy.Day:
                     return a.ToString();
                 case SumBy.Month:
-                    return a.Month.ToString();
+                    return a.ToString("yyyy-MM");
                 default:
                     throw new ArgumentOutOfRangeException();
             }

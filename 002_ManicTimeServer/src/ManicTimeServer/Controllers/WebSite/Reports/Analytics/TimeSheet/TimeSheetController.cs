@@ -168,6 +168,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, CancellationToken.None))
                 return;
 
+            if ((await _timesheetDatabase.GetAllByOwnerIdAsync(_requestStore.User.UserId, CancellationToken.None)).All(a => a.Id != timesheetId))
+                return;
+
             await _timesheetDatabase.DeleteAsync(timesheetId, CancellationToken.None);
         }
 

@@ -76,7 +76,7 @@ public class PersonalDashboardControllerService
             return null; //user not found
         }
 
-        var headerViewModel = PersonalDashboardHeaderViewModel.Create(date, firstDayOfWeek, expectedWorkHours.Enabled, summaries);
+        var headerViewModel = PersonalDashboardHeaderViewModel.Create(date, firstDayOfWeek, expectedWorkHourEnabled, summaries);
         var progressModel = PersonalDashboardProgressViewModel.Create(
             progressDataDateInterval.End,
             settingsSnapshot.GetDayStartShift(),

@@ -97,6 +97,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Diagnostic
 		[Route("getReportProgress")]
 		public async Task<ReportProgressViewModel[]> GetReportProgress(CancellationToken cancellationToken)
 		{
+			await _authorizer.AssertAuthorizationAsync(Operation.EditSettings, cancellationToken);
+
 			var deviceInfo = _globalAppSettings.GetSnapshot().GetEnvironment();
 			var allReportsProgress = await _reportingDiagnostics.GetReportProgressAsync(cancellationToken).ConfigureAwait(false);
 			return allReportsProgress.Select(a =>

@@ -54,6 +54,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
         [HttpGet("checkUser")]
         public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
         {
+            await _authorizer.AssertAuthorizationAsync(Operation.CreateSetup, cancellationToken);
+
             if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
             {
                 return true;

@@ -93,7 +93,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Product
             foreach (var timeline in timelines)
             {
                 activityMain
-                    .Where(a => a.Group is not null)
+                    .Where(a => a.Group is not null && a.TimelineKey == timeline.TimelineKey)
                     .GroupBy(a => a.Group.KeyHash)
                     .Select(a => new System.Collections.Generic.KeyValuePair<CategoryGroupKey, ActivityReportActivity[]>(new CategoryGroupKey(timeline.Schema.Type.Name, a.Key), a.ToArray()))
                     .Each(a => activities.Add(a));

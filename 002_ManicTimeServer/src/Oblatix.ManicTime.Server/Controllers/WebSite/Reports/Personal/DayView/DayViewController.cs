@@ -334,6 +334,11 @@ public class DayViewController : Controller
         [FromBody] DeleteDataByDayModel deleteDataByDayModel
     )
     {
+        if (await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, CancellationToken.None))
+        {
+            return null!;
+        }
+
         if (deleteDataByDayModel.UserId is not null && deleteDataByDayModel.UserId != _requestStore.User.UserId)
         {
             await _authorizer.AssertAuthorizationAsync(Operation.EditContent, CancellationToken.None);

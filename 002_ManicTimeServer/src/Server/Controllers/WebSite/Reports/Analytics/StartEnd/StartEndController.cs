@@ -226,16 +226,17 @@ public class StartEndDetailsViewModel
 			int? duration = thisDay == null
 				? null
 				: getActiveDayDuration(thisDay);
+			int? expectedDuration = (userIds.Length == 1 ? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userIds[0], expectedUserWorkHoursByUser) : null) ?? expectedUserWorkInSeconds;
 			StartEndDetailsItemViewModel dayItem = new()
 			{
 				Date = thisDate.StartDateTime(),
 				WorkFreeDay = WorkFreeDayViewModel.Create(workFreeDays.FirstOrDefault(b => b.Date == thisDate.ToDateOnly())),
 				IsWeekend = rangeService.IsWeekend(thisDate),
 				Duration = duration,
-				DurationDiff = expectedUserWorkInSeconds is null
+				DurationDiff = expectedDuration is null
 					? null
 					: rangeService.IsWorkDay(thisDate)
-						? duration - expectedUserWorkInSeconds
+						? duration - expectedDuration
 						: duration
 			};
 

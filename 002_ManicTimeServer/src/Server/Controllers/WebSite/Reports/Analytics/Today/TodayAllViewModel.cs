@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
 	    public int? DeltaWeek => this.ActualWorkTimeWeek - this.ExpectedWorkTimeWeek;
 	    public int? DeltaMonth => this.ActualWorkTimeMonth - this.ExpectedWorkTimeMonth;
 	    public int? DurationDiff => this.Duration - this.ExpectedUserWorkHoursInSeconds;
-        public double? PercentAway => this.AwayDuringWork / (double?) this.Duration * 100;
+        public double? PercentAway => this.Duration > 0 ? this.AwayDuringWork / (double?) this.Duration * 100 : null;
 
 		public static TodayAllViewModel[] CreateFromResult(Date date, Date weekStartDate, Date monthStartDate,
             GetLastActiveTimeGroup[] lastActiveTimeResult, bool requiredPresenceEnabled, int? requiredPresenceFrom,

@@ -799,6 +799,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.ClientSett
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 
