@@ -198,7 +198,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             var result = await _workFreeDaysHttpClient.GetApiWorkFreeDays(year, country, cancellationToken).ConfigureAwait(false);
 
             return result.Select(a =>
-                new WorkFreeDayDateStringDto(a.Date.ToString(WorkFreeDaysService.WorkFreeDayDateFormat), a.Name)).ToArray();
+                new WorkFreeDayDateStringDto(a.Date.ToString(WorkFreeDaysService.WorkFreeDayDateFormat, CultureInfo.InvariantCulture), a.Name)).ToArray();
         }
 
         /// <summary>

@@ -40,8 +40,9 @@ public class WindowsSecurity : ISecurityService
         {
             if (string.IsNullOrEmpty(_startupArguments.Username))
             {
-                ConsoleWriter.Info("Setting current user (" + WindowsIdentity.GetCurrent().Name + ") as server administrator.");
-                user = WindowsUser.Create(WindowsIdentity.GetCurrent(), _windowsUserFinder.GetDisplayNameAsync);
+                using var identity = WindowsIdentity.GetCurrent();
+                ConsoleWriter.Info("Setting current user (" + identity.Name + ") as server administrator.");
+                user = WindowsUser.Create(identity, _windowsUserFinder.GetDisplayNameAsync);
             }
             else
             {

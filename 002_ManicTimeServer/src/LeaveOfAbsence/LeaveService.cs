@@ -82,6 +82,11 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
                 if (leave.Timestamp != null)
                 {
                     var existingLeave = await _leaveDatabase.GetAsync(leave.Id, cancellationToken).ConfigureAwait(false);
+                    if (existingLeave == null)
+                    {
+                        return false;
+                    }
+
                     if (existingLeave.UserId != leave.UserId)
                     {
                         throw new InvalidOperationException("Cannot change user for leave");

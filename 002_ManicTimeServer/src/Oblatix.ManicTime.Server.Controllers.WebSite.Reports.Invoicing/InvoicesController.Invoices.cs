@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Invoicing.Models;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Invoicing.Invoices;
 using Microsoft.AspNetCore.Authorization;
@@ -168,7 +169,8 @@ partial class InvoicesController
             return invoice.Id;
         }
 
-        var invoiceDto = await _invoiceDatabase.GetAsync(viewModel.Id.Value);
+        var invoiceDto = await _invoiceDatabase.GetAsync(viewModel.Id.Value)
+            ?? throw new NotFoundException($"Invoice {viewModel.Id} does not exist.");
         var updatedInvoice = invoiceDto.Update(
             viewModel.Client == null
                 ? null

@@ -71,6 +71,10 @@ partial class InvoicesController
 
         var snapshot = _globalAppSettings.GetSnapshot();
         var logo = snapshot.GetInvoicingLogo();
+        if (logo == null)
+        {
+            return NotFound();
+        }
 
         var result = Path.GetExtension(logo.Filename);
         if (!string.IsNullOrEmpty(result))

@@ -97,7 +97,7 @@ public class MailTemplateViewModelBuilderInstance
         
         if (_teamId != null && _teamId != 0)
         {
-            model.Subtitle = await GetSubtitleAsync(_teamId.Value, CancellationToken.None).ConfigureAwait(false);
+            model.Subtitle = await GetSubtitleAsync(_teamId.Value, cancellationToken).ConfigureAwait(false);
         }
 
         List<MailTemplateTableViewModel> tables =

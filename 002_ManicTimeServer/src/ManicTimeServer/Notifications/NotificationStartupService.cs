@@ -37,7 +37,9 @@ public class NotificationStartupService : IStartupService
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
+        _notificationTimer?.Dispose();
         _cancellationTokenSource?.Cancel();
+        _cancellationTokenSource?.Dispose();
 
         return Task.FromResult(true);
     }

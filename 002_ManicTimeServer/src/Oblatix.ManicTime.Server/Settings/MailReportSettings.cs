@@ -43,6 +43,8 @@ public class ServerMailReportSettings
 		TeamId = origRuleSettings.TeamId;
 		Id = origRuleSettings.Id;
 		SubjectTemplate = origRuleSettings.SubjectTemplate;
+		TeamSubjectTemplate = origRuleSettings.TeamSubjectTemplate;
+		EveryoneSubjectTemplate = origRuleSettings.EveryoneSubjectTemplate;
 		StartTime = origRuleSettings.StartTime;
 	}
 }

@@ -110,6 +110,7 @@ namespace Oblatix.ManicTime.Server.Settings
 
 		public ServerSettings(ServerSettings orig)
 		{
+			MigratedUtcDate = orig.MigratedUtcDate;
 			ServerUrl = orig.ServerUrl;
 			SendErrorReports = orig.SendErrorReports;
 			ShiftDayStart = orig.ShiftDayStart;

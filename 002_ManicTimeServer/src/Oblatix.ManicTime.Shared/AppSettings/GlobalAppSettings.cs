@@ -70,13 +70,24 @@ public class GlobalAppSettings
 		return Task.FromResult<IGlobalAppSettingsUpdater>(new Updater(this, readScopes, scopes[^1], defaults ?? Defaults));
 	}
 
-	/// <summary>Calls <paramref name="onChanged"/> with the global settings after every commit; its errors are logged, not thrown.</summary>
-	public void SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
+	/// <summary>
+	/// Calls <paramref name="onChanged"/> with the global settings after every commit, until the returned subscription is
+	/// disposed; its errors are logged, not thrown.
+	/// </summary>
+	public IDisposable SafeSubscribe(Action<IGlobalAppSettingsSnapshot> onChanged)
 	{
 		lock (_syncRoot)
 		{
 			_subscribers.Add(onChanged);
 		}
+
+		return System.Reactive.Disposables.Disposable.Create(() =>
+		{
+			lock (_syncRoot)
+			{
+				_subscribers.Remove(onChanged);
+			}
+		});
 	}
 
 	private SettingsScope[] ResolveScopes(SettingsScope[]? scopes, bool useCurrentScopes)

@@ -35,7 +35,7 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
    {
       _serverRoleDatabase = serverRoleDatabase;
       _globalAppSettings = globalAppSettings;
-      _globalAppSettings.SafeSubscribe(OnServerSettingsChanged);
+      _serverSettingsChangedSubscription = _globalAppSettings.SafeSubscribe(OnServerSettingsChanged);
       _serverRoleMembersUpdatedObservable = serverRoleMembersUpdatedObservable;
    }
 

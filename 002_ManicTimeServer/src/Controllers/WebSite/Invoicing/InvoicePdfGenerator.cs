@@ -88,7 +88,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 			numberFormat.CurrencyGroupSeparator = " ";
 			numberFormat.CurrencySymbol = viewModel.Invoice.Currency.Symbol;
 			numberFormat.CurrencyPositivePattern = viewModel.Invoice.CurrencySignPositionRight ? 3 : 2;
-			numberFormat.CurrencyNegativePattern = viewModel.Invoice.CurrencySignPositionRight ? 3 : 2;
+			numberFormat.CurrencyNegativePattern = viewModel.Invoice.CurrencySignPositionRight ? 8 : 2;
 			return numberFormat;
 		}
 
@@ -223,7 +223,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 			WriteLine(outputWriter, MinX, currentY);
 			currentY -= DefaultLineSpacing;
 			var originalX = MinWriteX;
-			var hasTaxes = invoice.Items.Any(item => item.Taxes?.Length != 0);
+			var hasTaxes = invoice.Items.Any(item => item.Taxes?.Length > 0);
 
 			// Write header
 			currentY = WriteItemHeaders(outputWriter, translations, hasTaxes, basicFont, originalX, currentY);

@@ -64,7 +64,9 @@ namespace Oblatix.ManicTime.Server.LatestVersionChecks
 
 		public Task StopAsync(CancellationToken cancellationToken)
 		{
+			_versionCheckTimer?.Dispose();
 			_cancellationTokenSource?.Cancel();
+			_cancellationTokenSource?.Dispose();
 			return Task.FromResult(true);
 		}
 

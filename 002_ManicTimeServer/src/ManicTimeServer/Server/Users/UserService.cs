@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (string.IsNullOrEmpty(u.LockSecret) || string.IsNullOrEmpty(u.Password) || string.IsNullOrEmpty(u.Token) || string.IsNullOrEmpty(u.CookieSecret))
                 throw new ArgumentException("UnlockUser arguments are missing.");
 
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false);
+            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), cancellationToken).ConfigureAwait(false);
             var existing = users.SingleOrDefault();
 
             if (existing?.LockSecret is null)

@@ -60,7 +60,7 @@ public class WebMailSender : IMailSender
 					response.EnsureSuccessStatusCode();
 					sentTo.Add(recipient);
 				}
-				catch (HttpRequestException e)
+				catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !cancellationToken.IsCancellationRequested)
 				{
 					errors.Add(e);
 					if (stopOnFirstError)

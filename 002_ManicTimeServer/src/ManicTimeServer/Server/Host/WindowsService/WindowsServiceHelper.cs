@@ -113,9 +113,9 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 				return false;
 			}
 			
-			if (!IsInstalled())
+			if (!IsInstalled() && !Install())
 			{
-				Install();
+				return false;
 			}
 
 			var serviceController = new ServiceController(ServiceName);

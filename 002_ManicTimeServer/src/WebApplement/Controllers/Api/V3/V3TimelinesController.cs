@@ -91,7 +91,7 @@ public class V3TimelinesController : Controller
 
         if (timelineResource.TimelineKey == null)
         {
-            if (timelineResource.Schema.Name == ChangeLogSchemas.Tag.Type.Name)
+            if (timelineResource.Schema?.Name == ChangeLogSchemas.Tag.Type.Name)
             {
                 try
                 {
@@ -103,7 +103,7 @@ public class V3TimelinesController : Controller
                 }
                 isServerTagTimeline = true;
             }
-            else if (timelineResource.Schema.Name == ChangeLogSchemas.AutoTag.Type.Name)
+            else if (timelineResource.Schema?.Name == ChangeLogSchemas.AutoTag.Type.Name)
             {
                 try
                 {

@@ -71,9 +71,9 @@ public class DashboardViewModel
 	public int NoOfWorkedLessThanRequiredTimeUsers => WorkedLessThanRequiredTimeDaysByUsers.Count();
 	public int NoOfWorkedLessThanRequiredTimeDays => WorkedLessThanRequiredTimeDaysByUsers.Sum(a => a.NoOfDays);
 
-	public double PercentLateArrival => (double)NoOfLateArrivalDays / NoOfWorkDaysWorked * 100;
-	public double PercentEarlyLeave => (double)NoOfEarlyLeaveDays / NoOfWorkDaysWorked * 100;
-	public double PercentWorkedLessThanRequiredTime => (double)NoOfWorkedLessThanRequiredTimeDays / NoOfWorkDaysWorked * 100;
+	public double? PercentLateArrival => NoOfWorkDaysWorked > 0 ? (double)NoOfLateArrivalDays / NoOfWorkDaysWorked * 100 : null;
+	public double? PercentEarlyLeave => NoOfWorkDaysWorked > 0 ? (double)NoOfEarlyLeaveDays / NoOfWorkDaysWorked * 100 : null;
+	public double? PercentWorkedLessThanRequiredTime => NoOfWorkDaysWorked > 0 ? (double)NoOfWorkedLessThanRequiredTimeDays / NoOfWorkDaysWorked * 100 : null;
 
 	public int? AvgDuration => RangeService.GetDuration(AvgStartTime, AvgEndTime);
 	public long? DurationDiff => ActualWorkTime != null ? ActualWorkTime - ExpectedUserWorkHoursInSeconds : null;

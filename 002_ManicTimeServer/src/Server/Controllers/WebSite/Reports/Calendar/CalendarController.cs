@@ -122,6 +122,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Calendar
         if (leave != null && leave.UserId != _requestStore.User.UserId) await _authorizer.AssertAuthorizationAsync(Operation.EditLeave, cancellationToken)
             .ConfigureAwait(false);
 
+        if (leave == null) return false;
+
         leave = leave with { From = fromDate, To = toDate, LeaveTypeId = typeId };
       }
       else

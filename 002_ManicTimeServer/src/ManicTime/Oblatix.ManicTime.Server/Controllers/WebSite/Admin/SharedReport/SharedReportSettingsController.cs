@@ -55,7 +55,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.SharedReport
                 return new SharedReportSettingsViewModel();
             }
 
-            if (!await CanAccessReportAsync(id, cancellationToken))
+            if (report == null || !await CanAccessReportAsync(id, cancellationToken))
             {
                 return null;
             }

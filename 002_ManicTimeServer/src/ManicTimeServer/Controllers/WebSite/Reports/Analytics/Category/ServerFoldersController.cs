@@ -58,7 +58,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Categor
 			var results = await _categoryDatabase.GetAllCategoriesAsync(cancellationToken);
 
 			return results.Select(a => new CategoryViewModel(a.CategoryId, a.Name))
-				.Single(a => a.Name.Equals(Oblatix.ManicTime.Shared.QueryStringHelper.UrlDecode(displayKey), StringComparison.OrdinalIgnoreCase));
+				.SingleOrDefault(a => a.Name.Equals(Oblatix.ManicTime.Shared.QueryStringHelper.UrlDecode(displayKey), StringComparison.OrdinalIgnoreCase));
 		}
 
 		[Authorize]

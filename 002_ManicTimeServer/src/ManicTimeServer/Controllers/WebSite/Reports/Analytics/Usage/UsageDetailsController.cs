@@ -149,7 +149,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
                         ClientName = commonTimelines[a.TimelinePublishKey].DeviceName,
                         Group = a.Group.Name,
                         GroupKey = a.Group.Key,
-                        GroupType = ReportGroupType.Application,
+                        GroupType = ReportGroupTypeMap.GetReportGroupType(commonTimelines[a.TimelinePublishKey].SchemaName) ?? ReportGroupType.Application,
                         Title = a.Name,
                         Start = a.StartTime.DateTime, // Note: DateTime is in client's time
                         End = a.EndTime.DateTime // Note: DateTime is in client's time

@@ -159,7 +159,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                         server.Username = model.ClientUsername.Trim();
 
                         var users = await _userDatabase.GetAsync(
-                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()),
+                            UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", model.ClientUsername.Trim().ToLower()),
                             CancellationToken.None);
 
                         var user = users.SingleOrDefault(a => a.LockSecret == null);
