@@ -135,7 +135,7 @@ public class SettingsService
           .ConfigureAwait(false);
 
         var message = translation.Mapper.GetValueOrDefault(
-            "googleCalendar.saveConfigurationWarning") ??
+            "office365Calendar.saveConfigurationWarning") ??
           "Client Id and/or Client secret changed. All user data will be deleted. Are you sure?";
 
         return new ConnectionAction("from save to edit",
