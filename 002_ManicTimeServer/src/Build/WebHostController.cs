@@ -52,7 +52,7 @@ namespace Server.Shell
                     });
                     ExecuteAndLogError(() =>
                     {
-                        CancellationTokenSource cts = new CancellationTokenSource();
+                        using CancellationTokenSource cts = new CancellationTokenSource();
                         cts.CancelAfter(TimeSpan.FromMinutes(3));
                         _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
                     });

@@ -1,4 +1,5 @@
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using System.Linq;
 using System.Threading;
@@ -19,7 +20,8 @@ partial class InvoicesController
     {
         await _authorizer.AssertAuthorizationAsync(Operation.ViewInvoices, cancellationToken);
 
-        var invoice = await _invoiceDatabase.GetAsync(id, cancellationToken);
+        var invoice = await _invoiceDatabase.GetAsync(id, cancellationToken)
+            ?? throw new NotFoundException($"Invoice {id} does not exist.");
         var snapshot = _globalAppSettings.GetSnapshot();
         var translation = await _translationCache.GetTranslationAsync(includeInvoiceTranslations: true, cancellationToken);
         var invoicePdfModel = new InvoicePdfViewModel(invoice, snapshot.GetInvoicingLogo(), translation.Mapper,

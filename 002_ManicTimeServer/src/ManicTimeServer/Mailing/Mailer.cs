@@ -316,7 +316,7 @@ public class Mailer
 		var mailsWithEmailReportAndStates = new List<Tuple<Mail, EmailReport, EmailReportState, MailReportType>>();
 		var globalSettingsSnapshot = _globalAppSettings.GetSnapshot();
 		var firstDayOfWeek = globalSettingsSnapshot.GetGeneralFirstDayOfWeek();
-		var fromName = globalSettingsSnapshot.GetEmailUsername();
+		var fromName = globalSettingsSnapshot.GetEmailFromDisplayName();
 
 		var emailReports = globalSettingsSnapshot.GetEmailReportingReports();
 		var stateReports = globalSettingsSnapshot.GetEmailReportingStateReports();
@@ -367,7 +367,7 @@ public class Mailer
 		foreach (var rt in reportTypes)
 		{
 			var templateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(currentDate, rt, teamId, forceCurrentPeriod, subjectTemplate, translation, cancellationToken).ConfigureAwait(false);
-			var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), fromDisplayName, recipients.Split("\n", StringSplitOptions.None), templateViewModel);
+			var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), fromDisplayName, recipients.Split("\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), templateViewModel);
 
 			foreach (var mail in mails)
 			{
@@ -388,7 +388,7 @@ public class Mailer
 			Translation = translation
 		};
 
-		var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), _globalAppSettings.GetSnapshot().GetEmailFromDisplayName(), recipients.Split("\n", StringSplitOptions.None), templateViewModel);
+		var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), _globalAppSettings.GetSnapshot().GetEmailFromDisplayName(), recipients.Split("\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), templateViewModel);
 
 		foreach (var mail in mails)
 		{

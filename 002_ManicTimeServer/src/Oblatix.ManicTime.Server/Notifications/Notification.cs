@@ -26,6 +26,6 @@ public record Notification(
 	/// <summary>The notification with new content, shown as new again.</summary>
 	public Notification Update(string type, string contentTranslationKey, string url, ReadOnlyDictionary<string, string> translationValues)
 	{
-		return this with { Type = type, ContentTranslationKey = contentTranslationKey, Url = url, TranslationValues = translationValues, IsNew = true };
+		return this with { Type = type, ContentTranslationKey = contentTranslationKey, Url = url, TranslationValues = translationValues, IsNew = true, UpdatedUtcTime = Clock.DateTimeUtcNow() };
 	}
 }

@@ -36,7 +36,9 @@ public class ScreenshotsStartupService : IStartupService
 
 	public Task StopAsync(CancellationToken cancellationToken)
 	{
+		_deleteTimer?.Dispose();
 		_cancellationTokenSource?.Cancel();
+		_cancellationTokenSource?.Dispose();
 
 		return Task.FromResult(true);
 	}

@@ -61,7 +61,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 
 			Console.WriteLine("{0} {1}", startInfo.FileName, startInfo.Arguments);
 
-			var process = Process.Start(startInfo);
+			using var process = Process.Start(startInfo);
 			
 			while (true)
 			{

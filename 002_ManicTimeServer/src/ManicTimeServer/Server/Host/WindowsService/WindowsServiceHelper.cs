@@ -31,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 
 		public static bool IsRunning()
 		{
-			var sc = new ServiceController(ServiceName);
+			using var sc = new ServiceController(ServiceName);
 			return sc.Status == ServiceControllerStatus.Running;
 		}
 
@@ -118,7 +118,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 				return false;
 			}
 
-			var serviceController = new ServiceController(ServiceName);
+			using var serviceController = new ServiceController(ServiceName);
 			if (serviceController.Status == ServiceControllerStatus.Running)
 			{
 				ConsoleWriter.Error(ServiceName + " service is already running.");
@@ -164,7 +164,7 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 				return true;
 			}
 			
-			var serviceController = new ServiceController(ServiceName);
+			using var serviceController = new ServiceController(ServiceName);
 			if (serviceController.Status == ServiceControllerStatus.Stopped)
 			{
 				Console.WriteLine(ServiceName + " service is already stopped.");
@@ -253,9 +253,9 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 
 		private static WindowsServiceInfo GetWindowsServiceCommandLine(string serviceName, string serviceExe)
 		{
-			string imagePath = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services")?
-				.OpenSubKey(serviceName)?
-				.GetValue("ImagePath").ToString();
+			using var services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
+			using var service = services?.OpenSubKey(serviceName);
+			string imagePath = service?.GetValue("ImagePath").ToString();
 
 			if (imagePath == null)
 			{

@@ -85,7 +85,7 @@ public class DashboardViewModel
 	public int? AvgActive { get; set; }
 	public long? TotalAway { get; set; }
 	public int? AvgAway { get; set; }
-	public double? PercentAway => (double?)TotalAway * 100 / (TotalActive + TotalAway);
+	public double? PercentAway => TotalActive + TotalAway > 0 ? (double?)TotalAway * 100 / (TotalActive + TotalAway) : null;
 
 	public int? TotalNoOfInteruptions { get; set; }
 	public double? AvgNoOfInteruptions { get; set; }

@@ -108,7 +108,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
             var jqlQuery = JiraQueryBuilder(null, null, issuesAssignedOption, keys, checkCanLogWork, username);
 
             var issues = await _httpClient.GetIssuesAsync(jqlQuery, accessToken, cloudId).ConfigureAwait(false);
-            issues.AddRange(keys.Except(issues.Select(issue => issue.Key)).Select(key => new Issue {Key = key.ToString()}));
+            issues.AddRange(keys.Except(issues.Select(issue => issue.Key), StringComparer.OrdinalIgnoreCase).Select(key => new Issue {Key = key.ToString()}));
 
             return issues;
         }

@@ -827,7 +827,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.ClientSett
 
 			var windowsUsers = OperatingSystem.IsWindows()
 				? parsedUsernames
-					.Except(existingUsers.Select(a => a.Username).Distinct(StringComparer.OrdinalIgnoreCase))
+					.Except(existingUsers.Select(a => a.Username).Distinct(StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase)
 					.Select(_windowsUserFinder.Find)
 					.Where(a => a != null)
 					.Cast<IUserSource>()
