@@ -246,7 +246,7 @@ public class StartEndDetailsViewModel
 			}
 
 			dayItem.ExpectedDuration = userIds.Length == 1
-				? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userIds[0], expectedUserWorkHoursByUser) ?? expectedUserWorkInSeconds
+				? expectedDuration
 				: null;
 			(int? expectedStartTime, int? expectedEndTime) = userIds.Length == 1
 				? CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(userIds[0], requiredPresenceFrom, requiredPresenceTo, expectedPresenceByUser)
