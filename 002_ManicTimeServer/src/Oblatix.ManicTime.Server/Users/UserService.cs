@@ -1,108 +1,63 @@
-using System.Runtime.CompilerServices;
-using System.Security;
-using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Versioning;
+using System.Threading;
+using System.Threading.Tasks;
 
-namespace Oblatix.ManicTime.Server.Users;
-
-public partial class UserService : IUserService
+namespace Oblatix.ManicTime.Server.Users
 {
-    public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
+  public partial class UserService : IUserService
+  {
+    private readonly IUserDatabase _userDatabase;
+    private readonly ServerRoleDatabase _serverRoleDatabase;
+    private readonly TeamDatabase _teamDatabase;
+    private readonly LeaveService _leaveService;
+    private readonly LeaveTypeDatabase _leaveTypeDatabase;
+    private readonly IWindowsUserFinder _windowsUserFinder;
+    private readonly ITimelineService _timelineService;
+    private readonly PasswordHasher _passwordHasher;
+    private readonly ScreenshotsDiagnosticsService _screenshotsDiagnosticsService;
+    private readonly GlobalAppSettings _globalAppSettings;
+    private readonly ILogger<UserService> _logger;
+    private readonly TokenGenerator _tokenGenerator;
+    private readonly TenantScopeFactory _tenantScopeFactory;
+    private readonly IMultitenancySettings _multitenancySettings;
+    private readonly NotificationService _notificationService;
+    private readonly AsyncLockWithKey _getOrCreateUserLock = new AsyncLockWithKey(true);
+
+    public bool CanEditUsers => true;
+
+    public UserService(IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase, TeamDatabase teamDatabase, LeaveService leaveService, LeaveTypeDatabase leaveTypeDatabase, IWindowsUserFinder windowsUserFinder, ITimelineService timelineService, PasswordHasher passwordHasher, ScreenshotsDiagnosticsService screenshotsDiagnosticsService, GlobalAppSettings globalAppSettings, ILogger<UserService> logger, TokenGenerator tokenGenerator, TenantScopeFactory tenantScopeFactory, IMultitenancySettings multitenancySettings, NotificationService notificationService, IServiceProvider serviceProvider)
     {
-        using (Profiler.Task("UserService.RenameDuplicateUsernames"))
-        {
-            var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
-
-            var duplicates = users.Where(u => u.Username != null)
-                                  .GroupBy(u => u.Username, StringComparer.OrdinalIgnoreCase)
-                                  .ToDictionary(g => g.Key, g => g.ToArray())
-                                  .Where(kv => kv.Value.Length > 1);
-
-            foreach (var pair in duplicates)
-            {
-                var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"
-                    ? _windowsUserFinder.Find(pair.Key)
-                    : null;
-
-                var activeUser = windowsUser != null
-                    ? pair.Value.FirstOrDefault(u => u.Username != null && u.Username.Equals(windowsUser.SamAccountName, StringComparison.Ordinal))
-                        ?? pair.Value[0]
-                    : pair.Value[0];
-
-                var i = 0;
-                foreach (var user in pair.Value.Where(u => u != activeUser))
-                {
-                    var newUsername = user.Username + "_old" + (i == 0 ? "" : i.ToString());
-
-                    await _userDatabase.SaveAsync(user.Update(
-                        username: newUsername,
-                        displayName: user.DisplayName,
-                        userKey: user.UserKey
-                    ), cancellationToken).ConfigureAwait(false);
-
-                    ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {newUsername}.");
-
-                    ++i;
-                }
-            }
-        }
+      _userDatabase = userDatabase;
+      _serverRoleDatabase = serverRoleDatabase;
+      _teamDatabase = teamDatabase;
+      _leaveService = leaveService;
+      _leaveTypeDatabase = leaveTypeDatabase;
+      _windowsUserFinder = windowsUserFinder;
+      _timelineService = timelineService;
+      _passwordHasher = passwordHasher;
+      _screenshotsDiagnosticsService = screenshotsDiagnosticsService;
+      _globalAppSettings = globalAppSettings;
+      _logger = logger;
+      _tokenGenerator = tokenGenerator;
+      _tenantScopeFactory = tenantScopeFactory;
+      _multitenancySettings = multitenancySettings;
+      _notificationService = notificationService;
     }
-
-    public async Task<ServerUser?> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using (Profiler.Task("UserService.ResetPasswordAsync"))
-        {
-            if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret)
-                || string.IsNullOrEmpty(manicTimeUser.Password)
-                || string.IsNullOrEmpty(manicTimeUser.Token)
-                || string.IsNullOrEmpty(manicTimeUser.CookieSecret)
-            )
-            {
-                throw new ArgumentException("ResetPassword arguments are missing.");
-            }
-
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
-            var user = users.SingleOrDefault();
-
-            if (user?.PasswordResetSecret == null || user.PasswordResetSecret != manicTimeUser.PasswordResetSecret.ToSha256())
-                return null;
-
-            var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var token = manicTimeUser.Token.ToSha256();
-            var cookieSecret = manicTimeUser.CookieSecret.ToSha256();
-            var newUser = user.ResetPassword(newPasswordHash, token, cookieSecret);
-
-            return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-        }
-    }
-
-    public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        using (Profiler.Task("UserService.ResetPasswordHardAsync"))
-        {
-            if (string.IsNullOrEmpty(manicTimeUser.Password)
-                || string.IsNullOrEmpty(manicTimeUser.Token)
-                || string.IsNullOrEmpty(manicTimeUser.CookieSecret)
-            )
-            {
-                throw new ArgumentException("ResetPasswordHard arguments are missing.");
-            }
-
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
-            var user = users.SingleOrDefault();
-
-            if (user == null)
-                return null;
-
-            var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-            var token = manicTimeUser.Token.ToSha256();
-            var cookieSecret = manicTimeUser.CookieSecret.ToSha256();
-            var newUser = user.ResetPasswordHard(newPasswordHash, token, cookieSecret);
-
-            return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-        }
-    }
+  }
 }

@@ -1,125 +1,157 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.Database.Logging;
-using Oblatix.ManicTime.Server.Hosting;
 using Oblatix.ManicTime.Server.Host.WindowsService;
-using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
+using Oblatix.ManicTime.Shared.Ioc;
 using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Logging.LogEntries;
+using Oblatix.ManicTime.Shared.Logging.ProcessInfo;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.SystemInformation;
 
-namespace Server.Shell;
-
-public partial class WebHostController
+namespace Server.Shell
 {
-	public const string SettingsFileVariable = "MANICTIME_SERVER_SETTINGS";
+    public partial class WebHostController
+    {
+        private readonly GlobalAppSettings _appSettings;
+        private readonly Func<TimeSpan> _getAppTime;
+        private IServiceLocator _serviceLocator;
+        private IWebHost _webHost;
+        private StartupServiceController _startupServiceController;
 
-	public static int Main(string[] args)
-	{
-		var appTime = Stopwatch.StartNew();
-		var startupArguments = new ServerStartupArguments(args);
-		if (startupArguments.ConsoleOutput == "json")
-		{
-			ConsoleWriter.Output = new JsonSerializedConsoleWriterOutput();
-		}
+        public WebHostController(GlobalAppSettings appSettings, Func<TimeSpan> getAppTime)
+        {
+            _appSettings = appSettings;
+            _getAppTime = getAppTime;
+        }
 
-		var appSettings = new GlobalAppSettings();
-		appSettings.SetServerDefaults();
-		var settingsFile = Environment.GetEnvironmentVariable(SettingsFileVariable) ?? Path.Combine(Paths.ApplicationDir, "ManicTimeServerSettings.json");
-		if (File.Exists(settingsFile))
-		{
-			appSettings.LoadFile(settingsFile);
-		}
+        public void Stop()
+        {
+            try
+            {
+                using (Profiler.NewTask("WebHostController.Stop"))
+                {
+                    ExecuteAndLogError(() => { _webHost?.Stop(); });
+                    ExecuteAndLogError(() =>
+                    {
+                        if (_webHost is IDisposable)
+                        {
+                            ((IDisposable)_webHost).Dispose();
+                            _webHost = null;
+                        }
+                    });
+                    ExecuteAndLogError(() =>
+                    {
+                        using CancellationTokenSource cts = new CancellationTokenSource();
+                        cts.CancelAfter(TimeSpan.FromMinutes(3));
+                        _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
+                    });
+                }
 
-		var controller = new WebHostController(appSettings, () => appTime.Elapsed);
-		if (OperatingSystem.IsWindows() && startupArguments.Command is "service" or "install" or "uninstall")
-		{
-			WindowsServiceHelper.Initialize(appSettings);
-			return startupArguments.Command switch
-			{
-				"install" => WindowsServiceHelper.Install() ? 0 : 1,
-				"uninstall" => WindowsServiceHelper.Uninstall() ? 0 : 1,
-				_ => RunService(controller)
-			};
-		}
+                ExecuteAndLogError(() => ProfilerController.Stop(_getAppTime));
+            }
+            finally
+            {
+                ConsoleWriter.Info(@"ManicTime server " + SystemInfo.Current.ApplicationVersionString + @" stopped.", ConsoleLineEnding.NewLine, ConsoleLogging.Default);
+            }
+        }
 
-		using var cancellationTokenSource = new CancellationTokenSource();
-		Console.CancelKeyPress += (_, e) =>
-		{
-			e.Cancel = true;
-			cancellationTokenSource.Cancel();
-		};
-		using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, e =>
-		{
-			e.Cancel = true;
-			cancellationTokenSource.Cancel();
-		});
+        private void ExecuteAndLogError(Action a)
+        {
+            try
+            {
+                a();
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+            }
+        }
 
-		try
-		{
-			controller.Start(startupArguments, cancellationTokenSource.Token);
-			if (startupArguments.Wait)
-			{
-				ConsoleWriter.Info("Press Enter to exit.", ConsoleLineEnding.NewLine, ConsoleLogging.None);
-				Console.ReadLine();
-			}
+        public void Initialize<TStartup>(DateTimeOffset applicationStartTime, ServerStartupArguments startupArguments, Assembly[] additionalControllerAssemblies, IEnumerable<string> configurationFiles)
+            where TStartup : class
+        {
+            if (_serviceLocator != null)
+            {
+                throw new InvalidOperationException("Already initialized.");
+            }
 
-			return 0;
-		}
-		catch (Exception ex)
-		{
-			ConsoleWriter.Error(ex.Message);
-			ApplicationLog.WriteError(ex);
-			return 1;
-		}
-	}
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(MainAssembly.Current.Location));
 
-	private static int RunService(WebHostController controller)
-	{
-		if (OperatingSystem.IsWindows())
-		{
-			WindowsServiceHelper.Run(controller);
-		}
+            if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+            {
+                WindowsServiceHelper.Initialize(_appSettings);
+            }
+            
+            FileServer.Initialize(_appSettings);
 
-		return 0;
-	}
+            var settings = _appSettings.GetSnapshot();
+            
+            EnsureDirectoryExists(settings.DataDir());
+            EnsureDirectoryExists(settings.LogsDir());
+            ProcessInfoLog.Disabled = true;
+            try
+            {
+                Console.WriteLine(@"ManicTime server " + SystemInfo.Current.ApplicationVersionString + @" started.");
+                var webHostConfiguration = new WebHostConfiguration(
+                    protocol: settings.Get<string>("web.host.protocol") ?? "http",
+                    hostName: settings.Get<string>("web.host.hostName") ?? "+",
+                    settings.Get<int?>("web.host.portNumber") ?? 8080,
+                    settings.Get<string>("web.host.virtualDir") ?? ""
+                );
 
-	/// <summary>Starts the server and blocks until <paramref name="cancellationToken"/> is cancelled; a command (addadmin, initdb) returns once its startup services are done.</summary>
-	public void Start(ServerStartupArguments startupArguments, CancellationToken cancellationToken)
-	{
-		var settings = _appSettings.GetSnapshot();
-		Directory.CreateDirectory(settings.LogsDir());
-		ApplicationLog.Initialize(settings.LogsDir());
-		var commandLogFile = settings.Get<string>("database.commandLog.filePath");
-		if (commandLogFile != null)
-		{
-			DatabaseCommandLog.Enable(Path.Combine(settings.LogsDir(), commandLogFile), settings.Get<DatabaseCommandLoggingLevel?>("database.commandLog.level") ?? DatabaseCommandLoggingLevel.Commands);
-		}
+                //Default values for services when local
+                StorageConfigurationService.DefaultProviderName = "SQLite";
+                ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
 
-		Directory.CreateDirectory(settings.DataDir());
-		Platform.Initialize(settings);
+                _serviceLocator = new AutofacConfigurator()
+                    .WithInstance(webHostConfiguration)
+                    .WithInstance(startupArguments)
+                    .WithInstance(_appSettings)
+                    .WithAssembly(typeof(WebModule).GetTypeInfo().Assembly)
+                    .WithAssembly(typeof(SharedModule).GetTypeInfo().Assembly)
+                    .Configure();
 
-		Initialize<Startup>(DateTimeOffset.Now, startupArguments, Array.Empty<System.Reflection.Assembly>(), Array.Empty<string>());
-		try
-		{
-			_startupServiceController = _serviceLocator.GetInstance<StartupServiceController>();
-			var result = _startupServiceController.StartAllServicesAsync(cancellationToken).GetAwaiter().GetResult();
-			if (result == StartupServiceStartResult.ExitApp || startupArguments.Command != "")
-			{
-				return;
-			}
+                _webHost = _serviceLocator.GetInstance<IWebHost>();
+                _webHost.Initialize<TStartup>(additionalControllerAssemblies, configurationFiles);
+            }
+            finally
+            {
+                ApplicationLog.WriteInfo(new ApplicationStartLogEntry());
 
-			_webHost.StartAsync(cancellationToken).GetAwaiter().GetResult();
-			ConsoleWriter.Info("Listening on " + _serviceLocator.GetInstance<Oblatix.ManicTime.Server.Web.WebHostConfiguration>().Url);
-			cancellationToken.WaitHandle.WaitOne();
-		}
-		finally
-		{
-			Stop();
-			Shutdown();
-		}
-	}
+                ApplicationLog.WriteInfo("Interactive: " + Environment.UserInteractive);
+                ApplicationLog.WriteInfo("Host environment type: " + HostEnvironment.Type);
+
+                var minActivityDate = settings.MinActivityDate();
+                if (minActivityDate != null)
+                {
+                    ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                }
+            }
+        }
+
+        public void Shutdown()
+        {
+            ApplicationLog.WriteInfo(new ApplicationStopLogEntry());
+        }
+
+        private static void EnsureDirectoryExists(string path)
+        {
+            if (!Directory.Exists(path))
+            {
+                Console.WriteLine("Creating directory: {0}", path);
+                Directory.CreateDirectory(path);
+            }
+        }
+    }
 }
