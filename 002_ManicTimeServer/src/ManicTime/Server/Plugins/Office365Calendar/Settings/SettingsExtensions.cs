@@ -20,7 +20,7 @@ public static class SettingsExtensions
 
   public static Configuration? GetOffice365CalendarConfiguration(
     this IGlobalAppSettingsSnapshot appSettingsSnapshot,
-    IStringEncryptionService ie)
+    IStringEncryptionService stringEncryptionService)
   {
     var configuration = appSettingsSnapshot.Get<Configuration?>(ConfigurationSetting);
 
@@ -30,39 +30,39 @@ public static class SettingsExtensions
     return new Configuration(configuration.ClientId,
       configuration.ClientSecret == null
         ? null
-        : ie.DOrNull(configuration.ClientSecret),
+        : stringEncryptionService.DOrNull(configuration.ClientSecret),
       configuration.RedirectUri);
   }
 
   public static void SetOffice365CalendarConfiguration(
     this IGlobalAppSettingsUpdater updater,
     Configuration value,
-    IStringEncryptionService ie)
+    IStringEncryptionService stringEncryptionService)
     => updater.Update(ConfigurationSetting, value with
     {
       ClientSecret =
         value.ClientSecret == null
           ? null
-          : ie.E(value.ClientSecret)
+          : stringEncryptionService.E(value.ClientSecret)
     });
 
   public static string? GetOffice365CalendarRefreshToken(
     this IGlobalAppSettingsSnapshot appSettingsSnapshot,
-    IStringEncryptionService ie)
+    IStringEncryptionService stringEncryptionService)
   {
     var encryptedToken = appSettingsSnapshot.Get<string?>(RefreshTokenSetting);
 
     if (encryptedToken == null)
       return null;
 
-    return ie.DOrNull(encryptedToken);
+    return stringEncryptionService.DOrNull(encryptedToken);
   }
 
   public static void SetOffice365CalendarRefreshToken(
     this IGlobalAppSettingsUpdater updater,
     string value,
-    IStringEncryptionService ie)
-    => updater.Update(RefreshTokenSetting, ie.E(value));
+    IStringEncryptionService stringEncryptionService)
+    => updater.Update(RefreshTokenSetting, stringEncryptionService.E(value));
 
   public static void DeleteOffice365Calendar(
     this IGlobalAppSettingsUpdater updater)

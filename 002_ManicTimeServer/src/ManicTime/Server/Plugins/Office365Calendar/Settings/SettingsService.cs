@@ -35,7 +35,7 @@ public class SettingsService
   private readonly IUserDatabase _userDatabase;
   private readonly TranslationCache _translationCache;
   private readonly ConnectionUrls _connectionUrls;
-  private readonly IStringEncryptionService _ie;
+  private readonly IStringEncryptionService _stringEncryptionService;
   private readonly WebHostConfiguration _configuration;
   private readonly AuthenticationSessionService _authenticationSessionService;
   private readonly IHttpContextAccessor _httpContextAccessor;
@@ -46,7 +46,7 @@ public class SettingsService
     IUserDatabase userDatabase,
     TranslationCache translationCache,
     ConnectionUrls connectionUrls,
-    IStringEncryptionService ie,
+    IStringEncryptionService stringEncryptionService,
     WebHostConfiguration configuration,
     AuthenticationSessionService authenticationSessionService,
     IHttpContextAccessor httpContextAccessor)
@@ -57,7 +57,7 @@ public class SettingsService
     _translationCache = translationCache;
     _connectionUrls = connectionUrls;
     _configuration = configuration;
-    _ie = ie;
+    _stringEncryptionService = stringEncryptionService;
     _authenticationSessionService = authenticationSessionService;
     _httpContextAccessor = httpContextAccessor;
   }
@@ -72,7 +72,7 @@ public class SettingsService
       .ConfigureAwait(false);
 
     var configuration = _globalAppSettings.GetSnapshot()
-      .GetOffice365CalendarConfiguration(_ie);
+      .GetOffice365CalendarConfiguration(_stringEncryptionService);
 
     return new ConnectionForm(translation.Mapper.GetValueOrDefault(
         "office365Calendar.configurationTitle")!,
@@ -122,7 +122,7 @@ public class SettingsService
     Configuration configuration)
   {
     var currentConfiguration = _globalAppSettings.GetSnapshot()
-      .GetOffice365CalendarConfiguration(_ie);
+      .GetOffice365CalendarConfiguration(_stringEncryptionService);
 
     if (currentConfiguration != null)
     {
@@ -219,7 +219,7 @@ public class SettingsService
     using var updater = await _globalAppSettings.GetUpdaterAsync()
       .ConfigureAwait(false);
 
-    updater.SetOffice365CalendarRefreshToken(refreshToken, _ie);
+    updater.SetOffice365CalendarRefreshToken(refreshToken, _stringEncryptionService);
     updater.SetOffice365CalendarTimelineKey(timelineKey);
 
     await updater.CommitAsync(CancellationToken.None);
@@ -228,7 +228,7 @@ public class SettingsService
   }
   
   public ConnectionAction GetOAuthUriAction() => GetOAuthUriAction(
-    _globalAppSettings.GetSnapshot().GetOffice365CalendarConfiguration(_ie)!, false);
+    _globalAppSettings.GetSnapshot().GetOffice365CalendarConfiguration(_stringEncryptionService)!, false);
 
   /// <summary>A sign-in with <paramref name="configuration"/>; a test connection (<paramref name="isTestConnection"/>) saves nothing.</summary>
   public ConnectionAction GetOAuthUriAction(Configuration configuration, bool isTestConnection)
@@ -283,7 +283,7 @@ public class SettingsService
     using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync()
       .ConfigureAwait(false);
 
-    updater.SetOffice365CalendarConfiguration(configuration, _ie);
+    updater.SetOffice365CalendarConfiguration(configuration, _stringEncryptionService);
 
     await updater.CommitAsync(CancellationToken.None)
       .ConfigureAwait(false);

@@ -13,10 +13,10 @@ public class GarbageCollector
     _appSettings = appSettings;
   }
 
-  public async Task DeletePluginDataAsync(IReadOnlyList<SettingsScope> readOnlyList)
+  public async Task DeletePluginDataAsync(IReadOnlyList<SettingsScope> scopes)
   {
     using var updater = await _appSettings
-      .GetUpdaterAsync(readOnlyList.ToArray())
+      .GetUpdaterAsync(scopes.ToArray())
       .ConfigureAwait(false);
     
     updater.DeleteOffice365Calendar();
