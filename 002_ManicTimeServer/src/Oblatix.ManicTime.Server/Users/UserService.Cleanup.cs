@@ -23,8 +23,7 @@ public partial class UserService : IUserService
 			return null;
 		}
 		var newUser = queriedUser.Lock(LockSecretProtector.Protect(manicTimeUser.LockSecret));
-		var user2 = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-		return user2;
+		return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
 	}
 
 	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)

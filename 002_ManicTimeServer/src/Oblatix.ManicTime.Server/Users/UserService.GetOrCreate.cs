@@ -70,9 +70,9 @@ public partial class UserService : IUserService
         {
             var result = new List<ServerUser>();
 
-            foreach (var _ in userSources)
+            foreach (var userSource in userSources)
             {
-                result.Add((await GetOrCreateUserAsync(_, cancellationToken).ConfigureAwait(false)).ServerUser);
+                result.Add((await GetOrCreateUserAsync(userSource, cancellationToken).ConfigureAwait(false)).ServerUser);
             }
 
             return result.ToArray();

@@ -37,24 +37,24 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using var t = Profiler.Task("UserService.UnlockUserAsync");
 
-            var u = (ManicTimeUser)user;
-            if (string.IsNullOrEmpty(u.LockSecret) || string.IsNullOrEmpty(u.Password) || string.IsNullOrEmpty(u.Token) || string.IsNullOrEmpty(u.CookieSecret))
+            var manicTimeUser = (ManicTimeUser)user;
+            if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
                 throw new ArgumentException("UnlockUser arguments are missing.");
 
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), cancellationToken).ConfigureAwait(false);
+            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
             var existing = users.SingleOrDefault();
 
             if (existing?.LockSecret is null)
                 return null;
 
-            if (LockSecretProtector.Unprotect(existing.LockSecret) != u.LockSecret)
+            if (LockSecretProtector.Unprotect(existing.LockSecret) != manicTimeUser.LockSecret)
                 return null;
 
-            var hash = _passwordHasher.HashPassword(u.Password);
-            var t2 = u.Token.ToBase64();
-            var t3 = u.CookieSecret.ToBase64();
+            var hash = _passwordHasher.HashPassword(manicTimeUser.Password);
+            var token = manicTimeUser.Token.ToBase64();
+            var cookieSecret = manicTimeUser.CookieSecret.ToBase64();
 
-            var result = existing.Unlock(hash, t2, t3);
+            var result = existing.Unlock(hash, token, cookieSecret);
             return await _userDatabase.SaveAsync(result, cancellationToken).ConfigureAwait(false);
         }
 
@@ -74,8 +74,8 @@ namespace Oblatix.ManicTime.Server.Users
         public async Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<Shared.Users.ServerUser> users, CancellationToken cancellationToken)
         {
             using var t = Profiler.Task("UserService.UpdateNamesFromActiveDirectory");
-            foreach (var au in users)
-                await UpdateNameFromActiveDirectoryAsync(au, cancellationToken).ConfigureAwait(false);
+            foreach (var user in users)
+                await UpdateNameFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
         }
     }
 }
