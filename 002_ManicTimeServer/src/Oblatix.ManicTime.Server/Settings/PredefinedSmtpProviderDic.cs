@@ -21,7 +21,7 @@ public class PredefinedSmtpProviderDic
 
 	private Dictionary<int, PredefinedSmtpProvider> _dictionary;
 
-	private void CreateDictionaryAsync()
+	private void CreateDictionary()
 	{
 		var databaseOrDefaultSettings = _globalAppSettings.GetSnapshot();
 
@@ -50,13 +50,13 @@ public class PredefinedSmtpProviderDic
 
 	public List<PredefinedSmtpProvider> GetAll()
 	{
-		CreateDictionaryAsync();
+		CreateDictionary();
 		return _dictionary.Values.ToList();
 	}
 
 	public PredefinedSmtpProvider Get(int id)
 	{
-		CreateDictionaryAsync();
+		CreateDictionary();
 		if (_dictionary.ContainsKey(id))
 		{
 			return _dictionary[id];
