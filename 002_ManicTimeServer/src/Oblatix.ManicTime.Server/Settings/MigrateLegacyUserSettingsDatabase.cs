@@ -19,17 +19,13 @@ public class MigrateLegacyUserSettingsDatabase : IDocumentDatabase
 
 	public async Task<UserSettings[]> GetSettingsForAllUsers(CancellationToken cancellationToken)
 	{
-		var result = await _documentDatabase.GetAsync<UserSettings>(DocumentQuery.All, cancellationToken)
+		return await _documentDatabase.GetAsync<UserSettings>(DocumentQuery.All, cancellationToken)
 			.ConfigureAwait(false);
-
-		return result;
 	}
 
 	public async Task<UserSettings> SaveSettings(UserSettings userSettings, CancellationToken cancellationToken)
 	{
-		var result = await _documentDatabase.UpdateAsync(userSettings, cancellationToken).ConfigureAwait(false);
-
-		return result;
+		return await _documentDatabase.UpdateAsync(userSettings, cancellationToken).ConfigureAwait(false);
 	}
 
 	void IDocumentDatabase.Configure()
