@@ -33,10 +33,10 @@ public class NotificationDatabase : IDocumentDatabase
     {
         using var _ = Profiler.Task("NotificationDocumentDatabase.GetAll");
 
-        var tenant = Tenant.UserId;
+        var tenantId = Tenant.UserId;
         var notifications = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
         return notifications
-            .Where(a => tenant == null || a.UserId == tenant)
+            .Where(a => tenantId == null || a.UserId == tenantId)
             .Select(a => a.CreateNotification())
             .ToArray();
     }
@@ -98,8 +98,8 @@ public class NotificationDatabase : IDocumentDatabase
                 }
             }
 
-            var result2 = await _documentDatabase.ExecuteBatchAsync(batchCommands.ToArray(), cancellationToken).ConfigureAwait(false);
-            result = result2.Select(a => a.CreateNotification()).ToArray();
+            result = (await _documentDatabase.ExecuteBatchAsync(batchCommands.ToArray(), cancellationToken).ConfigureAwait(false))
+                .Select(a => a.CreateNotification()).ToArray();
         }
 
         var notificationsSaved = result
