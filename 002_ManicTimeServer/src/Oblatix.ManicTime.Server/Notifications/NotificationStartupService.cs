@@ -25,7 +25,7 @@ public class NotificationStartupService : IStartupService
     {
         _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         _notificationTimer = new System.Timers.Timer(_checkInterval);
-        _notificationTimer.Elapsed += VersionCheckTimer_Elapsed;
+        _notificationTimer.Elapsed += NotificationTimer_Elapsed;
         _notificationTimer.Start();
 
         _notificationService
@@ -44,7 +44,7 @@ public class NotificationStartupService : IStartupService
         return Task.FromResult(true);
     }
 
-    private void VersionCheckTimer_Elapsed(object? sender, ElapsedEventArgs e)
+    private void NotificationTimer_Elapsed(object? sender, ElapsedEventArgs e)
     {
         try
         {
