@@ -17,7 +17,7 @@ public record CreateNotification(
         string key,
         string type,
         string url,
-        string contentWithTranslation,
+        string contentTranslationKey,
         ReadOnlyDictionary<string, string> translationValues)
     {
         return new CreateNotification(
@@ -26,7 +26,7 @@ public record CreateNotification(
             Key: key,
             Type: type,
             Url: url,
-            ContentTranslationKey: contentWithTranslation,
+            ContentTranslationKey: contentTranslationKey,
             TranslationValues: translationValues);
     }
 
@@ -34,7 +34,7 @@ public record CreateNotification(
         string key,
         string type,
         string url,
-        string contentWithTranslation,
+        string contentTranslationKey,
         ReadOnlyDictionary<string, string> translationValues)
     {
         return new CreateNotification(
@@ -43,7 +43,7 @@ public record CreateNotification(
             Key: key,
             Type: type,
             Url: url,
-            ContentTranslationKey: contentWithTranslation,
+            ContentTranslationKey: contentTranslationKey,
             TranslationValues: translationValues);
     }
 }
