@@ -72,25 +72,25 @@ public record GroupDayWorkSummary(
 			var activeStart = GetActiveStart(mergedActiveTimes);
 			var activeEnd = GetActiveEnd(mergedActiveTimes);
 			workTime = activeEnd.Value == activeStart.Value
-				? new TimeSpanSeconds(86_400)
+				? new TimeSpanSeconds(TimeOnlySeconds.SecondsPerDay)
 				: activeEnd.Value - activeStart.Value;
 		}
 		else
 			workTime = TimeSpanSeconds.Zero;
 
-		var awayEndPoints = !workTimeEqualsActiveTime
+		var awayTime = !workTimeEqualsActiveTime
 			? workTime - activeTime
 			: TimeSpanSeconds.FromSeconds(mergedActiveTimes
 				.SelectWithPrevious((a, c) => new DayTimeInterval(a.End, c.Start))
 				.Sum(a => (long)(a.End - a.Start)));
 
-		return new((DateOnly)theDate, workTime, (TimeSpanSeconds)expectedWorkTime, awayEndPoints, mergedActiveTimes);
+		return new((DateOnly)theDate, workTime, (TimeSpanSeconds)expectedWorkTime, awayTime, mergedActiveTimes);
 	}
 
-	private static TimeOnlySeconds? GetActiveStart(DayTimeInterval[] a) => a.FirstOrDefault()?.Start;
+	private static TimeOnlySeconds? GetActiveStart(DayTimeInterval[] activeTimes) => activeTimes.FirstOrDefault()?.Start;
 
-	private static TimeOnlySeconds? GetActiveEnd(DayTimeInterval[] a) => a.LastOrDefault()?.End;
+	private static TimeOnlySeconds? GetActiveEnd(DayTimeInterval[] activeTimes) => activeTimes.LastOrDefault()?.End;
 
-	private static TimeSpanSeconds GetActiveTime(DayTimeInterval[] a) => (TimeSpanSeconds)a.Sum(
-		static c => c.End == c.Start ? 86_400L : (long)(c.End - c.Start));
+	private static TimeSpanSeconds GetActiveTime(DayTimeInterval[] activeTimes) => (TimeSpanSeconds)activeTimes.Sum(
+		static c => c.End == c.Start ? TimeOnlySeconds.SecondsPerDay : (long)(c.End - c.Start));
 }
