@@ -84,10 +84,8 @@ namespace Oblatix.ManicTime.Server.Reporting.ReportQueries.GroupWork
                     var environments = (await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).ToDictionary(a => a.Environment.EnvironmentId);
 
                     return groupSummariesByUserEnvironment.ToDictionary(
-                        a =>
+                        kv =>
                         {
-                            var kv = a;
-
                             return new DayWorkSummaryGroup(
                                 TimelineDevice.CreateId(kv.Key.UserId, kv.Key.EnvironmentId),
                                 TimelineDevice.CreateName(
