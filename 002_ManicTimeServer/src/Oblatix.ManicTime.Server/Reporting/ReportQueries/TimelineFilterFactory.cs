@@ -59,19 +59,14 @@ namespace Oblatix.ManicTime.Server.Reporting.ReportQueries
             return CreateTimelineFilter(filterTeamMembers, filterTimelineKeys);
         }
 
-        static IEnumerable<TeamMember> CreateTeamMemberIntersection(IReadOnlyCollection<TeamMember> first, IReadOnlyCollection<TeamMember> other)
+        static IEnumerable<TeamMember> CreateTeamMemberIntersection(IReadOnlyCollection<TeamMember> first, IReadOnlyCollection<TeamMember> second)
         {
-            var second = other;
-            return first.Select(member =>
+            return first.Select(teamMember => new
                 {
-                    var teamMember = member;
-                    return new
-                    {
-                        teamMember,
-                        secondMatch = second.FirstOrDefault(candidate =>
-                            candidate.Includes(teamMember.UserId, teamMember.EnvironmentId) ||
-                            teamMember.Includes(candidate.UserId, candidate.EnvironmentId))
-                    };
+                    teamMember,
+                    secondMatch = second.FirstOrDefault(candidate =>
+                        candidate.Includes(teamMember.UserId, teamMember.EnvironmentId) ||
+                        teamMember.Includes(candidate.UserId, candidate.EnvironmentId))
                 })
                 .Where(pair => pair.secondMatch != null)
                 .Select(pair => pair.teamMember.EnvironmentId != null ? pair.teamMember : pair.secondMatch)!;
