@@ -120,8 +120,7 @@ public class Authorizer : IAuthorizer
                 // ReSharper disable once InvertIf
                 if (_authorizedOperations == null)
                 {
-                    var authorizedOperations = _authorizedOperations;
-                    authorizedOperations ??= _authorizedOperations = await DoGetAuthorizedOperationsAsync(_requestStore, cancellationToken).ConfigureAwait(false);
+                    _authorizedOperations = await DoGetAuthorizedOperationsAsync(_requestStore, cancellationToken).ConfigureAwait(false);
                 }
             }
         }
