@@ -99,12 +99,12 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
                                                     ResourceKeys = a.GroupBy(a => a.ResourceKey)
                                                  }))
       {
-         var asAllows = roleMemberGroup.ResourceKeys
+         var allowed = roleMemberGroup.ResourceKeys
                                        .ToDictionary(a => a.Key,
                                                      a => a
                                                          .SelectMany(a => a.Role.Permissions)
                                                          .ToHashSet());
-         authorizedOperationsByMemberId.Add((roleMemberGroup.Key, false), asAllows);
+         authorizedOperationsByMemberId.Add((roleMemberGroup.Key, false), allowed);
          var whenMemberArchived = roleMemberGroup.ResourceKeys
                                                  .ToDictionary(a => a.Key,
                                                                a => a
@@ -160,11 +160,11 @@ public class AuthorizerCache: IDisposable, ICacheThingsAsync
             .Select(a => (a.Key, a.Select(a => a.RoleMember.ResourceRoleKey.ResourceKey.Id).Distinct().ToArray()));
    }
 
-   private void OnServerSettingsChanged(IGlobalAppSettingsSnapshot a)
+   private void OnServerSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
    {
-      if (a.GetPermissionsDefaultServerRoleId() != _defaultRoleId)
+      if (snapshot.GetPermissionsDefaultServerRoleId() != _defaultRoleId)
       {
-         _defaultRoleId = a.GetPermissionsDefaultServerRoleId();
+         _defaultRoleId = snapshot.GetPermissionsDefaultServerRoleId();
          InvalidateCacheAsync().Forget();
       }
    }
