@@ -17,16 +17,16 @@ public class GarbageCollectorStartupService : IStartupService
 	private readonly GlobalAppSettings _globalAppSettings;
 	private readonly IUserDatabase _userDatabase;
 	private readonly ITimelineService _timelineService;
-	private readonly IStringEncryptionService _ie;
+	private readonly IStringEncryptionService _stringEncryptionService;
 	private readonly GarbageCollector _garbageCollector;
 
 	public GarbageCollectorStartupService(GlobalAppSettings globalAppSettings, IUserDatabase userDatabase, ITimelineService timelineService,
-		IStringEncryptionService ie, GarbageCollector garbageCollector)
+		IStringEncryptionService stringEncryptionService, GarbageCollector garbageCollector)
 	{
 		_globalAppSettings = globalAppSettings;
 		_userDatabase = userDatabase;
 		_timelineService = timelineService;
-		_ie = ie;
+		_stringEncryptionService = stringEncryptionService;
 		_garbageCollector = garbageCollector;
 	}
 
@@ -34,14 +34,14 @@ public class GarbageCollectorStartupService : IStartupService
 	{
 		using (Profiler.Task("Office365Calendar.GarbageCollectorStartupService.StartAsync"))
 		{
-			var configured = _globalAppSettings.GetSnapshotForGlobalScope().GetOffice365CalendarConfiguration(_ie) != null;
+			var configured = _globalAppSettings.GetSnapshotForGlobalScope().GetOffice365CalendarConfiguration(_stringEncryptionService) != null;
 			var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
 			foreach (var user in users)
 			{
 				var scope = new SettingsScope("User", user.UserId.ToString());
 				var snapshot = _globalAppSettings.GetSnapshot(new[] { scope }, false);
 				var timelineKey = snapshot.GetOffice365CalendarTimelineKey();
-				if (timelineKey == null && snapshot.GetOffice365CalendarRefreshToken(_ie) == null)
+				if (timelineKey == null && snapshot.GetOffice365CalendarRefreshToken(_stringEncryptionService) == null)
 				{
 					continue;
 				}
