@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Common;
 
-/// <summary>Registered by <c>StartupModule</c>; nothing calls it.</summary>
+/// <summary>Registered by <c>StartupModule</c>.</summary>
 public interface IInitializer
 {
 }
