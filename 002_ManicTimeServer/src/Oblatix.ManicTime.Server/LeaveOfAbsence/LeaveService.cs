@@ -46,15 +46,11 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 
         public async Task<Leave?> GetAsync(int id, CancellationToken cancellationToken)
         {
-            var leave = await _leaveDatabase.GetAsync(id, cancellationToken).ConfigureAwait(false);
-
-            return leave;
+            return await _leaveDatabase.GetAsync(id, cancellationToken).ConfigureAwait(false);
         }
         public async Task<Leave[]> GetAllAsync(CancellationToken cancellationToken)
         {
-            var leave = await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
-
-            return leave;
+            return await _leaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<Leave[]> GetAsync(LeaveQuery query, CancellationToken cancellationToken)
