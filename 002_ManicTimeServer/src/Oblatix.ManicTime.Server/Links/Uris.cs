@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Links
 
         public string TimelineUpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence updatedAfterTimestamp)
         {
-            var uri = (object)updatedAfterTimestamp == null
+            var uri = updatedAfterTimestamp == null
                           ? CreateUri("timelines/" + timelineKey + "/activities", "fromTime", "toTime")
                           : CreateUri("timelines/" + timelineKey + "/activities", "fromTime", "toTime", "updatedAfterTimestamp");
             return uri.Replace("{fromTime}", XmlConvert.ToString(fromTime, XmlDateTimeSerializationMode.Unspecified)).Replace(
