@@ -30,7 +30,7 @@ public class PasswordValidator
 
         if (password.Length > _maxPasswordLength)
         {
-            return new PasswordValidatorResult(false, GetDefaultPasswordToLongMessage(), PasswordValidatorResultType.TooLong);
+            return new PasswordValidatorResult(false, GetDefaultPasswordTooLongMessage(), PasswordValidatorResultType.TooLong);
         }
 
         var characterGroups = 0;
@@ -68,7 +68,7 @@ public class PasswordValidator
         return new PasswordValidatorResult(true, GetDefaultOkMessage(), PasswordValidatorResultType.Ok);
     }
 
-    private string GetDefaultPasswordToLongMessage()
+    private string GetDefaultPasswordTooLongMessage()
     {
         return $"Password must not be longer than {_maxPasswordLength} characters.";
     }
