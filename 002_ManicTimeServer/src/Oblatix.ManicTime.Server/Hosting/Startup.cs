@@ -196,9 +196,9 @@ public class Startup
 		{
 			OnPrepareResponse = a =>
 			{
-				ResponseHeaders requestHeaders = a.Context.Response.GetTypedHeaders();
+				ResponseHeaders responseHeaders = a.Context.Response.GetTypedHeaders();
 
-				requestHeaders.CacheControl =
+				responseHeaders.CacheControl =
 					new CacheControlHeaderValue
 					{
 						MaxAge = TimeSpan.FromDays(365)
