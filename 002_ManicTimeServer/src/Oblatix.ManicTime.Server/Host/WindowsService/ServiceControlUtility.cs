@@ -38,9 +38,9 @@ namespace Oblatix.ManicTime.Server.Host.WindowsService
 				string scCommandPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "sc.exe");
 				string scCommand = sb.ToString();
 
-				string command2 = $"/c \"{scCommandPath}\" \"{scCommand}\"";
+				string arguments = $"/c \"{scCommandPath}\" \"{scCommand}\"";
 				
-				int result = StartProcessAndWriteOutputToConsole("cmd.exe", command2);
+				int result = StartProcessAndWriteOutputToConsole("cmd.exe", arguments);
 
 				return result == 0;
 			}
