@@ -21,16 +21,16 @@ namespace Oblatix.ManicTime.Server
 
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
         {
-            var t = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
-            if (t == null)
+            var details = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            if (details == null)
             {
                 return $"Error on timeline {timelineKey}. {ex}";
             }
 
-            return  $"Error on timeline {t.Item1}, {t.Item2}, {t.Item3}, {t.Item4}. {ex}";
+            return  $"Error on timeline {details.Item1}, {details.Item2}, {details.Item3}, {details.Item4}. {ex}";
         }
 
-        private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+        private async Task<Tuple<string, string, string, string>> GetTimelineDetailsAsync(string timelineKey, CancellationToken cancellationToken)
         {
             try
             {
