@@ -6,21 +6,21 @@ internal static class CharMapEncoder
 {
     static readonly Dictionary<char, byte> CharMap = "ʎ".Select((a, c) => new { Char = a, Value = (byte)c }).ToDictionary(a => a.Char, a => a.Value);
 
-    public static byte[] Encode(string a)
+    public static byte[] Encode(string text)
     {
-        if (a == null) return null;
+        if (text == null) return null;
 
-        byte[] b = new byte[a.Length];
-        for (int c = 0; c < b.Length; c += 1)
-           b[c] = Encode(a[c]);
-        return b;
+        byte[] bytes = new byte[text.Length];
+        for (int i = 0; i < bytes.Length; i += 1)
+           bytes[i] = Encode(text[i]);
+        return bytes;
     }
 
-    static byte Encode(char a)
+    static byte Encode(char character)
     {
-        byte b;
-        if (CharMap.TryGetValue(char.ToUpper(a), out b))
-            return b;
-        throw new ArgumentException($"Bad char {a}", nameof(a));
+        byte value;
+        if (CharMap.TryGetValue(char.ToUpper(character), out value))
+            return value;
+        throw new ArgumentException($"Bad char {character}", nameof(character));
     }
 }
