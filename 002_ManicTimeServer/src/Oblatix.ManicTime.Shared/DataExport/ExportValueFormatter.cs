@@ -20,8 +20,8 @@ public static class ExportValueFormatter
 				var timeFormat = settings.DisplayHourFormat == Display.DisplayHourFormat.Hour12 ? "h:mm:ss tt" : "HH:mm:ss";
 				return dateTime.ToString(dateTime.TimeOfDay == TimeSpan.Zero ? dateFormat : dateFormat + " " + timeFormat, CultureInfo.InvariantCulture);
 			case IFormattable number when value is double or float or decimal or int or long or short or byte:
-				var text2 = number.ToString(null, CultureInfo.InvariantCulture);
-				return string.IsNullOrEmpty(settings.CustomDecimalSeparator) ? text2 : text2.Replace(".", settings.CustomDecimalSeparator);
+				var numberText = number.ToString(null, CultureInfo.InvariantCulture);
+				return string.IsNullOrEmpty(settings.CustomDecimalSeparator) ? numberText : numberText.Replace(".", settings.CustomDecimalSeparator);
 			default:
 				return Convert.ToString(value, CultureInfo.InvariantCulture) ?? "";
 		}
