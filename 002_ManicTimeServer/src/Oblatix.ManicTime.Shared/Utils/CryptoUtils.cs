@@ -48,10 +48,10 @@ namespace Oblatix.ManicTime.Shared
 
             using (var alg = TripleDES.Create())
             {
-                using (var encryptor = alg.CreateDecryptor(s_getKey(), s_getIV()))
+                using (var decryptor = alg.CreateDecryptor(s_getKey(), s_getIV()))
                 {
                     cipherText = Convert.FromBase64String(text);
-                    var resultBytes = encryptor.TransformFinalBlock(cipherText, 0, cipherText.Length);
+                    var resultBytes = decryptor.TransformFinalBlock(cipherText, 0, cipherText.Length);
                     result = Encoding.UTF8.GetString(resultBytes);
                 }
             }
