@@ -4,7 +4,7 @@ namespace Oblatix.ManicTime.Shared.Time;
 public static class DayStartShiftTimeExtensions
 {
 	/// <summary>The time of day the shifted day starts at.</summary>
-	public static TimeOnlySeconds DayStartTime(this DayStartShift dayStartShift) => new(dayStartShift.Hours * 3600L);
+	public static TimeOnlySeconds DayStartTime(this DayStartShift dayStartShift) => new(dayStartShift.Hours * TimeSpan.SecondsPerHour);
 
 	/// <summary>The time from the day start to a start time: 0 when it is the day start.</summary>
 	public static TimeSpanSeconds StartTimeToElapsedSinceDayStart(this TimeOnlySeconds startTime, DayStartShift dayStartShift) =>
