@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attendance;
 
-/// <summary>A person on a day of the attendance report (moved here from AttendanceController.cs, which does not build yet).</summary>
+/// <summary>A person on a day of the attendance report.</summary>
 public class AttendanceUserViewModel
 {
 	public string DisplayName { get; set; }
