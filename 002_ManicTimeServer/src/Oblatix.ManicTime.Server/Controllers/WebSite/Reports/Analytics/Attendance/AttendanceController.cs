@@ -140,7 +140,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
 			int attendanceFilter,
 			RangeService rangeService,
 			LeaveWithUserAndDateTime[] leaves,
-			bool isSingleUSer,
+			bool isSingleUser,
 			LeaveControllerService leaveControllerService,
 			WorkFreeDay[] workFreeDays
 		)
@@ -153,7 +153,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Attenda
 				rangeService,
 				leaves,
 				attendanceFilter,
-				isSingleUSer,
+				isSingleUser,
 				workFreeDays
 			);
 
