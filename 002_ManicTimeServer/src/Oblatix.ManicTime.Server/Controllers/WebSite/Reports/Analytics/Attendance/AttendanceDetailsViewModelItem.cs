@@ -30,16 +30,15 @@ public class AttendanceDetailsViewModelItem
             LeavesByDate.CreateFromResult(a, rangeService, fromDate, toDate)).ToArray();
         var dateItems = leavesByDate.GroupBy(a => a.Date).ToArray();
         var days = rangeService.GetAllDays(fromDate, toDate, false);
-        return days.Select(a =>
+        return days.Select(d =>
         {
-            var d = a;
-            var i = dateItems.SingleOrDefault(g => g.Key == d);
+            var leavesOfDay = dateItems.SingleOrDefault(g => g.Key == d);
 
-            var u = i?.GroupBy(r => r.Type?.Name).ToArray();
+            var leavesByType = leavesOfDay?.GroupBy(r => r.Type?.Name).ToArray();
             var leaveTypeWithUsers = GetLeaveTypesWithUsers(
-                u);
+                leavesByType);
 
-            var f = new AttendanceDetailsViewModelItem
+            return new AttendanceDetailsViewModelItem
             {
                 Date = d,
                 WorkFreeDay = WorkFreeDayViewModel.Create(
@@ -57,29 +56,27 @@ public class AttendanceDetailsViewModelItem
                         return null;
                     }).ToArray(),
                 LeaveTypesWithUsers =
-                    attendanceFilter == 2 || isSingleUser
+                    attendanceFilter == (int)AttendanceFilterBy.LEAVEDAYS || isSingleUser
                         ? leaveTypeWithUsers
                         : null
             };
-            return f;
         }).ToArray();
     }
 
-    private static AttendanceUserViewModel CreateAttendanceUser(int a, ActiveDaysGroupViewModel c, DateTime d,
+    private static AttendanceUserViewModel CreateAttendanceUser(int minActiveTimeInSeconds, ActiveDaysGroupViewModel group, DateTime date,
         int attendanceFilter, bool isSingleUser)
     {
-        var date = d;
-        var i = c.ActiveDays.SingleOrDefault(g => g.Day.StartDateTime() == date);
+        var activeDay = group.ActiveDays.SingleOrDefault(g => g.Day.StartDateTime() == date);
 
-        if (i == null)
+        if (activeDay == null)
         {
-            if (attendanceFilter != 1 && !isSingleUser)
+            if (attendanceFilter != (int)AttendanceFilterBy.ABSENTDAYS && !isSingleUser)
                 return null;
 
             return new AttendanceUserViewModel
             {
-                DisplayName = c.GroupName,
-                AttendanceStatus = c.FirstActivityDate <= date && date <= DateTime.Today
+                DisplayName = group.GroupName,
+                AttendanceStatus = group.FirstActivityDate <= date && date <= DateTime.Today
                     ? AttendanceStatus.Absent
                     : AttendanceStatus.NotWorkday,
                 IsOverLimit = false,
@@ -87,36 +84,36 @@ public class AttendanceDetailsViewModelItem
             };
         }
 
-        if (attendanceFilter != 0 && !isSingleUser)
+        if (attendanceFilter != (int)AttendanceFilterBy.ACTIVEDAYS && !isSingleUser)
             return null;
 
         var sec = RangeService.GetDuration(
-            Convert.ToInt32(i.ActiveAverageStartTime.TotalSeconds),
-            Convert.ToInt32(i.ActiveAverageEndTime.TotalSeconds));
+            Convert.ToInt32(activeDay.ActiveAverageStartTime.TotalSeconds),
+            Convert.ToInt32(activeDay.ActiveAverageEndTime.TotalSeconds));
 
-        var isOverLimit = sec >= a;
+        var isOverLimit = sec >= minActiveTimeInSeconds;
         var isUnderLimit = !isOverLimit;
 
         return new AttendanceUserViewModel
         {
-            DisplayName = c.GroupName,
+            DisplayName = group.GroupName,
             AttendanceStatus = AttendanceStatus.Active,
             IsOverLimit = isOverLimit,
             IsUnderLimit = isUnderLimit
         };
     }
 
-    private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IGrouping<string, LeavesByDate>[] a)
+    private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IGrouping<string, LeavesByDate>[] leavesByType)
     {
         var result = new List<LeaveTypeWithUsernames>();
 
-        if (a == null || !a.Any()) return null;
+        if (leavesByType == null || !leavesByType.Any()) return null;
 
-        foreach (var f in a)
+        foreach (var leavesOfType in leavesByType)
         {
-            var one = f.First();
+            var one = leavesOfType.First();
             result.Add(new LeaveTypeWithUsernames(one.Type,
-                f.Where(g => g.Type?.Color == one.Type?.Color).Select(i => i.DisplayName).ToArray(),
+                leavesOfType.Where(g => g.Type?.Color == one.Type?.Color).Select(i => i.DisplayName).ToArray(),
                 null));
         }
 

@@ -39,9 +39,8 @@ public class AttendanceViewModelHeader
         TotalAbsentWorkdays = items
             .Sum(a => a.Users.Count(d =>
             {
-                var u = d;
                 return a.LeaveTypesWithUsers == null || a.LeaveTypesWithUsers.Any(c =>
-                    c.Usernames?.Contains(u?.DisplayName) == true);
+                    c.Usernames?.Contains(d?.DisplayName) == true);
             })
             );
 
