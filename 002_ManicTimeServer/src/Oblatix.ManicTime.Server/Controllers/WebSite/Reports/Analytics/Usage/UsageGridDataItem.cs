@@ -33,16 +33,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
 		public int? AverageActiveTime => _averageActiveTime;
 		public int? AverageAwayTime => _averageAwayTime;
 
-		private double? CalculateAvgNoOfInterruptions(int? a, int c)
+		private double? CalculateAvgNoOfInterruptions(int? totalInterruptions, int activeDayCount)
 		{
-			if (a == null) return null;
-			return c != 0 ? a / (double?)c : null;
+			if (totalInterruptions == null) return null;
+			return activeDayCount != 0 ? totalInterruptions / (double?)activeDayCount : null;
 		}
 
-		private int? CalculateAverageTime(int? a, int c)
+		private int? CalculateAverageTime(int? totalTime, int activeDayCount)
 		{
-			if (a == null) return null;
-			return c != 0 ? a / c : null;
+			if (totalTime == null) return null;
+			return activeDayCount != 0 ? totalTime / activeDayCount : null;
 		}
 
 		private double? CalculatePercentAway() => TotalAwayTime == null || TotalActiveTime == null ? (double?)null : ((double?)TotalAwayTime / (TotalActiveTime + TotalAwayTime)) * 100;
