@@ -100,7 +100,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
             var totalsColumnGenerator = new TotalsColumnGenerator(settingsSnapshot.GetGeneralFirstDayOfWeek(),
                 totalByColumn, fromDate.StartDateTime(), toDate.StartDateTime(), AnalyticsService.ParseDaysOfWeek(daysOfWeek));
             var treeBuilder = new TimeSheetTreeBuilder(columnOptions, includeNotes, totalsColumnGenerator, dayStartShift,
-                GetElapsedSecondsForDateAsync(AnalyticsService.ParseHoursOfDayRange(hoursOfDay), dayStartShift));
+                GetElapsedSecondsForDate(AnalyticsService.ParseHoursOfDayRange(hoursOfDay), dayStartShift));
             var commonReportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.TimeSheet, teamId, userIds, cancellationToken, false);
             var matcher = string.IsNullOrEmpty(filter) ? null : new QueryToActivityMatcher(_queryParser, filter);
 
@@ -174,7 +174,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
             await _timesheetDatabase.DeleteAsync(timesheetId, CancellationToken.None);
         }
 
-        private Func<TimeSheetActivity, DateTime, int> GetElapsedSecondsForDateAsync(int[] hoursOfDay, DayStartShift dayStartShift)
+        private Func<TimeSheetActivity, DateTime, int> GetElapsedSecondsForDate(int[] hoursOfDay, DayStartShift dayStartShift)
         {
             int fromHour = 0;
             int toHour = 0;
