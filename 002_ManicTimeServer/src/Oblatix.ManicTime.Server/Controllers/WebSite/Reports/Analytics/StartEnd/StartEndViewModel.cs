@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Shared;
+using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
 
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.StartEnd;
 
@@ -19,12 +20,6 @@ public class StartEndViewModel
                                                                 Dictionary<int, Tuple<int, int>> expectedPresenceByUser,
                                                                 Dictionary<int, int> expectedUserWorkHoursByUser)
     {
-        var groupByValue = groupBy;
-        var expectedUserWorkHoursByUserValue = expectedUserWorkHoursByUser;
-        var expectedUserWorkHoursValue = expectedUserWorkHours;
-        var requiredPresenceFromValue = requiredPresenceFrom;
-        var requiredPresenceToValue = requiredPresenceTo;
-        var expectedPresenceByUserValue = expectedPresenceByUser;
         return result.Groups.Select(r =>
         {
             var i = new StartEndItemViewModel
@@ -52,19 +47,19 @@ public class StartEndViewModel
                 ? (int?)r.ActiveDays.Average(a => RangeService.GetDuration(a.ActiveAverageStartTime, a.ActiveAverageEndTime))
                 : null;
 
-            var userId = GetUserIdFromGroupId(i.GroupId, groupByValue);
+            var userId = GetUserIdFromGroupId(i.GroupId, groupBy);
             i.ExpectedDuration = userId is not null
                 ? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userId.Value,
-                       expectedUserWorkHoursByUserValue) ??
-                   expectedUserWorkHoursValue
+                       expectedUserWorkHoursByUser) ??
+                   expectedUserWorkHours
                 : null;
 
             var (requiredFrom, requiredTo) = userId is not null
                 ? CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(
                     userId.Value,
-                    requiredPresenceFromValue,
-                    requiredPresenceToValue,
-                    expectedPresenceByUserValue)
+                    requiredPresenceFrom,
+                    requiredPresenceTo,
+                    expectedPresenceByUser)
                 : new Tuple<int?, int?>(null, null);
             if (requiredFrom is not null && requiredTo is not null)
             {
@@ -87,9 +82,9 @@ public class StartEndViewModel
     {
         switch (groupBy)
         {
-            case 2:
+            case (int)GroupByUnit.Person:
                 return int.Parse(groupId);
-            case 3:
+            case (int)GroupByUnit.PersonDevice:
                 return int.Parse(groupId.Split(';')[0]);
             default:
                 return null;
@@ -107,7 +102,7 @@ public class StartEndViewModel
         var items = GetItems(result, requiredPresenceFrom, requiredPresenceTo, expectedUserWorkHours, groupBy,
             expectedPresenceByUser, expectedDurationByUser).ToArray();
 
-        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != 1;
+        var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != (int)GroupByUnit.Team;
 
         var r = CreateHeader(items, calculatePresence);
         return new StartEndViewModel
