@@ -73,8 +73,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 			NumberFormatInfo numberFormat = CreateNumberFormat(invoicePdfViewModel);
 			byte[] pdfBytes = WritePdf(invoicePdfViewModel, numberFormat);
 			byte[] pdfWithPageNumberBytes = AddPageNumber(pdfBytes);
-			byte[] result = CreateMetadata(pdfWithPageNumberBytes);
-			return result;
+			return CreateMetadata(pdfWithPageNumberBytes);
 		}
 
 		private static NumberFormatInfo CreateNumberFormat(InvoicePdfViewModel viewModel)
@@ -112,9 +111,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 		{
 			var fontFilePath = Paths.GetAbsolutePath(Path.Combine("Fonts", "Roboto-Light.ttf"));
 			var baseFont = BaseFont.CreateFont(fontFilePath, BaseFont.CP1252, true);
-			Font basicFont = new(baseFont, 11f, Font.NORMAL, BaseColor.Black);
-			Font basicFontSmall = new(baseFont, 8f, Font.NORMAL, BaseColor.Black);
-			Font basicFontBold = new(baseFont, 11f, Font.BOLD, BaseColor.Black);
+			Font basicFont = new(baseFont, TextSize, Font.NORMAL, BaseColor.Black);
+			Font basicFontSmall = new(baseFont, ItemNotesTextSize, Font.NORMAL, BaseColor.Black);
+			Font basicFontBold = new(baseFont, TextSize, Font.BOLD, BaseColor.Black);
 			Document document = new(PageSize.A4);
 
 
@@ -159,10 +158,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 			}
 
 			// Draw from
-			var fromLeftMargin = 305f;
 			foreach (string row in from.Split("\n"))
 			{
-				WriteTextAlignedLeft(outputWriter, row, basicFont, fromLeftMargin, last);
+				WriteTextAlignedLeft(outputWriter, row, basicFont, FromLeftMargin, last);
 				last -= DefaultLineSpacing;
 			}
 		}
@@ -365,7 +363,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 				WriteTextAlignedRight(cb, invoice.TotalBeforeTax.ToString("C", numberFormat), font, originalX, currentY, simulate);
 				currentY -= DefaultItemsSpacing;
 
-				foreach ((string name, decimal sum, decimal totalAdded) in invoice.Taxes)
+				foreach ((string name, decimal sum, decimal rate) in invoice.Taxes)
 				{
 					WriteTextAlignedLeft(cb, $"{name}:", font, currentX, currentY, simulate);
 					WriteTextAlignedRight(cb, sum.ToString("C", numberFormat), font, originalX, currentY, simulate);

@@ -18,13 +18,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Invoicing
 		public decimal DiscountTotal => Math.Round(Subtotal * (Invoice.Discount / 100), Invoice.Currency.DecimalDigits);
 		public decimal TotalBeforeTax => Subtotal - DiscountTotal;
 
-		public (string Name, decimal Sum, decimal totalAdded)[] Taxes =>
+		public (string Name, decimal Sum, decimal Rate)[] Taxes =>
 			Invoice.Items
 				.Where(a => a.Taxes != null)
 				.SelectMany(
-					a =>
+					item =>
 					{
-						var item = a;
 						return item.Taxes.Select(
 							c => (c.Id,
 								c.Name,
