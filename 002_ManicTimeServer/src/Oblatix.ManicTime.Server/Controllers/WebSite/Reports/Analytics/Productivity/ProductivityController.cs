@@ -173,13 +173,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Product
 
         private void AssignProductivityRows(TimelineDetailsActivityViewModel[] activities)
         {
-            var productiveId = 1.ToString();
-            var unproductiveId = 2.ToString();
+            var productiveId = ((int)DefaultCategoryType.Productive).ToString();
+            var unproductiveId = ((int)DefaultCategoryType.Unproductive).ToString();
             activities
                 .Where(f => f.GroupId == productiveId)
-                .Each(g =>
+                .Each(activity =>
                 {
-                    var activity = g;
                     if (activities.Where(c => c.GroupId == unproductiveId)
                         .Any(d => new Interval<long>(d.StartTime, d.EndTime)
                             .Intersects(new Interval<long>(activity.StartTime, activity.EndTime))))
