@@ -258,7 +258,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             var document = await _screenshotsDatabase.GetAsync(userId, environmentId, cancellationToken);
@@ -306,7 +306,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             var timeline = await _timelineHandlerHelper.GetTimelineAsync(timelineKey, TimelineAccessType.Read, false, cancellationToken);
@@ -351,7 +351,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             var timeline = await _timelineHandlerHelper.GetTimelineAsync(requestData.TimelineKey, TimelineAccessType.Read, false, cancellationToken);
@@ -384,7 +384,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             var timeline = await _timelineHandlerHelper.GetTimelineAsync(requestData.TimelineKey, TimelineAccessType.Write, false, cancellationToken);
@@ -419,7 +419,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             if (deleteScreenshotsDto.TimelineKeys == null)
@@ -469,10 +469,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                 throw new OperationValidationException($"Failed to get timeline with key {deleteTimelineActivitiesDto.TimelineKeys}");
             }
 
-            var (item1, item2) = await _activityService.DeleteActivitiesAsync(timelineHandlerHelper.Timeline,
+            var (updatedTimeline, changes) = await _activityService.DeleteActivitiesAsync(timelineHandlerHelper.Timeline,
                 deleteTimelineActivitiesDto.Selections.Select(a => Interval.Create((DateTimeSeconds)JsonHelper.FromJsonDateTime(a.Start), (DateTimeSeconds)JsonHelper.FromJsonDateTime(a.End))).ToArray(),
                 cancellationToken);
-            return new[] { new TimelineLastChangeViewModel(item1.TimelineKey, item2.Last().ChangeId.Format()) };
+            return new[] { new TimelineLastChangeViewModel(updatedTimeline.TimelineKey, changes.Last().ChangeId.Format()) };
         }
 
         [Authorize]
@@ -483,7 +483,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             var screenshotSettings = _globalAppSettings.GetSnapshot().GetScreenshotsSettings();
             if (!screenshotSettings.Enabled)
             {
-                return StatusCode(400, "Screenshots disabled.");
+                return StatusCode(StatusCodes.Status400BadRequest, "Screenshots disabled.");
             }
 
             var timeline = await _timelineHandlerHelper.GetTimelineAsync(timelineKey, TimelineAccessType.Read, false, cancellationToken);
@@ -531,16 +531,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             return new JsonResult(dto);
         }
 
-        private TimelineDetailsGroupViewModel[] CreateGroups(ActivityReportActivity[] a)
+        private TimelineDetailsGroupViewModel[] CreateGroups(ActivityReportActivity[] activities)
         {
-            if (a.FirstOrDefault() == null)
+            if (activities.FirstOrDefault() == null)
             {
                 return Array.Empty<TimelineDetailsGroupViewModel>();
             }
 
-            if (a.First().GroupList != null)
+            if (activities.First().GroupList != null)
             {
-                return a.Where(c => c.GroupList != null)
+                return activities.Where(c => c.GroupList != null)
                     .Select(f => new TimelineDetailsGroupViewModel
                     {
                         Key = f.GroupList.Key,
@@ -554,7 +554,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
                     .ToArray();
             }
 
-            return a.Where(g => g.Group != null)
+            return activities.Where(g => g.Group != null)
                 .Select(i =>
                     new TimelineDetailsGroupViewModel
                     {
