@@ -63,8 +63,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
             CancellationToken cancellationToken)
         {
             var date = String.IsNullOrEmpty(dayDate) ? Date.Today : dayDate.ToDate();
-            var dayStartShiftingSettings = _globalAppSettings.GetSnapshot();
-            var firstDayOfWeek = dayStartShiftingSettings.GetGeneralFirstDayOfWeek();
+            var settingsSnapshot = _globalAppSettings.GetSnapshot();
+            var firstDayOfWeek = settingsSnapshot.GetGeneralFirstDayOfWeek();
             var weekStartDate = date.WeekStartDate(firstDayOfWeek);
             var monthStartDate = date.MonthStartDate();
             var startDate = (weekStartDate < monthStartDate) ? weekStartDate : monthStartDate;
@@ -80,10 +80,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
 
             var rangeService = await _rangeServiceProvider.CreateAsync(cancellationToken);
 
-            var customWorkTimeExcusedPresenceSecondsByUser =
-                CustomWorkTimeSettingsHelper.GetExpectedPresenceByUser(dayStartShiftingSettings);
-            var customWorkTimeExpectedWorkHoursByUser = CustomWorkTimeSettingsHelper.GetExpectedWorkHoursByUser(dayStartShiftingSettings);
-            var workTimeSettings = dayStartShiftingSettings.GetWorkTimeRequiredPresence();
+            var customWorkTimeExpectedPresenceSecondsByUser =
+                CustomWorkTimeSettingsHelper.GetExpectedPresenceByUser(settingsSnapshot);
+            var customWorkTimeExpectedWorkHoursByUser = CustomWorkTimeSettingsHelper.GetExpectedWorkHoursByUser(settingsSnapshot);
+            var workTimeSettings = settingsSnapshot.GetWorkTimeRequiredPresence();
 
             var usersQuery = await _userDatabase.GetAllUsersAsync(cancellationToken)
                 .ConfigureAwait(false);
@@ -114,11 +114,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
                 lastActiveTimeGroups,
                 workTimeSettings.Enabled,
                 workTimeSettings.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(
-                    dayStartShiftingSettings.GetDayStartShift()),
-                dayStartShiftingSettings.GetWorkTimeExpectedWorkHours().Hours,
+                    settingsSnapshot.GetDayStartShift()),
+                settingsSnapshot.GetWorkTimeExpectedWorkHours().Hours,
                 _clientStateContainer.GetAll().Where(a => a.StopwatchState != null).ToArray(),
                 rangeService,
-                customWorkTimeExcusedPresenceSecondsByUser,
+                customWorkTimeExpectedPresenceSecondsByUser,
                 customWorkTimeExpectedWorkHoursByUser,
                 summariesByUser);
         }
