@@ -38,11 +38,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics
             return urls.Select(a => a.TrimEnd('/')).Distinct().ToArray();
         }
 
-        private static bool IsDnsEligible(UnicastIPAddressInformation a)
+        private static bool IsDnsEligible(UnicastIPAddressInformation address)
         {
             try
             {
-                return a.IsDnsEligible;
+                return address.IsDnsEligible;
             }
             catch (PlatformNotSupportedException)
             {

@@ -19,10 +19,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Categor
 		private readonly IAuthorizer _authorizer;
 
 		public ServerFoldersController(
-			ICategoryDatabase CategoryDatabase,
+			ICategoryDatabase categoryDatabase,
 			IAuthorizer authorizer)
 		{
-			_categoryDatabase = CategoryDatabase;
+			_categoryDatabase = categoryDatabase;
 			_authorizer = authorizer;
 		}
 
