@@ -13,7 +13,7 @@ public class MailUrlBuilder
 	}
 
 	/// <summary>The server's web address, from the settings, as the mails link to it.</summary>
-	public string GetServerUrlAsync()
+	public string GetServerUrl()
 	{
 		return _globalAppSettings.GetSnapshot().GetActualServerUrl();
 	}

@@ -235,20 +235,20 @@ public class Mailer
 
 				var mailsWithEmailReportAndStates = await GenerateMailMessagesWithMailReportAsync(activeTimeRange, cancellationToken).ConfigureAwait(false);
 
-				var states2 = new Dictionary<string, EmailReportState>();
+				var sentStates = new Dictionary<string, EmailReportState>();
 
-				foreach (var i in mailsWithEmailReportAndStates)
+				foreach (var mailWithEmailReportAndState in mailsWithEmailReportAndStates)
 				{
-					var timeStr = i.Item2.TimeOfDay;
-					var timeToSendForToday = new TimeSpan(timeStr.Hours, timeStr.Minutes, 0);
+					var timeOfDay = mailWithEmailReportAndState.Item2.TimeOfDay;
+					var timeToSendForToday = new TimeSpan(timeOfDay.Hours, timeOfDay.Minutes, 0);
 
-					var now2 = DateTime.Now;
-					if(now2.TimeOfDay < timeToSendForToday)
+					var now = DateTime.Now;
+					if(now.TimeOfDay < timeToSendForToday)
 						continue;
 
 					try
 					{
-						await _mailSender.SendAsync(i.Item1, false, cancellationToken).ConfigureAwait(false);
+						await _mailSender.SendAsync(mailWithEmailReportAndState.Item1, false, cancellationToken).ConfigureAwait(false);
 					}
 					catch (MailSendException e)
 					{
@@ -258,18 +258,18 @@ public class Mailer
 							continue;
 					}
 
-					if (!states2.ContainsKey(i.Item3.Id))
-						states2.Add(i.Item3.Id, i.Item3);
+					if (!sentStates.ContainsKey(mailWithEmailReportAndState.Item3.Id))
+						sentStates.Add(mailWithEmailReportAndState.Item3.Id, mailWithEmailReportAndState.Item3);
 
-					SetMailReportSettingLastSavedDate(states2[i.Item3.Id], i.Item4, DateTime.Now);
+					SetMailReportSettingLastSavedDate(sentStates[mailWithEmailReportAndState.Item3.Id], mailWithEmailReportAndState.Item4, DateTime.Now);
 					hadToSendAnyMail = true;
 				}
 
 				if (hadToSendAnyMail)
 				{
-					var a = states2.Values.Select(b => states.SingleOrDefault(c => c.Id == b.Id));
-					states.RemoveRange(a);
-					states.AddRange(states2.Values);
+					var replacedStates = sentStates.Values.Select(b => states.SingleOrDefault(c => c.Id == b.Id));
+					states.RemoveRange(replacedStates);
+					states.AddRange(sentStates.Values);
 
 					if (_multitenancySettings.Enabled)
 					{
@@ -328,11 +328,11 @@ public class Mailer
 			var state = stateReports.SingleOrDefault(a => a.Id == emailReport.Id);
 
 			var reportTypes = GetReportTypes(state, emailReport, activeTimeRange, firstDayOfWeek);
-			foreach (var rt in reportTypes)
+			foreach (var reportType in reportTypes)
 			{
-				var templateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(now, rt, emailReport.TeamId == 0 ? null : emailReport.TeamId, forceCurrentPeriod: false, emailReport.Subject, translation, cancellationToken).ConfigureAwait(false);
+				var templateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(now, reportType, emailReport.TeamId == 0 ? null : emailReport.TeamId, forceCurrentPeriod: false, emailReport.Subject, translation, cancellationToken).ConfigureAwait(false);
 				var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), fromName, emailReport.Recipients, templateViewModel);
-				mailsWithEmailReportAndStates.AddRange(mails.Select(mail => Tuple.Create(mail, emailReport, state, rt)));
+				mailsWithEmailReportAndStates.AddRange(mails.Select(mail => Tuple.Create(mail, emailReport, state, reportType)));
 			}
 		}
 
@@ -364,9 +364,9 @@ public class Mailer
 
 		var translation = await _translationCache.GetTranslationAsync(false, cancellationToken: cancellationToken).ConfigureAwait(false);
 
-		foreach (var rt in reportTypes)
+		foreach (var reportType in reportTypes)
 		{
-			var templateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(currentDate, rt, teamId, forceCurrentPeriod, subjectTemplate, translation, cancellationToken).ConfigureAwait(false);
+			var templateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(currentDate, reportType, teamId, forceCurrentPeriod, subjectTemplate, translation, cancellationToken).ConfigureAwait(false);
 			var mails = GenerateMailMessages(GetFromMailAddressFromSettings(), fromDisplayName, recipients.Split("\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), templateViewModel);
 
 			foreach (var mail in mails)
@@ -383,7 +383,7 @@ public class Mailer
 
 		var templateViewModel = new MailTestTemplateViewModel
 		{
-			ServerUrl = _mailUrlBuilder.GetServerUrlAsync(),
+			ServerUrl = _mailUrlBuilder.GetServerUrl(),
 			Subject = translation.Mapper.GetValueOrDefault("emailMessage.testEmailSubject"),
 			Translation = translation
 		};
