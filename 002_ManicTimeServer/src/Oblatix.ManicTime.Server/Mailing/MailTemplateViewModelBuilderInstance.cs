@@ -143,27 +143,27 @@ public class MailTemplateViewModelBuilderInstance
         return model;
     }
 
-    private string? FormatDouble(double? a, string decimalSeparator, bool includePlusSign = false, string? suffix = null, int precision = 1)
+    private string? FormatDouble(double? number, string decimalSeparator, bool includePlusSign = false, string? suffix = null, int precision = 1)
     {
-        if (!a.HasValue)
+        if (!number.HasValue)
             return null;
         
         var format = new System.Globalization.NumberFormatInfo()
         {
             NumberDecimalSeparator = decimalSeparator
         };
-        string value = a.Value.ToString("0." + new string('0', precision), format);
-        if (includePlusSign && a.Value > 0) value = "+" + value;
+        string value = number.Value.ToString("0." + new string('0', precision), format);
+        if (includePlusSign && number.Value > 0) value = "+" + value;
         if (!string.IsNullOrEmpty(suffix)) value += suffix;
         return value;
     }
 
-    private string? FormatDuration(long? a, string decimalSeparator, bool decimalTime, bool includePlusSign = false, bool canBeSimplified = false)
+    private string? FormatDuration(long? seconds, string decimalSeparator, bool decimalTime, bool includePlusSign = false, bool canBeSimplified = false)
     {
-        if (!a.HasValue)
+        if (!seconds.HasValue)
             return null;
 
-        TimeSpan duration = TimeSpan.FromSeconds(a.Value);
+        TimeSpan duration = TimeSpan.FromSeconds(seconds.Value);
 
         if (decimalTime && !canBeSimplified)
         {
@@ -176,38 +176,38 @@ public class MailTemplateViewModelBuilderInstance
 
         if (includePlusSign)
         {
-            value = a.Value > 0 ? "+" + value : (a.Value < 0 ? "-" + value : value);
+            value = seconds.Value > 0 ? "+" + value : (seconds.Value < 0 ? "-" + value : value);
         }
 
         return value;
     }
 
-    private string? FormatTime(long? a, bool decimalTime)
+    private string? FormatTime(long? seconds, bool decimalTime)
     {
-        if (!a.HasValue)
+        if (!seconds.HasValue)
             return null;
 
-        TimeSpan d = TimeSpan.FromSeconds(a.Value);
+        TimeSpan time = TimeSpan.FromSeconds(seconds.Value);
 
         if (decimalTime)
         {
-            return d.ToString(@"hh\:mm");
+            return time.ToString(@"hh\:mm");
         }
 
-        return new DateTime(d.Ticks).ToString("h:mm tt", CultureInfo.InvariantCulture.DateTimeFormat);
+        return new DateTime(time.Ticks).ToString("h:mm tt", CultureInfo.InvariantCulture.DateTimeFormat);
     }
     
-    private string[] FormatUserNoOfDays(UserNoOfDays[] a)
+    private string[] FormatUserNoOfDays(UserNoOfDays[] userNoOfDays)
     {
         int maxNumberOfRows = 5;
 	    
-        UserNoOfDays[] sorted = a
+        UserNoOfDays[] sorted = userNoOfDays
             .OrderByDescending(g => g.NoOfDays)
             .ToArray();
 	    
         var filtered = sorted.Take(maxNumberOfRows).Select(i => i.Name + " (" + FormatDays(i.NoOfDays, false, true) + ")").ToList();
 
-        if (a.Length > maxNumberOfRows)
+        if (userNoOfDays.Length > maxNumberOfRows)
         {
             filtered.Add($"{sorted.Skip(maxNumberOfRows).Count()} {_translation.Mapper.GetValueOrDefault("emailMessage.otherUsers")} ({FormatDays(sorted.Skip(maxNumberOfRows).Sum(s => s.NoOfDays), false, true)})");
         }
@@ -265,38 +265,38 @@ public class MailTemplateViewModelBuilderInstance
         return GetUrl("/analytics/totalHours", range, serverUrl);
     }
 
-    private string? FormatDays(int? a, bool includePlusSign = false, bool shortForm = false)
+    private string? FormatDays(int? days, bool includePlusSign = false, bool shortForm = false)
     {
         string[] daysTranslation = shortForm 
             ? new[] { "d", "d" } 
             : new[] { " " + _translation.Mapper.GetValueOrDefault("day"), " " + _translation.Mapper.GetValueOrDefault("days") };
         
-        if (!a.HasValue)
+        if (!days.HasValue)
             return null;
 
-        string result = Math.Abs(a.Value) == 1
-            ? $"{a}{daysTranslation[0]}"
-            : $"{a}{daysTranslation[1]}";
-        if (includePlusSign && a.Value > 0) result = "+" + result;
+        string result = Math.Abs(days.Value) == 1
+            ? $"{days}{daysTranslation[0]}"
+            : $"{days}{daysTranslation[1]}";
+        if (includePlusSign && days.Value > 0) result = "+" + result;
         return result;
     }
 
-    private string? FormatUser(int? a)
+    private string? FormatUser(int? users)
     {
-        if (!a.HasValue)
+        if (!users.HasValue)
             return null;
 
-        if (a == 1)
+        if (users == 1)
         {
             return "1 " + _translation.Mapper.GetValueOrDefault("userLowercase");
         }
 
-        return $"{a} " + _translation.Mapper.GetValueOrDefault("usersLowercase");
+        return $"{users} " + _translation.Mapper.GetValueOrDefault("usersLowercase");
     }
 
-    private MailTemplatePeriodText GetPeriodName(MailPeriod a)
+    private MailTemplatePeriodText GetPeriodName(MailPeriod period)
     {
-        switch(a.ReportType)
+        switch(period.ReportType)
         {
             case MailReportType.Annual:
                 return new MailTemplatePeriodText
@@ -351,21 +351,21 @@ public class MailTemplateViewModelBuilderInstance
         return title[..Math.Min(title.Length, 512)];
     }
 
-    private string GetTitle(MailPeriod a, string template, bool newLine)
+    private string GetTitle(MailPeriod period, string template, bool newLine)
     {
         // Range
         string range;
-        switch (a.ReportType)
+        switch (period.ReportType)
         {
             case MailReportType.Annual:
-                range = $"{_translation.Mapper.GetValueOrDefault("yearLowercase")} {a.Current.Item1.Year}";
+                range = $"{_translation.Mapper.GetValueOrDefault("yearLowercase")} {period.Current.Item1.Year}";
                 break;
             case MailReportType.Monthly:
-                range = $"{a.Current.Item1.ToString("MMMM", CultureInfo.InvariantCulture)}, {a.Current.Item1.Date.Year}";
+                range = $"{period.Current.Item1.ToString("MMMM", CultureInfo.InvariantCulture)}, {period.Current.Item1.Date.Year}";
                 break;
             case MailReportType.Weekly:
                 string dateFormat = @"ddd, MMM dd, yyyy";
-                range = $"{_translation.Mapper.GetValueOrDefault("weekLowercase")}{(newLine ? "<br/>" : " ")}{a.Current.Item1.ToString(dateFormat, CultureInfo.InvariantCulture)} - {a.Current.Item2.ToString(dateFormat, CultureInfo.InvariantCulture)}";
+                range = $"{_translation.Mapper.GetValueOrDefault("weekLowercase")}{(newLine ? "<br/>" : " ")}{period.Current.Item1.ToString(dateFormat, CultureInfo.InvariantCulture)} - {period.Current.Item2.ToString(dateFormat, CultureInfo.InvariantCulture)}";
                 break;
             default:
                 throw new ArgumentException("Mail type not recognized.");
@@ -376,14 +376,14 @@ public class MailTemplateViewModelBuilderInstance
 
     private async Task<MailTemplateGroupItemViewModel[]> GetTopCategoriesAsync(string? from, string? to, string[]? userIds, int maxResultCount, string? daysOfWeek, string? hoursOfDay, CancellationToken cancellationToken)
     {
-        GroupReportViewModel[]? a = await _topGroupsReportService.GetCategoriesReportAsync(from, to, _teamId, userIds, maxResultCount, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
-        return a == null ? Array.Empty<MailTemplateGroupItemViewModel>() : a.Select(a => new MailTemplateGroupItemViewModel(a, _appSettingsSnapshot.GetDisplayDecimalSeparator())).ToArray();
+        GroupReportViewModel[]? categories = await _topGroupsReportService.GetCategoriesReportAsync(from, to, _teamId, userIds, maxResultCount, daysOfWeek, hoursOfDay, cancellationToken).ConfigureAwait(false);
+        return categories == null ? Array.Empty<MailTemplateGroupItemViewModel>() : categories.Select(a => new MailTemplateGroupItemViewModel(a, _appSettingsSnapshot.GetDisplayDecimalSeparator())).ToArray();
     }
 
     private async Task<MailTemplateGroupItemViewModel[]> GetTopGroupsAsync(ReportGroupType[] types, Date from, Date to, string[]? userIds, int maxResultCount, string? daysOfWeek, string? hoursOfDay, CancellationToken cancellationToken)
     {
-        GroupReportViewModel[]? a = await _topGroupsReportService.GetReportAsync(types, _teamId, userIds, from, to, AnalyticsService.ParseDaysOfWeek(daysOfWeek), AnalyticsService.ParseHoursOfDay(hoursOfDay), 0, maxResultCount, cancellationToken).ConfigureAwait(false);
-        return a == null ? Array.Empty<MailTemplateGroupItemViewModel>() : a.Select(a => new MailTemplateGroupItemViewModel(a, _appSettingsSnapshot.GetDisplayDecimalSeparator())).ToArray();
+        GroupReportViewModel[]? groups = await _topGroupsReportService.GetReportAsync(types, _teamId, userIds, from, to, AnalyticsService.ParseDaysOfWeek(daysOfWeek), AnalyticsService.ParseHoursOfDay(hoursOfDay), 0, maxResultCount, cancellationToken).ConfigureAwait(false);
+        return groups == null ? Array.Empty<MailTemplateGroupItemViewModel>() : groups.Select(a => new MailTemplateGroupItemViewModel(a, _appSettingsSnapshot.GetDisplayDecimalSeparator())).ToArray();
     }
 
     private async Task<DashboardViewModel> GetDashboardViewModelAsync(Tuple<DateTime, DateTime> range, RangeService rangeService, CancellationToken cancellationToken)
@@ -415,8 +415,8 @@ public class MailTemplateViewModelBuilderInstance
     private async Task<MailTemplateGroupItemViewModel[]> GetTopTagsAsync(Tuple<DateTime, DateTime> dateRange, CancellationToken cancellationToken)
     {
         TagReportTotalBy totalByType = _reportType == MailReportType.Weekly ? TagReportTotalBy.Day : (_reportType == MailReportType.Monthly ? TagReportTotalBy.Week : TagReportTotalBy.Day);
-        CommonReportQuery a = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Tag, _teamId, null, cancellationToken, false).ConfigureAwait(false);
-        TagReportResult reportResult = await _tagReports.GetAsync(new GetTagsQuery(dateRange.Item1.ToDate(), dateRange.Item2.ToDate(), null, null, null, totalByType, null, a), cancellationToken).ConfigureAwait(false);
+        CommonReportQuery reportQuery = await _analyticsService.CreateReportQueryAsync(ReportGroupType.Tag, _teamId, null, cancellationToken, false).ConfigureAwait(false);
+        TagReportResult reportResult = await _tagReports.GetAsync(new GetTagsQuery(dateRange.Item1.ToDate(), dateRange.Item2.ToDate(), null, null, null, totalByType, null, reportQuery), cancellationToken).ConfigureAwait(false);
 
         if (reportResult.Rows.Length == 0) {return Array.Empty<MailTemplateGroupItemViewModel>();}
         
@@ -427,12 +427,12 @@ public class MailTemplateViewModelBuilderInstance
             Duration = reportResult.TotalSeconds[c][0]
         }).GroupBy(a => a.TopTag, StringComparer.OrdinalIgnoreCase).OrderByDescending(a => a.Sum(a => a.Duration)).Select(a =>
         {
-            long num = a.Sum(a => a.Duration);
+            long duration = a.Sum(a => a.Duration);
             return new MailTemplateGroupItemViewModel
             {
                 DisplayName = a.Key,
-                Percentage = Convert.ToInt32((double)num / (double)total * 100.0),
-                DisplayValue = FormatDuration(num, _appSettingsSnapshot.GetDisplayDecimalSeparator(), _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.HoursDecimal)
+                Percentage = Convert.ToInt32((double)duration / (double)total * 100.0),
+                DisplayValue = FormatDuration(duration, _appSettingsSnapshot.GetDisplayDecimalSeparator(), _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.HoursDecimal)
             };
         }).Take(10).ToArray();
     }
