@@ -142,7 +142,7 @@ public class SharedReportController : Controller
         var totalsColumnGenerator = new TotalsColumnGenerator(settingsSnapshot.GetGeneralFirstDayOfWeek(), totalBy, fromDate.StartDateTime(), toDate.StartDateTime(), null);
         var tagOptions = Reports.Analytics.TimeSheet.ColumnOptions.Columns.Where(a => a.ColumnType == ColumnType.Tags);
         var timeSheetTreeBuilder = new TimeSheetTreeBuilder(tagOptions, true, totalsColumnGenerator, dayStartShift);
-        await AddActivitesToTimesheetTreeBuilderAsync(reportQuery, fromDate, toDate, onlyBillable, queryMatcher, timeSheetTreeBuilder, dayStartShift, cancellationToken);
+        await AddActivitiesToTimeSheetTreeBuilderAsync(reportQuery, fromDate, toDate, onlyBillable, queryMatcher, timeSheetTreeBuilder, dayStartShift, cancellationToken);
         
         timeSheetTreeBuilder.UpdateRoundedTotals(new TimeSheetRounding(false, 0, RoundingOption.None, false));
         var tree = timeSheetTreeBuilder.GetTreeList();
@@ -158,7 +158,7 @@ public class SharedReportController : Controller
         });
     }
 
-    private async Task AddActivitesToTimesheetTreeBuilderAsync(
+    private async Task AddActivitiesToTimeSheetTreeBuilderAsync(
         CommonReportQuery reportQuery,
         Date fromDate,
         Date toDate,

@@ -118,7 +118,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 return new StatusCodeResult(401);
             }
 
-            if (!ValidateSetPasswordModelAsync(setPasswordModel, user.Username))
+            if (!ValidateSetPasswordModel(setPasswordModel, user.Username))
             {
                 return new StatusCodeResult(400);
             }
@@ -274,7 +274,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
             return true;
         }
 
-        private bool ValidateSetPasswordModelAsync(SetPasswordModel setPasswordModel, string username)
+        private bool ValidateSetPasswordModel(SetPasswordModel setPasswordModel, string username)
         {
             if (!ValidatePasswordAndPasswordConfirm(setPasswordModel.Password, setPasswordModel.ConfirmPassword))
             {

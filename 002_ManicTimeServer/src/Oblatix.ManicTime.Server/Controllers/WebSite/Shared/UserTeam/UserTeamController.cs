@@ -60,9 +60,9 @@ public class UserTeamController : Controller
     [Route("")]
     public async Task<object> Get()
     {
-        var operation = await _authorizer.IsAuthorizedAsync(Operation.ViewTimelines);
+        var canViewAllTimelines = await _authorizer.IsAuthorizedAsync(Operation.ViewTimelines);
 
-        if (operation)
+        if (canViewAllTimelines)
         {
             var allTeams = await _teamDatabase.GetAllAsync(CancellationToken.None);
             TeamViewModel[] teams = allTeams.Select(a =>
@@ -86,15 +86,15 @@ public class UserTeamController : Controller
             var authorizedTeamIds = await _authorizer.GetAuthorizedTeamIdsAsync(Operation.ViewTimelines);
             if (authorizedTeamIds.Any())
             {
-				var teamsTmp = await _teamDatabase.GetAllAsync(CancellationToken.None);
-				Team[] authoorizedTeams = teamsTmp.Where(a => authorizedTeamIds.Any(c => c == a.TeamId)).ToArray();
-                TeamViewModel[] teams = authoorizedTeams.Select(a =>
+				var allTeams = await _teamDatabase.GetAllAsync(CancellationToken.None);
+				Team[] authorizedTeams = allTeams.Where(a => authorizedTeamIds.Any(c => c == a.TeamId)).ToArray();
+                TeamViewModel[] teams = authorizedTeams.Select(a =>
                         new TeamViewModel { TeamId = a.TeamId.ToString(), Name = a.Name })
                     .OrderBy(a => a.Name).ToArray();
-				TeamMember[] membersTmp = authoorizedTeams.SelectMany(a => a.Members).Distinct().ToArray();
+				TeamMember[] members = authorizedTeams.SelectMany(a => a.Members).Distinct().ToArray();
 				var allUsers = await _commonReportingQueries.GetAllUsersWithActiveTimelinesAsync();
 				
-                var serverUsers = allUsers.Where(a => membersTmp.Any(
+                var serverUsers = allUsers.Where(a => members.Any(
                     c => c.UserId == a.UserId || 
                         a.UserId == _requestStore.User.UserId))
                     ;
