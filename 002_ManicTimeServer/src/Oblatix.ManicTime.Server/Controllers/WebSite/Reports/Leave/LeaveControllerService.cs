@@ -65,10 +65,8 @@ public class LeaveControllerService(
 
         LeaveOfAbsence.Leave[]? leaves = await _leaveService.GetAsync(query, cancellationToken).ConfigureAwait(false);
 
-        return leaves?.Select(a =>
+        return leaves?.Select(leave =>
         {
-            LeaveOfAbsence.Leave leave = a;
-
             return new LeaveWithUserAndDateTime(
                 leave.Id,
                 users.Single(c => c.UserId == leave.UserId),
@@ -247,9 +245,9 @@ public class LeaveControllerService(
         return legend;
     }
 
-    private LeaveByTypeTotalWorkDays[] CreateTypes(IEnumerable<IGrouping<LeaveOfAbsence.LeaveType, LeaveTypeWithUsernames>> a)
+    private LeaveByTypeTotalWorkDays[] CreateTypes(IEnumerable<IGrouping<LeaveOfAbsence.LeaveType, LeaveTypeWithUsernames>> leaveTypesByType)
     {
-        return a.Select(d => new
+        return leaveTypesByType.Select(d => new
             {
                 one = d, type = d.First()
             })

@@ -15,10 +15,10 @@ public class LeaveByGroup
 
     public static LeaveByGroup CreateFromResult(LeaveWithUserAndDateTime[] leaves, string id, string username, string displayName, RangeService rangeService, Date? fromDate, Date? toDate)
     {
-        var leaveByGroup = new List<DateTime>();
+        var leaveWorkDays = new List<DateTime>();
 
         foreach (var leave in leaves)
-            leaveByGroup.AddRange(rangeService.GetWorkDays(fromDate.HasValue
+            leaveWorkDays.AddRange(rangeService.GetWorkDays(fromDate.HasValue
                 ? Date.Max(leave.From.ToDate(), fromDate.Value)
                 : leave.From.ToDate(),
              toDate.HasValue
@@ -30,7 +30,7 @@ public class LeaveByGroup
             GroupId = id,
             Username = username,
             DisplayName = displayName,
-            LeaveWorkDays = leaveByGroup.ToArray(),
+            LeaveWorkDays = leaveWorkDays.ToArray(),
         };
     }
 }

@@ -46,11 +46,11 @@ public class LeaveChartViewModel
         };
     }
 
-    private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IEnumerable<IGrouping<string, LeavesByDate>> a)
+    private static LeaveTypeWithUsernames[] GetLeaveTypesWithUsers(IEnumerable<IGrouping<string, LeavesByDate>> leavesByTypeName)
     {
         var leaveTypesWithUsernames = new List<LeaveTypeWithUsernames>();
 
-        foreach (var items in a)
+        foreach (var items in leavesByTypeName)
         {
             var one = items.First();
 
