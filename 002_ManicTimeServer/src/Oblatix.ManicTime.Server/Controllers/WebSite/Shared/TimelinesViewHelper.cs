@@ -101,7 +101,7 @@ public class TimelinesViewHelper
 			isProductivityDefined = await IsProductivityDefinedAsync(globalAppSettingsSnapshot, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		Dictionary<int, EnvironmentDetailsViewModel> productivityEnvironments = (isProductivityDefined ? GetProductivityEnvironmentsByUserIds() : null);
-		UserDetailsViewModel[] array = timelineEnvironments.Keys.Union(productivityEnvironments?.Keys ?? Enumerable.Empty<int>())
+		return timelineEnvironments.Keys.Union(productivityEnvironments?.Keys ?? Enumerable.Empty<int>())
 			.Select((int userId) => new UserDetailsViewModel
 			{
 				DisplayName = timelinesResult.Users[userId].DisplayName,
@@ -115,7 +115,6 @@ public class TimelinesViewHelper
 			})
 			.OrderBy((UserDetailsViewModel a) => a.DisplayName)
 			.ToArray();
-		return array;
 		EnvironmentDetailsViewModel GetEnvironmentDetailsViewModel(TimelineEnvironment environment, IEnumerable<Timeline> timelines)
 		{
 			return new EnvironmentDetailsViewModel

@@ -18,10 +18,9 @@ public class DayViewUntaggedTimeViewModel
                 .Where(a => a.Date == Oblatix.ManicTime.Shared.Helpers.SharedDateTimeHelper.ToDate(result.FromDate))
                 .SelectMany(a =>
                 {
-                    var dd = a;
-                    return dd.Intervals.Select(c => new Interval<long>(
-                        JsonHelper.ToJsonDateTime(dd.Date.StartDateTime().AddSeconds(c.Start)),
-                        JsonHelper.ToJsonDateTime(dd.Date.StartDateTime().AddSeconds(c.End))));
+                    return a.Intervals.Select(c => new Interval<long>(
+                        JsonHelper.ToJsonDateTime(a.Date.StartDateTime().AddSeconds(c.Start)),
+                        JsonHelper.ToJsonDateTime(a.Date.StartDateTime().AddSeconds(c.End))));
                 }).ToArray()
         };
     }

@@ -23,13 +23,13 @@ public class RecentTagViewModel
         DisplayName = TagUtil.GetDisplayKey(tags);
     }
 
-    private string GetNotesDisplay(string a)
+    private string GetNotesDisplay(string notes)
     {
-        if (string.IsNullOrEmpty(a) || a.Length <= 50)
+        if (string.IsNullOrEmpty(notes) || notes.Length <= 50)
         {
-            return a;
+            return notes;
         }
 
-        return a.Substring(0, 50) + "...";
+        return notes.Substring(0, 50) + "...";
     }
 }
