@@ -66,10 +66,8 @@ namespace Oblatix.ManicTime.Server.Mailing
                 _dayWorkSummaryReader,
                 _userDatabase);
 
-            var result = await builder.BuildAsync(currentDate, forceCurrentPeriod, cancellationToken)
+            return await builder.BuildAsync(currentDate, forceCurrentPeriod, cancellationToken)
                 .ConfigureAwait(false);
-
-            return result;
         }
     }
 }

@@ -24,8 +24,7 @@ partial class InvoicesController
             return null;
         }
 
-        var result = await _invoiceDatabase.GetAsync(id.Value, cancellationToken);
-        return result;
+        return await _invoiceDatabase.GetAsync(id.Value, cancellationToken);
     }
 
     [HttpGet("all")]
@@ -61,9 +60,7 @@ partial class InvoicesController
     {
         await _authorizer.AssertAuthorizationAsync(Operation.ViewInvoices, cancellationToken);
 
-        var settings = _globalAppSettings.GetSnapshot().GetInvoiceTaxes();
-
-        return settings;
+        return _globalAppSettings.GetSnapshot().GetInvoiceTaxes();
     }
 
     [HttpPost("saveTaxes")]
@@ -96,8 +93,7 @@ partial class InvoicesController
         var translation = await _translationCache.GetTranslationAsync(includeInvoiceTranslations: false, cancellationToken)
             .ConfigureAwait(false);
 
-        var result = translation.ForHttp.Content;
-        return result;
+        return translation.ForHttp.Content;
     }
 
     [HttpPost("saveInvoiceTranslations")]

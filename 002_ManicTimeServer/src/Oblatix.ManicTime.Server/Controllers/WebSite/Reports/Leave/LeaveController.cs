@@ -63,8 +63,7 @@ public class LeaveController : Controller
             leave = LeaveOfAbsence.Leave.CreateNew(_requestStore.User.UserId, typeId, fromDate, toDate);
         }
 
-        var isSaveSucceeded = await _leaveService.TrySaveAsync(leave, CancellationToken.None).ConfigureAwait(false);
-        return isSaveSucceeded;
+        return await _leaveService.TrySaveAsync(leave, CancellationToken.None).ConfigureAwait(false);
     }
 
     [HttpGet]

@@ -31,10 +31,8 @@ public class PersonalDashboardController : Controller
     [HttpGet]
     public async Task<PersonalDashboardViewModel> GetPersonalDashboard(string dayDate, CancellationToken cancellationToken)
     {
-        var viewModel = await _personalDashboardControllerService
+        return await _personalDashboardControllerService
             .GetPersonalDashboard(dayDate.ToDate().ToDateOnly(), _requestStore.User.UserId, cancellationToken)
             .ConfigureAwait(false);
-        
-        return viewModel;
     }
 }

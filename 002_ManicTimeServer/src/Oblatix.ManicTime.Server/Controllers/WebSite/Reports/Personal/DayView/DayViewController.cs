@@ -158,12 +158,10 @@ public class DayViewController : Controller
         var user = await _tagEditingUserHelper.GetUserForTagEditingAsync(userId, CancellationToken.None)
             .ConfigureAwait(false);
 
-        var result = await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(
+        return await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(
             user,
             CancellationToken.None
         );
-
-        return result;
     }
 
     [Authorize]
