@@ -105,7 +105,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                             new WorkTimeUser(a))
                         .OrderBy(a => a.Name)
                         .ToArray(),
-                ActiveTimeSettings = new WortTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
+                ActiveTimeSettings = new WorkTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
                 CustomWorkTimeSettings = settingsSnapshot
                     .GetWorkTimeCustomWorkTime()
                     .Select(a => new WorkTimeCustomWorkTimeSettings(a, dayStartShift))
@@ -217,7 +217,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 ? null 
                 : JsonConvert.DeserializeObject<Server.Settings.CustomWorkTimeSettingsDto[]>(customWorktimeSettingsJson);
 
-            var currentCorkTimeRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
+            var currentWorkTimeRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
             var currentExpectedWorkHoursSettings = snapshot.GetWorkTimeExpectedWorkHours();
             var customWorkTimeSettingsToSave = ModifyCustomWorkTimes(userWorkTimeSettings, snapshot);
             
@@ -230,8 +230,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             updater.SetWorkTimeRequiredPresence(new RequiredPresenceSettings
             {
                 Enabled = requiredPresenceEnabled,
-                StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentCorkTimeRequiredPresenceSettings.StartTimeOfDay,
-                EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentCorkTimeRequiredPresenceSettings.EndTimeOfDay,
+                StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentWorkTimeRequiredPresenceSettings.StartTimeOfDay,
+                EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentWorkTimeRequiredPresenceSettings.EndTimeOfDay,
             });
             updater.SetWorkTimeExpectedWorkHours(new ExpectedWorkHoursSettings
             {

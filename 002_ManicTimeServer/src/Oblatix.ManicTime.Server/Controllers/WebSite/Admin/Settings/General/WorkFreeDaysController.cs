@@ -237,7 +237,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
     {
         public WorkTimeUser[]? Users { get; set; }
         public GeneralSettings? Settings { get; set; }
-        public WortTimeActiveTimeSettings? ActiveTimeSettings { get; set; }
+        public WorkTimeActiveTimeSettings? ActiveTimeSettings { get; set; }
         public WorkTimeCustomWorkTimeSettings[]? CustomWorkTimeSettings { get; set; }
     }
     public class WorkTimeUser
@@ -254,13 +254,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         }
     }
 
-    public class WortTimeActiveTimeSettings
+    public class WorkTimeActiveTimeSettings
     {
         public ActiveTimeSource ActiveTimeSource { get; }
         public ActiveTagsType ActiveTagsType { get; }
         public string[]? ActiveTagsList { get; }
 
-        public WortTimeActiveTimeSettings(ServerActiveTimeSettings settings)
+        public WorkTimeActiveTimeSettings(ServerActiveTimeSettings settings)
         {
             ActiveTimeSource = settings.Source;
             ActiveTagsType = settings.Type;
