@@ -22,7 +22,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
 {
     [Route("api/timelines/{timelineKey}/changes")]
     [Authorize]
-    public class V3TimelineChangesControllers : Controller
+    public class V3TimelineChangesController : Controller
     {
         private readonly TimelineHandlerHelper _timelineHandlerHelper;
         private readonly ITimelineService _timelineService;
@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
         private readonly TimelineServiceHelper _timelineServiceHelper;
         private readonly ServerTagTimelineService _serverTagTimelineService;
 
-        public V3TimelineChangesControllers(
+        public V3TimelineChangesController(
             TimelineHandlerHelper timelineHandlerHelper,
             ITimelineService timelineService,
             TimelineLockService timelineLockService,
