@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
 
-public class GeneralSettingses
+public class GeneralSettings
 {
     public bool? AllowEdit { get; set; }
     public bool? AllowExit { get; set; }

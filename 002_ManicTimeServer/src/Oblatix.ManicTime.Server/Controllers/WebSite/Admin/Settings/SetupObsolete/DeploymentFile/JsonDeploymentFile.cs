@@ -10,8 +10,8 @@ public class JsonDeploymentFile
         Licensing = new LicensingSettings();
         Database = new DatabaseSettings();
         AutomaticVersionCheck = new AutomaticVersionCheckSettings();
-        General = new GeneralSettingses();
-        Screenshots = new ScreenshotsSettingses();
+        General = new GeneralSettings();
+        Screenshots = new ScreenshotsSettings();
         PrivacyAndNotifications = new PrivacyAndNotificationsSettings();
         Tracking = new TrackingSettings();
     }
@@ -22,9 +22,9 @@ public class JsonDeploymentFile
 
     public AutomaticVersionCheckSettings AutomaticVersionCheck { get; set; }
 
-    public GeneralSettingses General { get; set; }
+    public GeneralSettings General { get; set; }
 
-    public ScreenshotsSettingses Screenshots { get; set; }
+    public ScreenshotsSettings Screenshots { get; set; }
 
     public PrivacyAndNotificationsSettings PrivacyAndNotifications { get; set; }
 

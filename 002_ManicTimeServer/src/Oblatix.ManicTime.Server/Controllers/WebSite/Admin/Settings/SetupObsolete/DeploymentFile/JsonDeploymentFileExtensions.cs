@@ -12,8 +12,8 @@ public static class JsonDeploymentFileExtensions
 		file.Licensing ??= new LicensingSettings();
 		file.Database ??= new DatabaseSettings();
 		file.AutomaticVersionCheck ??= new AutomaticVersionCheckSettings();
-		file.General ??= new GeneralSettingses();
-		file.Screenshots ??= new ScreenshotsSettingses();
+		file.General ??= new GeneralSettings();
+		file.Screenshots ??= new ScreenshotsSettings();
 		file.PrivacyAndNotifications ??= new PrivacyAndNotificationsSettings();
 		file.Tracking ??= new TrackingSettings();
 

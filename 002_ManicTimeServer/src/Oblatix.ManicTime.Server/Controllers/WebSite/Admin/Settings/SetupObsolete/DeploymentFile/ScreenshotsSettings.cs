@@ -1,6 +1,6 @@
 namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
 
-public class ScreenshotsSettingses
+public class ScreenshotsSettings
 {
     public bool? EnableScreenshots { get; set; }
 }
