@@ -136,7 +136,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 
             var projectsDto = projects.Select(a => new JiraProjectDto() { Id = a.Id, Key = a.Key, ProjectName = a.Name }).ToArray();
 
-            List<IssueStatus> issues = await _jiraDataProvider.GetJiraIssueStatuesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
+            List<IssueStatus> issues = await _jiraDataProvider.GetJiraIssueStatusesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
 
             var issuesDto = issues.Select(a => new JiraIssueStatusesDto() { Id = a.Id, StatusName = a.Name });
 

@@ -80,7 +80,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
             return resultQuery;
         }
 
-        public async Task<List<IssueStatus>> GetJiraIssueStatuesAsync(string accessToken, string cloudId) {
+        public async Task<List<IssueStatus>> GetJiraIssueStatusesAsync(string accessToken, string cloudId) {
             var issueStatuses = await _httpClient.GetAllIssueStatusesAsync(accessToken, cloudId).ConfigureAwait(false);
 
             return issueStatuses;

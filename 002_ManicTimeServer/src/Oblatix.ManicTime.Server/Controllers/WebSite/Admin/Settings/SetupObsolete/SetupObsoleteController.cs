@@ -181,7 +181,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
             jsonSettings.Screenshots.EnableScreenshots = enableScreenshots;
 
-            ParseJsonTackingSchedule(jsonSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+            ParseJsonTrackingSchedule(jsonSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
             jsonSettings.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
 
@@ -303,7 +303,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             return result;
         }
 
-        private void ParseJsonTackingSchedule(
+        private void ParseJsonTrackingSchedule(
             JsonDeploymentFile jsonSettings,
             bool trackingScheduleEnabled,
             string[] trackingScheduleWeekdays,

@@ -422,7 +422,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
         [Authorize]
         [HttpPost]
         [Route("restoreUserFromArchive")]
-        public async Task RestorUserFromArchive(int userId)
+        public async Task RestoreUserFromArchive(int userId)
         {
             var isReadOnly = await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed);
 
