@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Data.Dao;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Security;
@@ -256,10 +257,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             
             switch (user.ActiveStatus)
             {
-                case 1:
+                case ActiveStatuses.NotActivated:
                     await _mailer.SendActivationMailAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;    
-                case 2:
+                case ActiveStatuses.PasswordReset:
                     await _mailer.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;
                     
