@@ -175,19 +175,19 @@ public class RolesController : Controller
     private async Task<ServerUser[]> GetServerUsersAsync(string[] parsedUsernames, CancellationToken cancellationToken)
     {
         var allUsers = await _userDatabase.GetAllUsersAsync(cancellationToken);
-        var newParsedUserNames = allUsers.Where(a => parsedUsernames.Any(c => a.Username.Equals(c, StringComparison.OrdinalIgnoreCase))).ToArray();
+        var existingUsers = allUsers.Where(a => parsedUsernames.Any(c => a.Username.Equals(c, StringComparison.OrdinalIgnoreCase))).ToArray();
 
         if (_globalAppSettings.GetSnapshot(null, false).AuthenticationType() != "Windows")
-            return  newParsedUserNames.ToArray();
+            return  existingUsers.ToArray();
 
         var users = System.OperatingSystem.IsWindows() ? parsedUsernames
-            .Except(newParsedUserNames.Select(a => a.Username).Distinct(), StringComparer.OrdinalIgnoreCase)
+            .Except(existingUsers.Select(a => a.Username).Distinct(), StringComparer.OrdinalIgnoreCase)
             .Select(a => _windowsUserFinder.Find(a)).Where(a => a != null)
             .Cast<IUserSource>()
             .ToArray() : Array.Empty<IUserSource>();
 
         var serverUsers = await _userService.GetOrCreateUsersAsync(users, CancellationToken.None);
 
-        return newParsedUserNames.Union(serverUsers).ToArray();
+        return existingUsers.Union(serverUsers).ToArray();
     }
 }
