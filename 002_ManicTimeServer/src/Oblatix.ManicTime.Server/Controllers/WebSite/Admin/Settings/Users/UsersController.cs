@@ -407,9 +407,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             var serverUser =
                 (await _userDatabase.GetUsersAsync(CancellationToken.None, userId)).SingleOrDefault();
 
-            var isUserAdmin = serverUser is not null;
+            var userExists = serverUser is not null;
 
-            if (isUserAdmin && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Archive))
+            if (userExists && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Archive))
             {
                 if (!keepUserAsAdministrator)
                 {
@@ -437,9 +437,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             var serverUser =
                 (await _userDatabase.GetUsersAsync(CancellationToken.None, userId)).SingleOrDefault();
 
-            var isUserAdmin = serverUser is not null;
+            var userExists = serverUser is not null;
 
-            if (isUserAdmin && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Unarchive))
+            if (userExists && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Unarchive))
             {
                 await _userDatabase.SaveAsync(serverUser.RestoreFromArchive());
             }
