@@ -33,17 +33,17 @@ public class ScreenshotsSettingsController : Controller
     {
         var snapshot = _globalAppSettings.GetSnapshot();
         await _authorizer.AssertAuthorizationAsync(Operation.EditScreenshotsSettings, CancellationToken.None);
-        var screenshotsEnabledValue = snapshot.GetScreenshotsSettings();
+        var screenshotsSettings = snapshot.GetScreenshotsSettings();
         return snapshot.AuthenticationType() != "OpenIdConnect"
                    ? new ScreenshotsSettingsViewModel
                      {
-                         Enabled = screenshotsEnabledValue.Enabled,
-                         KeepDays = screenshotsEnabledValue.KeepDays,
-                         Dir = screenshotsEnabledValue.Dir
+                         Enabled = screenshotsSettings.Enabled,
+                         KeepDays = screenshotsSettings.KeepDays,
+                         Dir = screenshotsSettings.Dir
                      }
                    : new ScreenshotsSettingsViewModel
                      {
-                         Enabled = screenshotsEnabledValue.Enabled
+                         Enabled = screenshotsSettings.Enabled
                      };
     }
 
