@@ -49,15 +49,15 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 .ToArray();
         }
 
-        private CultureInfo? GetCultureInfo(string a)
+        private CultureInfo? GetCultureInfo(string cultureName)
         {
             try
             {
-                return CultureInfo.GetCultureInfo(a);
+                return CultureInfo.GetCultureInfo(cultureName);
             }
             catch (Exception e)
             {
-                _logger.LogError(e, "Culture for file '" + a + "' not found.");
+                _logger.LogError(e, "Culture for file '" + cultureName + "' not found.");
                 return null;
             }
         }
@@ -91,21 +91,21 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         private readonly WorkFreeDaysHttpClient _workFreeDaysHttpClient;
         private readonly GlobalAppSettings _globalAppSettings;
         private readonly IMultitenancySettings _multitenancySettings;
-        private readonly WorkFreeDaysService _workFreeDaysControllerService;
+        private readonly WorkFreeDaysService _workFreeDaysService;
 
         public WorkFreeDaysController(
             IAuthorizer authorizer,
             WorkFreeDaysHttpClient workFreeDaysHttpClient,
             GlobalAppSettings globalAppSettings,
             IMultitenancySettings multitenancySettings,
-            WorkFreeDaysService workFreeDaysControllerService
+            WorkFreeDaysService workFreeDaysService
         )
         {
             _authorizer = authorizer;
             _workFreeDaysHttpClient = workFreeDaysHttpClient;
             _globalAppSettings = globalAppSettings;
             _multitenancySettings = multitenancySettings;
-            _workFreeDaysControllerService = workFreeDaysControllerService;
+            _workFreeDaysService = workFreeDaysService;
         }
 
         [Authorize]
@@ -116,7 +116,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             await _authorizer.AssertAuthorizationAsync(Operation.EditWorktimeSettings, cancellationToken);
             return new WorkFreeDaysViewModel
             {
-                WorkFreeDays = (await _workFreeDaysControllerService.GetAsync(cancellationToken))?.Select(a =>
+                WorkFreeDays = (await _workFreeDaysService.GetAsync(cancellationToken))?.Select(a =>
                 new WorkFreeDayDateStringDto(a.Date.ToString(WorkFreeDaysService.WorkFreeDayDateFormat, CultureInfo.InvariantCulture),
                     a.Name)).ToArray()
             };
@@ -139,7 +139,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             await _authorizer.AssertAuthorizationAsync(Operation.EditWorktimeSettings, CancellationToken.None);
             try
             {
-                await _workFreeDaysControllerService.SaveAsync(
+                await _workFreeDaysService.SaveAsync(
                     days?.Days?.Select(a => new WorkFreeDay(DateOnly.FromDateTime(a.Date), a.Name)).ToArray(),
                     CancellationToken.None);
             }
