@@ -21,16 +21,14 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
         [ApiVersion(3)]
         public async Task<IActionResult> Get(bool? getAll, CancellationToken cancellationToken)
         {
-            var result = await _combinationListControllerHelper.GetTagCombinationListAsync(getAll, HttpContext, cancellationToken);
-            return result;
+            return await _combinationListControllerHelper.GetTagCombinationListAsync(getAll, HttpContext, cancellationToken);
         }
 
         [HttpPost]
         [ApiVersion(3)]
         public async Task<IActionResult> Post([FromBody]V3TagCombinationListResource tagCombinationList)
         {
-            var result = await _combinationListControllerHelper.SetTagCombinationListAsync(tagCombinationList);
-            return result;
+            return await _combinationListControllerHelper.SetTagCombinationListAsync(tagCombinationList);
         }
     }
 }

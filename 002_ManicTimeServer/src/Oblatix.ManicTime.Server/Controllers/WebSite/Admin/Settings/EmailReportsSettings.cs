@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings
             var states = settingsSnapshot.GetEmailReportingStateReports();
 
             MailReports = reports
-                .Select(a => { var report = a; return report.ToServerMailReportSettings(states.SingleOrDefault(c => c.Id == report.Id)); })
+                .Select(a => a.ToServerMailReportSettings(states.SingleOrDefault(c => c.Id == a.Id)))
                 .ToList();
         }
     }

@@ -107,10 +107,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Diagnostic
 				var progressPercentage = a.ProgressPercentage;
 				var upToDate = a.UpToDate;
 				var error = a.Exception;
-				var interalTimelines = a.Timelines;
-				var timelines = interalTimelines?.Select(c =>
+				var timelines = a.Timelines?.Select(reportProgress =>
 				{
-					var reportProgress = c;
 					return new TimelineProgressViewModel(
 						reportProgress.Timeline.TimelineKey,
 						reportProgress.Timeline.TimelinePublishKey,
@@ -165,12 +163,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Diagnostic
 			var users = await _userDatabase.GetAllUsersAsync(cancellationToken);
 			var timelineEnvironments = (await _timelineEnvironmentDatabase.GetAllAsync(cancellationToken)).ToDictionary(a => a.Environment.EnvironmentId);
 			var deviceInfo = _globalAppSettings.GetSnapshot().GetEnvironment();
-			var screenshotsDiagnosticsViewModels = await _screenshotsDiagnosticsService.GetScreenshotsDiagnosticsAsync(
+			return await _screenshotsDiagnosticsService.GetScreenshotsDiagnosticsAsync(
 				null,
 				environmentId => _timelinesViewHelper.GetDeviceName(environmentId, deviceInfo.EnvironmentId, () => timelineEnvironments.GetValueOrDefault(environmentId)?.Environment.DeviceSystemName) ?? "",
 				users.ToDictionary(a => a.UserId),
 				cancellationToken);
-			return screenshotsDiagnosticsViewModels;
 		}
 
 		[Authorize]

@@ -171,17 +171,15 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 dto.Server = server;
             }
 
-            var file = dto;
-
             dto.EnsureApplicable();
 
-            file._override = "forbid";
+            dto._override = "forbid";
 
             if (!await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed, cancellationToken))
             {
                 using (var manager = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None))
                 {
-                    manager.SetDeploymentContent(file);
+                    manager.SetDeploymentContent(dto);
                     await manager.CommitAsync(CancellationToken.None);
                 }
             }
@@ -189,7 +187,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             Response.ContentType = MediaTypes.ApplicationJson;
             Response.Headers.Add("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
-            return Json(file, new JsonSerializerSettings
+            return Json(dto, new JsonSerializerSettings
             {
                 Formatting = Formatting.Indented,
                 NullValueHandling = NullValueHandling.Ignore,

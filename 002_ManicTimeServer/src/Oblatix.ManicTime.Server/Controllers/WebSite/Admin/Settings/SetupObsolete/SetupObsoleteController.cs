@@ -46,8 +46,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             }
 
             deploymentFile.Validate(true);
-            var initialSettings = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
-            return initialSettings;
+            return JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
         }
 
         [Authorize]
@@ -298,9 +297,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             }
 
             var rows = list.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries);
-            var result = rows.Select(row => row.Trim()).ToArray();
-
-            return result;
+            return rows.Select(row => row.Trim()).ToArray();
         }
 
         private void ParseJsonTrackingSchedule(
