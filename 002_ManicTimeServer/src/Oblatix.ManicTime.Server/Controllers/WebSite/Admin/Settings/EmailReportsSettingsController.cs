@@ -46,8 +46,7 @@ public class EmailReportsSettingsController : Controller
         await _authorizer.AssertAuthorizationAsync(Operation.EditEmailReportsSettings, cancellationToken);
 
         var settings = _globalAppSettings.GetSnapshot();
-        var emailReportsSource = new EmailReportsSettings(settings);
-        return emailReportsSource;
+        return new EmailReportsSettings(settings);
     }
 
     [Authorize]

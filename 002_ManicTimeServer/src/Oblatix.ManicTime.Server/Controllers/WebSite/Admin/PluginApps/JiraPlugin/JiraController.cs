@@ -58,16 +58,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
         {
             JiraSettingsDto settings = await GetSettingsFromAllSources().ConfigureAwait(false);
 
-            var form = CreateFormFromSettings(settings);
-
-            return form;
+            return CreateFormFromSettings(settings);
         }
 
         [HttpGet, Route("savedjirasettings")]
         public JiraSettingsDto GetSavedSettingsData()
         {
-            var settings = _globalAppSettings.GetSnapshot().GetJiraSettings();
-            return settings;
+            return _globalAppSettings.GetSnapshot().GetJiraSettings();
         }
 
         [HttpPost, Route("settings")]

@@ -75,15 +75,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 
             var queryString = queryClauses.Any() ? queryClauses.Aggregate((current, next) => current + " and " + next) : string.Empty;
 
-            var resultQuery = queryString + " ORDER BY createdDate DESC";
-
-            return resultQuery;
+            return queryString + " ORDER BY createdDate DESC";
         }
 
         public async Task<List<IssueStatus>> GetJiraIssueStatusesAsync(string accessToken, string cloudId) {
-            var issueStatuses = await _httpClient.GetAllIssueStatusesAsync(accessToken, cloudId).ConfigureAwait(false);
-
-            return issueStatuses;
+            return await _httpClient.GetAllIssueStatusesAsync(accessToken, cloudId).ConfigureAwait(false);
         }
 
         public async Task<int> GetIssuesCountAsync(JiraProjectDto[] checkedProjects, JiraIssueStatusesDto[] checkedIssueStatuses, IssuesAssignedOptions issuesAssignedOption, string username, string accessToken, string cloudId)
@@ -94,9 +90,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 
             var jqlQuery = JiraQueryBuilder(checkedProjects, checkedIssueStatuses, issuesAssignedOption, null, false, username);
 
-            var issuesCount = await _httpClient.GetIssuesCountAsync(jqlQuery, accessToken, cloudId).ConfigureAwait(false);
-
-            return issuesCount;
+            return await _httpClient.GetIssuesCountAsync(jqlQuery, accessToken, cloudId).ConfigureAwait(false);
         }
 
         public async Task<List<Issue>> LoadIssuesByKeysAsync(int instanceId, string[] keys, IssuesAssignedOptions issuesAssignedOption, bool checkCanLogWork, string username, string accessToken, string cloudId)

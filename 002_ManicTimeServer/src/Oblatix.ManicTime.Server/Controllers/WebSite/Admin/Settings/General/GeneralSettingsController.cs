@@ -65,12 +65,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         {
             var queryAppSettings = _globalAppSettings.GetSnapshot();
 
-            var allSettings = new ServerSettingsViewModel
+            return new ServerSettingsViewModel
                               {
                                   ServerUrl = queryAppSettings.GetActualServerUrl(),
                                   IsServerUrlEditable = queryAppSettings.CanUpdateServerUrl(),
                               };
-            return allSettings;
         }
         
         [Authorize]
@@ -96,7 +95,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 ? new [] { _requestStore.User }
                 : await _userDatabase.GetAllUsersAsync(cancellationToken);
 
-            var allSettings = new WorkTimeSettingsViewModel()
+            return new WorkTimeSettingsViewModel()
             {
                 Settings = await _generalSettingsControllerService.CreateGeneralSettingsAsync(_requestStore.User, cancellationToken),
                 Users = 
@@ -111,7 +110,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                     .Select(a => new WorkTimeCustomWorkTimeSettings(a, dayStartShift))
                     .ToArray()
             };
-            return allSettings;
         }
 
         [Authorize]

@@ -95,7 +95,7 @@ public class RolesController : Controller
 
         var translation = await _translationCache.GetTranslationAsync(includeInvoiceTranslations: false, cancellationToken).ConfigureAwait(false);
 
-        var model = new RolesModel
+        return new RolesModel
         {
             RoleWithUsers = allResourceRoleKeys.Select(a => new RoleModel
             {
@@ -105,8 +105,6 @@ public class RolesController : Controller
                 IsDefault = a.RoleId == defaultRoleId ? true : null
             }).ToArray()
         };
-
-        return model;
     }
 
     [Authorize]
