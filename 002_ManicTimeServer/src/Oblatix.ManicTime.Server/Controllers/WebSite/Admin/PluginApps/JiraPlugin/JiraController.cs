@@ -58,16 +58,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
         {
             JiraSettingsDto settings = await GetSettingsFromAllSources().ConfigureAwait(false);
 
-            var form = CreateFormFromSettings(settings);
-
-            return form;
+            return CreateFormFromSettings(settings);
         }
 
         [HttpGet, Route("savedjirasettings")]
         public JiraSettingsDto GetSavedSettingsData()
         {
-            var settings = _globalAppSettings.GetSnapshot().GetJiraSettings();
-            return settings;
+            return _globalAppSettings.GetSnapshot().GetJiraSettings();
         }
 
         [HttpPost, Route("settings")]
@@ -136,7 +133,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.PluginApps.JiraPlug
 
             var projectsDto = projects.Select(a => new JiraProjectDto() { Id = a.Id, Key = a.Key, ProjectName = a.Name }).ToArray();
 
-            List<IssueStatus> issues = await _jiraDataProvider.GetJiraIssueStatuesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
+            List<IssueStatus> issues = await _jiraDataProvider.GetJiraIssueStatusesAsync(credentials.AccessToken, credentials.CloudId).ConfigureAwait(false);
 
             var issuesDto = issues.Select(a => new JiraIssueStatusesDto() { Id = a.Id, StatusName = a.Name });
 

@@ -65,12 +65,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         {
             var queryAppSettings = _globalAppSettings.GetSnapshot();
 
-            var allSettings = new ServerSettingsViewModel
+            return new ServerSettingsViewModel
                               {
                                   ServerUrl = queryAppSettings.GetActualServerUrl(),
                                   IsServerUrlEditable = queryAppSettings.CanUpdateServerUrl(),
                               };
-            return allSettings;
         }
         
         [Authorize]
@@ -96,7 +95,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 ? new [] { _requestStore.User }
                 : await _userDatabase.GetAllUsersAsync(cancellationToken);
 
-            var allSettings = new WorkTimeSettingsViewModel()
+            return new WorkTimeSettingsViewModel()
             {
                 Settings = await _generalSettingsControllerService.CreateGeneralSettingsAsync(_requestStore.User, cancellationToken),
                 Users = 
@@ -105,13 +104,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                             new WorkTimeUser(a))
                         .OrderBy(a => a.Name)
                         .ToArray(),
-                ActiveTimeSettings = new WortTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
+                ActiveTimeSettings = new WorkTimeActiveTimeSettings(settingsSnapshot.GetWorkTimeActiveTime()),
                 CustomWorkTimeSettings = settingsSnapshot
                     .GetWorkTimeCustomWorkTime()
                     .Select(a => new WorkTimeCustomWorkTimeSettings(a, dayStartShift))
                     .ToArray()
             };
-            return allSettings;
         }
 
         [Authorize]
@@ -217,7 +215,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 ? null 
                 : JsonConvert.DeserializeObject<Server.Settings.CustomWorkTimeSettingsDto[]>(customWorktimeSettingsJson);
 
-            var currentCorkTimeRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
+            var currentWorkTimeRequiredPresenceSettings = snapshot.GetWorkTimeRequiredPresence();
             var currentExpectedWorkHoursSettings = snapshot.GetWorkTimeExpectedWorkHours();
             var customWorkTimeSettingsToSave = ModifyCustomWorkTimes(userWorkTimeSettings, snapshot);
             
@@ -230,8 +228,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             updater.SetWorkTimeRequiredPresence(new RequiredPresenceSettings
             {
                 Enabled = requiredPresenceEnabled,
-                StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentCorkTimeRequiredPresenceSettings.StartTimeOfDay,
-                EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentCorkTimeRequiredPresenceSettings.EndTimeOfDay,
+                StartTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceFrom) : currentWorkTimeRequiredPresenceSettings.StartTimeOfDay,
+                EndTimeOfDay = requiredPresenceEnabled ? TimeSpan.Parse(requiredPresenceTo) : currentWorkTimeRequiredPresenceSettings.EndTimeOfDay,
             });
             updater.SetWorkTimeExpectedWorkHours(new ExpectedWorkHoursSettings
             {

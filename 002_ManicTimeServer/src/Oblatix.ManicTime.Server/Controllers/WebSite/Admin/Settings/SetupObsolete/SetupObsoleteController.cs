@@ -46,8 +46,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             }
 
             deploymentFile.Validate(true);
-            var initialSettings = JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
-            return initialSettings;
+            return JsonDeploymentFile.CreateManicTimeSettingsFromJson(deploymentFile);
         }
 
         [Authorize]
@@ -181,7 +180,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
 
             jsonSettings.Screenshots.EnableScreenshots = enableScreenshots;
 
-            ParseJsonTackingSchedule(jsonSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+            ParseJsonTrackingSchedule(jsonSettings, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
             jsonSettings.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
 
@@ -298,12 +297,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             }
 
             var rows = list.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries);
-            var result = rows.Select(row => row.Trim()).ToArray();
-
-            return result;
+            return rows.Select(row => row.Trim()).ToArray();
         }
 
-        private void ParseJsonTackingSchedule(
+        private void ParseJsonTrackingSchedule(
             JsonDeploymentFile jsonSettings,
             bool trackingScheduleEnabled,
             string[] trackingScheduleWeekdays,

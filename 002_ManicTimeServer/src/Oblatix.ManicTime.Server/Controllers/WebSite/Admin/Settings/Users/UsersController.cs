@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Data.Dao;
 using Oblatix.ManicTime.Server.Host;
 using Oblatix.ManicTime.Server.Mailing;
 using Oblatix.ManicTime.Server.Security;
@@ -256,10 +257,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             
             switch (user.ActiveStatus)
             {
-                case 1:
+                case ActiveStatuses.NotActivated:
                     await _mailer.SendActivationMailAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;    
-                case 2:
+                case ActiveStatuses.PasswordReset:
                     await _mailer.SendPasswordResetMailForLockedUserAsync(user.UserId, user.Username, lockSecret, CancellationToken.None);
                     break;
                     
@@ -406,9 +407,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             var serverUser =
                 (await _userDatabase.GetUsersAsync(CancellationToken.None, userId)).SingleOrDefault();
 
-            var isUserAdmin = serverUser is not null;
+            var userExists = serverUser is not null;
 
-            if (isUserAdmin && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Archive))
+            if (userExists && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Archive))
             {
                 if (!keepUserAsAdministrator)
                 {
@@ -422,7 +423,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
         [Authorize]
         [HttpPost]
         [Route("restoreUserFromArchive")]
-        public async Task RestorUserFromArchive(int userId)
+        public async Task RestoreUserFromArchive(int userId)
         {
             var isReadOnly = await _authorizer.IsAuthorizedAsync(Operation.ModifyNotAllowed);
 
@@ -436,9 +437,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             var serverUser =
                 (await _userDatabase.GetUsersAsync(CancellationToken.None, userId)).SingleOrDefault();
 
-            var isUserAdmin = serverUser is not null;
+            var userExists = serverUser is not null;
 
-            if (isUserAdmin && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Unarchive))
+            if (userExists && await _userService.CheckAllowedOperationsAsync(serverUser, _requestStore.User.UserId, ServerUserOperation.Unarchive))
             {
                 await _userDatabase.SaveAsync(serverUser.RestoreFromArchive());
             }
