@@ -32,10 +32,10 @@ namespace Oblatix.ManicTime.Server.Settings
 		public int OwnerId { get; set; }
 		public CustomWorkTimeSettingsOwnerType OwnerType { get; set; }
 
-		public CustomWorkTimeSetingsType ExpectedUserWorkHoursType { get; set; }
+		public CustomWorkTimeSettingsType ExpectedUserWorkHoursType { get; set; }
 		public double? ExpectedUserWorkHours { get; set; }
 
-		public CustomWorkTimeSetingsType RequiredPresenceType { get; set; }
+		public CustomWorkTimeSettingsType RequiredPresenceType { get; set; }
 		public TimeSpan? RequiredPresenceFrom { get; set; }
 		public TimeSpan? RequiredPresenceTo { get; set; }
 	}

@@ -30,7 +30,7 @@ public class TimeSheetTreeBuilder
 	}
 
 	/// <summary>Counts the activity (a part of one day) in its row.</summary>
-	public void AddActivitiy(TimeSheetActivity activity)
+	public void AddActivity(TimeSheetActivity activity)
 	{
 		var values = _columnOptions.Select(a => a.Rows(activity).ToArray()).ToArray();
 		for (var i = 0; i < values.Length; i++)

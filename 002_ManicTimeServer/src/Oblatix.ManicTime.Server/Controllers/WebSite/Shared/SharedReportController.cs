@@ -172,7 +172,7 @@ public class SharedReportController : Controller
         {
             if (queryMatcher.IsSatisfiedBy(activity, true))
             {
-                timeSheetTreeBuilder.AddActivitiy(activity);
+                timeSheetTreeBuilder.AddActivity(activity);
             }
         }
         

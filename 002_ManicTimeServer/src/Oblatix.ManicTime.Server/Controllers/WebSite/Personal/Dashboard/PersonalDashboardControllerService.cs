@@ -26,7 +26,7 @@ public class PersonalDashboardControllerService
         _firstLastActiveTimeReport = firstLastActiveTimeReport;
     }
 
-    public async Task<PersonalDashboardViewModel?> GetPersonalDashboard(
+    public async Task<PersonalDashboardViewModel?> GetPersonalDashboardAsync(
         DateOnly date,
         int currentUserId,
         CancellationToken cancellationToken)

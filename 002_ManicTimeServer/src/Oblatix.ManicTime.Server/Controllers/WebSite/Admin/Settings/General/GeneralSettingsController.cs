@@ -351,21 +351,21 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         
         private void SetCustomWorkTime(
             int ownerId,
-            CustomWorkTimeSetingsType requiredPresenceType,
+            CustomWorkTimeSettingsType requiredPresenceType,
             TimeSpan? requiredPresenceFrom,
             TimeSpan? requiredPresenceTo,
             double? expectedUserWorkHours,
-            CustomWorkTimeSetingsType expectedUserWorkHoursType,
+            CustomWorkTimeSettingsType expectedUserWorkHoursType,
             List<CustomWorkTimeSettings> customWorkTimeSettings)
         {
             var customWorkTimeSetting = customWorkTimeSettings.SingleOrDefault(r => r.OwnerId == ownerId) ?? new CustomWorkTimeSettings();
 
-            if (expectedUserWorkHoursType != CustomWorkTimeSetingsType.Same)
+            if (expectedUserWorkHoursType != CustomWorkTimeSettingsType.Same)
             {
                 customWorkTimeSetting.ExpectedWorkHours = new NullableExpectedWorkHoursSettings
                 {
-                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Own,
-                    Hours = expectedUserWorkHoursType == CustomWorkTimeSetingsType.Own ? expectedUserWorkHours : null,     // @sync: NullableExpectedWorkHoursSettings.GetSnapshot
+                    Enabled = expectedUserWorkHoursType == CustomWorkTimeSettingsType.Own,
+                    Hours = expectedUserWorkHoursType == CustomWorkTimeSettingsType.Own ? expectedUserWorkHours : null,     // @sync: NullableExpectedWorkHoursSettings.GetSnapshot
                 };
             }
             else
@@ -373,13 +373,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
                 customWorkTimeSetting.ExpectedWorkHours = null;
             }
             
-            if (requiredPresenceType != CustomWorkTimeSetingsType.Same)
+            if (requiredPresenceType != CustomWorkTimeSettingsType.Same)
             {
                 customWorkTimeSetting.RequiredPresence = new NullableRequiredPresenceSettings
                 {
-                    Enabled = requiredPresenceType == CustomWorkTimeSetingsType.Own,
-                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Own ? requiredPresenceFrom : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
-                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSetingsType.Own ? requiredPresenceTo : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
+                    Enabled = requiredPresenceType == CustomWorkTimeSettingsType.Own,
+                    StartTimeOfDay = requiredPresenceType == CustomWorkTimeSettingsType.Own ? requiredPresenceFrom : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
+                    EndTimeOfDay = requiredPresenceType == CustomWorkTimeSettingsType.Own ? requiredPresenceTo : null,     // @sync: NullableRequiredPresenceSettings.GetSnapshot
                 };
 
             }

@@ -273,9 +273,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         public int OwnerId { get; }
         public CustomWorkTimeSettingsOwnerType OwnerType { get; }
 
-        public CustomWorkTimeSetingsType ExpectedUserWorkHoursType { get; }
+        public CustomWorkTimeSettingsType ExpectedUserWorkHoursType { get; }
         public double? ExpectedUserWorkHours { get; }
-        public CustomWorkTimeSetingsType RequiredPresenceType { get; }
+        public CustomWorkTimeSettingsType RequiredPresenceType { get; }
 
         public TimeSpan? RequiredPresenceFrom { get; }
         public TimeSpan? RequiredPresenceTo { get; }
@@ -288,10 +288,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
         public WorkTimeCustomWorkTimeSettings(CustomWorkTimeSettings settings, DayStartShift dayStartShift)
         {
             OwnerId = settings.OwnerId;
-            ExpectedUserWorkHoursType = settings.ExpectedWorkHours is null ? CustomWorkTimeSetingsType.Same : settings.ExpectedWorkHours.Enabled ? CustomWorkTimeSetingsType.Own : CustomWorkTimeSetingsType.Disabled;
+            ExpectedUserWorkHoursType = settings.ExpectedWorkHours is null ? CustomWorkTimeSettingsType.Same : settings.ExpectedWorkHours.Enabled ? CustomWorkTimeSettingsType.Own : CustomWorkTimeSettingsType.Disabled;
             ExpectedUserWorkHours = settings.ExpectedWorkHours?.Hours;
             
-            RequiredPresenceType = settings.RequiredPresence is null ? CustomWorkTimeSetingsType.Same : settings.RequiredPresence.Enabled ? CustomWorkTimeSetingsType.Own : CustomWorkTimeSetingsType.Disabled;
+            RequiredPresenceType = settings.RequiredPresence is null ? CustomWorkTimeSettingsType.Same : settings.RequiredPresence.Enabled ? CustomWorkTimeSettingsType.Own : CustomWorkTimeSettingsType.Disabled;
             RequiredPresenceFrom = settings.RequiredPresence?.StartTimeOfDay;
             RequiredPresenceTo =  settings.RequiredPresence?.EndTimeOfDay;
 

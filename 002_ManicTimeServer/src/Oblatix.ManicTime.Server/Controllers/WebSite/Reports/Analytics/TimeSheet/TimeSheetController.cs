@@ -123,7 +123,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TimeShe
                             return;
 
                         matchCount++;
-                        treeBuilder.AddActivitiy(a);
+                        treeBuilder.AddActivity(a);
                     }, cancellationToken);
 
                 _logger.LogDebug("Enumerated {activityCount} activities and matched {matchCount} activities for timeline '{timelineKey}'",

@@ -32,7 +32,7 @@ public class PersonalDashboardController : Controller
     public async Task<PersonalDashboardViewModel> GetPersonalDashboard(string dayDate, CancellationToken cancellationToken)
     {
         return await _personalDashboardControllerService
-            .GetPersonalDashboard(dayDate.ToDate().ToDateOnly(), _requestStore.User.UserId, cancellationToken)
+            .GetPersonalDashboardAsync(dayDate.ToDate().ToDateOnly(), _requestStore.User.UserId, cancellationToken)
             .ConfigureAwait(false);
     }
 }

@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Server.Settings;
 
 /// <summary>A user's own work time setting: the same as everyone's, their own value, or none.</summary>
-public enum CustomWorkTimeSetingsType
+public enum CustomWorkTimeSettingsType
 {
 	Same,
 	Own,
