@@ -102,49 +102,49 @@ internal sealed class Pako
 
     internal static HuffmanCode[] BuildCodes(int[] lengths)
     {
-        HuffmanCode[] array = new HuffmanCode[lengths.Length];
+        HuffmanCode[] codes = new HuffmanCode[lengths.Length];
         for (int n = 0; n < lengths.Length; n++)
         {
-            array[n].Length = lengths[n];
+            codes[n].Length = lengths[n];
         }
 
-        AssignCodes(array);
-        return array;
+        AssignCodes(codes);
+        return codes;
     }
 
     internal static void AssignCodes(HuffmanCode[] codes)
     {
-        int result = codes[0].Length;
+        int maxLength = codes[0].Length;
         for (int n = 1; n < codes.Length; n++)
         {
-            if (result < codes[n].Length)
+            if (maxLength < codes[n].Length)
             {
-                result = codes[n].Length;
+                maxLength = codes[n].Length;
             }
         }
 
-        int[] array = new int[result + 1];
+        int[] lengthCounts = new int[maxLength + 1];
         for (int n2 = 0; n2 < codes.Length; n2++)
         {
-            array[codes[n2].Length]++;
+            lengthCounts[codes[n2].Length]++;
         }
 
-        int[] array2 = new int[result + 1];
-        int num = 0;
-        array[0] = 0;
-        for (int bits = 1; bits <= result; bits++)
+        int[] nextCodes = new int[maxLength + 1];
+        int code = 0;
+        lengthCounts[0] = 0;
+        for (int bits = 1; bits <= maxLength; bits++)
         {
-            num = num + array[bits - 1] << 1;
-            array2[bits] = num;
+            code = code + lengthCounts[bits - 1] << 1;
+            nextCodes[bits] = code;
         }
 
         for (int n3 = 0; n3 < codes.Length; n3++)
         {
-            int num2 = codes[n3].Length;
-            if (num2 != 0)
+            int length = codes[n3].Length;
+            if (length != 0)
             {
-                codes[n3].Code = array2[num2];
-                array2[num2]++;
+                codes[n3].Code = nextCodes[length];
+                nextCodes[length]++;
             }
         }
     }
@@ -160,8 +160,8 @@ internal sealed class Pako
 
     internal static HuffmanNode BuildTree(HuffmanCode[] codes)
     {
-        SymbolCode[] array = new SymbolCode[codes.Length];
-        int num = 0;
+        SymbolCode[] entries = new SymbolCode[codes.Length];
+        int count = 0;
         for (int n2 = 0; n2 < codes.Length; n2++)
         {
             if (codes[n2].Length <= 0)
@@ -169,61 +169,61 @@ internal sealed class Pako
                 continue;
             }
 
-            SymbolCode result = default;
-            result.Code = codes[n2];
-            result.Symbol = (ushort)n2;
-            array[num++] = result;
+            SymbolCode entry = default;
+            entry.Code = codes[n2];
+            entry.Symbol = (ushort)n2;
+            entries[count++] = entry;
         }
 
-        return BuildNode(array, num, 0, 0);
+        return BuildNode(entries, count, 0, 0);
     }
 
     private static HuffmanNode BuildNode(SymbolCode[] entries, int count, int prefix, int depth)
     {
-        SymbolCode[] array = new SymbolCode[count];
-        SymbolCode[] array2 = new SymbolCode[count];
-        HuffmanNode result = new HuffmanNode
+        SymbolCode[] zeroEntries = new SymbolCode[count];
+        SymbolCode[] oneEntries = new SymbolCode[count];
+        HuffmanNode node = new HuffmanNode
         {
             IsLeaf = false,
         };
-        int n = 0;
-        int n2 = 0;
+        int zeroCount = 0;
+        int oneCount = 0;
         for (int n3 = 0; n3 < count; n3++)
         {
             SymbolCode entry = entries[n3];
             if (entry.Code.Length == depth && entry.Code.Code == prefix)
             {
-                result.IsLeaf = true;
-                result.Symbol = entry.Symbol;
+                node.IsLeaf = true;
+                node.Symbol = entry.Symbol;
                 continue;
             }
 
             if ((entry.Code.Code >> entry.Code.Length - depth - 1 & 1) != 0)
             {
-                array2[n2++] = entry;
+                oneEntries[oneCount++] = entry;
             }
             else
             {
-                array[n++] = entry;
+                zeroEntries[zeroCount++] = entry;
             }
         }
 
-        if (result.IsLeaf)
+        if (node.IsLeaf)
         {
-            return result;
+            return node;
         }
 
-        if (n > 0)
+        if (zeroCount > 0)
         {
-            result.Zero = BuildNode(array, n, prefix << 1, depth + 1);
+            node.Zero = BuildNode(zeroEntries, zeroCount, prefix << 1, depth + 1);
         }
 
-        if (n2 > 0)
+        if (oneCount > 0)
         {
-            result.One = BuildNode(array2, n2, prefix << 1 | 1, depth + 1);
+            node.One = BuildNode(oneEntries, oneCount, prefix << 1 | 1, depth + 1);
         }
 
-        return result;
+        return node;
     }
 
     internal static void GetLengthBase(int symbol, out int baseLength, out int extraBits)
@@ -234,28 +234,28 @@ internal sealed class Pako
 
     internal static void GetLengthSymbol(int length, out int symbol, out int extraValue, out int extraBits)
     {
-        int num = Array.BinarySearch(LengthBase, length);
-        if (num < 0)
+        int index = Array.BinarySearch(LengthBase, length);
+        if (index < 0)
         {
-            num = ~num - 1;
+            index = ~index - 1;
         }
 
-        symbol = num + 257;
-        extraValue = length - LengthBase[num];
-        extraBits = LengthExtraBits[num];
+        symbol = index + 257;
+        extraValue = length - LengthBase[index];
+        extraBits = LengthExtraBits[index];
     }
 
     internal static void GetDistanceSymbol(int distance, out int symbol, out int extraValue, out int extraBits)
     {
-        int num = Array.BinarySearch(DistanceBase, distance);
-        if (num < 0)
+        int index = Array.BinarySearch(DistanceBase, distance);
+        if (index < 0)
         {
-            num = ~num - 1;
+            index = ~index - 1;
         }
 
-        symbol = num;
-        extraValue = distance - DistanceBase[num];
-        extraBits = DistanceExtraBits[num];
+        symbol = index;
+        extraValue = distance - DistanceBase[index];
+        extraBits = DistanceExtraBits[index];
     }
 
     internal static int[] BuildCodeLengths(int[] frequencies, int maxBits)
@@ -286,60 +286,60 @@ internal sealed class Pako
     internal static int[] EncodeCodeLengths(int[] lengths, int offset, int count)
     {
         IntBuffer buffer = new IntBuffer();
-        int num = 0;
-        while (num < count)
+        int position = 0;
+        while (position < count)
         {
-            if (lengths[offset + num] != 0)
+            if (lengths[offset + position] != 0)
             {
-                int num2 = lengths[offset + num++];
-                buffer.Add(num2);
-                int num3 = 0;
-                while (num + num3 < count && num3 < 6 && lengths[offset + num + num3] == num2)
+                int length = lengths[offset + position++];
+                buffer.Add(length);
+                int repeat = 0;
+                while (position + repeat < count && repeat < 6 && lengths[offset + position + repeat] == length)
                 {
-                    num3++;
+                    repeat++;
                 }
 
-                if (num3 >= 3)
+                if (repeat >= 3)
                 {
                     buffer.Add(16);
-                    buffer.Add(num3 - 3);
-                    num += num3;
+                    buffer.Add(repeat - 3);
+                    position += repeat;
                 }
 
                 continue;
             }
 
-            int num4 = 0;
+            int zeroCount = 0;
             do
             {
-                num4++;
+                zeroCount++;
             }
-            while (num + num4 < count && num4 < 138 && lengths[offset + num + num4] == 0);
+            while (position + zeroCount < count && zeroCount < 138 && lengths[offset + position + zeroCount] == 0);
 
-            if (num4 < 3)
+            if (zeroCount < 3)
             {
-                if (num4 >= 1)
+                if (zeroCount >= 1)
                 {
                     buffer.Add(0);
                 }
 
-                if (num4 >= 2)
+                if (zeroCount >= 2)
                 {
                     buffer.Add(0);
                 }
             }
-            else if (num4 < 11)
+            else if (zeroCount < 11)
             {
                 buffer.Add(17);
-                buffer.Add(num4 - 3);
+                buffer.Add(zeroCount - 3);
             }
             else
             {
                 buffer.Add(18);
-                buffer.Add(num4 - 11);
+                buffer.Add(zeroCount - 11);
             }
 
-            num += num4;
+            position += zeroCount;
         }
 
         return buffer.ToArray();
@@ -353,126 +353,126 @@ internal sealed class Pako
     {
         internal static int[] Build(int[] frequencies, int maxBits)
         {
-            int[] array = new int[frequencies.Length];
-            for (int i = 0; i < array.Length; i++)
+            int[] symbols = new int[frequencies.Length];
+            for (int i = 0; i < symbols.Length; i++)
             {
-                array[i] = i;
+                symbols[i] = i;
             }
 
-            int[] array2 = new int[frequencies.Length];
-            Array.Copy(frequencies, array2, frequencies.Length);
-            Array.Sort(array2, array);
+            int[] sortedFrequencies = new int[frequencies.Length];
+            Array.Copy(frequencies, sortedFrequencies, frequencies.Length);
+            Array.Sort(sortedFrequencies, symbols);
             int j = 0;
-            while (j < array2.Length && array2[j] == 0)
+            while (j < sortedFrequencies.Length && sortedFrequencies[j] == 0)
             {
                 j++;
             }
 
-            int[] array3 = new int[array2.Length - j];
-            Array.Copy(array2, j, array3, 0, array3.Length);
-            int[] array4;
-            if (array3.Length == 0)
+            int[] usedFrequencies = new int[sortedFrequencies.Length - j];
+            Array.Copy(sortedFrequencies, j, usedFrequencies, 0, usedFrequencies.Length);
+            int[] usedLengths;
+            if (usedFrequencies.Length == 0)
             {
-                array4 = new int[0];
+                usedLengths = new int[0];
             }
-            else if (array3.Length == 1)
+            else if (usedFrequencies.Length == 1)
             {
-                array4 = new int[]
+                usedLengths = new int[]
                 {
                     1
                 };
             }
             else
             {
-                array4 = PackageMerge(array3, maxBits);
+                usedLengths = PackageMerge(usedFrequencies, maxBits);
             }
 
-            int[] array5 = new int[frequencies.Length];
-            for (int k = 0; k < array4.Length; k++)
+            int[] lengths = new int[frequencies.Length];
+            for (int k = 0; k < usedLengths.Length; k++)
             {
-                array5[array[k + j]] = array4[k];
+                lengths[symbols[k + j]] = usedLengths[k];
             }
 
-            return array5;
+            return lengths;
         }
 
         private static int[] PackageMerge(int[] frequencies, int maxBits)
         {
             int length = frequencies.Length;
-            int[][] array = new int[maxBits][];
-            array[0] = frequencies;
-            int[] array2 = new int[frequencies.Length / 2];
-            for (int i = 0; i < array2.Length; i++)
+            int[][] levels = new int[maxBits][];
+            levels[0] = frequencies;
+            int[] packages = new int[frequencies.Length / 2];
+            for (int i = 0; i < packages.Length; i++)
             {
-                array2[i] = frequencies[i * 2] + frequencies[i * 2 + 1];
+                packages[i] = frequencies[i * 2] + frequencies[i * 2 + 1];
             }
 
-            for (int num = 1; num < maxBits; num++)
+            for (int level = 1; level < maxBits; level++)
             {
-                int[] array3 = Merge(array2, frequencies);
-                array[num] = array3;
-                array2 = new int[array3.Length / 2];
-                for (int i = 0; i < array2.Length; i++)
+                int[] merged = Merge(packages, frequencies);
+                levels[level] = merged;
+                packages = new int[merged.Length / 2];
+                for (int i = 0; i < packages.Length; i++)
                 {
-                    array2[i] = array3[i * 2] + array3[i * 2 + 1];
+                    packages[i] = merged[i * 2] + merged[i * 2 + 1];
                 }
             }
 
-            int[] array4 = new int[length];
-            int num2 = length - 1;
+            int[] lengths = new int[length];
+            int pairCount = length - 1;
             for (int j = maxBits - 1; j >= 0; j--)
             {
-                int[] array5 = array[j];
-                int num3 = 0;
+                int[] levelItems = levels[j];
+                int packageCount = 0;
                 int k = 0;
-                for (int l = 0; l < num2 * 2; l++)
+                for (int l = 0; l < pairCount * 2; l++)
                 {
-                    if (k < frequencies.Length && frequencies[k] == array5[l])
+                    if (k < frequencies.Length && frequencies[k] == levelItems[l])
                     {
-                        array4[k]++;
+                        lengths[k]++;
                         k++;
                     }
                     else
                     {
-                        num3++;
+                        packageCount++;
                     }
                 }
 
-                num2 = num3;
+                pairCount = packageCount;
             }
 
-            return array4;
+            return lengths;
         }
 
         private static int[] Merge(int[] first, int[] second)
         {
-            int[] array = new int[first.Length + second.Length];
-            int num = 0;
-            int num1 = 0;
-            int num2 = 0;
-            while (num < first.Length && num1 < second.Length)
+            int[] merged = new int[first.Length + second.Length];
+            int firstIndex = 0;
+            int secondIndex = 0;
+            int mergedIndex = 0;
+            while (firstIndex < first.Length && secondIndex < second.Length)
             {
-                if (first[num] < second[num1])
+                if (first[firstIndex] < second[secondIndex])
                 {
-                    array[num2++] = first[num++];
+                    merged[mergedIndex++] = first[firstIndex++];
                 }
                 else
                 {
-                    array[num2++] = second[num1++];
+                    merged[mergedIndex++] = second[secondIndex++];
                 }
             }
 
-            while (num < first.Length)
+            while (firstIndex < first.Length)
             {
-                array[num2++] = first[num++];
+                merged[mergedIndex++] = first[firstIndex++];
             }
 
-            while (num1 < second.Length)
+            while (secondIndex < second.Length)
             {
-                array[num2++] = second[num1++];
+                merged[mergedIndex++] = second[secondIndex++];
             }
 
-            return array;
+            return merged;
         }
     }
 
