@@ -72,7 +72,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
             }
             catch (DBConcurrencyException ex)
             {
-                return StatusCode(409, ex.Message);
+                return StatusCode(StatusCodes.Status409Conflict, ex.Message);
             }
             catch (TimelineNotFoundException)
             {
@@ -106,7 +106,7 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
             catch (TimeoutException)
             {
                 ApplicationLog.WriteError($"Timeline update lock timeout for timeline '{timelineKey}'.");
-                return StatusCode(409, "Changes for timeline are already being processed.");
+                return StatusCode(StatusCodes.Status409Conflict, "Changes for timeline are already being processed.");
             }
 
             try
@@ -118,18 +118,18 @@ namespace Oblatix.ManicTime.Server.Controllers.Api.V3
                     // write info log, because conflicts probably shouldn't occur often, but it can be caused by multiple clients synchronizing the same timeline with the server
                     ApplicationLog.WriteInfo($"Invalid expected last change ID for timeline '{timelineKey}'. Expected '{changes.ExpectedLastChangeId}', but was '{result.Timeline.GetLastChangeId()?.Format()}'.");
 
-                    return StatusCode(409, "Invalid expected last change ID.");
+                    return StatusCode(StatusCodes.Status409Conflict, "Invalid expected last change ID.");
                 }
 
                 if (result.Timeline.OwnerId != _requestStore.User.UserId)
                     throw new SecurityException("User is not timeline owner.");
 
                 if (!Equals(changes.Schema?.CreateSchema()?.Type, result.Timeline.Schema.Type))
-                    return StatusCode(409, "Unsupported schema.");
+                    return StatusCode(StatusCodes.Status409Conflict, "Unsupported schema.");
 
                 if (!string.IsNullOrEmpty(changes.ExpectedEnvironmentId) &&
                     changes.ExpectedEnvironmentId != result.Timeline.EnvironmentId)
-                    return StatusCode(409, "Invalid expected environment ID.");
+                    return StatusCode(StatusCodes.Status409Conflict, "Invalid expected environment ID.");
 
                 bool isAdmin = _requestStore.Environment?.EnvironmentId ==
                                result.Timeline.EnvironmentId ||

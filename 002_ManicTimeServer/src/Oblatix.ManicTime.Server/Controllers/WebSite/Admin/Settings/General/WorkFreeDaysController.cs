@@ -145,7 +145,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             }
             catch (FormatException)
             {
-                return new StatusCodeResult(400);
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
             }
             return new ObjectResult(true);
         }

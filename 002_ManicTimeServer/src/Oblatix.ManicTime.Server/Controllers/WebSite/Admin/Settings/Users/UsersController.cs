@@ -270,7 +270,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
             
     
 
-            return new StatusCodeResult(200);
+            return new StatusCodeResult(StatusCodes.Status200OK);
         }
 
         [Authorize]
@@ -376,14 +376,14 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Users
 
             if (appSettings.AuthenticationType() != "ManicTime" || appSettings.DemoEnabled())
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             await _authorizer.AssertAuthorizationAsync(Operation.EditServerRoles);
 
             await _userService.ChangeUserEmailAsync(userId, email, cancellationToken);
 
-            return new StatusCodeResult(200);
+            return new StatusCodeResult(StatusCodes.Status200OK);
         }
 
         
