@@ -121,7 +121,7 @@ public class DashboardViewModel
 		var noOfUsersActive = dayWorkSummaries.Count(a => a.Value.Any(a => a.ActiveTime > TimeSpanSeconds.Zero));
 		var noOfUsers = dayWorkSummaries.Count;
 		var noOfUsersOutOfRange = dayWorkSummaries.Count(a => a.Value.All(c => c.IsAfterFirstActivityTime == false));
-		var end = new DashboardViewModel
+		var viewModel = new DashboardViewModel
 		{
 			WorkTotalDays = workTotalDays,
 			WorkFreeDays = rangeService.GetWorkFreeDays(from, to),
@@ -142,11 +142,11 @@ public class DashboardViewModel
 
 		var today = DateOnly.FromDateTime(DateTime.Today);
 
-		end.NoOfWorkDaysWorked = noOfWorkDaysWorked;
-		end.NoOfWorkDaysNotWorked = summaries.Count(a => a.Date <= today && a.ShouldBeAtWork && a.ActiveTime == TimeSpanSeconds.Zero);
-		end.NoOfWorkFreeDaysWorked = allWorkFreeSummaries.Length;
+		viewModel.NoOfWorkDaysWorked = noOfWorkDaysWorked;
+		viewModel.NoOfWorkDaysNotWorked = summaries.Count(a => a.Date <= today && a.ShouldBeAtWork && a.ActiveTime == TimeSpanSeconds.Zero);
+		viewModel.NoOfWorkFreeDaysWorked = allWorkFreeSummaries.Length;
 
-		end.LateArrivalDaysByUsers = dayWorkSummaries
+		viewModel.LateArrivalDaysByUsers = dayWorkSummaries
 			.Select(a =>
 			{
 				var userRequiredFromTo = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(
@@ -170,7 +170,7 @@ public class DashboardViewModel
 			.OrderByDescending(a => a.NoOfDays)
 			.ToArray();
 
-		end.EarlyLeaveDaysByUsers = dayWorkSummaries
+		viewModel.EarlyLeaveDaysByUsers = dayWorkSummaries
 			.Select(a =>
 			{
 				var userRequiredFromTo = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(
@@ -194,7 +194,7 @@ public class DashboardViewModel
 			.OrderByDescending(a => a.NoOfDays)
 			.ToArray();
 
-		end.WorkedLessThanRequiredTimeDaysByUsers = dayWorkSummaries
+		viewModel.WorkedLessThanRequiredTimeDaysByUsers = dayWorkSummaries
 			.Select(a => new UserNoOfDays
 			{
 				Name = a.Key.DisplayName,
@@ -208,28 +208,28 @@ public class DashboardViewModel
 			.OrderByDescending(a => a.NoOfDays)
 			.ToArray();
 
-		end.OvertimeOnWorkDays = summaries.Where(a => a.ShouldBeAtWork).Sum(a => (long)a.Overtime);
-		end.OvertimeOnWorkFreeDays = allWorkFreeSummaries.Sum(a => (long)a.WorkTime);
+		viewModel.OvertimeOnWorkDays = summaries.Where(a => a.ShouldBeAtWork).Sum(a => (long)a.Overtime);
+		viewModel.OvertimeOnWorkFreeDays = allWorkFreeSummaries.Sum(a => (long)a.WorkTime);
 
-		end.TotalActive = summaries.Sum(a => (long)a.ActiveTime);
+		viewModel.TotalActive = summaries.Sum(a => (long)a.ActiveTime);
 
 		var daysWorkedCount = noOfWorkDaysWorked + noOfWorkFreeDaysWorked;
-		end.AvgActive = daysWorkedCount == 0 ? 0 : (int)(summaries.Sum(a => (long)a.ActiveTime) / daysWorkedCount);
-		end.TotalAway = summaries.Sum(a => (long)a.AwayTime);
-		end.AvgAway = daysWorkedCount == 0 ? 0 : (int)(summaries.Sum(a => (long)a.AwayTime) / daysWorkedCount);
-		end.TotalNoOfInteruptions = summaries.Sum(a => a.ActiveTimes.Length > 1 ? a.ActiveTimes.Length - 1 : 0);
-		end.AvgNoOfInteruptions = daysWorkedCount != 0 ? (double)end.TotalNoOfInteruptions.Value / daysWorkedCount : 0;
+		viewModel.AvgActive = daysWorkedCount == 0 ? 0 : (int)(summaries.Sum(a => (long)a.ActiveTime) / daysWorkedCount);
+		viewModel.TotalAway = summaries.Sum(a => (long)a.AwayTime);
+		viewModel.AvgAway = daysWorkedCount == 0 ? 0 : (int)(summaries.Sum(a => (long)a.AwayTime) / daysWorkedCount);
+		viewModel.TotalNoOfInteruptions = summaries.Sum(a => a.ActiveTimes.Length > 1 ? a.ActiveTimes.Length - 1 : 0);
+		viewModel.AvgNoOfInteruptions = daysWorkedCount != 0 ? (double)viewModel.TotalNoOfInteruptions.Value / daysWorkedCount : 0;
 
-		end.AverageTimeChartData = UsageChartData.CreateFromResultForWorkSummary(dayWorkSummaries, shiftDayStart, end.AvgStartTime, end.AvgEndTime);
+		viewModel.AverageTimeChartData = UsageChartData.CreateFromResultForWorkSummary(dayWorkSummaries, shiftDayStart, viewModel.AvgStartTime, viewModel.AvgEndTime);
 
-		SetTopAchievers(end, dayWorkSummaries, shiftDayStart);
+		SetTopAchievers(viewModel, dayWorkSummaries, shiftDayStart);
 
-		return end;
+		return viewModel;
 	}
 
-	private static void SetTopAchievers(DashboardViewModel end, Dictionary<ServerUser, DayWorkSummary[]> dayWorkSummaries, DayStartShift shiftDayStart)
+	private static void SetTopAchievers(DashboardViewModel viewModel, Dictionary<ServerUser, DayWorkSummary[]> dayWorkSummaries, DayStartShift shiftDayStart)
 	{
-		end.MostOnTheJob = dayWorkSummaries
+		viewModel.MostOnTheJob = dayWorkSummaries
 			.Select(x =>
 			{
 				var validSummaries = x.Value.Where(a => a.ShouldBeAtWork && a.ActiveTime > TimeSpanSeconds.Zero).ToArray();
@@ -243,7 +243,7 @@ public class DashboardViewModel
 			.Where(a => a.Value.HasValue)
 			.MaxBy(a => a.Value);
 
-		end.LeastAway = dayWorkSummaries
+		viewModel.LeastAway = dayWorkSummaries
 			.Select(x =>
 			{
 				var validSummaries = x.Value.Where(a => a.ShouldBeAtWork && a.ActiveTime > TimeSpanSeconds.Zero).ToArray();
@@ -257,7 +257,7 @@ public class DashboardViewModel
 			.Where(a => a.Value.HasValue)
 			.MinBy(a => a.Value);
 
-		var latesToGo = dayWorkSummaries
+		var latestToGo = dayWorkSummaries
 			.Select(x =>
 			{
 				var validSummaries = x.Value.Where(a => a.ShouldBeAtWork && a.ActiveTime > TimeSpanSeconds.Zero).ToArray();
@@ -271,12 +271,12 @@ public class DashboardViewModel
 			.Where(a => a.Value.HasValue)
 			.MaxBy(a => a.Value);
 
-		if (latesToGo != null)
+		if (latestToGo != null)
 		{
-			end.LatestToGoHome = new TopAchiever
+			viewModel.LatestToGoHome = new TopAchiever
 			{
-				Name = latesToGo.Name,
-				Value = (long)new TimeSpanSeconds(latesToGo.Value.Value).ElapsedSinceDayStartToEndTime(shiftDayStart).ToTimeSpanSeconds(),
+				Name = latestToGo.Name,
+				Value = (long)new TimeSpanSeconds(latestToGo.Value.Value).ElapsedSinceDayStartToEndTime(shiftDayStart).ToTimeSpanSeconds(),
 			};
 		}
 
@@ -296,7 +296,7 @@ public class DashboardViewModel
 
 		if (earliestOne != null)
 		{
-			end.EarliestPerson = new TopAchiever
+			viewModel.EarliestPerson = new TopAchiever
 			{
 				Name = earliestOne.Name,
 				Value = (long)new TimeSpanSeconds(earliestOne.Value.Value).ElapsedSinceDayStartToStartTime(shiftDayStart).ToTimeSpanSeconds(),
