@@ -27,10 +27,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Overtim
         {
             var summaryWorkAndActiveDays = dayWorkSummaryMapWithUsernames.Single().Value.Where(a => a.Value.Any(c => c.WorkTime > TimeSpanSeconds.Zero || c.ExpectedWorkTime > TimeSpanSeconds.Zero)).ToArray();
 
-            return fromDate.Through(toDate).Where(a => daysOfWeek == null || daysOfWeek.Any(c => c == a.DayOfWeek)).Select(a =>
+            return fromDate.Through(toDate).Where(a => daysOfWeek == null || daysOfWeek.Any(c => c == a.DayOfWeek)).Select(date =>
             {
-                var date = a;
-
                 var viewModel = new OvertimeDetailsViewModel
                 {
                     Date = date.StartDateTime(),

@@ -218,11 +218,10 @@ public class StartEndDetailsViewModel
 	{
 		Func<GetActiveTimeDay, int> getActiveDayDuration = a => RangeService.GetDuration(Convert.ToInt32(a.ActiveAverageStartTime.TotalSeconds), Convert.ToInt32(a.ActiveAverageEndTime.TotalSeconds)) ?? 0;
 		Date[] dates = result.FromDate.Through(result.ToDate).Where(a => daysOfWeek == null || daysOfWeek.Any(c => c == a.DayOfWeek)).ToArray();
-		StartEndDetailsItemViewModel[] items = dates.Select(a =>
+		StartEndDetailsItemViewModel[] items = dates.Select(thisDate =>
 		{
-			Date thisDate = a;
-			ActiveDaysGroupViewModel r = result.Groups.Single();
-			GetActiveTimeDay? thisDay = r.ActiveDays.SingleOrDefault(id => id.Day == thisDate);
+			ActiveDaysGroupViewModel activeDaysGroup = result.Groups.Single();
+			GetActiveTimeDay? thisDay = activeDaysGroup.ActiveDays.SingleOrDefault(id => id.Day == thisDate);
 			int? duration = thisDay == null
 				? null
 				: getActiveDayDuration(thisDay);

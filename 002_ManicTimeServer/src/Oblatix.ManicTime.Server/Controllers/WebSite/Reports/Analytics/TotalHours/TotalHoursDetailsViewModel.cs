@@ -26,16 +26,14 @@ public class TotalHoursDetailsViewModel
         var activeDays = result.Groups.Single().ActiveDays;
         var dates = result.FromDate
             .Through(result.ToDate)
-            .Where(a =>
+            .Where(date =>
             {
-                var date = a;
                 return daysOfWeek == null || daysOfWeek.Any(c => c == date.DayOfWeek);
             })
             .ToArray();
 
-        var viewModels = dates.Select(a =>
+        var viewModels = dates.Select(date =>
         {
-            var date = a;
             var viewModel = new TotalHoursDetailsViewModel
             {
                 Date = date.StartDateTime(),

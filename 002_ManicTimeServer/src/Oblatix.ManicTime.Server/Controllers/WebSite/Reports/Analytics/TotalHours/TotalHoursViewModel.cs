@@ -25,9 +25,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.TotalHo
         {
             var expectedWorkTime =
                 result.FromDate.Through(result.ToDate)
-                    .Where(a =>
+                    .Where(date =>
                     {
-                        var date = a;
                         return daysOfWeek == null || daysOfWeek.Any(c => c == date.DayOfWeek);
                     }).Where(rangeService.IsWorkDay).Count() * Convert.ToInt32(TimeSpan.FromHours(expectedUserWorkHours).TotalSeconds);
             var viewModels = result.Groups.Select(a =>

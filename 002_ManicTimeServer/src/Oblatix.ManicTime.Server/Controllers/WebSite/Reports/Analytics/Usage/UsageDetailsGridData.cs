@@ -17,9 +17,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
 				allDays = allDays.Where(a => daysOfWeek.Contains(a.DayOfWeek));
 			}
 			var activeDays = result.Groups.SelectMany(a => a.ActiveDays).ToArray();
-			var items = allDays.Select(a =>
+			var items = allDays.Select(date =>
 			{
-				var date = a;
 				var dao = activeDays.SingleOrDefault(@do => @do.Day.Equals(date));
 
 				var active = (int?)dao?.ActiveTotalTime.TotalSeconds;
