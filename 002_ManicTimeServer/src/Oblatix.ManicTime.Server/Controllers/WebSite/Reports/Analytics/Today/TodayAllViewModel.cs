@@ -42,8 +42,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
             double generalExpectedUserWorkHours, ClientState[] clientStates, RangeService rangeService, Dictionary<int, Tuple<int, int>> expectedPresenceByUser,
             Dictionary<int, int> expectedWorkHoursByUser, Dictionary<ServerUser, DayWorkSummary[]> dayWorkSummaryMapWithUsernames)
         {
-	        var requiredPresenceFromSeconds =
-		        requiredPresenceFrom;
             var requiredPresenceUntilSeconds = default(int?);
 	        var generalExpectedUserWorkHoursInSeconds =
 		        Convert.ToInt32(TimeSpan.FromHours(generalExpectedUserWorkHours).TotalSeconds);
@@ -63,7 +61,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Today
                    LeaveType = x.Value.SingleOrDefault(y => y.Date == date.ToDateOnly())?.LeaveType?.Name,
                    ExpectedStartTime = !requiredPresenceEnabled
 		                                    ? (int?) null
-						                    : Oblatix.ManicTime.Server.Controllers.WebSite.Shared.CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(x.Key.UserId, requiredPresenceFromSeconds, requiredPresenceUntilSeconds, expectedPresenceByUser).Item1,
+						                    : Oblatix.ManicTime.Server.Controllers.WebSite.Shared.CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(x.Key.UserId, requiredPresenceFrom, requiredPresenceUntilSeconds, expectedPresenceByUser).Item1,
 		                   StartTime =
 			                   dayWorkSummary?.ActiveStart == null
 				                   ? (int?) null
