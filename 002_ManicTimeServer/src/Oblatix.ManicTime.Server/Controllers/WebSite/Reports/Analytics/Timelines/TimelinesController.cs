@@ -431,12 +431,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
             {
                 var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken);
 
-                var timelineHandlerHelper = await _timelineHandlerHelper.GetTimelineAsync(timeline,
+                var timelineResult = await _timelineHandlerHelper.GetTimelineAsync(timeline,
                     timeline.OwnerId != _requestStore.User.UserId ? TimelineAccessType.AddActivity : TimelineAccessType.Write,
                     cancellationToken: cancellationToken);
 
-                var userId = timelineHandlerHelper.Owner.UserId;
-                var document = await _screenshotsDatabase.GetAsync(userId.ToString(), timelineHandlerHelper.TimelineEnvironment.Environment.EnvironmentId, cancellationToken);
+                var userId = timelineResult.Owner.UserId;
+                var document = await _screenshotsDatabase.GetAsync(userId.ToString(), timelineResult.TimelineEnvironment.Environment.EnvironmentId, cancellationToken);
 
                 if (document == null)
                 {
@@ -461,15 +461,15 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelin
 
             var timeline = await _timelineService.GetTimelineAsync(deleteTimelineActivitiesDto.TimelineKeys.Single(), cancellationToken);
 
-            var timelineHandlerHelper = await _timelineHandlerHelper.GetTimelineAsync(timeline,
+            var timelineResult = await _timelineHandlerHelper.GetTimelineAsync(timeline,
                 timeline.OwnerId != _requestStore.User.UserId ? TimelineAccessType.AddActivity : TimelineAccessType.Write, cancellationToken: cancellationToken);
 
-            if (timelineHandlerHelper == null)
+            if (timelineResult == null)
             {
                 throw new OperationValidationException($"Failed to get timeline with key {deleteTimelineActivitiesDto.TimelineKeys}");
             }
 
-            var (updatedTimeline, changes) = await _activityService.DeleteActivitiesAsync(timelineHandlerHelper.Timeline,
+            var (updatedTimeline, changes) = await _activityService.DeleteActivitiesAsync(timelineResult.Timeline,
                 deleteTimelineActivitiesDto.Selections.Select(a => Interval.Create((DateTimeSeconds)JsonHelper.FromJsonDateTime(a.Start), (DateTimeSeconds)JsonHelper.FromJsonDateTime(a.End))).ToArray(),
                 cancellationToken);
             return new[] { new TimelineLastChangeViewModel(updatedTimeline.TimelineKey, changes.Last().ChangeId.Format()) };
