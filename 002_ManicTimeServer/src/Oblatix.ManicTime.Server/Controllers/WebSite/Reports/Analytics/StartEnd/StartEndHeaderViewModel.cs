@@ -41,7 +41,7 @@ public class StartEndHeaderViewModel
         var activeDays = groups.SelectMany(a => a.ActiveDays).ToArray();
         var workedWorkDays = groups.SelectMany(a => a.WorkedWorkDays).ToArray();
 
-        var r = new StartEndHeaderViewModel
+        var header = new StartEndHeaderViewModel
         {
             AverageStartTime = activeDays.Any()
                 ? (int)activeDays.Average(a => a.ActiveAverageStartTime.TotalSeconds)
@@ -66,19 +66,19 @@ public class StartEndHeaderViewModel
                 expectedPresenceByUser: expectedPresenceByUser);
             if (requiredPresence.Item1 is not null && requiredPresence.Item2 is not null)
             {
-                r.RequiredPresenceEnabled = true;
-                r.TotalEarlyLeave = workedWorkDays.Any()
+                header.RequiredPresenceEnabled = true;
+                header.TotalEarlyLeave = workedWorkDays.Any()
                     ? StartEndViewModelHelper.GetTotalEarlyLeave(workedWorkDays, requiredPresence.Item2.Value)
                     : null;
-                r.TotalLateForWork = workedWorkDays.Any()
+                header.TotalLateForWork = workedWorkDays.Any()
                     ? StartEndViewModelHelper.GetTotalLateForWork(workedWorkDays, requiredPresence.Item1.Value)
                     : null;
 
-                r.TotalEarlyLeaveOk = r.TotalEarlyLeave is null or <= 0;
-                r.TotalLateForWorkOk = r.TotalLateForWork is null or <= 0;
+                header.TotalEarlyLeaveOk = header.TotalEarlyLeave is null or <= 0;
+                header.TotalLateForWorkOk = header.TotalLateForWork is null or <= 0;
 
-                r.AverageStartTimeOk = r.AverageStartTime is null || r.AverageStartTime <= requiredPresence.Item1.Value;
-                r.AverageEndTimeOk = r.AverageEndTime is null || r.AverageEndTime >= requiredPresence.Item2.Value;
+                header.AverageStartTimeOk = header.AverageStartTime is null || header.AverageStartTime <= requiredPresence.Item1.Value;
+                header.AverageEndTimeOk = header.AverageEndTime is null || header.AverageEndTime >= requiredPresence.Item2.Value;
             }
 
             var expectedUserWorkHours = CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(
@@ -87,14 +87,14 @@ public class StartEndHeaderViewModel
 
             if (expectedUserWorkHours is not null)
             {
-                r.ExpectedUserWorkHoursEnabled = true;
-                if (r.AverageDuration is not null)
+                header.ExpectedUserWorkHoursEnabled = true;
+                if (header.AverageDuration is not null)
                 {
-                    r.AverageDurationOk = r.AverageDuration - expectedUserWorkHours >= 0;
+                    header.AverageDurationOk = header.AverageDuration - expectedUserWorkHours >= 0;
                 }
             }
         }
 
-        return r;
+        return header;
     }
 }

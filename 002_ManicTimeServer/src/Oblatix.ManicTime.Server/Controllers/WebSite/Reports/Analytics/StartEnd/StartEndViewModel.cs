@@ -22,33 +22,33 @@ public class StartEndViewModel
     {
         return result.Groups.Select(r =>
         {
-            var i = new StartEndItemViewModel
+            var item = new StartEndItemViewModel
             {
                 GroupId = r.GroupId,
                 GroupName = r.GroupName,
                 DataExists = r.ActiveDays.Any()
             };
 
-            i.AverageStartTime = r.ActiveDays.Any()
+            item.AverageStartTime = r.ActiveDays.Any()
                 ? (int)r.ActiveDays.Average(a => a.ActiveAverageStartTime.TotalSeconds)
                 : null;
-            i.AverageEndTime = r.ActiveDays.Any()
+            item.AverageEndTime = r.ActiveDays.Any()
                 ? (int)r.ActiveDays.Average(a => a.ActiveAverageEndTime.TotalSeconds)
                 : null;
 
-            i.AverageActiveTime = r.ActiveDays.Any()
+            item.AverageActiveTime = r.ActiveDays.Any()
                 ? (int)(r.ActiveDays.Sum(a => a.ActiveTotalTime.TotalSeconds) / r.ActiveDays.Length)
                 : null;
-            i.AverageAwayTime = r.ActiveDays.Any()
+            item.AverageAwayTime = r.ActiveDays.Any()
                 ? (int)(r.ActiveDays.Sum(a => a.AwayTotalTime.TotalSeconds) / r.ActiveDays.Length)
                 : null;
 
-            i.Duration = r.ActiveDays.Any()
+            item.Duration = r.ActiveDays.Any()
                 ? (int?)r.ActiveDays.Average(a => RangeService.GetDuration(a.ActiveAverageStartTime, a.ActiveAverageEndTime))
                 : null;
 
-            var userId = GetUserIdFromGroupId(i.GroupId, groupBy);
-            i.ExpectedDuration = userId is not null
+            var userId = GetUserIdFromGroupId(item.GroupId, groupBy);
+            item.ExpectedDuration = userId is not null
                 ? CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(userId.Value,
                        expectedUserWorkHoursByUser) ??
                    expectedUserWorkHours
@@ -63,18 +63,18 @@ public class StartEndViewModel
                 : new Tuple<int?, int?>(null, null);
             if (requiredFrom is not null && requiredTo is not null)
             {
-                i.ExpectedStartTime = requiredFrom;
-                i.ExpectedEndTime = requiredTo;
+                item.ExpectedStartTime = requiredFrom;
+                item.ExpectedEndTime = requiredTo;
 
-                i.DaysEarlyLeave = r.WorkedWorkDays.Any()
+                item.DaysEarlyLeave = r.WorkedWorkDays.Any()
                     ? StartEndViewModelHelper.GetTotalEarlyLeave(r.WorkedWorkDays, requiredTo.Value)
                     : null;
-                i.DaysLateForWork = r.WorkedWorkDays.Any()
+                item.DaysLateForWork = r.WorkedWorkDays.Any()
                     ? StartEndViewModelHelper.GetTotalLateForWork(r.WorkedWorkDays, requiredFrom.Value)
                     : null;
             }
 
-            return i;
+            return item;
         });
     }
 
@@ -104,11 +104,11 @@ public class StartEndViewModel
 
         var calculatePresence = requiredPresenceFrom is not null && requiredPresenceTo is not null && groupBy != (int)GroupByUnit.Team;
 
-        var r = CreateHeader(items, calculatePresence);
+        var header = CreateHeader(items, calculatePresence);
         return new StartEndViewModel
         {
             Items = items,
-            Header = r
+            Header = header
         };
     }
 
@@ -125,7 +125,7 @@ public class StartEndViewModel
             return new StartEndHeaderViewModel();
         }
 
-        var r = new StartEndHeaderViewModel
+        var header = new StartEndHeaderViewModel
         {
             AverageStartTime = (int)itemsWithData.Average(r => r.AverageStartTime!.Value),
             AverageEndTime = (int)itemsWithData.Average(t => t.AverageEndTime!.Value),
@@ -137,16 +137,16 @@ public class StartEndViewModel
 
         if (!calculatePresence)
         {
-            return r;
+            return header;
         }
 
-        r.RequiredPresenceEnabled = true;
-        r.TotalEarlyLeave = items.Sum(r => r.DaysEarlyLeave);
-        r.TotalLateForWork = items.Sum(r => r.DaysLateForWork);
+        header.RequiredPresenceEnabled = true;
+        header.TotalEarlyLeave = items.Sum(r => r.DaysEarlyLeave);
+        header.TotalLateForWork = items.Sum(r => r.DaysLateForWork);
 
-        r.TotalEarlyLeaveOk = r.TotalEarlyLeave == 0;
-        r.TotalLateForWorkOk = r.TotalLateForWork == 0;
+        header.TotalEarlyLeaveOk = header.TotalEarlyLeave == 0;
+        header.TotalLateForWorkOk = header.TotalLateForWork == 0;
 
-        return r;
+        return header;
     }
 }
