@@ -66,8 +66,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
 
             try
             {
-                var result = await GetDetailsAsync(query.Timelines.ToDictionary(a => a.TimelinePublishKey), new []{schemaName}, groupKeyHashes, from, to, page, pageSize, daysOfWeek, hoursOfDay, default);
-                return result;
+                return await GetDetailsAsync(query.Timelines.ToDictionary(a => a.TimelinePublishKey), new []{schemaName}, groupKeyHashes, from, to, page, pageSize, daysOfWeek, hoursOfDay, default);
             }
             catch (ArgumentException e)
             {
@@ -93,8 +92,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Usage
 
             try
             {
-                var result = await GetDetailsAsync(timelines, groups.Select(a => a.CategoryGroupKey.TimelineType).ToArray(), groups.Select(a => a.CategoryGroupKey.GroupKeyHash).ToArray(), from, to, page, pageSize, daysOfWeek, hoursOfDay, default);
-                return result;
+                return await GetDetailsAsync(timelines, groups.Select(a => a.CategoryGroupKey.TimelineType).ToArray(), groups.Select(a => a.CategoryGroupKey.GroupKeyHash).ToArray(), from, to, page, pageSize, daysOfWeek, hoursOfDay, default);
             }
             catch (ArgumentException e)
             {
