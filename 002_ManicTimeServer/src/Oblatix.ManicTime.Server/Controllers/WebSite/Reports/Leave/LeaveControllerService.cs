@@ -249,9 +249,9 @@ public class LeaveControllerService(
     {
         return leaveTypesByType.Select(d => new
             {
-                one = d, type = d.First()
+                days = d, type = d.First()
             })
-            .Select(e => new LeaveByTypeTotalWorkDays(e.type.Type, e.one.Sum(c => c.Usernames.Length)))
+            .Select(e => new LeaveByTypeTotalWorkDays(e.type.Type, e.days.Sum(c => c.Usernames.Length)))
             .ToArray();
     }
 

@@ -20,14 +20,14 @@ public class LeaveChartViewModel
         var leavesByType = allLeaves.GroupBy(a => a.Type).ToArray();
         var items = new List<LeaveChartViewModelItem>();
 
-        foreach (var leave in leavesByDate)
+        foreach (var leavesOnDate in leavesByDate)
         {
-            var one = leave.First();
+            var firstLeave = leavesOnDate.First();
 
-            items.Add(new LeaveChartViewModelItem(one.Date, WorkFreeDayViewModel.Create(
-                   workFreeDays.FirstOrDefault(a => a.Date == DateOnly.FromDateTime(one.Date))),
-                   one.IsWeekend,
-                   GetLeaveTypesWithUsers(leave.GroupBy(a => a.Type?.Name))));
+            items.Add(new LeaveChartViewModelItem(firstLeave.Date, WorkFreeDayViewModel.Create(
+                   workFreeDays.FirstOrDefault(a => a.Date == DateOnly.FromDateTime(firstLeave.Date))),
+                   firstLeave.IsWeekend,
+                   GetLeaveTypesWithUsers(leavesOnDate.GroupBy(a => a.Type?.Name))));
         }
 
         var headers = leavesByType.Select(a => new LeaveChartViewModelHeaderItem
@@ -52,9 +52,9 @@ public class LeaveChartViewModel
 
         foreach (var items in leavesByTypeName)
         {
-            var one = items.First();
+            var firstLeave = items.First();
 
-            leaveTypesWithUsernames.Add(new LeaveTypeWithUsernames(one.Type, items.Where(a => a.Type?.Color == one.Type?.Color).Select(a => a.DisplayName).ToArray(), one.LeaveId));
+            leaveTypesWithUsernames.Add(new LeaveTypeWithUsernames(firstLeave.Type, items.Where(a => a.Type?.Color == firstLeave.Type?.Color).Select(a => a.DisplayName).ToArray(), firstLeave.LeaveId));
         }
 
         return leaveTypesWithUsernames.ToArray();
