@@ -71,12 +71,12 @@ public class TagKeyShortcutsController : Controller
     public async Task<bool> DeleteTagShortcut(char key)
     {
         var existingTagKeyShortcuts = _globalAppSettings.GetSnapshot().GetTaggingKeyShortcuts();
-        var tagKeyShortcutToReplace = existingTagKeyShortcuts.FirstOrDefault(a => a.Key == key);
+        var tagKeyShortcutToDelete = existingTagKeyShortcuts.FirstOrDefault(a => a.Key == key);
 
-        if (tagKeyShortcutToReplace != null)
+        if (tagKeyShortcutToDelete != null)
         {
             var updatedTagKeyShortcuts = existingTagKeyShortcuts.ToList();
-            updatedTagKeyShortcuts.Remove(tagKeyShortcutToReplace);
+            updatedTagKeyShortcuts.Remove(tagKeyShortcutToDelete);
             existingTagKeyShortcuts = updatedTagKeyShortcuts.ToArray();
 
             using (var updater = await _globalAppSettings.GetUpdaterAsync())
