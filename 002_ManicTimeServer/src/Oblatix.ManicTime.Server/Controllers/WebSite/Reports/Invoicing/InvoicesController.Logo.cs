@@ -76,13 +76,13 @@ partial class InvoicesController
             return NotFound();
         }
 
-        var result = Path.GetExtension(logo.Filename);
-        if (!string.IsNullOrEmpty(result))
+        var extension = Path.GetExtension(logo.Filename);
+        if (!string.IsNullOrEmpty(extension))
         {
-            result = result.Remove(0, 1);
+            extension = extension.Remove(0, 1);
         }
 
-        return File(logo.FileContents, $"image/{result}");
+        return File(logo.FileContents, $"image/{extension}");
     }
 
 
