@@ -158,10 +158,10 @@ public class TimelinesViewHelper
 		{
 			if (environmentId != null && environmentId != deviceInfo.EnvironmentId && environmentSettingsById != null && environmentSettingsById.TryGetValue(environmentId, out (int, string) value))
 			{
-				string item = value.Item2;
-				if (item != null)
+				string visibility = value.Item2;
+				if (visibility != null)
 				{
-					return item == EnvironmentVisibility.Visible;
+					return visibility == EnvironmentVisibility.Visible;
 				}
 			}
 			return true;
@@ -178,8 +178,8 @@ public class TimelinesViewHelper
 			}
 			if (environmentSettingsById != null && environmentSettingsById.TryGetValue(environment.EnvironmentId, out (int, string) value))
 			{
-				int item = value.Item1;
-				return 3 + item;
+				int index = value.Item1;
+				return 3 + index;
 			}
 			return int.MaxValue;
 		}
@@ -358,11 +358,11 @@ public class TimelinesViewHelper
 	public static void AssignActivityRows(TimelineDetailsActivityViewModel[] activities)
 	{
 		ActivityRowCalculator activityRowCalculator = new ActivityRowCalculator();
-		foreach (TimelineDetailsActivityViewModel item in activities.OrderBy((TimelineDetailsActivityViewModel a) => a.StartTime))
+		foreach (TimelineDetailsActivityViewModel activity in activities.OrderBy((TimelineDetailsActivityViewModel a) => a.StartTime))
 		{
-			int firstEmptyRow = activityRowCalculator.GetFirstEmptyRow(item.StartTime);
-			item.Row = firstEmptyRow;
-			activityRowCalculator.Add(firstEmptyRow, item.EndTime);
+			int firstEmptyRow = activityRowCalculator.GetFirstEmptyRow(activity.StartTime);
+			activity.Row = firstEmptyRow;
+			activityRowCalculator.Add(firstEmptyRow, activity.EndTime);
 		}
 	}
 
