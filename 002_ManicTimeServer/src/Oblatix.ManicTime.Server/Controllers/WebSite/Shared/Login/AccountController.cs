@@ -83,8 +83,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 return new StatusCodeResult(403);
             }
 
-            var encryptedSecret = secret.ToSha256();
-
             var user = _userCache.Users.SingleOrDefault(a => a.LockSecret != null && LockSecretProtector.Unprotect(a.LockSecret) == secret);
             if (user == null)
             {
