@@ -162,9 +162,7 @@ public class LeaveControllerService(
         var leaveQuery = await CreateLeaveQueryAsync(teamId, userIds, currentUserId, DateOnly.MinValue, DateOnly.MaxValue, groupByUnit)
             .ConfigureAwait(false);
 
-        LeaveWithUserAndDateTime[]? leaves = await GetWithUserAndTypeAsync(leaveQuery, cancellationToken).ConfigureAwait(false);
-
-        return leaves;
+        return await GetWithUserAndTypeAsync(leaveQuery, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<LeaveQuery> CreateLeaveQueryAsync(
@@ -210,9 +208,7 @@ public class LeaveControllerService(
             }
         }
 
-        var leaveQuery = new LeaveQuery(userIdsArray, from, to);
-
-        return leaveQuery;
+        return new LeaveQuery(userIdsArray, from, to);
     }
 
     public AttendanceLegend CreateAttendanceLegendData(AttendanceDetailsViewModelItem[] attendanceDetailsViewModelItems)
