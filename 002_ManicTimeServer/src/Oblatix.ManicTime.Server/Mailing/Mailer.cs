@@ -122,9 +122,8 @@ public class Mailer
 		if (!selected)
 			return false;
 
-		var sendAnnualMail = (!state.YearlyLastSent.HasValue || state.YearlyLastSent.Value.Year < Date.Today.Year) &&
+		return (!state.YearlyLastSent.HasValue || state.YearlyLastSent.Value.Year < Date.Today.Year) &&
 		                     activeTimeRange != null && activeTimeRange.Item1.Year <= Date.Today.Year - 1;
-		return sendAnnualMail;
 	}
 
 
@@ -134,9 +133,8 @@ public class Mailer
 			return false;
 
 		var now = DateTime.Now;
-		var sendMonthlyMail = (!state.MonthlyLastSent.HasValue || state.MonthlyLastSent.Value.GetMonthFirstDate() < now.GetMonthFirstDate()) &&
+		return (!state.MonthlyLastSent.HasValue || state.MonthlyLastSent.Value.GetMonthFirstDate() < now.GetMonthFirstDate()) &&
 		                      activeTimeRange != null && activeTimeRange.Item1 < new Date(now.Year, now.Month, 1);
-		return sendMonthlyMail;
 	}
 
 
@@ -145,10 +143,8 @@ public class Mailer
 		if (!selected)
 			return false;
 
-		var sendWeeklyMail = (!state.WeeklyLastSent.HasValue || (Date.Today.WeekStartDate(firstDayOfWeek) > new Date(state.WeeklyLastSent.Value).WeekStartDate(firstDayOfWeek) && Date.Today.Year >= state.WeeklyLastSent.Value.Year)) &&
+		return (!state.WeeklyLastSent.HasValue || (Date.Today.WeekStartDate(firstDayOfWeek) > new Date(state.WeeklyLastSent.Value).WeekStartDate(firstDayOfWeek) && Date.Today.Year >= state.WeeklyLastSent.Value.Year)) &&
 		                     (activeTimeRange != null && (activeTimeRange.Item1.Year < Date.Today.Year || activeTimeRange.Item1.WeekStartDate(firstDayOfWeek) < Date.Today.WeekStartDate(firstDayOfWeek)));
-
-		return sendWeeklyMail;
 	}
 
 
