@@ -403,13 +403,11 @@ public class MailTemplateViewModelBuilderInstance
         Date from = range.Item1.ToDate();
         Date to = range.Item2.ToDate();
 
-        var dashboardViewModel = DashboardViewModel.CreateFromResult(from, to, 
+        return DashboardViewModel.CreateFromResult(from, to, 
             getAllResultDictionary, expectedWorkHours.Enabled ? expectedWorkHours.Hours : null, 
             requiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShift),
             requiredPresence.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dayStartShift),
             dayStartShift, rangeService, requiredPresenceByUser);
-        
-        return dashboardViewModel;
     }
 
     private async Task<MailTemplateGroupItemViewModel[]> GetTopTagsAsync(Tuple<DateTime, DateTime> dateRange, CancellationToken cancellationToken)
@@ -647,7 +645,7 @@ public class MailTemplateViewModelBuilderInstance
         string decimalSeparator = _appSettingsSnapshot.GetDisplayDecimalSeparator();
         bool decimalTimeSpan = _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.HoursDecimal;
 
-        MailTemplateTableViewModel table = new MailTemplateTableViewModel
+        return new MailTemplateTableViewModel
         {
             Title = _translation.Mapper.GetValueOrDefault("startEnd.avgWorkTime"),
             TitleUrl = GetDashboardUrl(dateRangeInfo.Current, serverUrl),
@@ -717,8 +715,6 @@ public class MailTemplateViewModelBuilderInstance
                 }
             }
         };
-
-        return table;
     }
     
     private MailTemplateTableViewModel GetTopAchieversTable(MailPeriod dateRangeInfo, DashboardViewModel currDashbrd, DashboardViewModel prevDashbrd)
@@ -728,7 +724,7 @@ public class MailTemplateViewModelBuilderInstance
         string decimalSeparator = _appSettingsSnapshot.GetDisplayDecimalSeparator();
         bool decimalTimeSpan = _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat() == TimeSpanFormat.HoursDecimal;
 
-        MailTemplateTableViewModel table = new MailTemplateTableViewModel {
+        return new MailTemplateTableViewModel {
             TrendEnabled = false,
             Title = _translation.Mapper.GetValueOrDefault("dashboard.topAchivers"),
             TitleUrl = GetDashboardUrl(dateRangeInfo.Current, serverUrl),
@@ -777,8 +773,6 @@ public class MailTemplateViewModelBuilderInstance
                 }
             }
         };
-
-        return table;
     }
 
     /* END => TABLE METHODS */
