@@ -69,7 +69,7 @@ public class SharedReportController : Controller
         var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, cancellationToken);
         if (sharedReport == null)
         {
-            return StatusCode(401);
+            return StatusCode(StatusCodes.Status401Unauthorized);
         }
 
         return new ObjectResult(SharedReportSettings.CreateFromServerSettings(_globalAppSettings.GetSnapshot()));
@@ -81,7 +81,7 @@ public class SharedReportController : Controller
         var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, cancellationToken);
         if (sharedReport == null)
         {
-            return StatusCode(403);
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         if (!Enum.TryParse<TagReportTotalBy>(groupBy, out var totalBy))
@@ -120,7 +120,7 @@ public class SharedReportController : Controller
         var sharedReport = await _sharedReportsDatabase.GetSharedReportByHashAsync(hash, cancellationToken);
         if (sharedReport == null)
         {
-            return StatusCode(403);
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         if (sharedReport.TagCombinations.Length == 0)

@@ -62,16 +62,16 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if (IsForbidden())
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             if (!TryAuthenticate(loginViewModel, out ServerUser user))
             {
-                return new StatusCodeResult(401);
+                return new StatusCodeResult(StatusCodes.Status401Unauthorized);
             }
 
             await SignInAsync(loginViewModel.RememberMe, user.UserKey, user.DisplayName,user.CookieSecret.ToBase64());
-            return new StatusCodeResult(200);
+            return new StatusCodeResult(StatusCodes.Status200OK);
         }
 
         [HttpGet]
@@ -80,13 +80,13 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if (IsForbidden() && _appSettingsSnapshot.AuthenticationType() != "OpenIdConnect")
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             var user = _userCache.Users.SingleOrDefault(a => a.LockSecret != null && LockSecretProtector.Unprotect(a.LockSecret) == secret);
             if (user == null)
             {
-                return new StatusCodeResult(404);
+                return new StatusCodeResult(StatusCodes.Status404NotFound);
             }
 
             return new ObjectResult(new SetPasswordUser()
@@ -102,23 +102,23 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if (_appSettingsSnapshot.AuthenticationType() == "Windows")
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             if(string.IsNullOrEmpty(secret))
             {
-                return new StatusCodeResult(400);
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
             }
 
             var user = GetUser(secret, setPasswordModel.SetPasswordType);
             if (user == null)
             {
-                return new StatusCodeResult(401);
+                return new StatusCodeResult(StatusCodes.Status401Unauthorized);
             }
 
             if (!ValidateSetPasswordModel(setPasswordModel, user.Username))
             {
-                return new StatusCodeResult(400);
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
             }
 
             if (setPasswordModel.SetPasswordType == 0)
@@ -130,7 +130,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
                 await ResetUserPasswordAsync(setPasswordModel.Password, user, secret, CancellationToken.None);
             }
 
-            return new StatusCodeResult(200);
+            return new StatusCodeResult(StatusCodes.Status200OK);
         }
 
         [HttpPost]
@@ -139,12 +139,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if(IsForbidden() || _globalAppSettings.GetSnapshot().GetEmail() == null)
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             if(string.IsNullOrEmpty(resetPasswordModel?.Email))
             {
-                return new StatusCodeResult(400);
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
             }
 
             var result = await _userService.ForgetPasswordAsync(new ManicTimeUser(
@@ -154,12 +154,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
 
             if (result == null)
             {
-                return new StatusCodeResult(401);
+                return new StatusCodeResult(StatusCodes.Status401Unauthorized);
             }
 
             await _mailer.SendPasswordResetMailForForgottenPasswordAsync(result.Username, result.PasswordResetSecret, CancellationToken.None);
 
-            return new StatusCodeResult(200);
+            return new StatusCodeResult(StatusCodes.Status200OK);
         }
 
         [HttpPost]
@@ -168,7 +168,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if (IsForbidden() && _appSettingsSnapshot.AuthenticationType() != "OpenIdConnect")
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             var passwordResult = _passwordValidator.Validate(validatePasswordModel.Password, validatePasswordModel.Username);
@@ -187,12 +187,12 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Shared.Login
         {
             if (IsForbidden())
             {
-                return new StatusCodeResult(403);
+                return new StatusCodeResult(StatusCodes.Status403Forbidden);
             }
 
             if(!ValidatePasswordAndPasswordConfirm(changePasswordModel.Password, changePasswordModel.ConfirmPassword))
             {
-                return new StatusCodeResult(400);
+                return new StatusCodeResult(StatusCodes.Status400BadRequest);
             }
 
             var passwordResult = _passwordValidator.Validate(changePasswordModel.Password, _requestStore.User.Username);

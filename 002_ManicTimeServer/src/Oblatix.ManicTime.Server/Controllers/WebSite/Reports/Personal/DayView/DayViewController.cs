@@ -212,7 +212,7 @@ public class DayViewController : Controller
 
         if (!approvedTagsContainer.IsApproved(tags))
         {
-            return StatusCode(406);
+            return StatusCode(StatusCodes.Status406NotAcceptable);
         }
 
         var tagCombination = TagUtil.GetDisplayKey(tags);
