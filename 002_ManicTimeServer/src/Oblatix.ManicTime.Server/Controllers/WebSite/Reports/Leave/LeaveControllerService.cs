@@ -162,9 +162,7 @@ public class LeaveControllerService(
         var leaveQuery = await CreateLeaveQueryAsync(teamId, userIds, currentUserId, DateOnly.MinValue, DateOnly.MaxValue, groupByUnit)
             .ConfigureAwait(false);
 
-        LeaveWithUserAndDateTime[]? leaves = await GetWithUserAndTypeAsync(leaveQuery, cancellationToken).ConfigureAwait(false);
-
-        return leaves;
+        return await GetWithUserAndTypeAsync(leaveQuery, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<LeaveQuery> CreateLeaveQueryAsync(
@@ -210,9 +208,7 @@ public class LeaveControllerService(
             }
         }
 
-        var leaveQuery = new LeaveQuery(userIdsArray, from, to);
-
-        return leaveQuery;
+        return new LeaveQuery(userIdsArray, from, to);
     }
 
     public AttendanceLegend CreateAttendanceLegendData(AttendanceDetailsViewModelItem[] attendanceDetailsViewModelItems)
@@ -249,9 +245,9 @@ public class LeaveControllerService(
     {
         return leaveTypesByType.Select(d => new
             {
-                one = d, type = d.First()
+                days = d, type = d.First()
             })
-            .Select(e => new LeaveByTypeTotalWorkDays(e.type.Type, e.one.Sum(c => c.Usernames.Length)))
+            .Select(e => new LeaveByTypeTotalWorkDays(e.type.Type, e.days.Sum(c => c.Usernames.Length)))
             .ToArray();
     }
 
