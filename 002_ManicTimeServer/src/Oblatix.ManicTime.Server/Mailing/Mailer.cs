@@ -123,7 +123,7 @@ public class Mailer
 			return false;
 
 		return (!state.YearlyLastSent.HasValue || state.YearlyLastSent.Value.Year < Date.Today.Year) &&
-		                     activeTimeRange != null && activeTimeRange.Item1.Year <= Date.Today.Year - 1;
+		       activeTimeRange != null && activeTimeRange.Item1.Year <= Date.Today.Year - 1;
 	}
 
 
@@ -134,7 +134,7 @@ public class Mailer
 
 		var now = DateTime.Now;
 		return (!state.MonthlyLastSent.HasValue || state.MonthlyLastSent.Value.GetMonthFirstDate() < now.GetMonthFirstDate()) &&
-		                      activeTimeRange != null && activeTimeRange.Item1 < new Date(now.Year, now.Month, 1);
+		       activeTimeRange != null && activeTimeRange.Item1 < new Date(now.Year, now.Month, 1);
 	}
 
 
@@ -144,7 +144,7 @@ public class Mailer
 			return false;
 
 		return (!state.WeeklyLastSent.HasValue || (Date.Today.WeekStartDate(firstDayOfWeek) > new Date(state.WeeklyLastSent.Value).WeekStartDate(firstDayOfWeek) && Date.Today.Year >= state.WeeklyLastSent.Value.Year)) &&
-		                     (activeTimeRange != null && (activeTimeRange.Item1.Year < Date.Today.Year || activeTimeRange.Item1.WeekStartDate(firstDayOfWeek) < Date.Today.WeekStartDate(firstDayOfWeek)));
+		       (activeTimeRange != null && (activeTimeRange.Item1.Year < Date.Today.Year || activeTimeRange.Item1.WeekStartDate(firstDayOfWeek) < Date.Today.WeekStartDate(firstDayOfWeek)));
 	}
 
 
