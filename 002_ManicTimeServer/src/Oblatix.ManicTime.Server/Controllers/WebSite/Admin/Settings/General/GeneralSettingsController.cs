@@ -66,10 +66,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.General
             var queryAppSettings = _globalAppSettings.GetSnapshot();
 
             return new ServerSettingsViewModel
-                              {
-                                  ServerUrl = queryAppSettings.GetActualServerUrl(),
-                                  IsServerUrlEditable = queryAppSettings.CanUpdateServerUrl(),
-                              };
+            {
+                ServerUrl = queryAppSettings.GetActualServerUrl(),
+                IsServerUrlEditable = queryAppSettings.CanUpdateServerUrl(),
+            };
         }
         
         [Authorize]
